@@ -1,0 +1,10 @@
+using TorroZo.Data.Repositories.Accounts;
+
+namespace TorroZo.Services.Accounts;
+
+public class CustomerService : IOEliteService
+{
+    public CustomerService(CustomerRepository customerRepository)
+    {
+    }
+}

@@ -1,0 +1,114 @@
+using System.Collections.Concurrent;
+using System.Net.Mime;
+using System.Threading.Channels;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using MimeKit;
+using TorroZo.Common.Obelisk.Email;
+using TorroZo.Restme.MongoDb;
+using TorroZo.Restme.Utils;
+using TorroZo.Services.Mailcow;
+using TorroZo.Services.Mva;
+using TorroZo.Services.Configurations.EnvironmentVariables;
+using MimeKit.Cryptography;
+using TorroZo.Extensions;
+
+namespace TorroZo.Services.Obelisk.Email;
+
+public partial class ImapService : IImapService
+{
+
+    #region Folder Management
+
+    private enum FolderType
+    {
+        Unknown,
+        Inbox,
+        Spam,
+        Quarantine
+    }
+
+
+    public async Task<bool> RenameFolderAsync(long folderId, string newName)
+    {
+        try
+        {
+            var folder = await _dbCentre.GetCollection<MailboxFolder>()
+                .Where(f => f.Id == new DbObjectId(folderId.ToString()))
+                .FirstOrDefaultAsync();
+
+            if (folder == null)
+                return false;
+
+            var oldPath = folder.Path;
+            var newPath = string.IsNullOrEmpty(folder.ParentPath) ? newName : $"{folder.ParentPath}/{newName}";
+
+            // Check if a folder with this path already exists in the mailbox
+            var existingFolder = await _dbCentre.GetCollection<MailboxFolder>()
+                .Where(f => f.MailboxId == folder.MailboxId && f.Path == newPath && f.Id != new DbObjectId(folderId.ToString()))
+                .FirstOrDefaultAsync();
+
+            if (existingFolder != null)
+            {
+                _logger.LogWarning("Folder with name {NewName} already exists in mailbox {MailboxId}", newName, folder.MailboxId);
+                return false;
+            }
+
+            // Update folder name and path
+            folder.Name = newName;
+            folder.Path = newPath;
+            folder.UpdatedAt = DateTime.UtcNow;
+
+            // Update direct subfolders
+            var subfolders = await _dbCentre.GetCollection<MailboxFolder>()
+                .Where(f => f.ParentPath == oldPath)
+                .ToListAsync();
+
+            foreach (var subfolder in subfolders)
+            {
+                subfolder.ParentPath = newPath;
+                subfolder.Path = subfolder.Path.Replace(oldPath, newPath);
+                subfolder.UpdatedAt = DateTime.UtcNow;
+            }
+
+            _logger.LogInformation("Renamed folder {FolderId} to {NewName}", folderId, newName);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to rename folder {FolderId} to {NewName}", folderId, newName);
+            return false;
+        }
+    }
+
+    #endregion
+
+    #region Message Search
+
+    public async Task<List<EmailMessage>> SearchMessagesAsync(long folderId, string searchQuery)
+    {
+        try
+        {
+            var query = searchQuery.ToLowerInvariant();
+
+            var messages = await _dbCentre.GetCollection<EmailMessage>()
+                .Where(m => m.FolderId == new DbObjectId(folderId.ToString()) && !m.IsDeleted &&
+                           (m.Subject.ToLower().Contains(query) ||
+                            m.Body.ToLower().Contains(query) ||
+                            m.FromAddress.ToLower().Contains(query)))
+                .OrderByDescending(m => m.CreatedDate)
+                .ToListAsync();
+
+            return messages;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to search messages in folder {FolderId} with query {SearchQuery}", folderId, searchQuery);
+            return new List<EmailMessage>();
+        }
+    }
+
+    #endregion
+}

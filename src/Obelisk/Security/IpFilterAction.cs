@@ -1,0 +1,8 @@
+namespace TorroZo.Services.Obelisk.Security;
+    public enum IpFilterAction
+    {
+        Allow,
+        Block,
+        Greylist,
+        Quarantine
+    }

@@ -1,0 +1,8 @@
+namespace TorroZo.Services.Obelisk.Security;
+public enum SecurityEventSeverity
+{
+    Low,
+    Medium,
+    High,
+    Critical
+}

@@ -1,0 +1,10 @@
+namespace TorroZo.Services.Obelisk.Security;
+
+    public enum SecurityRiskLevel
+    {
+        Unknown,
+        Low,
+        Medium,
+        High,
+        Critical
+    }

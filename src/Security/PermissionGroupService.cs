@@ -1,0 +1,99 @@
+using Microsoft.Extensions.Caching.Memory;
+using TorroZo.Common.Global;
+using TorroZo.Common.Security;
+using TorroZo.Common.Interfaces;
+using TorroZo.Data.Repositories.Security;
+
+
+namespace TorroZo.Services.Security;
+
+public class PermissionGroupService : IOEliteService
+{
+	public OeCore OeCore => oecore;
+    private readonly OeCore oecore;
+    private readonly PermissionGroupRepository permissionGroupRepository;
+    private readonly IMemoryCache cache;
+    private const string CacheKeyPrefix = "permission_group:";
+    private const string CacheKeyAllActive = "permission_groups:all_active";
+    private const string CacheKeyByCode = "permission_group:code:";
+    private static readonly TimeSpan CacheDuration = TimeSpan.FromMinutes(15);
+
+    public PermissionGroupService(OeCore oeCore, PermissionGroupRepository permissionGroupRepository, IMemoryCache cache)
+    {
+        this.oecore = oeCore;
+        this.permissionGroupRepository = permissionGroupRepository;
+        this.cache = cache;
+    }
+
+
+    /// <summary>
+    /// Get permission group by ID with caching
+    /// </summary>
+    public async Task<PermissionGroup?> GetByIdAsync(DbObjectId id)
+    {
+        var cacheKey = $"{CacheKeyPrefix}{id}";
+
+        return await cache.GetOrCreateAsync(cacheKey, async entry =>
+        {
+            entry.AbsoluteExpirationRelativeToNow = CacheDuration;
+            return await permissionGroupRepository.GetByIdAsync(id);
+        });
+    }
+
+    /// <summary>
+    /// Get permission group by code with caching
+    /// </summary>
+    public async Task<PermissionGroup?> GetByCodeAsync(string code)
+    {
+        var cacheKey = $"{CacheKeyByCode}{code}";
+
+        return await cache.GetOrCreateAsync(cacheKey, async entry =>
+        {
+            entry.AbsoluteExpirationRelativeToNow = CacheDuration;
+            return await permissionGroupRepository.GetByCodeAsync(code);
+        });
+    }
+
+    /// <summary>
+    /// Get all active permission groups with caching
+    /// </summary>
+    public async Task<List<PermissionGroup>> GetAllActiveAsync()
+    {
+        return await cache.GetOrCreateAsync(CacheKeyAllActive, async entry =>
+        {
+            entry.AbsoluteExpirationRelativeToNow = CacheDuration;
+            return await permissionGroupRepository.GetAllActiveAsync();
+        });
+    }
+
+    /// <summary>
+    /// Create a new permission group
+    /// </summary>
+    public async Task<PermissionGroup?> CreateAsync(PermissionGroup group)
+    {
+        var result = await permissionGroupRepository.CreateAsync(group);
+
+        return result;
+    }
+
+    /// <summary>
+    /// Update an existing permission group
+    /// </summary>
+    public async Task<PermissionGroup?> UpdateAsync(PermissionGroup group)
+    {
+        var result = await permissionGroupRepository.UpdateAsync(group);
+
+        return result;
+    }
+
+    /// <summary>
+    /// Delete a permission group
+    /// </summary>
+    public async Task<bool> DeleteAsync(DbObjectId id)
+    {
+        var result = await permissionGroupRepository.DeleteAsync(id);
+
+        return result;
+    }
+
+}
