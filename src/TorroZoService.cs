@@ -18,7 +18,7 @@ namespace TorroZo.Services
                 .Where(a => !a.IsDynamic && a.GetName().Name != null);
 
             // Find all DLL files in the base directory (not just currently loaded assemblies)
-            var assemblyFilesInFolder = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll",
+            var assemblyFilesInFolder = System.IO.Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll",
                 SearchOption.TopDirectoryOnly);
 
             foreach (var file in assemblyFilesInFolder)

@@ -135,7 +135,10 @@ public class ModelTransformationService : IModelTransformationService, IOEliteSe
 
     public void UnregisterTransformersForType(Type entityType)
     {
-        _transformers.TryRemove(entityType, out _);
+        if (_transformers.TryRemove(entityType, out var removed))
+            lock (_lockObject)
+                foreach (var enhanced in _enhancedTransformers.Values)
+                    enhanced.RemoveAll(removed.Contains);
     }
 
     /// <summary>

@@ -54,8 +54,7 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddModelTransformer<TTransformer>(this IServiceCollection services)
         where TTransformer : class, IModelTransformer, new()
     {
-        services.AddScoped<TTransformer>();
-        services.AddScoped<TTransformer>(provider =>
+        services.AddSingleton<TTransformer>(provider =>
         {
             var service     = provider.GetRequiredService<IModelTransformationService>();
             var transformer = new TTransformer();

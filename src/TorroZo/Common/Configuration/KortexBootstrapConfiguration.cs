@@ -259,7 +259,7 @@ public class KortexConfigurationSource : IConfigurationSource
     public IConfigurationProvider Build(IConfigurationBuilder builder)
     {
         var httpClient = new HttpClient();
-        var loggerFactory = LoggerFactory.Create(b => { });
+        var loggerFactory = LoggerFactory.Create(b => b.AddConsole());
         var logger = loggerFactory.CreateLogger<KortexConfigurationClient>();
         var providerLogger = loggerFactory.CreateLogger<KortexConfigurationProvider>();
         

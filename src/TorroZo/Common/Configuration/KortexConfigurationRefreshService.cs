@@ -40,16 +40,11 @@ public class KortexConfigurationRefreshService : BackgroundService
             {
                 _logger.LogDebug("Refreshing configuration from Kortex...");
                 
-                var config = await _client.FetchConfigurationAsync(stoppingToken);
-                
-                if (config != null)
+                // Reload makes the Kortex provider fetch the configuration itself
+                if (_configuration is IConfigurationRoot root)
                 {
-                    _logger.LogInformation("Configuration refreshed successfully from Kortex");
-                    
-                    if (_configuration is IConfigurationRoot root)
-                    {
-                        root.Reload();
-                    }
+                    root.Reload();
+                    _logger.LogInformation("Configuration refreshed from Kortex");
                 }
             }
             catch (Exception ex)

@@ -1,0 +1,3 @@
+using TorroZo.Host;
+
+TorroZoStartup.Build(args).Run();

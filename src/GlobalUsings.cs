@@ -1,0 +1,1 @@
+global using DbObjectId = TorroZo.Restme.MongoDb.DataTypes.DbObjectId;

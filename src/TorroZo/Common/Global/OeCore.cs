@@ -1,0 +1,69 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace TorroZo.Common.Global;
+
+/// <summary>
+/// The framework core every service is handed: configuration values, the data cache (in memory, and Redis when
+/// ConnectionStrings:Redis is set), logging and tracing
+/// </summary>
+public class OeCore
+{
+    private static readonly ActivitySource ActivitySource = new("TorroZo");
+    private static ILogger? _logger;
+    private readonly IMemoryCache _cache;
+
+    public OeCore(IConfiguration configuration, IMemoryCache cache, ILogger<OeCore> logger)
+    {
+        _cache = cache;
+        _logger = logger;
+        DatabasesCoreDbConnectionString = configuration.GetConnectionString("DatabasesCoreDb");
+        var redis = configuration.GetConnectionString("Redis");
+        if (!string.IsNullOrEmpty(redis))
+            DataCacheRedis = new RedisDataCache(redis);
+    }
+
+    public string? DatabasesCoreDbConnectionString { get; }
+
+    public bool DataCacheRedisEnabled => DataCacheRedis != null;
+
+    public RedisDataCache? DataCacheRedis { get; }
+
+    public Activity? CreateActivity<T>() => ActivitySource.StartActivity(typeof(T).Name);
+
+    /// <summary>
+    /// Returns the cached value for the key; on a miss runs the fetch, caches what it returns for the expiry
+    /// (five minutes by default) and returns it
+    /// </summary>
+    public async Task<T> FindmeAsync<T>(object key, bool jitSchedule = false, bool fetchInBackground = true,
+        TimeSpan? expiry = null, Func<Task<T>>? fetchAction = null)
+    {
+        if (_cache.TryGetValue(CacheKey<T>(key), out T? cached))
+            return cached!;
+        if (fetchAction == null)
+            return default!;
+        var data = await fetchAction();
+        if (data != null)
+            _cache.Set(CacheKey<T>(key), data, expiry ?? TimeSpan.FromMinutes(5));
+        return data;
+    }
+
+    /// <summary>Caches the data under the key, for the given seconds or five minutes</summary>
+    public Task<bool> CachemeAsync<T>(object key, T data, int cacheTypeId = 0, int expireAfterSeconds = 0)
+    {
+        _cache.Set(CacheKey<T>(key), data, TimeSpan.FromSeconds(expireAfterSeconds > 0 ? expireAfterSeconds : 300));
+        return Task.FromResult(true);
+    }
+
+    private static string CacheKey<T>(object key) =>
+        $"{typeof(T).FullName}:{key as string ?? JsonSerializer.Serialize(key)}";
+
+    public static void LogError(string message, Exception? ex = null) => _logger?.LogError(ex, message);
+
+    public static void LogInformation(string message, params object?[] args) => _logger?.LogInformation(message, args);
+
+    public static void LogWarning(string message, params object?[] args) => _logger?.LogWarning(message, args);
+}

@@ -1,0 +1,9 @@
+namespace TorroZo.Data;
+
+/// <summary>
+/// Base of every stored record: its id is stored as _id and given on insert when empty
+/// </summary>
+public abstract class BaseEntity
+{
+    public DbObjectId Id { get; set; }
+}

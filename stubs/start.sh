@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Starts on 127.0.0.1 what the program and its tests need, installing it first on a fresh machine; stubs/stop.sh stops it.
+set -euo pipefail
+cd "$(dirname "$0")"
+mkdir -p .run
+
+start() { # name port command...
+  local name=$1 port=$2; shift 2
+  if (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then return; fi
+  nohup "$@" > .run/$name.log 2>&1 &
+  echo $! > .run/$name.pid
+  for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && return; sleep 0.2; done
+  echo "$name did not start on port $port" >&2; cat .run/$name.log >&2; exit 1
+}
+
+[ -d mongod/node_modules ] || (cd mongod && npm ci --no-audit --no-fund --silent)
+
+start mongod 27018 node mongod/server.js 27018
+start kortex 8099 node kortex/server.js 8099 kortex/bootstrap.json
