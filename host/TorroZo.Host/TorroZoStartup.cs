@@ -3,7 +3,9 @@ using TorroZo.Common.Configuration;
 using TorroZo.Common.Global;
 using TorroZo.Restme.MongoDb;
 using TorroZo.Services;
+using TorroZo.Core.Platform.HealthChecks;
 using TorroZo.Services.ModelTransformation;
+using TorroZo.Services.Platform.HealthChecks;
 
 namespace TorroZo.Host;
 
@@ -33,12 +35,54 @@ public static class TorroZoStartup
                      && t.Namespace?.StartsWith("TorroZo.Data.Repositories") == true && t.Name.EndsWith("Repository")))
             services.AddSingleton(repository);
 
+        AddDataSync(services);
+        services.AddHealthChecks()
+            .AddCheck<OeAppSqlServerHealthCheck>("sqlserver")
+            .AddCheck<OeAppRedisHealthCheck>("redis");
+
         services.AddModelTransformationWithAutoDiscovery();
         services.AddKortexConfigurationRefresh(configuration);
 
         foreach (var type in TorroZoService.LoadTorroZoServiceTypes())
             AddService(services, type);
         return services;
+    }
+
+    /// <summary>
+    /// The population and cascade services of each data-sync family, and every strategy (generic ones on the
+    /// application's centre) as itself and as the strategy interfaces it implements
+    /// </summary>
+    private static void AddDataSync(IServiceCollection services)
+    {
+        services.AddSingleton(typeof(TorroZo.Services.DataSync.DataPopulationService<>));
+        services.AddSingleton(typeof(TorroZo.Services.Platform.Restme.DataPopulationService<>));
+        services.AddSingleton<TorroZo.Services.Restme.DataPopulationService>();
+        services.AddSingleton<TorroZo.Services.DataSync.CascadeUpdateService>();
+        services.AddSingleton(typeof(TorroZo.Services.DataSync.CascadeUpdateService<>));
+        services.AddSingleton<TorroZo.Services.DataSync.Core.CascadeUpdateService>();
+        services.AddSingleton(typeof(TorroZo.Services.Platform.DataSync.CascadeUpdateService<>));
+        var strategyInterfaces = new[]
+        {
+            typeof(TorroZo.Services.DataSync.IDataSyncStrategy), typeof(TorroZo.Services.DataSync.IDataSyncStrategy<>),
+            typeof(TorroZo.Services.DataSync.Core.IDataSyncStrategy), typeof(TorroZo.Services.DataSync.Core.IDataSyncStrategy<>),
+            typeof(TorroZo.Services.Platform.DataSync.IDataSyncStrategy), typeof(TorroZo.Services.Platform.DataSync.IDataSyncStrategy<>)
+        };
+        var genericStrategies = new[]
+        {
+            typeof(TorroZo.Services.DataSync.GenericDataSyncStrategy<>), typeof(TorroZo.Services.DataSync.TypeAwareDataSyncStrategy<>),
+            typeof(TorroZo.Services.Platform.DataSync.GenericDataSyncStrategy<>), typeof(TorroZo.Services.Platform.DataSync.TypeAwareDataSyncStrategy<>)
+        };
+        foreach (var strategy in typeof(OeCore).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false })
+                     .Concat(genericStrategies.Select(t => t.MakeGenericType(typeof(TorroZo.Data.Repositories.DbCentre)))))
+        {
+            var implemented = strategy.GetInterfaces()
+                .Where(i => strategyInterfaces.Contains(i.IsGenericType ? i.GetGenericTypeDefinition() : i)).ToList();
+            if (implemented.Count == 0)
+                continue;
+            services.AddSingleton(strategy);
+            foreach (var service in implemented)
+                services.AddSingleton(service, sp => sp.GetRequiredService(strategy));
+        }
     }
 
     /// <summary>Registers a service as itself and as each of its own interfaces, unless something registered it already</summary>

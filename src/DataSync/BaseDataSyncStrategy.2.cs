@@ -417,7 +417,7 @@ public abstract class BaseDataSyncStrategy<TEntity, T> :
                 continue;
             }
 
-            if (!Equals(beforeValue, afterValue))
+            if (System.Text.Json.JsonSerializer.Serialize(beforeValue) != System.Text.Json.JsonSerializer.Serialize(afterValue))
             {
                 // Field value changed
                 changedFields.Add(fieldName);

@@ -10,7 +10,7 @@ namespace TorroZo.Services.DataSync;
 /// Base class for entity-specific synchronization strategies
 /// Provides common functionality for refreshing denormalized fields on individual entities
 /// </summary>
-public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>
+public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>, IDataSyncStrategy
     where TEntity : BaseEntity
 {
     protected readonly ILogger _logger;
@@ -163,11 +163,11 @@ public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>
                         _logger.LogDebug("Triggering cascade updates for {EntityType} with ID {EntityId}", EntityType, entityId);
                         
                         var cascadeUpdateResult = await _cascadeUpdateService.TriggerCascadeUpdatesAsync(
-                            entityType: EntityType,
-                            entityId: entityId,
+                            updatedEntityType: EntityType,
+                            updatedEntityId: entityId,
                             sourceCollectionName: CollectionName,
-                            currentDepth: 0,
-                            forceRefresh: null,
+                            cascadeDepth: 0,
+                            visitedEntities: null,
                             cancellationToken: cancellationToken);
 
                         if (cascadeUpdateResult.Success && cascadeUpdateResult.AffectedEntities.Any())
@@ -387,7 +387,7 @@ public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>
             if (before.TryGetValue(fieldName, out var oldValue))
             {
                 // Compare values, handling nulls
-                bool hasChanged = !Equals(oldValue, newValue);
+                bool hasChanged = System.Text.Json.JsonSerializer.Serialize(oldValue) != System.Text.Json.JsonSerializer.Serialize(newValue);
                 
                 if (hasChanged)
                 {

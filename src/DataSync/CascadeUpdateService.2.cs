@@ -207,8 +207,11 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
                     
                     if (jobSubmitted)
                     {
+                        var nestedResult = await TriggerCascadeUpdatesAsync(dependentEntity.EntityType.Name, entityId,
+                            dependentEntity.CollectionName, cascadeDepth + 1, visitedEntities, cancellationToken);
                         affectedEntities.Add(new AffectedEntity
                         {
+                            NestedAffectedEntities = nestedResult.AffectedEntities,
                             EntityType = dependentEntity.EntityType.Name,
                             EntityId = entityId,
                             CollectionName = dependentEntity.CollectionName,
@@ -627,31 +630,8 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
             
             if (denormalizedAttribute != null)
             {
-                // Determine the reference field name from the most reliable source
-                string? referenceFieldName = null;
-
-                // Priority 1: If it's a DenormalizedFieldAttribute with explicit FromField
-                var denormalizedFieldAttribute = denormalizedAttribute as TorroZo.Data.DenormalizedFieldAttribute;
-                if (denormalizedFieldAttribute != null)
-                {
-                    if (!string.IsNullOrWhiteSpace(denormalizedFieldAttribute.FromField) && 
-                        denormalizedFieldAttribute.FromField != "*")
-                    {
-                        referenceFieldName = denormalizedFieldAttribute.FromField;
-                    }
-                    else
-                    {
-                        // Use ReferenceKey parsing for wildcard or empty FromField
-                        var (_, fieldName) = DenormalizedAttribute.ParseReferenceKey(denormalizedAttribute.ReferenceKey ?? "");
-                        referenceFieldName = fieldName ?? property.Name; // Fallback to property name
-                    }
-                }
-                else
-                {
-                    // Priority 2: Parse from ReferenceKey (e.g., "company:Name" -> "Name")
-                    var (_, fieldName) = DenormalizedAttribute.ParseReferenceKey(denormalizedAttribute.ReferenceKey ?? "");
-                    referenceFieldName = fieldName ?? property.Name; // Fallback to property name
-                }
+                // The dependent documents are found by the field this property is stored under
+                var referenceFieldName = MongoDbCentre.GetFieldName(entityType, property.Name);
 
                 denormalizedFields.Add(new DenormalizedFieldInfo
                 {

@@ -223,8 +223,11 @@ public class CascadeUpdateService
 
                     if (syncSuccess)
                     {
+                        var nestedResult = await TriggerCascadeUpdatesAsync(dependentEntity.EntityType.Name, entityId,
+                            dependentEntity.CollectionName, cascadeDepth + 1, visitedEntities, cancellationToken);
                         affectedEntities.Add(new AffectedEntity
                         {
+                            NestedAffectedEntities = nestedResult.AffectedEntities,
                             EntityType = dependentEntity.EntityType.Name,
                             EntityId = entityId,
                             CollectionName = dependentEntity.CollectionName,
@@ -676,23 +679,8 @@ public class CascadeUpdateService
             var denormalizedAttribute = property.GetCustomAttribute<DenormalizedAttribute>();
             if (denormalizedAttribute != null)
             {
-                // Extract ReferenceFieldName from the attribute
-                string referenceFieldName;
-                
-                // Check if it's a DenormalizedFieldAttribute with FromField set
-                if (denormalizedAttribute is DenormalizedFieldAttribute fieldAttr && 
-                    !string.IsNullOrWhiteSpace(fieldAttr.FromField) && 
-                    fieldAttr.FromField != "*")
-                {
-                    // Use the FromField value directly (e.g., "Code" from FromField = "Code")
-                    referenceFieldName = fieldAttr.FromField;
-                }
-                else
-                {
-                    // Fallback to parsing ReferenceKey or using property name
-                    var referenceParts = DenormalizedAttribute.ParseReferenceKey(denormalizedAttribute.ReferenceKey ?? "");
-                    referenceFieldName = referenceParts.field ?? property.Name;
-                }
+                // The dependent documents are found by the field this property is stored under
+                var referenceFieldName = TorroZo.Restme.MongoDb.MongoDbCentre.GetFieldName(entityType, property.Name);
                 
                 denormalizedFields.Add(new DenormalizedFieldInfo
                 {

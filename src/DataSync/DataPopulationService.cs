@@ -1329,11 +1329,11 @@ public class DataPopulationService<T> where T : DbCentre
                 if (underlyingType == typeof(string))
                     return bsonValue.AsString;
                 if (underlyingType == typeof(int))
-                    return bsonValue.AsInt32;
+                    return bsonValue.ToInt32();
                 if (underlyingType == typeof(long))
-                    return bsonValue.AsInt64;
+                    return bsonValue.ToInt64();
                 if (underlyingType == typeof(decimal))
-                    return (decimal)bsonValue.AsDouble;
+                    return bsonValue.ToDecimal();
                 if (underlyingType == typeof(bool))
                     return bsonValue.AsBoolean;
                 if (underlyingType == typeof(DateTime))

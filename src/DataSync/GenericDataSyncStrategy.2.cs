@@ -126,7 +126,7 @@ public class GenericDataSyncStrategy<T> : IDataSyncStrategy
                     entityTypeName,
                     entityId,
                     collectionName,
-                    cascadeLevel: 0,
+                    0,
                     null,
                     cancellationToken);
                 

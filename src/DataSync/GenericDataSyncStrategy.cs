@@ -80,8 +80,8 @@ public class GenericDataSyncStrategy : IDataSyncStrategy
                     entityTypeName,
                     entityId,
                     collectionName,
-                    depth: 0,
-                    visited: null,
+                    cascadeDepth: 0,
+                    visitedEntities: null,
                     cancellationToken: cancellationToken);
 
                 if (cascadeResult.Success && cascadeResult.AffectedEntities.Count > 0)

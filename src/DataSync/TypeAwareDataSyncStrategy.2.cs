@@ -136,7 +136,7 @@ public class TypeAwareDataSyncStrategy<T> : IDataSyncStrategy
                     entityType,
                     entityId,
                     collectionName,
-                    cascadeLevel: 0,
+                    0,
                     null,
                     cancellationToken);
                 

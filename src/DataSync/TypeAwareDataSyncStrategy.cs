@@ -120,8 +120,8 @@ public class TypeAwareDataSyncStrategy : IDataSyncStrategy
                     entityType,
                     entityId,
                     collectionName,
-                    depth: 0,
-                    visited: null,
+                    cascadeDepth: 0,
+                    visitedEntities: null,
                     cancellationToken: cancellationToken);
 
                 if (cascadeResult.Success && cascadeResult.AffectedEntities.Count > 0)

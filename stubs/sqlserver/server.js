@@ -140,12 +140,13 @@ const server = net.createServer((socket) => {
       pending = Buffer.concat([pending, data]);
       while (pending.length >= 8) {
         const length = pending.readUInt16BE(2);
-        if (length < 8) throw new Error('bad packet length');
+        if (length < 8 || length > 32768) throw new Error('bad packet length');
         if (pending.length < length) break;
         const type = pending.readUInt8(0), status = pending.readUInt8(1);
         // status 0x08/0x10 = reset connection: nothing is kept per session, so nothing to reset.
         if (msgType === null) msgType = type;
         parts.push(pending.subarray(8, length));
+        if (parts.length > 512) throw new Error('message too large');
         pending = pending.subarray(length);
         if (status & 0x01) { const msg = Buffer.concat(parts); const t = msgType; parts = []; msgType = null; handle(socket, conn, t, msg); }
       }

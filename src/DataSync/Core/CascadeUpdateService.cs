@@ -515,18 +515,19 @@ public class CascadeUpdateService
             var denormalizedFieldAttr = property.GetCustomAttribute<DenormalizedFieldAttribute>();
             var denormalizedCollectionAttr = property.GetCustomAttribute<DenormalizedCollectionAttribute>();
 
-            if (denormalizedFieldAttr != null)
+            if (denormalizedFieldAttr is { CascadeUpdate: true })
             {
                 denormalizedFields.Add(new DenormalizedFieldInfo
                 {
                     PropertyName = property.Name,
                     SourceCollectionName = denormalizedFieldAttr.FromCollection,
-                    ReferenceFieldName = denormalizedFieldAttr.FromField ?? property.Name,
+                    ReferenceFieldName = denormalizedFieldAttr.ReferenceKey == null ? denormalizedFieldAttr.FromField ?? property.Name
+                        : TorroZo.Restme.MongoDb.MongoDbCentre.GetFieldName(entityType, DenormalizedAttribute.ParseReferenceKey(denormalizedFieldAttr.ReferenceKey).property),
                     IsKeyField = denormalizedFieldAttr.IsDenormalizedKey
                 });
             }
 
-            if (denormalizedCollectionAttr != null)
+            if (denormalizedCollectionAttr is { CascadeUpdate: true })
             {
                 denormalizedFields.Add(new DenormalizedFieldInfo
                 {

@@ -19,7 +19,7 @@ namespace TorroZo.Services.DataSync.Core;
 /// Abstract (template method) strategy for data synchronization operations
 /// </summary>
 /// <typeparam name="TEntity">The entity type this strategy handles</typeparam>
-public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>
+public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>, IDataSyncStrategy
     where TEntity : BaseEntity
 {
     protected readonly ILogger _logger;
@@ -402,7 +402,7 @@ public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>
                     changedFields.Add(fieldName);
                 }
             }
-            else if (!Equals(valueBefore, valueAfter))
+            else if (System.Text.Json.JsonSerializer.Serialize(valueBefore) != System.Text.Json.JsonSerializer.Serialize(valueAfter))
             {
                 // Field value changed
                 changedFields.Add(fieldName);

@@ -406,7 +406,7 @@ public abstract class BaseDataSyncStrategy<TEntity, T> : IDataSyncStrategy<TEnti
             }
             
             // Compare values, handling nulls
-            if (!Equals(beforeValue, afterValue))
+            if (System.Text.Json.JsonSerializer.Serialize(beforeValue) != System.Text.Json.JsonSerializer.Serialize(afterValue))
             {
                 changedFields.Add(fieldName);
             }

@@ -36,6 +36,7 @@ public class OeAppSqlServerHealthCheck : IHealthCheck
                     sw.Restart();
                     return HealthCheckResult.Healthy();
                 }
+                return HealthCheckResult.Unhealthy("SQL Server query health check failed.");
             }
             catch (Exception e)
             {

@@ -362,9 +362,8 @@ public class DataPopulationService<T> where T : DbCentre
                         {
                             var valueForQuery = ConvertToMongoValue(referenceValue);
                             // Builds a one-key filter from the converted value. A string "c1"
-                            // gives {"customer_id":"c1"}; a DbObjectId gives
-                            // {"customer_id":ObjectId("...")}, which DeserializeFlexibleJson turns
-                            // into a plain quoted string when the two queries are merged.
+                            // gives {"customer_id":"c1"}; a DbObjectId gives its id text, as
+                            // references are stored, {"customer_id":"..."}.
                             var referenceQuery = $"{{\"{fieldName}\":{valueForQuery}}}";
                             
                             // Build the final query by merging the ReferenceKey with the existing query        
@@ -1115,11 +1114,11 @@ public class DataPopulationService<T> where T : DbCentre
         {
             try
             {
-                // Uses System.Text.Json with default options, so document keys must match the
-                // property names exactly, or through JSON attributes, to be filled, and unknown
-                // keys are ignored. A type clash, such as a string value for an int property,
-                // raises JsonException and moves to the attribute-based mapping below.
-                var entityObj = JsonSerializer.Deserialize(JsonSerializer.Serialize(document), elementType);
+                // Reads the document through the stored-record mapping, so DbField names and the
+                // class's naming convention apply. If that fails it moves to the attribute-based
+                // mapping below.
+                var entityObj = DeserializeDocumentUsingBson(document, elementType)
+                                ?? throw new JsonException($"Could not read a {elementType.Name} document");
                 convertedEntities.Add(entityObj);
             }
             catch (JsonException jex)
@@ -1669,9 +1668,9 @@ public class DataPopulationService<T> where T : DbCentre
     /// <returns>MongoDB JSON representation of the value</returns>
     private static string ConvertToMongoValue(object? value)
     {
-        // Produces MongoDB shell literals for the run-time reference condition: 5 gives 5, true
-        // gives true, a string is quoted and escaped, a DbObjectId gives ObjectId("..."), and an
-        // enum gives its integer value.
+        // Produces JSON literals for the run-time reference condition: 5 gives 5, true gives true,
+        // a string is quoted and escaped, a DbObjectId gives its quoted id text, a date gives
+        // {"$date":"..."}, and an enum gives its integer value.
         if (value == null)
         {
             return "null";
@@ -1680,7 +1679,7 @@ public class DataPopulationService<T> where T : DbCentre
         switch (value)
         {
             case DbObjectId objectId:
-                return $"ObjectId(\"{objectId}\")";
+                return $"\"{objectId}\"";
             case string stringValue:
                 return $"\"{EscapeJsonString(stringValue)}\"";
             case int or long or short or byte:
@@ -1690,9 +1689,9 @@ public class DataPopulationService<T> where T : DbCentre
             case bool boolValue:
                 return boolValue.ToString().ToLower();
             case DateTime dateTimeValue:
-                return $"ISODate(\"{dateTimeValue:yyyy-MM-ddTHH:mm:ss.fffZ}\")";
+                return $"{{\"$date\":\"{dateTimeValue.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fffZ}\"}}";
             case DateTimeOffset dateTimeOffsetValue:
-                return $"ISODate(\"{dateTimeOffsetValue:yyyy-MM-ddTHH:mm:ss.fffZ}\")";
+                return $"{{\"$date\":\"{dateTimeOffsetValue.UtcDateTime:yyyy-MM-ddTHH:mm:ss.fffZ}\"}}";
             case Guid guidValue:
                 return $"\"{guidValue}\"";
             case Enum enumValue:

@@ -13,7 +13,7 @@ namespace TorroZo.Restme.MongoDb;
 /// <summary>
 /// Database centre on MongoDB: the connection string (with the database name in its path) comes from
 /// ConnectionStrings:MongoDb. Collections are named by [DbCollection] or the class name in snake case; fields by
-/// [DbField] or the class's naming convention (snake case by default).
+/// [DbField] or the class's naming convention (snake case by default); record ids are given on insert.
 /// </summary>
 public class MongoDbCentre : TorroZo.Data.DbCentre
 {
@@ -24,6 +24,7 @@ public class MongoDbCentre : TorroZo.Data.DbCentre
         {
             new IgnoreExtraElementsConvention(true),
             new DbFieldNamingConvention(),
+            new DbObjectIdReferenceConvention(),
             new DbObjectIdGeneratorConvention()
         }, _ => true);
     }
@@ -50,6 +51,10 @@ public class MongoDbCentre : TorroZo.Data.DbCentre
     public static string GetCollectionName(Type type) =>
         type.GetCustomAttribute<DbCollectionAttribute>()?.CollectionName ?? ToNamingConvention(type.Name, DbNamingConvention.SnakeCase);
 
+    /// <summary>The field a property of a stored class is kept under</summary>
+    public static string GetFieldName(Type type, string propertyName) =>
+        BsonClassMap.LookupClassMap(type).GetMemberMap(propertyName)?.ElementName ?? propertyName;
+
     public static string ToNamingConvention(string name, DbNamingConvention convention) => convention switch
     {
         DbNamingConvention.CamelCase => char.ToLowerInvariant(name[0]) + name[1..],
@@ -68,6 +73,20 @@ public class MongoDbCentre : TorroZo.Data.DbCentre
             var convention = memberMap.ClassMap.ClassType.GetCustomAttribute<DbCollectionAttribute>()?.NamingConvention
                              ?? DbNamingConvention.SnakeCase;
             memberMap.SetElementName(fieldName ?? ToNamingConvention(memberMap.MemberName, convention));
+        }
+    }
+
+    /// <summary>Ids held in a record's other fields are references, stored as their text</summary>
+    private class DbObjectIdReferenceConvention : ConventionBase, IMemberMapConvention
+    {
+        public void Apply(BsonMemberMap memberMap)
+        {
+            if (memberMap == memberMap.ClassMap.IdMemberMap)
+                return;
+            if (memberMap.MemberType == typeof(DbObjectId))
+                memberMap.SetSerializer(new DbObjectIdSerializer(asId: false));
+            else if (memberMap.MemberType == typeof(DbObjectId?))
+                memberMap.SetSerializer(new NullableSerializer<DbObjectId>(new DbObjectIdSerializer(asId: false)));
         }
     }
 

@@ -59,6 +59,10 @@ public class MongoQuery<T>
 
     public SelectedQuery<TResult> Select<TResult>(Expression<Func<T, TResult>> selector) => new(this, selector.Compile());
 
+    /// <summary>Reads the records matching a filter given as field/value pairs (operators as nested pairs)</summary>
+    public async Task<List<T>> FindAsync(Dictionary<string, object> filter, CancellationToken cancellationToken) =>
+        await _collection.Find(new BsonDocument(filter)).ToListAsync(cancellationToken);
+
     public async Task<List<T>> ToListAsync() => await Find().ToListAsync();
 
     public async Task<T?> FirstOrDefaultAsync() => await Find().Limit(1).FirstOrDefaultAsync();

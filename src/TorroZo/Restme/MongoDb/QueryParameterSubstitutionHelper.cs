@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using MongoDB.Bson;
 
 namespace TorroZo.Restme.MongoDb;
 
@@ -41,7 +40,6 @@ public static class QueryParameterSubstitutionHelper
     {
         null => "null",
         DataTypes.DbObjectId id when id.IsEmpty => "null",
-        DataTypes.DbObjectId id => id.ToBsonValue().ToJson(),
         DateTime date => $"{{\"$date\":\"{date.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fffZ}\"}}",
         DateTimeOffset date => $"{{\"$date\":\"{date.UtcDateTime:yyyy-MM-ddTHH:mm:ss.fffZ}\"}}",
         Enum e => Convert.ToInt32(e).ToString(CultureInfo.InvariantCulture),

@@ -32,7 +32,7 @@ public class OeAppRedisHealthCheck : IHealthCheck
             
             var response = _oeCore.DataCacheRedis?.Post<ResponseMessage>(healthCheckUrl, 
                                 new ResponseMessage(string.Empty, "redis health check", success: true, code: "TotalRecordsCount"),
-                                new TimeSpan(hours: 0, minutes: 0, seconds: 0, milliseconds: ExpectedRedisMaxResponseTime));
+                                TimeSpan.FromMinutes(1));
             if (!response?.Success ?? true)
             {
                 PerformanceUtils.CheckAndAlertPerformance(stopwatch , message: "Redis Write Health Check failed", defaultThresholdMs: ExpectedRedisMaxResponseTime, LogLevel.Critical);

@@ -38,8 +38,11 @@ public class DataPopulationRepository<T> where T : TorroZo.Data.DbCentre
         return documents.Select(d => (Dictionary<string, object?>)ToPlainValue(d)!).ToList();
     }
 
+    /// <summary>Runs a filter; ids given as text for _id are matched as the stored ids</summary>
     public async Task<List<BsonDocument>> ExecuteQueryAsync(string collectionName, BsonDocument filter, string? sortJson, int limit)
     {
+        if (filter.TryGetValue("_id", out var id))
+            filter["_id"] = ToStoredId(id);
         var find = Mongo.GetBsonCollection(collectionName).Find(filter);
         if (!string.IsNullOrWhiteSpace(sortJson))
             find = find.Sort(BsonDocument.Parse(sortJson));
@@ -47,6 +50,14 @@ public class DataPopulationRepository<T> where T : TorroZo.Data.DbCentre
             find = find.Limit(limit);
         return await find.ToListAsync();
     }
+
+    private static BsonValue ToStoredId(BsonValue id) => id switch
+    {
+        BsonString text => new DbObjectId(text.Value).ToBsonValue(),
+        BsonArray ids => new BsonArray(ids.Select(ToStoredId)),
+        BsonDocument operators => new BsonDocument(operators.Select(e => new BsonElement(e.Name, ToStoredId(e.Value)))),
+        _ => id
+    };
 
     private static object? ToPlainValue(BsonValue value) => value.BsonType switch
     {

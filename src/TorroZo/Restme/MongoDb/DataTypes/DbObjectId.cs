@@ -9,7 +9,8 @@ namespace TorroZo.Restme.MongoDb.DataTypes
 {
     /// <summary>
     /// Id of a stored record. New ids are 24-hex ObjectIds; ids built from numbers keep their decimal text.
-    /// Stored as a BSON ObjectId (24-hex), Int64 (decimal) or string, and read back to the same text.
+    /// A record's own id (_id) is stored as a BSON ObjectId (24-hex), Int64 (decimal) or string; ids held in other
+    /// fields, as references, are stored as their text. Both read back to the same text.
     /// </summary>
     [BsonSerializer(typeof(DbObjectIdSerializer))]
     [JsonConverter(typeof(DbObjectIdJsonConverter))]
@@ -76,11 +77,23 @@ namespace TorroZo.Restme.MongoDb.DataTypes
 
     public class DbObjectIdSerializer : SerializerBase<DbObjectId>
     {
+        private readonly bool _asId;
+
+        public DbObjectIdSerializer() : this(true)
+        {
+        }
+
+        /// <param name="asId">true for an id as stored in _id, false for a reference held in a record's other fields</param>
+        public DbObjectIdSerializer(bool asId)
+        {
+            _asId = asId;
+        }
+
         public override DbObjectId Deserialize(BsonDeserializationContext context, BsonDeserializationArgs args) =>
             DbObjectId.FromBsonValue(BsonValueSerializer.Instance.Deserialize(context));
 
         public override void Serialize(BsonSerializationContext context, BsonSerializationArgs args, DbObjectId value) =>
-            BsonValueSerializer.Instance.Serialize(context, value.ToBsonValue());
+            BsonValueSerializer.Instance.Serialize(context, _asId || value.IsEmpty ? value.ToBsonValue() : new BsonString(value.ToString()));
     }
 
     public class DbObjectIdJsonConverter : JsonConverter<DbObjectId>
@@ -103,8 +116,4 @@ namespace TorroZo.Restme.MongoDb.DataTypes
 
         public bool IsEmpty(object id) => id is not DbObjectId dbObjectId || dbObjectId.IsEmpty;
     }
-}
-
-namespace TorroZo.Utilities.DatabaseObjectIds
-{
 }

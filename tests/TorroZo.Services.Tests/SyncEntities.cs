@@ -1,0 +1,73 @@
+using TorroZo.Common.Restme;
+using TorroZo.Data;
+using TorroZo.Restme.MongoDb.DataTypes;
+
+namespace TorroZo.Services.Tests;
+
+// Small entity types for the data-sync engine: orders copy their customer's fields and their lines.
+
+[DbCollection("sync_customers")]
+public class SyncCustomer : BaseEntity
+{
+    public string Name { get; set; } = "";
+    public decimal CreditLimit { get; set; }
+    public string Tier { get; set; } = "";
+}
+
+[DbCollection("sync_order_lines")]
+public class SyncOrderLine : BaseEntity
+{
+    public DbObjectId OrderId { get; set; }
+    public string Sku { get; set; } = "";
+}
+
+[DbCollection("sync_orders")]
+public class SyncOrder : BaseEntity
+{
+    public DbObjectId CustomerId { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "name", referenceKey: "@CustomerId as _id")]
+    public string? CustomerName { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "credit_limit", referenceKey: "@CustomerId as _id")]
+    public decimal CustomerCreditLimit { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "*", referenceKey: "@CustomerId as _id")]
+    public SyncCustomer? Customer { get; set; }
+
+    [DenormalizedCollection("sync_order_lines", referenceKey: "@Id as order_id")]
+    public List<SyncOrderLine>? Lines { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "name", query: "{\"tier\": \"gold\"}")]
+    public string? GoldCustomerName { get; set; }
+
+    /// <summary>Set to a stub holding only the Id; the whole customer document replaces it</summary>
+    [DenormalizedField("sync_customers", fromField: "*", referenceKey: "#Id as _id")]
+    public SyncCustomer? Referrer { get; set; }
+
+    [DenormalizedCollection("sync_order_lines", referenceKey: "@Id as order_id", Sort = "{\"sku\": -1}", Limit = 1)]
+    public List<SyncOrderLine>? LastLine { get; set; }
+}
+
+/// <summary>The older record shape, found by the older cascade through its collection attribute</summary>
+[RestmeDbCollection("sync_legacy_orders")]
+public class SyncLegacyOrder : BaseEntity
+{
+    public DbObjectId CustomerId { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "name", referenceKey: "@CustomerId as _id")]
+    public string? CustomerName { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "tier", referenceKey: "@CustomerId as _id", CascadeUpdate = false)]
+    public string? CustomerTier { get; set; }
+}
+
+/// <summary>Copies from orders, so a change to a customer reaches it through the orders</summary>
+[DbCollection("sync_shipments")]
+public class SyncShipment : BaseEntity
+{
+    public DbObjectId OrderId { get; set; }
+
+    [DenormalizedField("sync_orders", fromField: "customer_name", referenceKey: "@OrderId as _id")]
+    public string? CustomerName { get; set; }
+}
