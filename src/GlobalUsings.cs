@@ -5,3 +5,4 @@ global using DbCollectionAttribute = TorroZo.Data.DbCollectionAttribute;
 global using DenormalizedAttribute = TorroZo.Data.DenormalizedAttribute;
 global using DenormalizedFieldAttribute = TorroZo.Data.DenormalizedFieldAttribute;
 global using DenormalizedCollectionAttribute = TorroZo.Data.DenormalizedCollectionAttribute;
+global using EntityStatus = TorroZo.Common.EntityStatus;

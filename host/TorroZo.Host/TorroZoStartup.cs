@@ -31,8 +31,8 @@ public static class TorroZoStartup
         services.AddSingleton<TorroZo.Data.DbCentre>(sp => sp.GetRequiredService<TorroZo.Data.Repositories.DbCentre>());
         services.AddSingleton<OeCore>();
         services.AddSingleton(typeof(TorroZo.Data.Platform.Restme.DataPopulationRepository<>));
-        foreach (var repository in typeof(OeCore).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
-                     && t.Namespace?.StartsWith("TorroZo.Data.Repositories") == true && t.Name.EndsWith("Repository")))
+        foreach (var repository in typeof(OeCore).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false }
+                     && t.Namespace?.StartsWith("TorroZo.Data.Repositories") == true && t.Name.Split('`')[0].EndsWith("Repository")))
             services.AddSingleton(repository);
 
         AddDataSync(services);

@@ -3,4 +3,3 @@ namespace TorroZo.Utilities.DatabaseObjectIds { }
 namespace TorroZo.Services.Sync { }
 namespace TorroZo.Data.Repositories.ProductAttributes { }
 namespace TorroZo.Data.Repositories.Inventory { }
-namespace TorroZo.Common.Inventory { }

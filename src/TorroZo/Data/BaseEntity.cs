@@ -6,4 +6,8 @@ namespace TorroZo.Data;
 public abstract class BaseEntity
 {
     public DbObjectId Id { get; set; }
+
+    public DateTime CreatedOnUtc { get; set; }
+
+    public DateTime? UpdatedOnUtc { get; set; }
 }

@@ -51,12 +51,28 @@ public class OeCore
         return data;
     }
 
+    public Task<T> FindmeAsync<T>(object key, bool withEmptyDataResult, bool fetchInBackground, Func<Task<T>> fetchAction) =>
+        FindmeAsync(key, false, fetchInBackground, null, fetchAction);
+
+    public Task<T> FindmeAsync<T>(object key, Func<Task<T>> fetchFreshData) =>
+        FindmeAsync(key, false, true, null, fetchFreshData);
+
+    public Task<T> FindmeAsync<T>(object key, bool customModelBinding, bool cacheEnabled, Func<Task<T>> customQueryFunction,
+        TimeSpan? expiry = null) =>
+        cacheEnabled ? FindmeAsync(key, false, true, expiry, customQueryFunction) : customQueryFunction();
+
     /// <summary>Caches the data under the key, for the given seconds or five minutes</summary>
     public Task<bool> CachemeAsync<T>(object key, T data, int cacheTypeId = 0, int expireAfterSeconds = 0)
     {
         _cache.Set(CacheKey<T>(key), data, TimeSpan.FromSeconds(expireAfterSeconds > 0 ? expireAfterSeconds : 300));
         return Task.FromResult(true);
     }
+
+    public Task<bool> CachemeAsync<T>(object key, T data, int updateIntervalInMinutes) =>
+        CachemeAsync(key, data, 0, updateIntervalInMinutes * 60);
+
+    public Task<bool> CachemeAsync<T>(object key, T data, double expirationInDays, int expireAfterSeconds) =>
+        CachemeAsync(key, data, 0, expireAfterSeconds);
 
     private static string CacheKey<T>(object key) =>
         $"{typeof(T).FullName}:{key as string ?? JsonSerializer.Serialize(key)}";

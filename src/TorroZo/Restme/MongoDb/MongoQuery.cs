@@ -39,6 +39,25 @@ public class MongoQuery<T>
         return this;
     }
 
+    /// <summary>
+    /// Orders by a sort text such as "name asc, created_on_utc desc" or "CreatedOnUtc": each field is matched to a
+    /// property case-insensitively, ignoring underscores
+    /// </summary>
+    public MongoQuery<T> OrderBy(string? sort)
+    {
+        foreach (var part in (sort ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var words = part.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var property = typeof(T).GetProperties().FirstOrDefault(p =>
+                string.Equals(p.Name, words[0].Replace("_", ""), StringComparison.OrdinalIgnoreCase));
+            var field = property == null ? words[0] : MongoDbCentre.GetFieldName(typeof(T), property.Name);
+            var descending = words.Length > 1 && words[1].StartsWith("desc", StringComparison.OrdinalIgnoreCase);
+            var next = descending ? Builders<T>.Sort.Descending(field) : Builders<T>.Sort.Ascending(field);
+            _sort = _sort == null ? next : Builders<T>.Sort.Combine(_sort, next);
+        }
+        return this;
+    }
+
     public MongoQuery<T> Skip(int count)
     {
         _skip = count;

@@ -1,0 +1,10 @@
+namespace TorroZo.Common.Tags;
+
+public class ProductTagCollection : List<ProductTag>
+{
+}
+
+public class ProductTagQuery
+{
+    public long ProductId { get; set; }
+}
