@@ -8,7 +8,7 @@ using PlatformPopulation = TorroZo.Services.Restme.DataPopulationService;
 
 namespace TorroZo.Services.Tests;
 
-[Collection("data sync")]
+[Collection("db")]
 public class DataSyncTests : IAsyncLifetime
 {
     private WebApplication _app = null!;

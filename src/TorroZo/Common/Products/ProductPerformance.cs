@@ -15,4 +15,5 @@ public class ProductPerformance : BaseEntity
     public int TotalReviews { get; set; }
     public double AverageStars { get; set; }
     public DateTime LastSaleOnUtc { get; set; }
+    public DateTime LastWebViewOnUtc { get; set; }
 }
