@@ -25,7 +25,7 @@ public class ProductPerformanceService : IOEliteService
         return _oeCore.FindmeAsync(productPerformanceQuery, jitSchedule: false, true, default, async () =>
         {
             var data = await _productPerformanceRepository.GetProductPerformancesAsync(productPerformanceQuery);
-            if (data.Count >= 0)
+            if (data.Count > 0)
             {
                 await _oeCore.CachemeAsync(productPerformanceQuery, data);
             }
@@ -37,7 +37,7 @@ public class ProductPerformanceService : IOEliteService
         return _oeCore.FindmeAsync(query, jitSchedule: false, true, default, async () =>
         {
             var data = await _productPerformanceRepository.GetProductCategoryPerformanceAsync(query);
-            if (data.Count >= 0)
+            if (data.Count > 0)
             {
                 await _oeCore.CachemeAsync(query, data);
             }

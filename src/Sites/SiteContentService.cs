@@ -1,7 +1,5 @@
 using TorroZo.Common.Sites;
-using TorroZo.Core.Platform.Configs;
 using TorroZo.Data.Repositories.Sites;
-using TorroZo.Models;
 using TorroZo.Restme;
 using TorroZo.Restme.Utils;
 

@@ -24,7 +24,7 @@ public class SiteRouteService : IOEliteService
             query.UrlExpression = "/";
         
         if (query.UrlExpression != null && !query.UrlExpression.StartsWith('/'))
-            query.UrlExpression = "$/" + query.UrlExpression;
+            query.UrlExpression = "/" + query.UrlExpression;
         
         if(query.SiteId > 0)
             return _oeCore.FindmeAsync<SiteRoute>(query, jitSchedule: false, true, default, async () =>
@@ -51,7 +51,7 @@ public class SiteRouteService : IOEliteService
                 query.UrlExpression = "/";
         
             if (query.UrlExpression != null && !query.UrlExpression.StartsWith('/'))
-                query.UrlExpression = "$/" + query.UrlExpression;
+                query.UrlExpression = "/" + query.UrlExpression;
         }
         
         if(query.SiteId > 0)

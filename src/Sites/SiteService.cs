@@ -4,6 +4,7 @@ using TorroZo.Common.Accounts;
 using TorroZo.Common.Directory;
 using TorroZo.Common.Payments;
 using TorroZo.Common.Sites;
+using TorroZo.Common.Shipping;
 using TorroZo.Restme;
 using TorroZo.Data.Repositories.Sites;
 using TorroZo.Services.Accounts;
@@ -77,7 +78,7 @@ public class SiteService : IOEliteService
             if ((site?.LegacyId ?? 0) > 0)
             {
                 // let us find currency information
-                var enabledCurrencies = await _currencyService.GetSiteCurrenciesAsync(new CurrencyQuery() { AccountId = site.AccountId, SiteId = site.LegacyId });
+                var enabledCurrencies = await _currencyService.GetCurrenciesAsync(new CurrencyQuery() { AccountId = site.AccountId, SiteId = site.LegacyId });
                 var enabledCountries = await _countryService.GetCountriesAsync(new CountryQuery()
                 {
                     AccountId = site.AccountId, 

@@ -1,5 +1,4 @@
 using TorroZo.Common;
-using TorroZo.Common.System;
 using TorroZo.Data.Repositories.System;
 
 namespace TorroZo.Services.SystemSettings;

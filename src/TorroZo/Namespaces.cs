@@ -2,4 +2,6 @@
 namespace TorroZo.Utilities.DatabaseObjectIds { }
 namespace TorroZo.Services.Sync { }
 namespace TorroZo.Data.Repositories.ProductAttributes { }
-namespace TorroZo.Data.Repositories.Inventory { }
+namespace TorroZo.Common.Customers { }
+namespace TorroZo.Common.Core { }
+namespace TorroZo.Restme.Utils { }

@@ -181,10 +181,8 @@ public class ProductRecommendationEngine
             var trendingPerformances = await _productPerformanceService.GetProductPerformancesAsync(trendingQuery);
 
             // Get the actual products
-            var products = await _productRepository.GetProductsAsync(new ProductQuery
-            {
-                ProductIds = [.. trendingPerformances.Select(c => c.ProductId)]
-            });
+            query.ProductIds = [.. trendingPerformances.Select(c => c.ProductId)];
+            var products = await _productRepository.GetProductsAsync(query);
 
             await _oeCore.CachemeAsync(cacheKey, products, cacheTypeId: 3, 86400); // Cache for 24 hours
             return products;
@@ -238,10 +236,8 @@ public class ProductRecommendationEngine
             var highRatedPerformances = await _productPerformanceService.GetProductPerformancesAsync(highRatedQuery);
 
             // Get the actual products
-            var products = await _productRepository.GetProductsAsync(new ProductQuery
-            {
-                ProductIds = [.. highRatedPerformances.Select(c => c.ProductId)]
-            });
+            query.ProductIds = [.. highRatedPerformances.Select(c => c.ProductId)];
+            var products = await _productRepository.GetProductsAsync(query);
 
             await _oeCore.CachemeAsync(cacheKey, products, cacheTypeId: 3, 86400); // Cache for 24 hours
             return products;
