@@ -3,5 +3,4 @@ namespace TorroZo.Utilities.DatabaseObjectIds { }
 namespace TorroZo.Services.Sync { }
 namespace TorroZo.Data.Repositories.ProductAttributes { }
 namespace TorroZo.Common.Customers { }
-namespace TorroZo.Common.Core { }
 namespace TorroZo.Restme.Utils { }

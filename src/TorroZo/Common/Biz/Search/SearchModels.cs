@@ -1,0 +1,8 @@
+namespace TorroZo.Common.Biz.Search;
+
+public enum SearchSuggestionType
+{
+    Query,
+    Product,
+    Category
+}

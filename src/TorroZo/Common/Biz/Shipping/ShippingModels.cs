@@ -1,0 +1,8 @@
+namespace TorroZo.Common.Biz.Shipping;
+
+public enum ShippingFulfillmentStatus
+{
+    NotFulfilled,
+    PartiallyFulfilled,
+    Fulfilled
+}
