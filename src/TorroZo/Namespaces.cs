@@ -4,3 +4,4 @@ namespace TorroZo.Services.Sync { }
 namespace TorroZo.Data.Repositories.ProductAttributes { }
 namespace TorroZo.Common.Customers { }
 namespace TorroZo.Restme.Utils { }
+namespace TorroZo.Restme.Core.Models { }

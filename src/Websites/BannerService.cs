@@ -1,4 +1,3 @@
-using TorroZo.Common.System;
 using TorroZo.Common.Websites;
 using TorroZo.Data.Repositories.Websites;
 

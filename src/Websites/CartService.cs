@@ -12,14 +12,17 @@ public class CartService : IOEliteService
     private readonly CartItemRepository _cartRepository;
     private readonly ProductService _productService;
     private readonly ProductStockService _productStockService;
+    private readonly PriceService _priceService;
 
     public CartService(CartItemRepository cartItemRepository, 
                       ProductService productService,
-                      ProductStockService productStockService)
+                      ProductStockService productStockService,
+                      PriceService priceService)
     {
         _cartRepository = cartItemRepository;
         _productService = productService;
         _productStockService = productStockService;
+        _priceService = priceService;
     }
 
     public async Task<CartAggregate> GetCartAsync(DbObjectId userId, DbObjectId merchantId)
@@ -96,7 +99,8 @@ public class CartService : IOEliteService
                 throw new InvalidOperationException("Product not found");
             }
 
-            // Create new cart item
+            // Create new cart item, priced at the selling price of its variant, else of the product
+            var prices = await _priceService.GetPricesAsync(new PriceQuery { ProductId = productId });
             var cartItem = new CartItem
             {
                 MerchantId = merchantId,
@@ -104,7 +108,9 @@ public class CartService : IOEliteService
                 ProductId = productId,
                 ProductVariantId = variantId,
                 Quantity = quantity,
-                CartType = CartType.Cart
+                CartType = CartType.Cart,
+                Price = prices.Where(p => p.PricePurpose == PricePurpose.Selling && (p.ProductVariantId == null || p.ProductVariantId == variantId))
+                    .OrderByDescending(p => p.ProductVariantId != null).FirstOrDefault()
             };
 
             await _cartRepository.CreateAsync(cartItem);

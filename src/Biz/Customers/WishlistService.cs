@@ -7,6 +7,7 @@
  */
 using TorroZo.Common;
 using TorroZo.Common.Biz.Customers;
+using TorroZo.Common.Biz.Products;
 using TorroZo.Common.Websites;
 using TorroZo.Data.Repositories.Websites;
 using TorroZo.Services.Biz.Products;
@@ -18,14 +19,17 @@ public class WishlistService : IOEliteService
 {
     private readonly CartItemRepository cartItemRepository;
     private readonly ProductService productService;
+    private readonly PriceService priceService;
 
     public WishlistService(
         ILogger<WishlistService> logger,
         CartItemRepository cartItemRepository,
-        ProductService productService)
+        ProductService productService,
+        PriceService priceService)
     {
         this.cartItemRepository = cartItemRepository;
         this.productService = productService;
+        this.priceService = priceService;
     }
 
     public async Task<WishlistItemResponse> AddItemAsync(AddToWishlistRequest request, DbObjectId merchantId, DbObjectId customerId)
@@ -50,8 +54,9 @@ public class WishlistService : IOEliteService
             throw new InvalidOperationException("Product not found");
         }
 
-        // The product name is copied at add time. No Price is set here, so MapToResponse reports
-        // ProductPrice 0 when the stored item has no price.
+        // The product name and its selling price are copied at add time; a product without a
+        // selling price is reported with ProductPrice 0.
+        var prices = await priceService.GetPricesAsync(new PriceQuery { ProductId = request.ProductId });
         var newItem = new CartItem
         {
             MerchantId = merchantId,
@@ -59,7 +64,8 @@ public class WishlistService : IOEliteService
             ProductId = request.ProductId,
             CartType = CartType.Wishlist,
             Quantity = 1,
-            ProductName = product.Name
+            ProductName = product.Name,
+            Price = prices.FirstOrDefault(p => p.PricePurpose == PricePurpose.Selling && p.ProductVariantId == null)
         };
         var created = await cartItemRepository.CreateAsync(newItem);
 

@@ -51,6 +51,7 @@ public class ProductStockService : IOEliteService
         List<SalesOrderItem> items,
         DbObjectId merchantId)
     {
+        var reserved = new List<SalesOrderItem>();
         foreach (var item in items)
         {
             if (item.ProductId == null || item.ProductId.Value.IsNullOrEmpty())
@@ -75,11 +76,14 @@ public class ProductStockService : IOEliteService
                 };
             }
 
-            // Validate availability
+            // Validate availability; on failure give back what the earlier items reserved
             if (stock.AvailableQuantity < item.Quantity)
+            {
+                await ReleaseStockAsync(orderId, reserved, merchantId);
                 throw new InvalidOperationException(
                     $"Insufficient stock for product {item.ProductName ?? item.ProductId.ToString()}. " +
                     $"Available: {stock.AvailableQuantity}, Requested: {item.Quantity}");
+            }
 
             // Move to reserved
             stock.AvailableQuantity -= item.Quantity;
@@ -93,6 +97,7 @@ public class ProductStockService : IOEliteService
                 StockOperationType.SalesOrdered,
                 item.Quantity,
                 salesOrderId: orderId);
+            reserved.Add(item);
         }
 
         return true;

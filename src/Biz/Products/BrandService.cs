@@ -126,7 +126,7 @@ public class BrandService : IOEliteService
         if (!string.IsNullOrEmpty(name))
         {
             var conflictingBrand = await GetBrandByNameAsync(name);
-            if (conflictingBrand != null && conflictingBrand.Id != id)
+            if (conflictingBrand != null && conflictingBrand.Id.ToString() != id)
             {
                 throw new InvalidOperationException($"Brand with name '{name}' already exists");
             }
@@ -208,7 +208,7 @@ public class BrandService : IOEliteService
         }
 
         // If excluding a specific ID and the found brand has that ID, it's available
-        if (!string.IsNullOrEmpty(excludeId) && existingBrand.Id == excludeId)
+        if (!string.IsNullOrEmpty(excludeId) && existingBrand.Id.ToString() == excludeId)
         {
             return true;
         }

@@ -22,7 +22,7 @@ public class ProductPerformanceService: IOEliteService
         async Task<ProductPerformanceCollection> _fetch()
         {
         var data  =  await _productPerformanceRepository.GetProductPerformancesAsync(productPerformanceQuery);
-        if(data.Count >= 0)
+        if(data.Count > 0)
         {
             await _oeCore.CachemeAsync<ProductPerformanceCollection>(productPerformanceQuery, data, 3, 86400);
             }
@@ -37,7 +37,7 @@ public class ProductPerformanceService: IOEliteService
         async Task<ProductCategoryPerformanceCollection> _fetch()
         {
             var data = await _productPerformanceRepository.GetProductCategoryPerformanceAsync(query);
-            if (data.Count >= 0)
+            if (data.Count > 0)
             {
                 await _oeCore.CachemeAsync(query, data, 3, 86400);
             }

@@ -11,7 +11,6 @@ using TorroZo.Data.Repositories;
 using MongoDB.Driver;
 using TorroZo.Restme.MongoDb;
 using TorroZo.Services.Biz.Products.Engines;
-using TorroZo.Services.Core;
 
 namespace TorroZo.Services.Biz.Products;
 
@@ -42,7 +41,7 @@ public class ProductRecommendationService:IOEliteService
         var query = new ProductQuery
         {
             OwnerMerchantId = merchantId,
-            CustomerId = customerId?.ToString()
+            CustomerId = customerId
         };
 
         // A category filter that does not parse as an id is ignored, so the query runs with no
@@ -101,7 +100,7 @@ public class ProductRecommendationService:IOEliteService
         }
 
         // 2. Get products from same brand
-        if (relatedProducts.Count < limit && !string.IsNullOrEmpty(sourceProduct.Brand?.Id))
+        if (relatedProducts.Count < limit && sourceProduct.Brand?.Id.IsNotNullOrEmpty() == true)
         {
             // Brand products are looked up only when the category step found fewer than the limit,
             // and they are matched on brand id, while scoring compares brand names ignoring case.

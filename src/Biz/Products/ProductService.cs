@@ -10,7 +10,6 @@ using TorroZo.Common.Biz.Inventory;
 using TorroZo.Common.Biz.Products;
 using TorroZo.Common.Websites;
 using TorroZo.Data.Repositories.Biz.Products;
-using TorroZo.Services.Core.Accounts;
 
 namespace TorroZo.Services.Biz.Products;
 

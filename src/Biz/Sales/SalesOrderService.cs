@@ -244,13 +244,13 @@ public class SalesOrderService : IOEliteService
         // Manage stock based on status transition
         if (updatedOrder.Items != null && updatedOrder.Items.Count > 0)
         {
-            // Commit stock when order is shipped
-            if (newStatus == OrderStatus.Shipped && oldStatus != OrderStatus.Shipped)
+            // Commit stock when order is shipped (not when it was cancelled: its reservation was released)
+            if (newStatus == OrderStatus.Shipped && oldStatus != OrderStatus.Shipped && oldStatus != OrderStatus.Cancelled)
             {
                 await _stockService.CommitStockAsync(orderId, updatedOrder.Items, merchantId);
             }
-            // Release stock when order is cancelled
-            else if (newStatus == OrderStatus.Cancelled && oldStatus != OrderStatus.Cancelled)
+            // Release stock when order is cancelled (not when it was shipped: its stock was committed)
+            else if (newStatus == OrderStatus.Cancelled && oldStatus != OrderStatus.Cancelled && oldStatus != OrderStatus.Shipped)
             {
                 await _stockService.ReleaseStockAsync(orderId, updatedOrder.Items, merchantId);
             }

@@ -47,7 +47,7 @@ public class SearchService : IOEliteService
                 limit);
 
             var additionalSuggestions = popularQueries
-                .Where(pq => pq.Item1.Contains(query.ToLowerInvariant()))
+                .Where(pq => pq.Item1.Contains(query, StringComparison.OrdinalIgnoreCase))
                 .Select(pq => pq.Item1)
                 .Take(limit - suggestions.Count);
 

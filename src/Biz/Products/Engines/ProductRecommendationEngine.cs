@@ -148,10 +148,8 @@ public class ProductRecommendationEngine : IOEliteService
             var performanceQuery = ObjectUtils.JsonSerialize(query, true).JsonDeserialize<ProductQuery>(true);
             performanceQuery.Sort = "LastWebViewOnUtc desc, LastSaleOnUtc desc, WebViewCount desc, SalesCount desc";
             var productPerformances = await _productPerformanceService.GetProductPerformancesAsync(performanceQuery);
-            var products = await _productRepository.GetProductsAsync(new ProductQuery
-            {
-                ProductIds = productPerformances.Select(c => c.ProductId).ToArray()
-            });
+            query.ProductIds = productPerformances.Select(c => c.ProductId).ToArray();
+            var products = await _productRepository.GetProductsAsync(query);
             await _oeCore.CachemeAsync(cacheKey, products);
             return products;
         });
@@ -195,10 +193,8 @@ public class ProductRecommendationEngine : IOEliteService
             var ratingQuery = ObjectUtils.JsonSerialize(query, true).JsonDeserialize<ProductQuery>(true);
             ratingQuery.Sort = "AverageStars desc, TotalReviews desc";
             var productPerformances = await _productPerformanceService.GetProductPerformancesAsync(ratingQuery);
-            var products = await _productRepository.GetProductsAsync(new ProductQuery()
-            {
-                ProductIds = productPerformances.Select(c => c.ProductId).ToArray()
-            });
+            query.ProductIds = productPerformances.Select(c => c.ProductId).ToArray();
+            var products = await _productRepository.GetProductsAsync(query);
             await _oeCore.CachemeAsync(cacheKey, products);
             return products;
         });

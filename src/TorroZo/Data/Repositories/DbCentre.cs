@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using MongoDB.Driver;
+using TorroZo.Common.Biz.Products;
+using TorroZo.Common.Biz.Search;
 using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Repositories;
@@ -14,4 +16,13 @@ public class DbCentre : MongoDbCentre
     }
 
     public IMongoCollection<T> GetCollectionForMigration<T>(string name) => GetCollection<T>(name);
+
+    /// <summary>A fresh query over the Biz catalogue's products (biz_products) on every get</summary>
+    public MongoQuery<Product> Products => GetQuery<Product>();
+
+    /// <summary>A fresh query over the Biz product categories on every get</summary>
+    public MongoQuery<ProductCategory> ProductCategories => GetQuery<ProductCategory>();
+
+    /// <summary>A fresh query over the searches made on the merchants' shops on every get</summary>
+    public MongoQuery<SearchHistory> SearchHistory => GetQuery<SearchHistory>();
 }
