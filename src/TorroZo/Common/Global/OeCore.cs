@@ -21,12 +21,30 @@ public class OeCore
         _cache = cache;
         _logger = logger;
         DatabasesCoreDbConnectionString = configuration.GetConnectionString("DatabasesCoreDb");
+        var section = configuration.GetSection("OeCore");
+        AppClientGlobalSecretKey = section["AppClientGlobalSecretKey"] ?? string.Empty;
+        AppClientTorroZoApiIssuer = section["AppClientTorroZoApiIssuer"] ?? string.Empty;
+        AppClientAccessTokenExpiryInMinutes = section.GetValue("AppClientAccessTokenExpiryInMinutes", 60);
+        AppClientRefreshTokenExpiryInDays = section.GetValue("AppClientRefreshTokenExpiryInDays", 30);
+        section.GetSection("Presets").Bind(Presets);
         var redis = configuration.GetConnectionString("Redis");
         if (!string.IsNullOrEmpty(redis))
             DataCacheRedis = new RedisDataCache(redis);
     }
 
     public string? DatabasesCoreDbConnectionString { get; }
+
+    /// <summary>The key tokens are signed with (HS256: at least 32 bytes)</summary>
+    public string AppClientGlobalSecretKey { get; }
+
+    public string AppClientTorroZoApiIssuer { get; }
+
+    public int AppClientAccessTokenExpiryInMinutes { get; }
+
+    public int AppClientRefreshTokenExpiryInDays { get; }
+
+    /// <summary>Fixed values of the platform, from the configuration section OeCore:Presets</summary>
+    public static OePresets Presets { get; } = new();
 
     public bool DataCacheRedisEnabled => DataCacheRedis != null;
 

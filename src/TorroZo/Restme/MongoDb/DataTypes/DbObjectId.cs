@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MongoDB.Bson;
@@ -14,6 +16,7 @@ namespace TorroZo.Restme.MongoDb.DataTypes
     /// </summary>
     [BsonSerializer(typeof(DbObjectIdSerializer))]
     [JsonConverter(typeof(DbObjectIdJsonConverter))]
+    [TypeConverter(typeof(DbObjectIdTypeConverter))]
     public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObjectId>
     {
         private readonly string? _value;
@@ -103,6 +106,14 @@ namespace TorroZo.Restme.MongoDb.DataTypes
 
         public override void Write(Utf8JsonWriter writer, DbObjectId value, JsonSerializerOptions options) =>
             writer.WriteStringValue(value.ToString());
+    }
+
+    /// <summary>Reads an id from its text (configuration values, for example)</summary>
+    public class DbObjectIdTypeConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext? context, Type sourceType) => sourceType == typeof(string);
+
+        public override object ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value) => new DbObjectId((string)value);
     }
 
     /// <summary>

@@ -1,0 +1,11 @@
+namespace TorroZo.Common.Accounts;
+
+public enum AppTokenType
+{
+    Access,
+    Refresh
+}
+
+public class AppTokenCollection : List<AppToken>
+{
+}
