@@ -15,10 +15,13 @@ start() { # name port command...
 
 [ -d mongod/node_modules ] || (cd mongod && npm ci --no-audit --no-fund --silent)
 [ -d s3/node_modules ] || (cd s3 && npm ci --no-audit --no-fund --silent)
+/usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-aiosmtpd > /dev/null)
 command -v redis-server > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq redis-server > /dev/null)
 
 start mongod 27018 node mongod/server.js 27018
 start kortex 8099 node kortex/server.js 8099 kortex/bootstrap.json
 start sqlserver 14330 node sqlserver/server.js 14330
 start s3 4568 node s3/node_modules/s3rver/bin/s3rver.js -d .run/s3 -a 127.0.0.1 -p 4568 --configure-bucket torrozo-files
+start keycloak 8098 node keycloak/server.js 8098
+start smtp 2525 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox .run/mail
 start redis 6380 redis-server --port 6380 --bind 127.0.0.1 --save "" --appendonly no

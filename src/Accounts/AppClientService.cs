@@ -31,7 +31,7 @@ public class AppClientService : IOEliteService
     public async Task<AuthTokenResponse> AuthenticateAppClientAsync(string clientId, string? clientSecret)
     {
         var appClient = await _appClientRepository.GetAppClientAsync(clientId, clientSecret);
-        if (appClient.LegacyId > 0)
+        if (appClient?.LegacyId > 0)
             return await GenerateAuthTokenResponse(appClient);
 
         throw new UnauthorizedAccessException("Invalid clientId or clientSecret");

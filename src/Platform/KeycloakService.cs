@@ -94,7 +94,7 @@ public class KeycloakService(
             if (operatingPlatformRole is not PlatformRole.Customer && operatingPlatformRole is not PlatformRole.Owner)
                 throw new ArgumentNullException(nameof(operatingPlatformRole));
             var merchantGroupName =
-                $"{operatingMerchantAccount.LegacyId}_{operatingPlatformRole.Value.ToRealmRoleName()}";
+                $"{operatingMerchantAccount.Id}_{operatingPlatformRole.Value.ToRealmRoleName()}";
             var getUserIdFromToken = GetUserIdFromAccessToken(tokenResponse.AccessToken!);
             if (!await IsUserInGroupAsync(getUserIdFromToken!, merchantGroupName))
             {
@@ -148,7 +148,7 @@ public class KeycloakService(
     {
         var adminToken = await GetAccessTokenAsync();
         var request = new HttpRequestMessage(HttpMethod.Get,
-            $"{_settings.Authority}/admin/realms/{_settings.Realm}/users?username={Uri.EscapeDataString(username)}");
+            $"{_settings.Authority}/admin/realms/{_settings.Realm}/users?username={Uri.EscapeDataString(username)}&exact=true");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", adminToken.AccessToken);
 
         var response = await _httpClient.SendAsync(request);
@@ -704,7 +704,7 @@ public class KeycloakService(
             }
 
             // If the group has subgroups, check them
-            if (group.TryGetValue("id", out var groupId) && groupId is string groupIdStr)
+            if (group.TryGetValue("id", out var groupId) && groupId?.ToString() is string groupIdStr)
             {
                 var subGroups = await FetchGroupsAsync(
                     $"{_settings.Authority}/admin/realms/{_settings.Realm}/groups/{groupIdStr}/children",
@@ -743,7 +743,7 @@ public class KeycloakService(
 
         try
         {
-            var payload = parts[1]; // Extract the payload
+            var payload = parts[1].Replace('-', '+').Replace('_', '/'); // Extract the payload (base64url to base64)
             payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '='); // Ensure proper padding
 
             var jsonBytes = Convert.FromBase64String(payload);

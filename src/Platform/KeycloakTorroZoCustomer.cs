@@ -1,4 +1,3 @@
-using TorroZo.Common.Authentication;
 using TorroZo.Common.Customers;
 
 namespace TorroZo.Services.Platform;

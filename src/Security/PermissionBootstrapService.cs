@@ -30,7 +30,7 @@ public class PermissionBootstrapService : IOEliteService
     }
 
     /// <summary>
-    /// Bootstrap permissions and seed database
+    /// Bootstrap permissions and seed database; records already stored are left as they are unless overwriteExisting
     /// </summary>
     public async Task<PermissionBootstrapResult> BootstrapPermissionsAsync(bool overwriteExisting = false)
     {
@@ -50,7 +50,7 @@ public class PermissionBootstrapService : IOEliteService
             var createdPermissions = new List<Permission>();
             foreach (var perm in discoveredPermissions)
             {
-                var created = await permissionRepo.UpsertByCodeAsync(perm);
+                var created = await permissionRepo.UpsertByCodeAsync(perm, overwriteExisting);
                 createdPermissions.Add(created);
             }
             result.PermissionsCreated = createdPermissions.Count;
@@ -58,14 +58,14 @@ public class PermissionBootstrapService : IOEliteService
 
             // Step 3: Create permission groups
             OeCore.LogInformation("Step 3: Creating permission groups...");
-            var groups = await OrganizeIntoGroupsAsync(createdPermissions);
+            var groups = await OrganizeIntoGroupsAsync(createdPermissions, overwriteExisting);
             result.GroupsCreated = groups.Count;
             OeCore.LogInformation($"Created {result.GroupsCreated} permission groups");
 
             // Step 4: Seed role templates
             OeCore.LogInformation("Step 4: Seeding role templates...");
-            await SeedRoleTemplatesAsync(createdPermissions);
-            result.RoleTemplatesCreated = Enum.GetValues<PlatformRole>().Length;
+            await SeedRoleTemplatesAsync(createdPermissions, overwriteExisting);
+            result.RoleTemplatesCreated = 3; // SuperAdmin, MerchantOwner, Customer
             OeCore.LogInformation($"Seeded {result.RoleTemplatesCreated} role templates");
 
             result.Success = true;
@@ -381,7 +381,7 @@ public class PermissionBootstrapService : IOEliteService
                 DisplayName = "Delete Campaigns",
                 Description = "Remove marketing campaigns",
                 Category = "Marketing",
-                Module = "ecommerce",
+                Module = "marketing",
                 ProtectionLevel = PermissionProtectionLevel.Public,
                 Metadata = new() { ["icon"] = "trash", ["i18n_key"] = "permissions.marketing.delete", ["i18n_description_key"] = "permissions.marketing.delete.description" },
                 SortOrder = 630
@@ -490,7 +490,7 @@ public class PermissionBootstrapService : IOEliteService
     /// <summary>
     /// Organize permissions into logical groups by category
     /// </summary>
-    private async Task<List<PermissionGroup>> OrganizeIntoGroupsAsync(List<Permission> permissions)
+    private async Task<List<PermissionGroup>> OrganizeIntoGroupsAsync(List<Permission> permissions, bool overwriteExisting)
     {
         var categoryGroups = permissions
             .GroupBy(p => p.Category)
@@ -511,7 +511,7 @@ public class PermissionBootstrapService : IOEliteService
         var createdGroups = new List<PermissionGroup>();
         foreach (var group in categoryGroups)
         {
-            var created = await permissionGroupRepo.UpsertByCodeAsync(group);
+            var created = await permissionGroupRepo.UpsertByCodeAsync(group, overwriteExisting);
             createdGroups.Add(created);
         }
 
@@ -521,7 +521,7 @@ public class PermissionBootstrapService : IOEliteService
     /// <summary>
     /// Seed default role permission templates
     /// </summary>
-    private async Task SeedRoleTemplatesAsync(List<Permission> allPermissions)
+    private async Task SeedRoleTemplatesAsync(List<Permission> allPermissions, bool overwriteExisting)
     {
         // SuperAdmin - gets all permissions
         var allPermissionIds = allPermissions.Select(p => p.Id).ToList();
@@ -531,7 +531,7 @@ public class PermissionBootstrapService : IOEliteService
             PermissionIds = allPermissionIds,
             Description = "Global administrator with full system access",
             IsActive = true
-        });
+        }, overwriteExisting);
 
         // MerchantOwner - gets all except admin permissions
         var merchantPermissionIds = allPermissions
@@ -544,7 +544,7 @@ public class PermissionBootstrapService : IOEliteService
             PermissionIds = merchantPermissionIds,
             Description = "Merchant owner with full business management access",
             IsActive = true
-        });
+        }, overwriteExisting);
 
         
         // Customer - limited access
@@ -559,7 +559,7 @@ public class PermissionBootstrapService : IOEliteService
             PermissionIds = customerPermissionIds,
             Description = "Customer with limited self-service access",
             IsActive = true
-        });
+        }, overwriteExisting);
     }
 }
 

@@ -72,6 +72,7 @@ public class PermissionGroupService : IOEliteService
     public async Task<PermissionGroup?> CreateAsync(PermissionGroup group)
     {
         var result = await permissionGroupRepository.CreateAsync(group);
+        EvictCache(group);
 
         return result;
     }
@@ -81,7 +82,10 @@ public class PermissionGroupService : IOEliteService
     /// </summary>
     public async Task<PermissionGroup?> UpdateAsync(PermissionGroup group)
     {
+        var previous = await permissionGroupRepository.GetByIdAsync(group.Id);
         var result = await permissionGroupRepository.UpdateAsync(group);
+        EvictCache(previous);
+        EvictCache(group);
 
         return result;
     }
@@ -91,9 +95,21 @@ public class PermissionGroupService : IOEliteService
     /// </summary>
     public async Task<bool> DeleteAsync(DbObjectId id)
     {
+        var previous = await permissionGroupRepository.GetByIdAsync(id);
         var result = await permissionGroupRepository.DeleteAsync(id);
+        EvictCache(previous);
 
         return result;
     }
 
+    /// <summary>
+    /// Evict the cached reads a write to the group makes stale
+    /// </summary>
+    private void EvictCache(PermissionGroup? group)
+    {
+        cache.Remove(CacheKeyAllActive);
+        if (group == null) return;
+        cache.Remove($"{CacheKeyPrefix}{group.Id}");
+        cache.Remove($"{CacheKeyByCode}{group.Code}");
+    }
 }

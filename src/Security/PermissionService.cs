@@ -76,7 +76,7 @@ public class PermissionService : IOEliteService
     /// </summary>
     public async Task<List<Permission>> GetUserEffectivePermissionsAsync(DbObjectId contactId, PlatformRole role)
     {
-        var cacheKey = $"{CacheKeyUserPermissions}{contactId}";
+        var cacheKey = $"{CacheKeyUserPermissions}{contactId}:{role}";
 
         return await _cache.GetOrCreateAsync(cacheKey, async entry =>
         {
@@ -417,7 +417,7 @@ public class PermissionService : IOEliteService
         if (permission == null) return false;
 
         // Protection: Cannot delete system-protected permissions
-        if (permission.IsSystemProtected || permission.ProtectionLevel >= ProtectionLevel.SystemProtected)
+        if (permission.IsSystemProtected || permission.ProtectionLevel >= PermissionProtectionLevel.System)
         {
             throw new InvalidOperationException($"Permission '{permission.Code}' is system-protected and cannot be deleted.");
         }
@@ -493,12 +493,12 @@ public class PermissionService : IOEliteService
     #region Cache Management
 
     /// <summary>
-    /// Invalidate permission cache for a specific user
+    /// Invalidate permission cache for a specific user (under every role)
     /// </summary>
     public void InvalidateUserCache(DbObjectId contactId)
     {
-        var cacheKey = $"{CacheKeyUserPermissions}{contactId}";
-        _cache.Remove(cacheKey);
+        foreach (var role in Enum.GetValues<PlatformRole>())
+            _cache.Remove($"{CacheKeyUserPermissions}{contactId}:{role}");
     }
 
     /// <summary>

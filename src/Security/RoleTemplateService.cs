@@ -62,7 +62,8 @@ public class RoleTemplateService : IOEliteService
             Description   = description ?? $"Permissions for {role} role",
             IsActive      = true,
             CreatedOnUtc  = DateTime.UtcNow,
-            ModifiedOnUtc = DateTime.UtcNow
+            ModifiedOnUtc = DateTime.UtcNow,
+            ModifiedBy    = createdBy
         };
         
         return await _roleTemplateRepository.CreateAsync(template);
@@ -145,7 +146,8 @@ public class RoleTemplateService : IOEliteService
             Description   = description ?? $"Duplicated from {sourceRole}",
             IsActive      = true,
             CreatedOnUtc  = DateTime.UtcNow,
-            ModifiedOnUtc = DateTime.UtcNow
+            ModifiedOnUtc = DateTime.UtcNow,
+            ModifiedBy    = createdBy
         };
         
         return await _roleTemplateRepository.CreateAsync(newTemplate);

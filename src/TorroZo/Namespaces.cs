@@ -5,3 +5,4 @@ namespace TorroZo.Data.Repositories.ProductAttributes { }
 namespace TorroZo.Common.Customers { }
 namespace TorroZo.Restme.Utils { }
 namespace TorroZo.Restme.Core.Models { }
+namespace TorroZo.Common.Interfaces { }

@@ -13,11 +13,14 @@ public static class TextExtensions
     /// <summary>A legacy id is set when it has a value other than 0</summary>
     public static bool IsNotNullOrEmpty(this long? value) => value is not null and not 0;
 
+    /// <summary>The value as a whole number (its text parsed), or 0 when it is none</summary>
+    public static long GetLongIntegerValueFromObject(this object? value) => long.TryParse(value?.ToString(), out var number) ? number : 0;
+
     /// <summary>The MD5 hash of the text, as lower-case hex</summary>
     public static string Md5Encrypt(this string value) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(value)));
 
     /// <summary>Reads JSON written by ObjectUtils.JsonSerialize; with ignoreErrors, text that does not parse gives default</summary>
-    public static T? JsonDeserialize<T>(this string value, bool ignoreErrors)
+    public static T? JsonDeserialize<T>(this string value, bool ignoreErrors = false)
     {
         try
         {

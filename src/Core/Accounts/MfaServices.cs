@@ -167,7 +167,7 @@ public class TotpMfaService : IOEliteService
             // Check backup codes
             if (authCredentials.BackupCodes?.Any() == true)
             {
-                var hashedCode = HashBackupCode(totpCode);
+                var hashedCode = HashBackupCode(totpCode.ToUpperInvariant()); // backup codes are upper-case hex
                 
                 if (authCredentials.BackupCodes.Contains(hashedCode))
                 {

@@ -72,9 +72,9 @@ public class NativeAuthService : IOEliteService {
 
 		// 2. Get auth credentials
 		var authCredentials = await _authCredentialsRepository.GetByContactIdAsync(contact.Id);
-		if (authCredentials == null) {
-			// Try to migrate legacy user
-			return await AttemptLegacyUserMigration(emailOrUsername, password, contact, ownerMerchant, operatingPlatformRoles);
+		if (authCredentials == null || string.IsNullOrEmpty(authCredentials.PasswordHash)) {
+			// Try to migrate legacy user (also over credentials made without a password, e.g. by e-mail verification)
+			return await AttemptLegacyUserMigration(emailOrUsername, password, contact, ownerMerchant, operatingPlatformRoles, authCredentials);
 		}
 
 		// 3. Check if account is locked
@@ -91,6 +91,7 @@ public class NativeAuthService : IOEliteService {
 		if (!passwordValid) {
 			// Record failed attempt
 			await RecordFailedLoginAttempt(authCredentials);
+			authCredentials.AccessFailedCount++; // the store counted this attempt; count it here too
 			var remainingAttempts = 5 - authCredentials.AccessFailedCount;
 			var message = authCredentials.AccessFailedCount >= 5 
 				? "Account has been locked due to too many failed login attempts. Please try again in 30 minutes."
@@ -166,6 +167,7 @@ public class NativeAuthService : IOEliteService {
             OeCore.LogWarning($"Invalid TOTP code for contact {contactId}: {validationResult.Error}");
             throw new UnauthorizedAccessException(validationResult.Error ?? "Invalid authentication code");
         }
+        authCredentials = await _authCredentialsRepository.GetByContactIdAsync(contactId); // re-read: a used backup code is gone from the store
 
         // 4. Validate merchant access (if specified)
         if (ownerMerchant != null && ownerMerchant.Id.IsNotNullOrEmpty() &&
@@ -204,29 +206,31 @@ public class NativeAuthService : IOEliteService {
 		string password, 
 		Contact? contact, 
 		Merchant? ownerMerchant,
-		List<PlatformRole>? operatingPlatformRoles){
+		List<PlatformRole>? operatingPlatformRoles,
+		AuthCredentials? existingCredentials = null){
 		
 		// Try to validate against legacy users
 		var legacyUser = await _legacyUserService.AuthenticateLegacyUserAsync(emailOrUsername, password);
 		if (legacyUser == null)
 			return null;
 
-		// Create new auth credentials
+		// Create new auth credentials (in place of a password-less record, if there is one)
 		var authCredentials = new AuthCredentials {
+			Id = existingCredentials?.Id ?? DbObjectId.Empty,
 			ContactId = contact.Id,
 			PasswordHash = _passwordHasher.HashPassword(contact, password),
 			SecurityStamp = Guid.NewGuid().ToString(),
-			EmailConfirmed = legacyUser.EmailConfirmed,
+			EmailConfirmed = legacyUser.EmailConfirmed || existingCredentials?.EmailConfirmed == true,
 			PhoneNumberConfirmed = legacyUser.PhoneNumberConfirmed,
 			TwoFactorEnabled = legacyUser.TwoFactorEnabled,
 			LockoutEnabled = legacyUser.LockoutEnabled,
 			LockoutEndUtc = legacyUser.LockoutEndDateUtc == DateTime.MinValue ? null : legacyUser.LockoutEndDateUtc,
 			AccessFailedCount = legacyUser.AccessFailedCount,
 			LastLoginUtc = DateTime.UtcNow,
-			LoginCount = 1
+			LoginCount = 0 // counted by RecordSuccessfulLogin below
 		};
 
-		await _authCredentialsRepository.CreateAsync(authCredentials);
+		await (existingCredentials == null ? _authCredentialsRepository.CreateAsync(authCredentials) : _authCredentialsRepository.UpdateAsync(authCredentials));
 
 		// Check if migrated account is locked
 		if (IsAccountLockedOut(authCredentials)) {
@@ -254,8 +258,11 @@ public class NativeAuthService : IOEliteService {
 			throw ex;
 		}
 
-		// Generate tokens
-		return GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
+		// Record the login, generate tokens and store the refresh token, as the main path does
+		await RecordSuccessfulLogin(authCredentials);
+		var tokenResponse = GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
+		await StoreRefreshToken(authCredentials, tokenResponse.RefreshToken);
+		return tokenResponse;
 	}
 
 	/// <summary>
@@ -268,6 +275,7 @@ public class NativeAuthService : IOEliteService {
 	/// <returns></returns>
 	private AuthTokenResponse GenerateJwtToken(Contact contact, List<PlatformRole> operatingPlatformRoles, Merchant ownerMerchant) {
 		var tokenHandler = new JwtSecurityTokenHandler();
+		tokenHandler.OutboundClaimTypeMap.Remove(ClaimTypes.Role); // enum names stay under ClaimTypes.Role; "role" holds the one primary role
 		var secretKey = OeCore.AppClientGlobalSecretKey; // Get from OeCore configuration
 		var key = Encoding.UTF8.GetBytes(secretKey);
 		
@@ -322,7 +330,7 @@ public class NativeAuthService : IOEliteService {
 		// Legacy TorroZo format for backward compatibility with existing systems
 		var torrozoClaimData = new {
 			user_id = contact.Id.ToString(),
-			merchant_id = "",
+			merchant_id = merchantId.ToString(),
 			permissions = operatingRoles.ToArray(),
 			allowed_apps = Array.Empty<string>(),
 			allowed_features = Array.Empty<string>()
@@ -335,7 +343,7 @@ public class NativeAuthService : IOEliteService {
 			var userType = "customer";
 			var roles    = new List<string>();
 			
-			if (contact.AssociatedMerchantId == OeCore.Presets.Platform.PredefinedPlatformAccountIds[0]) {
+			if (contact.AssociatedMerchantId == OeCore.Presets.Platform.PlatformMerchantId) {
 				// TorroZo staff/employees (platform merchant with PlatformRole enum)
 				userType = "staff";
 				foreach (var platformRole in operatingPlatformRoles) {
@@ -454,6 +462,7 @@ public class NativeAuthService : IOEliteService {
 		string impersonatedBy){
 		
 		var tokenHandler = new JwtSecurityTokenHandler();
+		tokenHandler.OutboundClaimTypeMap.Remove(ClaimTypes.Role); // enum names stay under ClaimTypes.Role; "role" holds the one primary role
 		var secretKey = OeCore.AppClientGlobalSecretKey;
 		var key = Encoding.UTF8.GetBytes(secretKey);
 		
@@ -495,7 +504,7 @@ public class NativeAuthService : IOEliteService {
 		
 		var torrozoClaimData = new {
 			user_id = contact.Id.ToString(),
-			merchant_id = "",
+			merchant_id = merchantId.ToString(),
 			permissions = operatingRoles.ToArray(),
 			allowed_apps = Array.Empty<string>(),
 			allowed_features = Array.Empty<string>()
@@ -594,7 +603,7 @@ public class NativeAuthService : IOEliteService {
 			return null;
 
 		// Check if refresh token has expired
-		if (authCredentials.RefreshTokenExpiresUtc < DateTime.UtcNow) {
+		if (!authCredentials.RefreshTokenExpiresUtc.HasValue || authCredentials.RefreshTokenExpiresUtc < DateTime.UtcNow) {
 			// Clear expired token
 			authCredentials.RefreshToken       = null;
 			authCredentials.RefreshTokenExpiresUtc = null;
@@ -655,6 +664,10 @@ public class NativeAuthService : IOEliteService {
 
 	private async Task RecordSuccessfulLogin(AuthCredentials authCredentials) {
 		await _authCredentialsRepository.RecordSuccessfulLoginAsync(authCredentials.Id);
+		// Keep the object in step with the store: StoreRefreshToken writes it back whole
+		authCredentials.AccessFailedCount = 0;
+		authCredentials.LastLoginUtc = DateTime.UtcNow;
+		authCredentials.LoginCount++;
 	}
 
 	private bool ValidateMerchantAccess(Contact contact, Merchant merchant, List<PlatformRole> roles) {
@@ -670,7 +683,7 @@ public class NativeAuthService : IOEliteService {
 			PlatformRole.CustomerAdmin or PlatformRole.CustomerOperator or
 			PlatformRole.SalesAdmin or PlatformRole.SalesOperator => 
 				contact.AssociatedMerchantId == merchant.Id || 
-				contact.OwnerMerchantId == OeCore.Presets.Platform.PredefinedPlatformAccountIds[0], // Platform admins/owners
+				contact.AssociatedMerchantId == OeCore.Presets.Platform.PlatformMerchantId, // Platform admins/owners
 			// Global roles have access to all merchants
 			PlatformRole.SuperAdmin or PlatformRole.Admin or PlatformRole.Support => true,
 			_ => false
@@ -681,6 +694,8 @@ public class NativeAuthService : IOEliteService {
 	/// Create a new user/contact with authentication credentials
 	/// </summary>
 	public async Task<string?> CreateUserAsync(Contact contact, string password, Merchant? ownerMerchant){
+		if (await _authCredentialsRepository.GetByContactIdAsync(contact.Id) != null)
+			return null; // one credentials record per contact: change a password with UpdatePasswordAsync
 		var authCredentials = new AuthCredentials {
 			ContactId = contact.Id,
 			PasswordHash = _passwordHasher.HashPassword(contact, password),

@@ -190,33 +190,12 @@ public class NumberGenerationService : IOEliteService
 
     private async Task<int> GetNextSequenceNumberAsync(DbObjectId merchantId, NumberPattern pattern, DocumentType documentType, DateTime now)
     {
-        // Create cache key that accounts for reset periods
-        var cacheKey = GetSequenceCacheKey(merchantId, pattern, documentType, now);
-        
-        // Try to get from cache first
-        if (_cache.TryGetValue(cacheKey, out int cachedSequence))
-        {
-            var nextSequence = cachedSequence + 1;
-            _cache.Set(cacheKey, nextSequence, TimeSpan.FromMinutes(CacheExpirationMinutes));
-            return nextSequence;
-        }
+        // Sequence key that accounts for reset periods
+        var sequenceKey = GetSequenceCacheKey(merchantId, pattern, documentType, now);
 
-        // Query database for the highest sequence number for this pattern + current period
-        var lastSequence = await GetLastSequenceNumberAsync(merchantId, pattern, documentType, now);
-        var newSequence = Math.Max(lastSequence + 1, pattern.StartNumber);
-
-        // Cache the result
-        _cache.Set(cacheKey, newSequence, TimeSpan.FromMinutes(CacheExpirationMinutes));
-
-        return newSequence;
-    }
-
-    private async Task<int> GetLastSequenceNumberAsync(DbObjectId merchantId, NumberPattern pattern, DocumentType documentType, DateTime now)
-    {
-        // Get the prefix pattern to search for existing numbers
-        var prefixPattern = GetPatternPrefix(pattern, now);
-        
-        return 0;
+        // Count this number in the database (atomic, survives restarts); the first of a period is StartNumber (at least 1)
+        var issued = await _merchantRepository.IncrementNumberSequenceAsync(merchantId, sequenceKey);
+        return Math.Max(pattern.StartNumber - 1, 0) + issued;
     }
 
     private async Task<string> EnsureUniquenessAsync(DbObjectId merchantId, string generatedNumber, DocumentType documentType)
@@ -276,7 +255,7 @@ public class NumberGenerationService : IOEliteService
         result = result.Replace("{YYYYMM}", baseDate.ToString("yyyyMM"));
         result = result.Replace("{YYMMDD}", baseDate.ToString("yyMMdd"));
         result = result.Replace("{PREFIX}", pattern.Prefix ?? GetDefaultPrefix(DocumentType.SalesOrder));
-        result = result.Replace("{MERCHANT_CODE}", merchantId.ToString().Substring(0, Math.Min(3, merchantId.ToString().Length)).ToUpper());
+        result = result.Replace("{MERCHANT_CODE}", merchantId.ToString().Substring(Math.Max(0, merchantId.ToString().Length - 3)).ToUpper());
 
         // Generate deterministic sequence based on source entity ID hash
         var sequenceHash = GenerateDeterministicSequence(sourceEntityId, pattern.SequenceDigits);
@@ -403,8 +382,8 @@ public class NumberGenerationService : IOEliteService
 
     private async Task<string> GetMerchantCodeAsync(DbObjectId merchantId)
     {
-        // Generate a short merchant code from the first 3 chars of the ID
-        return merchantId.ToString().Substring(0, Math.Min(3, merchantId.ToString().Length)).ToUpper();
+        // Generate a short merchant code from the last 3 chars of the ID (the first ones are its creation time, shared by most merchants)
+        return merchantId.ToString().Substring(Math.Max(0, merchantId.ToString().Length - 3)).ToUpper();
     }
 
     private string GetPatternPrefix(NumberPattern pattern, DateTime now)

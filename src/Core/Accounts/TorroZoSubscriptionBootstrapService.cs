@@ -71,14 +71,20 @@ public class TorroZoSubscriptionBootstrapService(DbCentre dbCentre) : IOEliteSer
     /// </summary>
     public async Task<List<Product>> GetAllSubscriptionProductsAsync()
     {
-        return await Task.FromResult(new List<Product>());
+        var torrozoMerchant = await GetTorroZoMerchantAsync();
+        if (torrozoMerchant == null)
+            return new List<Product>();
+
+        return await dbCentre.Products
+            .Where(p => p.OwnerMerchantId == torrozoMerchant.Id && p.ProductType == ProdType.Subscription)
+            .OrderBy(p => p.Name).ToListAsync();
     }
 
     #region Private Helper Methods
 
     private async Task<Merchant> GetOrCreateTorroZoMerchantAsync()
     {
-        return await Task.FromResult(new Merchant
+        return await GetTorroZoMerchantAsync() ?? await dbCentre.GetQuery<Merchant>().InsertOneAsync(new Merchant
         {
             Id = DbObjectId.NewId(),
             Name = TORROZO_MERCHANT_NAME,
@@ -89,17 +95,22 @@ public class TorroZoSubscriptionBootstrapService(DbCentre dbCentre) : IOEliteSer
 
     private async Task<Merchant> GetTorroZoMerchantAsync()
     {
-        return await Task.FromResult<Merchant>(null);
+        return await dbCentre.GetQuery<Merchant>()
+            .Where(m => m.Tier == MerchantTier.TorroZo && m.Name == TORROZO_MERCHANT_NAME)
+            .OrderBy(m => m.CreatedOnUtc).FirstOrDefaultAsync();
     }
 
     private async Task<Product> FindSubscriptionProductByTierAsync(MerchantTier tier, DbObjectId merchantId)
     {
-        return await Task.FromResult<Product>(null);
+        var name = $"TorroZo {tier} Subscription";
+        return await dbCentre.Products
+            .Where(p => p.OwnerMerchantId == merchantId && p.ProductType == ProdType.Subscription && p.Name == name)
+            .FirstOrDefaultAsync();
     }
 
     private async Task<Product> CreateSubscriptionProductAsync(MerchantTierConfig tierConfig, DbObjectId merchantId)
     {
-        return await Task.FromResult(new Product
+        return await dbCentre.Products.InsertOneAsync(new Product
         {
             Id = DbObjectId.NewId(),
             Name = $"TorroZo {tierConfig.Tier} Subscription",

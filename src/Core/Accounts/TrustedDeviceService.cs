@@ -60,9 +60,11 @@ public class TrustedDeviceService:IOEliteService
             var existingDevice = authCredentials.TrustedDevices.FirstOrDefault(d =>
                 d.DeviceFingerprint == deviceFingerprint);
 
+            var deviceToken = GenerateDeviceToken();
             if (existingDevice != null)
             {
-                // Update existing device
+                // Update existing device with a new token (the client may have lost the old one)
+                existingDevice.DeviceToken = HashDeviceToken(deviceToken);
                 existingDevice.LastUsedUtc = DateTime.UtcNow;
                 existingDevice.ExpiresUtc = DateTime.UtcNow.AddDays(TrustedDeviceExpiryDays);
                 existingDevice.UserAgent = deviceInfo.UserAgent;
@@ -83,7 +85,6 @@ public class TrustedDeviceService:IOEliteService
                 }
 
                 // Create new trusted device
-                var deviceToken = GenerateDeviceToken();
                 var trustedDevice = new TorroZo.Common.Security.TrustedDevice()
                 {
                     DeviceToken = HashDeviceToken(deviceToken),
@@ -115,6 +116,7 @@ public class TrustedDeviceService:IOEliteService
             return new TrustedDeviceResult
             {
                 Success = true,
+                DeviceToken = deviceToken, // Return unhashed token to client
                 ExpiresUtc = existingDevice.ExpiresUtc
             };
         }

@@ -17,7 +17,7 @@ public class Permission : BaseEntity
     public bool IsSystemProtected { get; set; }
     public bool IsCodeProtected { get; set; }
     public bool IsAssignmentProtected { get; set; }
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
     public int SortOrder { get; set; }
     public Dictionary<string, object> Metadata { get; set; } = new();
 }

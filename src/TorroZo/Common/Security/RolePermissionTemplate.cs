@@ -12,7 +12,7 @@ public class RolePermissionTemplate : BaseEntity
     public PlatformRole Role { get; set; }
     public List<DbObjectId> PermissionIds { get; set; } = new();
     public string? Description { get; set; }
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
     public DateTime ModifiedOnUtc { get; set; }
     public DbObjectId? ModifiedBy { get; set; }
 }
