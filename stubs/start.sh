@@ -16,6 +16,7 @@ start() { # name port command...
 [ -d mongod/node_modules ] || (cd mongod && npm ci --no-audit --no-fund --silent)
 [ -d s3/node_modules ] || (cd s3 && npm ci --no-audit --no-fund --silent)
 /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-aiosmtpd > /dev/null)
+command -v rabbitmq-server > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server > /dev/null)
 command -v redis-server > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq redis-server > /dev/null)
 
 start mongod 27018 node mongod/server.js 27018
@@ -24,4 +25,9 @@ start sqlserver 14330 node sqlserver/server.js 14330
 start s3 4568 node s3/node_modules/s3rver/bin/s3rver.js -d .run/s3 -a 127.0.0.1 -p 4568 --configure-bucket torrozo-files
 start keycloak 8098 node keycloak/server.js 8098
 start smtp 2525 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox .run/mail
+mkdir -p .run/rabbitmq/mnesia .run/rabbitmq/log && echo "[]." > .run/rabbitmq/enabled_plugins && chown -R rabbitmq .run/rabbitmq
+start rabbitmq 5673 env ERL_EPMD_ADDRESS=127.0.0.1 RABBITMQ_NODE_IP_ADDRESS=127.0.0.1 RABBITMQ_NODE_PORT=5673 \
+  RABBITMQ_DIST_PORT=25673 RABBITMQ_NODENAME=torrozo@localhost RABBITMQ_MNESIA_BASE="$PWD/.run/rabbitmq/mnesia" \
+  RABBITMQ_LOG_BASE="$PWD/.run/rabbitmq/log" RABBITMQ_ENABLED_PLUGINS_FILE="$PWD/.run/rabbitmq/enabled_plugins" \
+  RABBITMQ_FEATURE_FLAGS_FILE="$PWD/.run/rabbitmq/feature_flags" rabbitmq-server
 start redis 6380 redis-server --port 6380 --bind 127.0.0.1 --save "" --appendonly no
