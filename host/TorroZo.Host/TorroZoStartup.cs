@@ -1,4 +1,7 @@
 using System.Reflection;
+using System.Text;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
 using TorroZo.Common.Configuration;
 using TorroZo.Common.Global;
 using TorroZo.Restme.MongoDb;
@@ -19,13 +22,32 @@ public static class TorroZoStartup
         var builder = WebApplication.CreateBuilder(args);
         builder.Configuration.UseKortexBootstrap();
         builder.Services.AddTorroZo(builder.Configuration);
-        return builder.Build();
+        var app = builder.Build();
+        app.UseAuthentication();
+        app.MapHub<TorroZo.Services.Communications.NotificationHub>("/hubs/notifications");
+        return app;
     }
 
     public static IServiceCollection AddTorroZo(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddMemoryCache();
         services.AddHttpClient();
+        services.AddSignalR();
+        // Hub connections sign in with the platform's access token (?access_token=), so pushes to a user reach them
+        services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
+        {
+            options.TokenValidationParameters = new TokenValidationParameters
+            {
+                ValidIssuer = "TorroZo.Servers.Nexus",
+                ValidAudience = "torrozo-platform",
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["OeCore:AppClientGlobalSecretKey"] ?? string.Empty))
+            };
+            options.Events = new JwtBearerEvents { OnMessageReceived = context =>
+            {
+                context.Token ??= context.Request.Query["access_token"];
+                return Task.CompletedTask;
+            } };
+        });
         services.AddSingleton<TorroZo.Data.Repositories.DbCentre>();
         services.AddSingleton<MongoDbCentre>(sp => sp.GetRequiredService<TorroZo.Data.Repositories.DbCentre>());
         services.AddSingleton<TorroZo.Data.DbCentre>(sp => sp.GetRequiredService<TorroZo.Data.Repositories.DbCentre>());
@@ -42,6 +64,13 @@ public static class TorroZoStartup
 
         services.AddModelTransformationWithAutoDiscovery();
         services.AddKortexConfigurationRefresh(configuration);
+
+        // RabbitMQ queue client (Restme's Rest, also the IQueueProvider); without ConnectionStrings:RabbitMq sends are skipped
+        if (!string.IsNullOrEmpty(configuration.GetConnectionString("RabbitMq")))
+        {
+            services.AddSingleton<TorroZo.Rest>();
+            services.AddSingleton<TorroZo.Abstractions.IQueueProvider>(sp => sp.GetRequiredService<TorroZo.Rest>());
+        }
 
         // Services that opt out of discovery
         services.AddSingleton(configuration.GetSection("Keycloak").Get<TorroZo.Services.Platform.KeycloakSettings>()!);

@@ -148,7 +148,7 @@ public class EmailAccountService : IOEliteService
                 UseTls = smtpUseTls
             },
             IsActive = true,
-            IsVerified = testResult.Success
+            IsVerified = false // the connection test is a placeholder that verifies nothing (TestImapConnectionAsync)
         };
 
         var createdAccount = await _emailAccountRepository.CreateAsync(account);

@@ -153,6 +153,8 @@ public class NotificationService : IOEliteService
             ExpiresAt = template.ExpiresAt,
             SegmentIds = template.SegmentIds,
             Tags = template.Tags,
+            RelatedEntityId = template.RelatedEntityId,
+            RelatedEntityType = template.RelatedEntityType,
             CampaignId = template.CampaignId,
             AbTestVariant = template.AbTestVariant
         }).ToList();
@@ -192,9 +194,20 @@ public class NotificationService : IOEliteService
             Title = request.Title,
             Subtitle = request.Subtitle,
             Body = request.Body,
+            AvatarImage = request.AvatarImage,
             AvatarIcon = request.AvatarIcon,
+            AvatarText = request.AvatarText,
+            AvatarColor = request.AvatarColor,
             Action = request.Action,
-            Data = request.Data
+            Data = request.Data,
+            TargetPlatforms = request.TargetPlatforms ?? new List<NotificationPlatform> { NotificationPlatform.All },
+            ExpiresAt = request.ExpiresAt,
+            SegmentIds = request.SegmentIds,
+            Tags = request.Tags,
+            RelatedEntityId = request.RelatedEntityId,
+            RelatedEntityType = request.RelatedEntityType,
+            CampaignId = request.CampaignId,
+            AbTestVariant = request.AbTestVariant
         };
 
         var created = await _notificationRepository.CreateAsync(notification);
@@ -283,7 +296,7 @@ public class NotificationService : IOEliteService
         if (_hubContext != null)
         {
             await _hubContext.Clients.User(userId.ToString())
-                .SendAsync("UnreadCountUpdated", 0);
+                .SendAsync("UnreadCountUpdated", await GetUnreadCountAsync(userId));
         }
 
         return count;

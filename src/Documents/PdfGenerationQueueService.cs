@@ -44,7 +44,8 @@ public class PdfGenerationQueueService : IOEliteService
             OriginalJob = job,
             StartedAtUtc = DateTime.UtcNow,
             CorrelationId = job.CorrelationId,
-            Metadata = job.Metadata
+            Metadata = job.Metadata,
+            RetryCount = job.RetryCount
         };
 
         await _resultRepository.CreateAsync(result);
@@ -226,9 +227,10 @@ public class PdfGenerationQueueService : IOEliteService
             throw new Exception($"Job {jobId} has no original job data");
         }
 
-        // Create retry job
+        // Create retry job, named from the first job's id so a retry of a retry is "-retry-2", not "-retry-1-retry-1"
         var retryJob = originalResult.OriginalJob;
-        retryJob.JobId = $"{jobId}-retry-{originalResult.RetryCount + 1}";
+        var firstJobId = originalResult.RetryCount > 0 ? jobId[..jobId.LastIndexOf("-retry-", StringComparison.Ordinal)] : jobId;
+        retryJob.JobId = $"{firstJobId}-retry-{originalResult.RetryCount + 1}";
         retryJob.RetryCount = originalResult.RetryCount + 1;
 
         return await QueuePdfGenerationAsync(retryJob);

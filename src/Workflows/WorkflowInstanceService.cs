@@ -1,11 +1,11 @@
 /*
- * Serves read-only views of a merchant's workflow instances, all fetched through the one injected
- * repository with the merchant id passed on every call. Most lookups take the repository's list
- * and then filter, limit or order it in memory, so the status, entity type and limit arguments of
- * those methods never reach the query. SearchAsync is the one paged path: it maps caller search
- * parameters to a repository query and wraps the page with its total count. Statistics, history
- * and failure lists are all derived from whole instance records, including their transition and
- * action logs.
+ * Serves read-only views of a merchant's workflow instances, all fetched through the instance
+ * repository with the merchant id passed on every call; the history also reads its definition's
+ * name. Most lookups take the repository's list and then filter, limit or order it in memory, so
+ * the status, entity type and limit arguments of those methods never reach the query. SearchAsync
+ * is the one paged path: it maps caller search parameters to a repository query and wraps the page
+ * with its total count. Statistics, history and failure lists are all derived from whole instance
+ * records, including their transition and action logs.
  */
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Workflows;
@@ -20,16 +20,19 @@ namespace TorroZo.Services.Workflows;
 public class WorkflowInstanceService : IOEliteService
 {
     /// <summary>
-    /// Sole data source; every public method goes through it and passes the caller's merchant id
-    /// along.
+    /// Source of every instance; every public method goes through it and passes the caller's merchant
+    /// id along.
     /// </summary>
     private readonly WorkflowInstanceRepository _instanceRepository;
+    private readonly WorkflowDefinitionRepository _definitionRepository;
 
     public WorkflowInstanceService(
         ILogger<WorkflowInstanceService> logger,
-        WorkflowInstanceRepository repository)
+        WorkflowInstanceRepository repository,
+        WorkflowDefinitionRepository definitionRepository)
     {
         _instanceRepository = repository;
+        _definitionRepository = definitionRepository;
     }
 
     /// <summary>
@@ -189,7 +192,7 @@ public class WorkflowInstanceService : IOEliteService
         return new WorkflowInstanceHistory
         {
             InstanceId = instance.Id,
-            WorkflowDefinitionName = "",
+            WorkflowDefinitionName = (await _definitionRepository.GetByIdAsync(instance.WorkflowDefinitionId, merchantId))?.Name ?? "",
             EntityType = instance.EntityType,
             EntityId = instance.EntityId,
             CurrentState = instance.CurrentStateName,
@@ -329,9 +332,9 @@ public class WorkflowInstanceSearchResult
     public int PageSize { get; set; }
     /// <summary>
     /// Rounds up so a partial last page counts: 45 results at 20 per page give 2.25, which becomes
-    /// 3 pages.
+    /// 3 pages. A PageSize of 0 or less is unpaged, so any results make one page.
     /// </summary>
-    public int TotalPages => (int)Math.Ceiling((double)TotalCount / PageSize);
+    public int TotalPages => PageSize > 0 ? (int)Math.Ceiling((double)TotalCount / PageSize) : Math.Min(TotalCount, 1);
 }
 
 /// <summary>

@@ -91,7 +91,7 @@ public class CampaignAnalyticsService : IOEliteService
 		var analyticsList = await _repository.GetByCampaignIdsAsync(campaignIds, merchantId);
 
 		var campaigns = new List<CampaignAnalyticsSummaryResponse>();
-		foreach (var analytics in analyticsList)
+		foreach (var analytics in analyticsList.Where(a => (request.StartDateUtc == null || a.PeriodEndUtc >= request.StartDateUtc) && (request.EndDateUtc == null || a.PeriodStartUtc <= request.EndDateUtc)))
 		{
 			var campaign = await _campaignRepository.GetByIdAsync(analytics.CampaignId, merchantId);
 			if (campaign != null)
@@ -165,8 +165,8 @@ public class CampaignAnalyticsService : IOEliteService
 
 		var overview = new MerchantAnalyticsOverviewResponse
 		{
-			TotalCampaigns = analyticsList.Count,
-			ActiveCampaigns = analyticsList.Count(a => a.EmailsSent > 0),
+			TotalCampaigns = analyticsList.Select(a => a.CampaignId).Distinct().Count(),
+			ActiveCampaigns = analyticsList.Where(a => a.EmailsSent > 0).Select(a => a.CampaignId).Distinct().Count(),
 			TotalEmailsSent = analyticsList.Sum(a => a.EmailsSent),
 			TotalConversions = analyticsList.Sum(a => a.Conversions),
 			TotalRevenue = analyticsList.Sum(a => a.TotalRevenue),

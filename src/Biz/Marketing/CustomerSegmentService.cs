@@ -233,7 +233,7 @@ public class CustomerSegmentService : IOEliteService
         var previousCount = segment.CustomerCount;
         
         var updated = await _repository.UpdateCustomerCountAsync(
-            segmentId, merchantId, previousCount);
+            segmentId, merchantId, await _repository.CountCustomersAsync(merchantId, segment.CriteriaJson));
 
         _logger.LogInformation(
             "Customer segment refreshed: {SegmentId} for merchant {MerchantId}, count: {Count}",

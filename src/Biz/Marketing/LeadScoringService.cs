@@ -87,7 +87,8 @@ public class LeadScoringService : IOEliteService
             Category = request.Category,
             FrequencyLimit = request.FrequencyLimit,
             FrequencyPeriodDays = request.FrequencyPeriodDays,
-            Priority = request.Priority
+            Priority = request.Priority,
+            IsActive = true
         };
 
         var created = await _repository.CreateRuleAsync(rule);
@@ -150,7 +151,8 @@ public class LeadScoringService : IOEliteService
             TargetCriteriaJson = request.TargetCriteriaJson,
             MinScoreThreshold = request.MinScoreThreshold,
             MaxScoreThreshold = request.MaxScoreThreshold,
-            StepsJson = request.Steps != null ? JsonSerializer.Serialize(request.Steps) : "[]"
+            StepsJson = request.Steps != null ? JsonSerializer.Serialize(request.Steps) : "[]",
+            Status = CampaignStatus.Active
         };
 
         var created = await _repository.CreateCampaignAsync(campaign);

@@ -12,11 +12,12 @@ public class ReportingService : IOEliteService
     public async Task<ExportReportResponse> ExportReportAsync(DbObjectId merchantId, ExportReportRequest request)
     {
         await Task.CompletedTask;
+        var reportId = DbObjectId.NewId().ToString();
 
         return new ExportReportResponse
         {
-            ReportId = DbObjectId.NewId().ToString(),
-            DownloadUrl = $"/api/reports/download/{DbObjectId.NewId()}",
+            ReportId = reportId,
+            DownloadUrl = $"/api/reports/download/{reportId}",
             FileName = $"{request.ReportType}_report_{DateTime.UtcNow:yyyyMMdd}.{request.Format}",
             Format = request.Format,
             FileSizeBytes = 1024000,

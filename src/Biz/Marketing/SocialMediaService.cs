@@ -32,7 +32,7 @@ public class SocialMediaService : IOEliteService
             RecurrencePattern = request.RecurrencePattern,
             RecurrenceEndUtc = request.RecurrenceEndUtc,
             Status = PostStatus.Draft,
-            ApprovalStatus = request.RequiresApproval ? ApprovalStatus.None : ApprovalStatus.None
+            ApprovalStatus = ApprovalStatus.None
         };
 
         var created = await _repository.CreatePostAsync(post);

@@ -364,6 +364,8 @@ public class SubscriptionService : IOEliteService
         
         subscription.TrialEndUtc = subscription.TrialEndUtc.Value.AddDays(additionalDays);
         subscription.TrialPeriodDays = (subscription.TrialPeriodDays ?? 0) + additionalDays;
+        subscription.CurrentPeriodEndUtc = subscription.TrialEndUtc.Value;
+        subscription.NextBillingDateUtc = subscription.TrialEndUtc;
         subscription.UpdatedOnUtc = DateTime.UtcNow;
         
         var result = await _subscriptionRepository.UpdateAsync(subscription);
@@ -606,7 +608,7 @@ public class SubscriptionService : IOEliteService
         {
             // Cancel subscription
             subscription.Status = SubscriptionStatus.Cancelled;
-            subscription.CancelledAtUtc = DateTime.UtcNow;
+            subscription.CancelledOnUtc = DateTime.UtcNow;
             subscription.CancellationReason = "Trial ended without auto-renew";
             subscription.UpdatedOnUtc = DateTime.UtcNow;
             await _subscriptionRepository.UpdateAsync(subscription);
@@ -626,8 +628,8 @@ public class SubscriptionService : IOEliteService
     
     private async Task<string> GenerateSubscriptionNumberAsync(DbObjectId merchantId)
     {
-        var count = await _subscriptionRepository.CountActiveSubscriptionsAsync(merchantId);
-        return $"SUB-{DateTime.UtcNow:yyyy}-{(count + 1):D5}";
+        var number = await _subscriptionRepository.IncrementSubscriptionNumberAsync(merchantId);
+        return $"SUB-{DateTime.UtcNow:yyyy}-{number:D5}";
     }
     
     private BillingCyclePeriod GetBillingPeriodFromPrice(Price price)

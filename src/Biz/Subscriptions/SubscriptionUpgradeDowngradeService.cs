@@ -65,7 +65,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
             NewRecurringAmount = newRecurringAmount,
             EffectiveDate = timing == UpgradeDowngradeTimingOption.Immediate ? SubscriptionChangeEffectiveDate.Immediate : SubscriptionChangeEffectiveDate.EndOfPeriod,
             ScheduledEffectiveDateUtc = timing == UpgradeDowngradeTimingOption.Immediate ? null : subscription.CurrentPeriodEndUtc,
-            ProrationAmount = proration.ProratedAmount,
+            ProrationAmount = timing == UpgradeDowngradeTimingOption.Immediate ? proration.ProratedAmount : null,
             RequestedOnUtc = DateTime.UtcNow,
             Status = SubscriptionChangeStatus.Pending,
             RequiresProration = timing == UpgradeDowngradeTimingOption.Immediate,
@@ -214,6 +214,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         // Mark request as applied
         changeRequest.Status = SubscriptionChangeStatus.Applied;
         changeRequest.CompletedOnUtc = DateTime.UtcNow;
+        changeRequest.AppliedAtUtc = DateTime.UtcNow;
         await _changeRequestRepository.UpdateAsync(changeRequest);
     }
 
@@ -234,6 +235,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         // Mark request as applied
         changeRequest.Status = SubscriptionChangeStatus.Applied;
         changeRequest.CompletedOnUtc = DateTime.UtcNow;
+        changeRequest.AppliedAtUtc = DateTime.UtcNow;
         await _changeRequestRepository.UpdateAsync(changeRequest);
     }
 
@@ -244,7 +246,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         var daysRemaining = (subscription.CurrentPeriodEndUtc - now).TotalDays;
         var daysUsed = periodLength - daysRemaining;
 
-        if (daysRemaining <= 0)
+        if (daysRemaining <= 0 || periodLength <= 0)
         {
             return new ProrationCalculation
             {
@@ -284,6 +286,8 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         // Ensure subscription is active or in trial
         if (subscription.Status != SubscriptionStatus.Active && subscription.Status != SubscriptionStatus.Trial)
             throw new InvalidOperationException("Can only upgrade active or trial subscriptions");
+        if (MerchantTierConfig.GetTierConfig(newTier).MonthlyPriceExclVat <= subscription.RecurringAmount)
+            throw new InvalidOperationException($"Tier {newTier} costs no more than the current amount");
     }
 
     private void ValidateDowngrade(Subscription subscription, MerchantTier newTier)
@@ -291,6 +295,8 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         // Ensure subscription is active or in trial
         if (subscription.Status != SubscriptionStatus.Active && subscription.Status != SubscriptionStatus.Trial)
             throw new InvalidOperationException("Can only downgrade active or trial subscriptions");
+        if (MerchantTierConfig.GetTierConfig(newTier).MonthlyPriceExclVat >= subscription.RecurringAmount)
+            throw new InvalidOperationException($"Tier {newTier} costs no less than the current amount");
     }
 
     /// <summary>
@@ -307,7 +313,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         try
         {
             var now = DateTime.UtcNow;
-            var pendingChanges = await _changeRequestRepository.GetPendingChangesAsync();
+            var pendingChanges = await _changeRequestRepository.GetPendingChangeRequestsDueAsync(now);
 
             foreach (var changeRequest in pendingChanges)
             {
@@ -400,7 +406,8 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
     /// </summary>
     private async Task ApplyScheduledUpgradeAsync(Subscription subscription, SubscriptionChangeRequest changeRequest)
     {
-        // Update subscription pricing
+        // Update subscription product and pricing
+        subscription.ProductId = changeRequest.NewProductId;
         subscription.RecurringAmount = changeRequest.NewRecurringAmount;
         subscription.RegularRecurringAmount = changeRequest.NewRecurringAmount;
 
@@ -411,7 +418,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         await _subscriptionRepository.UpdateAsync(subscription);
 
         Console.WriteLine($"[ScheduledChange] Applied upgrade to subscription {subscription.SubscriptionNumber}: " +
-            $"${changeRequest.OldRecurringAmount} → ${changeRequest.NewRecurringAmount}");
+            $"£{changeRequest.CurrentRecurringAmount} → £{changeRequest.NewRecurringAmount}");
     }
 
     /// <summary>
@@ -419,7 +426,8 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
     /// </summary>
     private async Task ApplyScheduledDowngradeAsync(Subscription subscription, SubscriptionChangeRequest changeRequest)
     {
-        // Update subscription pricing
+        // Update subscription product and pricing
+        subscription.ProductId = changeRequest.NewProductId;
         subscription.RecurringAmount = changeRequest.NewRecurringAmount;
         subscription.RegularRecurringAmount = changeRequest.NewRecurringAmount;
 
@@ -430,7 +438,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
         await _subscriptionRepository.UpdateAsync(subscription);
 
         Console.WriteLine($"[ScheduledChange] Applied downgrade to subscription {subscription.SubscriptionNumber}: " +
-            $"${changeRequest.OldRecurringAmount} → ${changeRequest.NewRecurringAmount}");
+            $"£{changeRequest.CurrentRecurringAmount} → £{changeRequest.NewRecurringAmount}");
     }
 
     /// <summary>
@@ -440,7 +448,7 @@ public class SubscriptionUpgradeDowngradeService : IOEliteService
     {
         // Mark subscription as cancelled
         subscription.Status = SubscriptionStatus.Cancelled;
-        subscription.CancelledAtUtc = DateTime.UtcNow;
+        subscription.CancelledOnUtc = DateTime.UtcNow;
         subscription.CancellationReason = changeRequest.Reason ?? "Scheduled cancellation";
 
         // Update timestamp
