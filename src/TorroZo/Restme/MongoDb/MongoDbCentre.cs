@@ -90,12 +90,35 @@ public class MongoDbCentre : TorroZo.Data.DbCentre
         }
     }
 
+    /// <summary>
+    /// Gives a record a new ObjectId id, or, for a [DbSequentialId] class, the next number of its collection from a counter
+    /// kept in the collection db_sequences
+    /// </summary>
+    private class DbSequentialIdGenerator : IIdGenerator
+    {
+        public static DbSequentialIdGenerator Instance { get; } = new();
+
+        public object GenerateId(object container, object document)
+        {
+            if (!document.GetType().IsDefined(typeof(DbSequentialIdAttribute), true))
+                return DbObjectIdGenerator.Instance.GenerateId(container, document);
+            var database = (IMongoDatabase)container.GetType().GetProperty(nameof(IMongoCollection<object>.Database))!.GetValue(container)!;
+            var collection = (CollectionNamespace)container.GetType().GetProperty(nameof(IMongoCollection<object>.CollectionNamespace))!.GetValue(container)!;
+            var counter = database.GetCollection<BsonDocument>("db_sequences").FindOneAndUpdate(
+                new BsonDocument("_id", collection.CollectionName), new BsonDocument("$inc", new BsonDocument("seq", 1L)),
+                new FindOneAndUpdateOptions<BsonDocument> { IsUpsert = true, ReturnDocument = ReturnDocument.After });
+            return new DbObjectId(counter["seq"].ToInt64().ToString());
+        }
+
+        public bool IsEmpty(object id) => DbObjectIdGenerator.Instance.IsEmpty(id);
+    }
+
     private class DbObjectIdGeneratorConvention : ConventionBase, IPostProcessingConvention
     {
         public void PostProcess(BsonClassMap classMap)
         {
             if (classMap.IdMemberMap?.MemberType == typeof(DbObjectId))
-                classMap.IdMemberMap.SetIdGenerator(DbObjectIdGenerator.Instance);
+                classMap.IdMemberMap.SetIdGenerator(DbSequentialIdGenerator.Instance);
         }
     }
 }

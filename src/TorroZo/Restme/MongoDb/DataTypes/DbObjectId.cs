@@ -56,6 +56,11 @@ namespace TorroZo.Restme.MongoDb.DataTypes
             return string.Compare(_value, other._value, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>Numeric ids (mail records) are written from their number</summary>
+        public static implicit operator DbObjectId(long value) => new(value.ToString());
+
+        public static implicit operator DbObjectId(string? value) => new(value);
+
         public static bool operator ==(DbObjectId left, DbObjectId right) => left.Equals(right);
 
         public static bool operator !=(DbObjectId left, DbObjectId right) => !left.Equals(right);
