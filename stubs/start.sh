@@ -22,7 +22,7 @@ command -v redis-server > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=no
 start mongod 27018 node mongod/server.js 27018
 start kortex 8099 node kortex/server.js 8099 kortex/bootstrap.json
 start sqlserver 14330 node sqlserver/server.js 14330
-start s3 4568 node s3/node_modules/s3rver/bin/s3rver.js -d .run/s3 -a 127.0.0.1 -p 4568 --configure-bucket torrozo-files
+start s3 4568 node s3/node_modules/s3rver/bin/s3rver.js -d .run/s3 -a 127.0.0.1 -p 4568 --configure-bucket torrozo-files --configure-bucket torrozo-mail
 start keycloak 8098 node keycloak/server.js 8098
 start smtp 2525 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox .run/mail
 mkdir -p .run/rabbitmq/mnesia .run/rabbitmq/log && echo "[]." > .run/rabbitmq/enabled_plugins && chown -R rabbitmq .run/rabbitmq

@@ -72,6 +72,30 @@ public static class TorroZoStartup
             services.AddSingleton<TorroZo.Abstractions.IQueueProvider>(sp => sp.GetRequiredService<TorroZo.Rest>());
         }
 
+        // Obelisk mail server: options, distributed cache (Redis) and the services reached through their interfaces
+        services.Configure<TorroZo.Common.Obelisk.Configuration.MailServerOptions>(configuration.GetSection("MailServer"));
+        services.Configure<TorroZo.Services.Obelisk.Configuration.JwtConfiguration>(configuration.GetSection("MailServer:Jwt"));
+        services.AddStackExchangeRedisCache(o => o.Configuration = configuration.GetConnectionString("Redis"));
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.IJwtService, TorroZo.Services.Obelisk.Security.JwtService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.IAuthenticationService, TorroZo.Services.Obelisk.Security.AuthenticationService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.ICertificateService, TorroZo.Services.Obelisk.Security.CertificateService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.ITlsConnectionService, TorroZo.Services.Obelisk.Security.TlsConnectionService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.IIpFilteringService>(sp => ActivatorUtilities.CreateInstance<TorroZo.Services.Obelisk.Security.IpFilteringService>(sp,
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(TorroZo.Services.Obelisk.Security.IpFilteringService))));
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.IDistributedRateLimitService, TorroZo.Services.Obelisk.Security.DistributedRateLimitService>();
+        services.AddSingleton<TorroZo.Common.Obelisk.Infrastructure.IDistributedRateLimitService, TorroZo.Services.Obelisk.Infrastructure.DistributedRateLimitService>();
+        services.AddSingleton<TorroZo.Common.Obelisk.Infrastructure.IDistributedAiModelService, TorroZo.Services.Obelisk.Infrastructure.DistributedAiModelService>();
+        services.Configure<TorroZo.Common.Obelisk.Storage.S3StorageOptions>(configuration.GetSection("MailServer:S3Storage"));
+        services.AddSingleton<Amazon.S3.IAmazonS3>(_ => new Amazon.S3.AmazonS3Client(
+            new Amazon.Runtime.BasicAWSCredentials(configuration["MailServer:S3:AccessKey"], configuration["MailServer:S3:SecretKey"]), new Amazon.S3.AmazonS3Config
+            {
+                ServiceURL = configuration["MailServer:S3:ServiceURL"], ForcePathStyle = configuration.GetValue<bool>("MailServer:S3:ForcePathStyle"),
+                RequestChecksumCalculation = Amazon.Runtime.RequestChecksumCalculation.WHEN_REQUIRED,
+                ResponseChecksumValidation = Amazon.Runtime.ResponseChecksumValidation.WHEN_REQUIRED
+            }));
+        services.AddSingleton<TorroZo.Services.Obelisk.Storage.IEmailStorageService, TorroZo.Services.Obelisk.Storage.EmailStorageService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Storage.IAttachmentStorageService, TorroZo.Services.Obelisk.Storage.S3AttachmentStorageService>();
+
         // Services that opt out of discovery
         services.AddSingleton(configuration.GetSection("Keycloak").Get<TorroZo.Services.Platform.KeycloakSettings>()!);
         services.AddSingleton(sp =>

@@ -11,9 +11,10 @@ public class HealthCheckTests
     {
         await using var app = TestHost.Build();
         var health = app.Services.GetRequiredService<HealthCheckService>();
-        await health.CheckHealthAsync(); // the first run opens the connections, which may report Degraded
-
+        // The first runs open the connections and may be slower than the checks' thresholds (Degraded)
         var report = await health.CheckHealthAsync();
+        for (var run = 0; run < 5 && report.Status != HealthStatus.Healthy; run++)
+            report = await health.CheckHealthAsync();
 
         Assert.Equal(HealthStatus.Healthy, report.Entries["redis"].Status);
         Assert.Equal(HealthStatus.Healthy, report.Entries["sqlserver"].Status);

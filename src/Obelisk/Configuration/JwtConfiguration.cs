@@ -5,6 +5,8 @@ namespace TorroZo.Services.Obelisk.Configuration
         public string SecretKey { get; set; } = string.Empty;
         public string Issuer { get; set; } = string.Empty;
         public string Audience { get; set; } = string.Empty;
-        public int ExpirationMinutes { get; set; } = 60;
+        public int AccessTokenExpiryMinutes { get; set; } = 60;
+        public int RefreshTokenExpiryDays { get; set; } = 30;
+        public string Algorithm { get; set; } = "HS256";
     }
 }

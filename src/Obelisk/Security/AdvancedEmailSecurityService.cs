@@ -5,7 +5,6 @@ using TorroZo.Common.Obelisk.Email;
 using TorroZo.Common.Obelisk.Models;
 using TorroZo.Common.Obelisk.Security;
 using TorroZo.Services.Obelisk.Analytics;
-using TorroZo.Services.Obelisk.Notifications;
 using System.Net;
 using System.Text.RegularExpressions;
 

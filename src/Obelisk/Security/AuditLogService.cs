@@ -67,7 +67,9 @@ public class AuditLogService : IOEliteService
             EmailAddress = username,
             ClientIp = ipAddress,
             Details = description,
-            RequestId = resourceId,
+            UserId = userId,
+            Resource = resource,
+            ResourceId = resourceId,
             UserAgent = string.Empty
         };
 

@@ -250,7 +250,7 @@ public class AuthenticationService: IAuthenticationService
     }
 
     /// <summary>
-    /// Invalidates a user session by removing it from the active sessions.
+    /// Invalidates a user session by removing it from the active sessions and blacklisting its token until it expires.
     /// </summary>
     public async Task<bool> InvalidateSessionAsync(
         string token,
@@ -271,7 +271,12 @@ public class AuthenticationService: IAuthenticationService
                 }
             }
 
-            return session != null;
+            // The token is refused everywhere from now on, whichever instance made the session
+            var validation = _jwtService.ValidateToken(token);
+            var blacklisted = validation.IsValid && validation.ExpiresAt.HasValue
+                              && await _jwtService.BlacklistTokenAsync(token, validation.ExpiresAt.Value, cancellationToken);
+
+            return session != null || blacklisted;
         }
         catch (Exception ex)
         {
@@ -308,11 +313,14 @@ public class AuthenticationService: IAuthenticationService
     {
         try
         {
-            if (session?.User == null || !session.IsActive)
+            if (session == null || !session.IsActive)
                 return false;
 
+            // Sessions rebuilt from a token carry no User: their Admin role decides
+            var isAdmin = session.User?.IsAdmin ?? session.Roles.Contains("Admin", StringComparer.OrdinalIgnoreCase);
+
             // Admin users can do everything
-            if(session.User.IsAdmin)
+            if(isAdmin)
                 return true;
 
             // Basic permission checking based on action
@@ -327,11 +335,11 @@ public class AuthenticationService: IAuthenticationService
                 case "admin":
                 case "manage_users":
                 case "system_config":
-                    return session.User.IsAdmin;
+                    return isAdmin;
 
                 default:
                     _logger.LogWarning("Unknown action requested: {Action} for user {Username}",
-                        action, session.User.Username);
+                        action, session.Username);
                     return false;
             }
         }

@@ -259,7 +259,7 @@ public class CertificateService : ICertificateService
         return await GenerateSelfSignedCertificateAsync(domainName);
     }
 
-    public async Task<bool> ValidateCertificateAsync(X509Certificate2 certificate)
+    public async Task<bool> ValidateCertificateAsync(X509Certificate2 certificate, bool requirePrivateKey = true)
     {
         try
         {
@@ -285,15 +285,15 @@ public class CertificateService : ICertificateService
             }
 
             // Check private key
-            if (!certificate.HasPrivateKey)
+            if (requirePrivateKey && !certificate.HasPrivateKey)
             {
                 _logger.LogError("Certificate does not have an associated private key");
                 return false;
             }
 
-            // Check chain (if required)
+            // Check chain (if required); revocation only from locally cached lists, nothing is fetched
             using var chain = new X509Chain();
-            chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.Offline;
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
 
             var chainValid = chain.Build(certificate);
@@ -328,7 +328,7 @@ public class CertificateService : ICertificateService
                 return false;
 
             var certificate = new X509Certificate2(certificatePath);
-            var isValid = await ValidateCertificateAsync(certificate);
+            var isValid = await ValidateCertificateAsync(certificate, requirePrivateKey: false);
             certificate.Dispose();
 
             return isValid;

@@ -77,6 +77,18 @@ public interface IAdvancedEmailSecurityService
 /// </summary>
 public class EmailSecurityAnalysisResult
 {
+    public DbObjectId EmailId { get; set; }
+    public DateTime AnalyzedAt { get; set; }
+    public PhishingDetectionResult PhishingResult { get; set; } = new();
+    public MalwareDetectionResult MalwareResult { get; set; } = new();
+    public EmailAuthenticationResult AuthenticationResult { get; set; } = new();
+    public ContentAnalysisResult ContentAnalysis { get; set; } = new();
+    public SenderReputationResult SenderReputation { get; set; } = new();
+    public double OverallRiskScore { get; set; }
+    public SecurityThreatLevel ThreatLevel { get; set; }
+    public List<SecurityThreat> DetectedThreats { get; set; } = new();
+    public TimeSpan ProcessingTime { get; set; }
+    
     /// <summary>
     /// Overall security disposition
     /// </summary>
@@ -134,6 +146,9 @@ public enum EmailDisposition
 /// </summary>
 public class SecurityThreat
 {
+    public TorroZo.Common.Obelisk.Models.ThreatType Type { get; set; }
+    public double Confidence { get; set; }
+    
     /// <summary>
     /// Threat type identifier
     /// </summary>
@@ -142,7 +157,7 @@ public class SecurityThreat
     /// <summary>
     /// Threat severity level
     /// </summary>
-    public SecurityThreatSeverity Severity { get; set; }
+    public TorroZo.Common.Obelisk.Models.ThreatSeverity Severity { get; set; }
     
     /// <summary>
     /// Human-readable threat description
@@ -201,6 +216,9 @@ public enum SecurityThreatSeverity
 /// </summary>
 public class PhishingDetectionResult
 {
+    public double PhishingScore { get; set; }
+    public string DetectionMethod { get; set; } = string.Empty;
+    
     /// <summary>
     /// Whether email is detected as phishing
     /// </summary>
@@ -227,10 +245,12 @@ public class PhishingDetectionResult
 /// </summary>
 public class PhishingIndicator
 {
+    public double Weight { get; set; }
+    
     /// <summary>
     /// Indicator type
     /// </summary>
-    public PhishingIndicatorType Type { get; set; }
+    public string Type { get; set; } = string.Empty;
     
     /// <summary>
     /// Indicator description
@@ -304,6 +324,11 @@ public enum PhishingIndicatorType
 /// </summary>
 public class MalwareDetectionResult
 {
+    public string ScanEngine { get; set; } = string.Empty;
+    public bool HasMalware { get; set; }
+    public List<MalwareDetection> Detections { get; set; } = new();
+    public List<SuspiciousAttachment> SuspiciousAttachments { get; set; } = new();
+    
     /// <summary>
     /// Whether malware was detected
     /// </summary>
@@ -361,6 +386,12 @@ public class InfectedAttachment
 /// </summary>
 public class EmailAuthenticationResult
 {
+    public SpfResult SpfResult { get; set; } = new();
+    public DkimResult DkimResult { get; set; } = new();
+    public DmarcResult DmarcResult { get; set; } = new();
+    public double AuthenticityScore { get; set; }
+    public bool IsAuthentic => SpfResult.IsValid && DkimResult.IsPass && DmarcResult.IsPass;
+    
     /// <summary>
     /// SPF authentication status
     /// </summary>
@@ -454,6 +485,12 @@ public enum AuthenticationAction
 /// </summary>
 public class ContentAnalysisResult
 {
+    public SentimentAnalysisResult Sentiment { get; set; } = new();
+    public bool HasSuspiciousContent { get; set; }
+    public List<SuspiciousPattern> SuspiciousPatterns { get; set; } = new();
+    public List<string> SuspiciousUrls { get; set; } = new();
+    public double ContentRiskScore { get; set; }
+    
     /// <summary>
     /// Whether sensitive content was detected
     /// </summary>
@@ -562,6 +599,13 @@ public enum SensitiveContentType
 /// </summary>
 public class SenderReputationResult
 {
+    public string SenderEmail { get; set; } = string.Empty;
+    public string SenderIp { get; set; } = string.Empty;
+    public ReputationScore EmailReputation { get; set; } = new();
+    public ReputationScore IpReputation { get; set; } = new();
+    public bool IsTrusted { get; set; }
+    public List<string> ReputationSources { get; set; } = new();
+    
     /// <summary>
     /// Whether sender is blacklisted
     /// </summary>
@@ -629,6 +673,11 @@ public class ReputationHistory
 /// </summary>
 public class SecurityPolicyResult
 {
+    public EmailDisposition Disposition { get; set; }
+    public bool RequiresBlocking { get; set; }
+    public bool RequiresQuarantine { get; set; }
+    public string Reason { get; set; } = string.Empty;
+    
     /// <summary>
     /// Policies that were applied
     /// </summary>

@@ -59,8 +59,9 @@ public interface ICertificateService
     /// Validates certificate validity and expiration
     /// </summary>
     /// <param name="certificate">Certificate to validate</param>
+    /// <param name="requirePrivateKey">False for certificates of others (client certificates, files without key)</param>
     /// <returns>True if certificate is valid</returns>
-    Task<bool> ValidateCertificateAsync(X509Certificate2 certificate);
+    Task<bool> ValidateCertificateAsync(X509Certificate2 certificate, bool requirePrivateKey = true);
     
     /// <summary>
     /// Checks if certificate is valid and not expired

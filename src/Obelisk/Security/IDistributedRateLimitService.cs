@@ -329,7 +329,7 @@ namespace TorroZo.Services.Obelisk.Security
             var parts = key.Split(':');
             if (parts.Length > 0)
             {
-                var ipPart = parts[0];
+                var ipPart = IPAddress.TryParse(key, out _) ? key : parts.Length > 3 ? string.Join(':', parts[..^2]) : parts[0]; // IPv6 keys hold ':' too
                 
                 // Check if the first part looks like an IP address
                 if (IPAddress.TryParse(ipPart, out _))

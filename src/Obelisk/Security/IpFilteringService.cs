@@ -23,7 +23,7 @@ public class IpFilteringService : IIpFilteringService
     
     // Cache expiry times
     private static readonly TimeSpan ListCacheExpiry = TimeSpan.FromMinutes(30);
-    private static readonly TimeSpan GreylistExpiry = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan GreylistRetryWindow = TimeSpan.FromHours(4); // an entry outlives the delay by this, so a retry is let through
     private static readonly TimeSpan SecurityAnalysisExpiry = TimeSpan.FromHours(6);
 
     public IpFilteringService(
@@ -341,7 +341,7 @@ public class IpFilteringService : IIpFilteringService
                 var json = JsonSerializer.Serialize(greylistEntry);
                 await _cache.SetStringAsync(greylistKey, json, new DistributedCacheEntryOptions
                 {
-                    AbsoluteExpirationRelativeToNow = greylistDelay
+                    AbsoluteExpirationRelativeToNow = greylistDelay + GreylistRetryWindow
                 }, cancellationToken);
 
                 return new GreylistResult
@@ -374,7 +374,7 @@ public class IpFilteringService : IIpFilteringService
             var updatedJson = JsonSerializer.Serialize(entry);
             await _cache.SetStringAsync(greylistKey, updatedJson, new DistributedCacheEntryOptions
             {
-                AbsoluteExpirationRelativeToNow = greylistDelay - timeSinceFirst
+                AbsoluteExpirationRelativeToNow = greylistDelay - timeSinceFirst + GreylistRetryWindow
             }, cancellationToken);
 
             return new GreylistResult
@@ -532,7 +532,7 @@ public class IpFilteringService : IIpFilteringService
         try
         {
             // Simple string comparison for exact match
-            if (clientIp == rangeOrIp)
+            if (clientIp == rangeOrIp || (IPAddress.TryParse(clientIp, out var a) && IPAddress.TryParse(rangeOrIp, out var b) && Normalize(a).Equals(Normalize(b))))
             {
                 return true;
             }
@@ -561,21 +561,23 @@ public class IpFilteringService : IIpFilteringService
                 return false;
             }
 
-            var networkIp = IPAddress.Parse(parts[0]);
-            var clientIpAddress = IPAddress.Parse(clientIp);
+            var networkIp = Normalize(IPAddress.Parse(parts[0]));
+            var clientIpAddress = Normalize(IPAddress.Parse(clientIp));
 
-            // Only handle IPv4 for now
-            if (networkIp.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork &&
-                clientIpAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+            // IPv4 and IPv6: compare the first prefixLength bits
+            if (networkIp.AddressFamily == clientIpAddress.AddressFamily)
             {
                 var networkBytes = networkIp.GetAddressBytes();
                 var clientBytes = clientIpAddress.GetAddressBytes();
+                prefixLength = Math.Clamp(prefixLength, 0, networkBytes.Length * 8);
 
-                var mask = prefixLength >= 32 ? uint.MaxValue : ~(uint.MaxValue >> prefixLength);
-                var networkAddress = BitConverter.ToUInt32(networkBytes.Reverse().ToArray(), 0);
-                var clientAddress = BitConverter.ToUInt32(clientBytes.Reverse().ToArray(), 0);
-
-                return (networkAddress & mask) == (clientAddress & mask);
+                for (var bit = 0; bit < prefixLength; bit += 8)
+                {
+                    var mask = (byte)(0xFF << Math.Max(0, 8 - (prefixLength - bit)));
+                    if ((networkBytes[bit / 8] & mask) != (clientBytes[bit / 8] & mask))
+                        return false;
+                }
+                return true;
             }
 
             return false;
@@ -586,6 +588,9 @@ public class IpFilteringService : IIpFilteringService
             return false;
         }
     }
+
+    // IPv4 clients seen through a dual-mode socket (::ffff:a.b.c.d) are matched as IPv4
+    private static IPAddress Normalize(IPAddress ip) => ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
 
     private async Task SaveWhitelistAsync(List<IpListEntry> whitelist, CancellationToken cancellationToken)
     {

@@ -18,6 +18,7 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using TorroZo.Data.Repositories;
 using Microsoft.Extensions.Caching.Distributed;
+using TorroZo.Services.Obelisk.Configuration;
 
 namespace TorroZo.Services.Obelisk.Security;
 
@@ -400,8 +401,9 @@ public class JwtService : IJwtService
         {
             var jwtToken = _tokenHandler.ReadJwtToken(token);
             // The value comes from the undecoded-and-unverified payload, so it is returned even
-            // when the signature would not validate or the token has expired.
-            return jwtToken.Claims.FirstOrDefault(c => c.Type == ClaimTypes.NameIdentifier)?.Value;
+            // when the signature would not validate or the token has expired. The handler writes
+            // NameIdentifier as 'nameid' in the payload.
+            return jwtToken.Claims.FirstOrDefault(c => c.Type == JwtRegisteredClaimNames.NameId)?.Value;
         }
         catch
         {
@@ -414,8 +416,9 @@ public class JwtService : IJwtService
         try
         {
             var jwtToken = _tokenHandler.ReadJwtToken(token);
-            // Uses the same unverified decoding as GetUserIdFromToken, reading the Name claim.
-            return jwtToken.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Name)?.Value;
+            // Uses the same unverified decoding as GetUserIdFromToken, reading the Name claim, which
+            // the handler writes as 'unique_name'.
+            return jwtToken.Claims.FirstOrDefault(c => c.Type == JwtRegisteredClaimNames.UniqueName)?.Value;
         }
         catch
         {

@@ -44,7 +44,7 @@ public class TlsConnectionService : ITlsConnectionService
                 serverCertificate,
                 clientCertificateRequired: false, // Client certificates are optional
                 enabledSslProtocols: protocols,
-                checkCertificateRevocation: true);
+                checkCertificateRevocation: false); // checked offline by ValidateCertificateAsync in the callback
 
             _logger.LogInformation("TLS handshake completed successfully. Protocol: {Protocol}, Cipher: {Cipher}",
                 sslStream.SslProtocol, sslStream.CipherAlgorithm);
@@ -98,8 +98,8 @@ public class TlsConnectionService : ITlsConnectionService
         {
             var clientCert = new X509Certificate2(certificate);
             
-            // Validate certificate chain
-            if (!await _certificateService.ValidateCertificateAsync(clientCert))
+            // Validate certificate chain; a peer's certificate comes without its private key
+            if (!await _certificateService.ValidateCertificateAsync(clientCert, requirePrivateKey: false))
             {
                 _logger.LogWarning("Client certificate validation failed: {Subject}", clientCert.Subject);
                 return false;

@@ -86,6 +86,8 @@ public partial class EmailStorageService : IEmailStorageService
 
             email.IsDeleted = true;
             email.ModifiedDate = DateTime.UtcNow;
+            email.UpdatedAt = email.ModifiedDate;
+            await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(e => e.Id == email.Id).UpdateOneAsync(email);
             
             _logger.LogInformation("Deleted email message {EmailId}", emailId);
             return true;

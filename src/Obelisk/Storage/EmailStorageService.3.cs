@@ -76,23 +76,4 @@ public partial class EmailStorageService : IEmailStorageService
             throw;
         }
     }
-
-    public async Task<List<EmailMessage>> GetEmailsBySenderAsync(long mailboxId, string senderAddress)
-    {
-        try
-        {
-            return await new MongoQuery<EmailMessage>(this._dbCentre.GetCollection<EmailMessage>())
-                .Where(e => e.MailboxId == new DbObjectId(mailboxId.ToString()) && 
-                           e.Sender.ToLower() == senderAddress.ToLower() &&
-                           !e.IsDeleted)
-                .OrderByDescending(e => e.ReceivedDate)
-                .ToListAsync()
-                .ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            this._logger.LogError(ex, "Failed to get emails by sender for mailbox {MailboxId}", mailboxId);
-            throw;
-        }
-    }
 }

@@ -2,7 +2,6 @@ using MongoDB.Driver;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Data.Repositories;
 using TorroZo.Restme.MongoDb;
-using TorroZo.Restme.MongoDb.Extensions;
 
 using Microsoft.Extensions.Logging;
 

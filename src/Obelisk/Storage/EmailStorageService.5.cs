@@ -19,6 +19,8 @@ public partial class EmailStorageService : IEmailStorageService
 
             emailMessage.FolderId = new DbObjectId(folderId.ToString());
             emailMessage.ModifiedDate = DateTime.UtcNow;
+            emailMessage.UpdatedAt = emailMessage.ModifiedDate;
+            await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(e => e.Id == emailMessage.Id).UpdateOneAsync(emailMessage);
 
             return true;
         }
@@ -34,6 +36,8 @@ public partial class EmailStorageService : IEmailStorageService
         try
         {
             emailMessage.ModifiedDate = DateTime.UtcNow;
+            emailMessage.UpdatedAt = emailMessage.ModifiedDate;
+            await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(e => e.Id == emailMessage.Id).UpdateOneAsync(emailMessage);
 
             _logger.LogInformation("Updated email message {EmailId}", emailMessage.Id);
             return true;

@@ -1,4 +1,3 @@
-using TorroZo.Services.Obelisk.Settings.Storage;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System;

@@ -22,7 +22,7 @@ namespace TorroZo.Services.Obelisk.Storage
     /// <summary>
     /// Service for managing email data in MongoDB storage
     /// </summary>
-    public class EmailStorageService : IEmailStorageService
+    public partial class EmailStorageService : IEmailStorageService
     {
         /// <summary>
         /// Supplies the typed collections (EmailMessage, EmailFlag, Mailbox, MailboxFolder) that
@@ -190,8 +190,8 @@ namespace TorroZo.Services.Obelisk.Storage
                     .Where(e => e.MailboxId == mailboxId && 
                                (e.Subject.Contains(searchQuery) || 
                                 e.FromAddress.Contains(searchQuery) ||
-                                e.TextContent.Contains(searchQuery) ||
-                                e.HtmlContent.Contains(searchQuery)))
+                                e.BodyText.Contains(searchQuery) ||
+                                e.BodyHtml.Contains(searchQuery)))
                     .ToListAsync();
                 
                 return emails;
@@ -214,6 +214,7 @@ namespace TorroZo.Services.Obelisk.Storage
             try
             {
                 emailMessage.ModifiedDate = DateTime.UtcNow;
+                emailMessage.UpdatedAt = emailMessage.ModifiedDate;
                 
                 await new TorroZo.Restme.MongoDb.MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>())
                     .Where(e => e.Id == emailMessage.Id)
@@ -270,6 +271,7 @@ namespace TorroZo.Services.Obelisk.Storage
                     .Where(e => e.Id == objectId)
                     .Set(e => e.IsRead, isRead)
                     .Set(e => e.ModifiedDate, DateTime.UtcNow)
+                    .Set(e => e.UpdatedAt, DateTime.UtcNow)
                     .UpdateAsync();
                 
                 _logger.LogInformation("Marked email {EmailId} as read status: {IsRead}", emailId, isRead);
@@ -307,7 +309,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 
                 // Added after the branch so both the delete and the restore path get the timestamp
                 // within the same single update.
-                query = query.Set(e => e.ModifiedDate, DateTime.UtcNow);
+                query = query.Set(e => e.ModifiedDate, DateTime.UtcNow).Set(e => e.UpdatedAt, DateTime.UtcNow);
                 
                 await query.UpdateAsync();
                 
@@ -334,6 +336,7 @@ namespace TorroZo.Services.Obelisk.Storage
                     .Where(e => e.Id == objectId)
                     .Set(e => e.FolderId, new DbObjectId(folderId.ToString()))
                     .Set(e => e.ModifiedDate, DateTime.UtcNow)
+                    .Set(e => e.UpdatedAt, DateTime.UtcNow)
                     .UpdateAsync();
                 
                 _logger.LogInformation("Moved email {EmailId} to folder {FolderId}", emailId, folderId);
@@ -645,15 +648,16 @@ namespace TorroZo.Services.Obelisk.Storage
         }
         
         /// <summary>
-        /// Contains here tests whether recipientAddress is one of the entries in ToAddresses, so it
-        /// needs a whole-entry match rather than a substring. Results are sorted newest first.
+        /// Matches recipientAddress as one whole entry of the ';'-joined ToAddresses, not as a
+        /// substring. Results are sorted newest first.
         /// </summary>
         public async Task<List<EmailMessage>> GetEmailsByRecipientAsync(long mailboxId, string recipientAddress, CancellationToken cancellationToken = default)
         {
             try
             {
+                var entry = new global::System.Text.RegularExpressions.Regex("(^|;)\\s*" + global::System.Text.RegularExpressions.Regex.Escape(recipientAddress) + "\\s*(;|$)");
                 var emails = await new TorroZo.Restme.MongoDb.MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>())
-                    .Where(e => e.MailboxId == mailboxId && e.ToAddresses.Contains(recipientAddress))
+                    .Where(e => e.MailboxId == mailboxId && entry.IsMatch(e.ToAddresses))
                     .OrderByDescending(e => e.ReceivedDate)
                     .ToListAsync();
                 
@@ -872,7 +876,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 {
                     // DeleteEmailAsync returns false instead of throwing, so one failed delete
                     // does not stop the loop; only successful ones are counted.
-                    var result = await DeleteEmailAsync(email.Id, cancellationToken);
+                    var result = await DeleteEmailAsync(long.Parse(email.Id.ToString()), cancellationToken);
                     if (result) deletedCount++;
                 }
                 
@@ -908,7 +912,7 @@ namespace TorroZo.Services.Obelisk.Storage
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to get folder by path {FolderPath} for mailbox {MailboxId}", folderPath, mailboxId);
-                throw;
+                return null;
             }
         }
     }

@@ -39,6 +39,12 @@ namespace TorroZo.Services.Obelisk.Storage
             try
             {
                 var key = await GenerateAttachmentKeyAsync(attachment.EmailMessageId, attachment.FileName, cancellationToken);
+
+                // Hashed before the upload reads the stream to its end (a stream that cannot seek is buffered first)
+                if (!content.CanSeek) { var buffer = new MemoryStream(); await content.CopyToAsync(buffer, cancellationToken); buffer.Position = 0; content = buffer; }
+                var start = content.Position;
+                var checksum = await CalculateChecksumAsync(content, cancellationToken);
+                content.Position = start;
                 
                 var request = new PutObjectRequest
                 {
@@ -46,6 +52,7 @@ namespace TorroZo.Services.Obelisk.Storage
                     Key = key,
                     InputStream = content,
                     ContentType = attachment.ContentType,
+                    UseChunkEncoding = false, // s3rver stores aws-chunked bodies as sent
                     ServerSideEncryptionMethod = _options.EnableEncryption ? 
                         ServerSideEncryptionMethod.AES256 : 
                         ServerSideEncryptionMethod.None,
@@ -64,7 +71,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 // Update attachment with S3 info
                 attachment.S3Key = key;
                 attachment.S3Bucket = _options.BucketName;
-                attachment.Checksum = await CalculateChecksumAsync(content, cancellationToken);
+                attachment.Checksum = checksum;
                 
                 _logger.LogInformation(
                     "Stored attachment {FileName} with key {Key} for email {EmailId}", 
@@ -354,11 +361,17 @@ namespace TorroZo.Services.Obelisk.Storage
                 await encryptedStream.WriteAsync(aes.IV, 0, aes.IV.Length, cancellationToken);
                 
                 // Encrypt content
-                using (var cryptoStream = new CryptoStream(encryptedStream, encryptor, CryptoStreamMode.Write))
+                using (var cryptoStream = new CryptoStream(encryptedStream, encryptor, CryptoStreamMode.Write, leaveOpen: true))
                 {
                     await content.CopyToAsync(cryptoStream, cancellationToken);
                     await cryptoStream.FlushFinalBlockAsync(cancellationToken);
                 }
+
+                // Upload the encrypted content in place of the attachment's object
+                encryptedStream.Position = 0;
+                attachment.S3Key ??= await GenerateAttachmentKeyAsync(attachment.EmailMessageId, attachment.FileName, cancellationToken);
+                attachment.S3Bucket ??= _options.BucketName;
+                await _s3Client.PutObjectAsync(new PutObjectRequest { BucketName = attachment.S3Bucket, Key = attachment.S3Key, InputStream = encryptedStream, ContentType = attachment.ContentType, AutoCloseStream = false, UseChunkEncoding = false }, cancellationToken);
 
                 // Update attachment with encryption key
                 attachment.EncryptionKey = Convert.ToBase64String(aes.Key);
@@ -392,7 +405,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 
                 // Read IV from stream
                 var iv = new byte[16]; // AES IV is always 16 bytes
-                await encryptedStream.ReadAsync(iv, 0, 16, cancellationToken);
+                await encryptedStream.ReadExactlyAsync(iv, 0, 16, cancellationToken);
                 aes.IV = iv;
                 
                 using var decryptor = aes.CreateDecryptor();
@@ -505,9 +518,9 @@ namespace TorroZo.Services.Obelisk.Storage
                 {
                     var response = await _s3Client.ListObjectsV2Async(request, cancellationToken);
                     
-                    foreach (var obj in response.S3Objects)
+                    foreach (var obj in response.S3Objects ?? [])
                     {
-                        totalSize += obj.Size;
+                        totalSize += obj.Size ?? 0;
                         totalCount++;
                     }
                     

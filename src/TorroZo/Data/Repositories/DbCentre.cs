@@ -25,4 +25,10 @@ public class DbCentre : MongoDbCentre
 
     /// <summary>A fresh query over the searches made on the merchants' shops on every get</summary>
     public MongoQuery<SearchHistory> SearchHistory => GetQuery<SearchHistory>();
+
+    /// <summary>A fresh query over the Obelisk mailboxes on every get</summary>
+    public MongoQuery<TorroZo.Common.Obelisk.Email.Mailbox> Mailboxes => GetQuery<TorroZo.Common.Obelisk.Email.Mailbox>();
+
+    /// <summary>A fresh query over the Obelisk e-mail messages on every get</summary>
+    public MongoQuery<TorroZo.Common.Obelisk.Email.EmailMessage> ObeliskEmailMessages => GetQuery<TorroZo.Common.Obelisk.Email.EmailMessage>();
 }

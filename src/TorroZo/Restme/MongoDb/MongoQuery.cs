@@ -27,6 +27,9 @@ public class MongoQuery<T>
         return this;
     }
 
+    /// <summary>Same as Where</summary>
+    public MongoQuery<T> Query(Expression<Func<T, bool>> predicate) => Where(predicate);
+
     public MongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> key)
     {
         _sort = _sort == null ? Builders<T>.Sort.Ascending(ToField(key)) : _sort.Ascending(ToField(key));
@@ -73,6 +76,14 @@ public class MongoQuery<T>
     public MongoQuery<T> Set<TField>(Expression<Func<T, TField>> field, TField value)
     {
         _update = _update == null ? Builders<T>.Update.Set(field, value) : Builders<T>.Update.Combine(_update, Builders<T>.Update.Set(field, value));
+        return this;
+    }
+
+    /// <summary>Removes the field ($unset), gathered with the Set calls</summary>
+    public MongoQuery<T> Unset<TField>(Expression<Func<T, TField>> field)
+    {
+        var unset = Builders<T>.Update.Unset(ToField(field));
+        _update = _update == null ? unset : Builders<T>.Update.Combine(_update, unset);
         return this;
     }
 

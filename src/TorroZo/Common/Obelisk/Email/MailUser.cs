@@ -14,4 +14,6 @@ public class MailUser : BaseEntity
     public bool IsAdmin { get; set; }
     public List<string> Roles { get; set; } = new();
     public DateTime? AccountLockedUntil { get; set; }
+    public int FailedLoginAttempts { get; set; }
+    public DateTime? LastLoginAt { get; set; }
 }

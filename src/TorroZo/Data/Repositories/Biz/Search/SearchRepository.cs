@@ -94,7 +94,7 @@ public class SearchRepository
     {
         DbObjectId? customer = customerId;
         var searches = _dbCentre.SearchHistory.Where(h => h.CustomerId == customer && h.OwnerMerchantId == merchantId)
-            .OrderByDescending(h => h.SearchedOnUtc);
+            .OrderByDescending(h => h.SearchedOnUtc).OrderByDescending(h => h.Id);
         return (limit > 0 ? searches.Take(limit) : searches).ToListAsync();
     }
 
