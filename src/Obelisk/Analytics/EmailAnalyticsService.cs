@@ -23,7 +23,7 @@ public class EmailAnalyticsService(ILogger<EmailAnalyticsService> logger, DbCent
             var dateKey = DateTime.UtcNow.Date.ToString("yyyy-MM-dd");
 
             _dailyMetrics.AddOrUpdate(dateKey, 
-                new EmailMetrics { Date = DateTime.UtcNow.Date }, 
+                _ => { var metrics = new EmailMetrics { Date = DateTime.UtcNow.Date }; metrics.UpdateWithEvent(emailEvent); return metrics; }, 
                 (key, existing) =>
                 {
                     existing.UpdateWithEvent(emailEvent);
@@ -50,7 +50,7 @@ public class EmailAnalyticsService(ILogger<EmailAnalyticsService> logger, DbCent
             var dateKey = DateTime.UtcNow.Date.ToString("yyyy-MM-dd");
 
             _securityMetrics.AddOrUpdate(dateKey,
-                new SecurityMetrics { Date = DateTime.UtcNow.Date },
+                _ => { var metrics = new SecurityMetrics { Date = DateTime.UtcNow.Date }; metrics.UpdateWithThreat(threatEvent); return metrics; },
                 (key, existing) =>
                 {
                     existing.UpdateWithThreat(threatEvent);

@@ -538,7 +538,7 @@ public class AdvancedEmailSecurityService : IAdvancedEmailSecurityService
         {
             FileName = attachment.FileName,
             FileType = Path.GetExtension(attachment.FileName),
-            Hash = CalculateFileHash([])
+            Hash = attachment.Checksum ?? CalculateFileHash(System.Text.Encoding.UTF8.GetBytes($"{attachment.S3Key}|{attachment.FileName}|{attachment.Size}"))
         };
 
         var suspiciousReasons = new List<string>();
