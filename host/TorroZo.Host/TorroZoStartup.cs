@@ -87,6 +87,7 @@ public static class TorroZoStartup
         services.AddSingleton<TorroZo.Common.Obelisk.Infrastructure.IDistributedAiModelService, TorroZo.Services.Obelisk.Infrastructure.DistributedAiModelService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Analytics.IEmailAnalyticsService, TorroZo.Services.Obelisk.Analytics.EmailAnalyticsService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Security.IAdvancedEmailSecurityService, TorroZo.Services.Obelisk.Security.AdvancedEmailSecurityService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.AiCategorization.IEmailCategorizationService, TorroZo.Services.Obelisk.AiCategorization.EmailCategorizationService>();
         services.Configure<TorroZo.Common.Obelisk.Storage.S3StorageOptions>(configuration.GetSection("MailServer:S3Storage"));
         services.AddSingleton<Amazon.S3.IAmazonS3>(_ => new Amazon.S3.AmazonS3Client(
             new Amazon.Runtime.BasicAWSCredentials(configuration["MailServer:S3:AccessKey"], configuration["MailServer:S3:SecretKey"]), new Amazon.S3.AmazonS3Config

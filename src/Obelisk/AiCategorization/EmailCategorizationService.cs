@@ -11,6 +11,9 @@ public class EmailCategorizationService : IEmailCategorizationService {
     private readonly ILogger<EmailCategorizationService> _logger;
     private MLContext _mlContext;
     private ITransformer? _model;
+    private MulticlassClassificationMetrics? _metrics;
+    private int _trainingSamples;
+    private DateTime? _lastTraining;
     private readonly Dictionary<string, EmailCategoryType> _categoryKeywords = new();
 
     public EmailCategorizationService(
@@ -142,12 +145,11 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 Content = await PrepareEmailContentAsync(email, cancellationToken),
                 IsSpam = false,
                 SpamType = TorroZo.Common.Obelisk.AntiSpam.SpamType.None,
+                CategoryType = categoryType,
                 FeedbackDate = DateTime.UtcNow,
                 CreatedAt = DateTime.UtcNow
             };
-
-            _logger.LogInformation(
-                "Training data logged but not persisted - need repositories");
+            await _emailRepository.SaveTrainingDataAsync(trainingData, cancellationToken);
 
             _logger.LogInformation("Learned from feedback for email {EmailId}: {CategoryType}",
                 email.Id, categoryType);
@@ -167,7 +169,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
 
             // Get latest training data
             var trainingData =
-                new List<AiTrainingData>();
+                await _emailRepository.GetTrainingDataAsync(cancellationToken);
 
             if (trainingData.Count < 100) {
                 _logger.LogWarning("Not enough training data for model update: {Count}",
@@ -179,17 +181,22 @@ public class EmailCategorizationService : IEmailCategorizationService {
             var dataPoints = _mlContext.Data.LoadFromEnumerable(
                 trainingData.Select(t => new EmailCategorizationTrainingData {
                     Content = t.Content,
-                    CategoryType = t.SpamType.ToString()
+                    CategoryType = t.CategoryType.ToString()
                 }));
 
             // Define pipeline
             var pipeline = _mlContext.Transforms.Text
                 .FeaturizeText("Features", "Content")
+                .Append(_mlContext.Transforms.Conversion.MapValueToKey("Label", "CategoryType"))
                 .Append(_mlContext.MulticlassClassification.Trainers.SdcaMaximumEntropy(
-                    "Label", "Features"));
+                    "Label", "Features"))
+                .Append(_mlContext.Transforms.Conversion.MapKeyToValue("PredictedLabel"));
 
             // Train model
             _model = pipeline.Fit(dataPoints);
+            _metrics = _mlContext.MulticlassClassification.Evaluate(_model.Transform(dataPoints));
+            _trainingSamples = trainingData.Count;
+            _lastTraining = DateTime.UtcNow;
 
             _logger.LogInformation(
                 "Email categorization model updated successfully with {Count} samples",
@@ -400,7 +407,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 OtherEmails = otherEmails,
                 CategoryCounts = categoryCounts,
                 TagCounts = tagCounts,
-                Accuracy = 0.85,
+                Accuracy = _metrics?.MicroAccuracy ?? 0,
                 LastUpdated = DateTime.UtcNow
             };
         } catch (Exception ex) {
@@ -594,12 +601,14 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 Content = await PrepareEmailContentAsync(email, cancellationToken),
                 IsSpam = false,
                 SpamType = TorroZo.Common.Obelisk.AntiSpam.SpamType.None,
+                CategoryType = categoryType,
                 FeedbackDate = DateTime.UtcNow,
                 CreatedAt = DateTime.UtcNow
             };
+            await _emailRepository.SaveTrainingDataAsync(trainingData, cancellationToken);
 
             _logger.LogInformation(
-                "Training data for email {EmailId} with category {CategoryType} logged but not persisted",
+                "Training data for email {EmailId} with category {CategoryType} saved",
                 email.Id, categoryType);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error saving training data for email {EmailId}", email.Id);
@@ -610,16 +619,19 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<Dictionary<string, object>> GetModelMetricsAsync(
         CancellationToken cancellationToken = default) {
         try {
+            // Macro-averaged over the classes, evaluated on the training rows of the last update
+            var precision = _metrics?.ConfusionMatrix.PerClassPrecision.Average() ?? 0;
+            var recall = _metrics?.ConfusionMatrix.PerClassRecall.Average() ?? 0;
             var metrics = new Dictionary<string, object> {
-                ["accuracy"] = 0.85,
-                ["precision"] = 0.82,
-                ["recall"] = 0.79,
-                ["f1_score"] = 0.80,
+                ["accuracy"] = _metrics?.MicroAccuracy ?? 0,
+                ["precision"] = precision,
+                ["recall"] = recall,
+                ["f1_score"] = precision + recall > 0 ? 2 * precision * recall / (precision + recall) : 0,
                 ["total_predictions"] = 0,
                 ["correct_predictions"] = 0,
                 ["model_version"] = "1.0",
-                ["last_training"] = DateTime.UtcNow.AddDays(-7),
-                ["training_samples"] = 0
+                ["last_training"] = (object?)_lastTraining ?? "never",
+                ["training_samples"] = _trainingSamples
             };
 
             return metrics;

@@ -1,0 +1,112 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Common.Obelisk.Email;
+using TorroZo.Data.Repositories;
+using TorroZo.Restme.MongoDb;
+using TorroZo.Restme.MongoDb.DataTypes;
+using TorroZo.Services.Obelisk.AiCategorization;
+using Xunit;
+
+namespace TorroZo.Services.Tests;
+
+/// <summary>
+/// Obelisk AI categorisation: labelled messages saved as training rows in MongoDB, the ML.NET model trained on them and
+/// used to categorise new mail, the keyword rules used while no model exists, recategorisation.
+/// </summary>
+[Collection("db")]
+public class MailCategorizationTests : IAsyncLifetime
+{
+    private WebApplication _app = null!;
+    private DbCentre _db = null!;
+
+    private IEmailCategorizationService Categorization => _app.Services.GetRequiredService<IEmailCategorizationService>();
+
+    public async Task InitializeAsync()
+    {
+        _app = TestHost.Build();
+        _db = _app.Services.GetRequiredService<DbCentre>();
+        await _db.Database.DropCollectionAsync(MongoDbCentre.GetCollectionName(typeof(AiTrainingData)));
+    }
+
+    public async Task DisposeAsync() => await _app.DisposeAsync();
+
+    private static readonly DbObjectId MailboxId = DbObjectId.NewId();
+
+    private static EmailMessage Mail(string subject, string body) => new()
+    {
+        Id = DbObjectId.NewId(), MailboxId = MailboxId, Subject = subject, BodyText = body, FromAddress = "someone@example.org"
+    };
+
+    // Categories the keyword rules never give, so a right answer can only come from the model
+    private static readonly Dictionary<EmailCategoryType, string[]> Labelled = new()
+    {
+        [EmailCategoryType.Travel] = ["Your flight itinerary", "Boarding pass for gate 12", "Hotel check-in confirmed",
+            "Airport transfer booked", "Seat upgrade on your flight"],
+        [EmailCategoryType.Finance] = ["Invoice due this month", "Your bank statement is ready", "Payment received, thank you",
+            "Tax refund issued", "Credit card balance reminder"],
+        [EmailCategoryType.Newsletter] = ["Weekly digest: top stories", "This week in science digest", "Monthly newsletter edition",
+            "Read the latest digest stories", "Newsletter: editor's picks"],
+        [EmailCategoryType.Shopping] = ["Your order has shipped", "Parcel out for delivery", "Order confirmation and receipt",
+            "Track your parcel delivery", "Items in your basket"]
+    };
+
+    [Fact]
+    public async Task Labelled_messages_train_a_model_that_categorises_new_mail()
+    {
+        // 4 categories x 5 texts x 5 copies = 100 rows, the least the model update accepts
+        foreach (var (type, texts) in Labelled)
+            foreach (var text in texts)
+                for (var i = 0; i < 5; i++)
+                    await Categorization.SaveTrainingDataAsync(Mail(text, $"{text} ({i})"), type);
+        var rows = await _db.GetQuery<AiTrainingData>().ToListAsync();
+        Assert.Equal(100, rows.Count);
+        Assert.Equal(25, rows.Count(r => r.CategoryType == EmailCategoryType.Finance));
+
+        var service = (EmailCategorizationService)Categorization;
+        Assert.True(await service.UpdateModelAsync());
+        Assert.True(await service.IsModelAvailableAsync());
+
+        var travel = Mail("Flight to Lisbon", "Your boarding pass and hotel check-in details");
+        var category = await Categorization.CategorizeEmailAsync(travel);
+        Assert.Equal(EmailCategoryType.Travel, category.CategoryType);
+        Assert.Equal(travel.Id, category.EmailMessageId);
+        Assert.Equal(0.8, category.Confidence);
+        Assert.Equal(EmailCategoryType.Finance,
+            (await Categorization.CategorizeEmailAsync(Mail("Statement", "Your invoice payment is due"))).CategoryType);
+        Assert.Equal(EmailCategoryType.Shopping,
+            (await Categorization.CategorizeEmailAsync(Mail("Shipped", "Track your order parcel"))).CategoryType);
+
+        var metrics = await Categorization.GetModelMetricsAsync();
+        Assert.Equal(100, metrics["training_samples"]);
+        Assert.True((double)metrics["accuracy"] > 0.9);
+        Assert.IsType<DateTime>(metrics["last_training"]);
+    }
+
+    [Fact]
+    public async Task Without_a_model_keyword_rules_categorise_each_message_of_a_mailbox()
+    {
+        var service = (EmailCategorizationService)Categorization;
+        await Categorization.SaveTrainingDataAsync(Mail("Flight", "boarding"), EmailCategoryType.Travel);
+        Assert.False(await service.UpdateModelAsync()); // fewer than 100 rows: no model
+        Assert.False(await service.IsModelAvailableAsync());
+        Assert.Equal(0.0, (await Categorization.GetModelMetricsAsync())["accuracy"]);
+
+        var work = Mail("Client meeting", "Project review with the customer at the office");
+        var sale = Mail("Special offer", "Big sale: discount on every deal");
+        var plain = Mail("Hello", "See you");
+        var tie = Mail("Meeting", "the project"); // Focus and Work both score 2: the first type wins
+        var categories = new List<EmailCategory>();
+        foreach (var mail in new[] { work, sale, plain, tie })
+            categories.Add(await Categorization.CategorizeEmailAsync(mail));
+
+        Assert.Equal([work.Id, sale.Id, plain.Id, tie.Id], categories.Select(c => c.EmailMessageId!.Value));
+        Assert.Equal([EmailCategoryType.Work, EmailCategoryType.Marketing, EmailCategoryType.Focus, EmailCategoryType.Focus],
+            categories.Select(c => c.CategoryType));
+        Assert.Equal(0.6, categories[0].Confidence);
+        Assert.Contains("meeting", categories[0].Tags.Split(','));
+        Assert.Equal("Work:0.6", categories[0].Probabilities);
+
+        var moved = await Categorization.RecategorizeEmailAsync(sale, EmailCategoryType.Promotion);
+        Assert.Equal((EmailCategoryType.Promotion, 1.0, sale.Id), (moved.CategoryType, moved.Confidence, moved.EmailMessageId!.Value));
+    }
+}
