@@ -88,6 +88,9 @@ public static class TorroZoStartup
         services.AddSingleton<TorroZo.Services.Obelisk.Analytics.IEmailAnalyticsService, TorroZo.Services.Obelisk.Analytics.EmailAnalyticsService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Security.IAdvancedEmailSecurityService, TorroZo.Services.Obelisk.Security.AdvancedEmailSecurityService>();
         services.AddSingleton<TorroZo.Services.Obelisk.AiCategorization.IEmailCategorizationService, TorroZo.Services.Obelisk.AiCategorization.EmailCategorizationService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Monitoring.ISecurityMonitoringService, TorroZo.Services.Obelisk.Monitoring.SecurityMonitoringService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Alerting.ISecurityAlertingService, TorroZo.Services.Obelisk.Alerting.SecurityAlertingService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Compliance.IComplianceReportingService, TorroZo.Services.Obelisk.Compliance.ComplianceReportingService>();
         services.Configure<TorroZo.Common.Obelisk.Storage.S3StorageOptions>(configuration.GetSection("MailServer:S3Storage"));
         services.AddSingleton<Amazon.S3.IAmazonS3>(_ => new Amazon.S3.AmazonS3Client(
             new Amazon.Runtime.BasicAWSCredentials(configuration["MailServer:S3:AccessKey"], configuration["MailServer:S3:SecretKey"]), new Amazon.S3.AmazonS3Config

@@ -13,9 +13,9 @@ public class ComplianceReport
     public double ComplianceScore { get; set; }
     public ComplianceStatus Status { get; set; }
     public SecurityMetrics SecurityMetrics { get; set; } = new();
-    public DataProtectionCompliance DataProtection { get; set; } = new();
-    public EmailSecurityCompliance EmailSecurity { get; set; } = new();
-    public AccessControlCompliance AccessControl { get; set; } = new();
+    public DataProtectionCompliance? DataProtection { get; set; }
+    public EmailSecurityCompliance? EmailSecurity { get; set; }
+    public AccessControlCompliance? AccessControl { get; set; }
     public List<ComplianceViolation> Violations { get; set; } = new();
     public List<string> Recommendations { get; set; } = new();
     public Dictionary<string, object> Metadata { get; set; } = new();

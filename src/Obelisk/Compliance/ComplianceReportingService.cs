@@ -410,9 +410,9 @@ public class ComplianceReportingService : IComplianceReportingService
 
         report.EmailSecurity = new EmailSecurityCompliance
         {
-            SpfComplianceRate = emailStats.AuthenticationPassRate,
-            DkimComplianceRate = emailStats.AuthenticationPassRate, // Simplified
-            DmarcComplianceRate = emailStats.AuthenticationPassRate,
+            SpfComplianceRate = emailStats.AuthenticationPassRate * 100,
+            DkimComplianceRate = emailStats.AuthenticationPassRate * 100, // Simplified
+            DmarcComplianceRate = emailStats.AuthenticationPassRate * 100,
             EncryptionScore = 90,
             AntiSpamScore = 95
         };

@@ -124,7 +124,7 @@ public class QuarantineService : IOEliteService
             var quarantineMessage = new QuarantineMessage
             {
                 EmailMessageId = emailMessage.Id,
-                UserId = emailMessage.MailboxId,
+                UserId = await _quarantineRepository.GetMailboxUserIdAsync(emailMessage.MailboxId, cancellationToken),
                 Reason = reason,
                 QuarantinedAt = DateTime.UtcNow,
                 ExpiresAt = DateTime.UtcNow.Add(_options.Quarantine?.RetentionPeriod ?? TimeSpan.FromDays(30)),
