@@ -17,6 +17,7 @@ start() { # name port command...
 [ -d s3/node_modules ] || (cd s3 && npm ci --no-audit --no-fund --silent)
 /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-aiosmtpd > /dev/null)
 command -v rabbitmq-server > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server > /dev/null)
+command -v spamd > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq spamassassin > /dev/null)
 command -v redis-server > /dev/null || (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq redis-server > /dev/null)
 
 start mongod 27018 node mongod/server.js 27018
@@ -30,4 +31,5 @@ start rabbitmq 5673 env ERL_EPMD_ADDRESS=127.0.0.1 RABBITMQ_NODE_IP_ADDRESS=127.
   RABBITMQ_DIST_PORT=25673 RABBITMQ_NODENAME=torrozo@localhost RABBITMQ_MNESIA_BASE="$PWD/.run/rabbitmq/mnesia" \
   RABBITMQ_LOG_BASE="$PWD/.run/rabbitmq/log" RABBITMQ_ENABLED_PLUGINS_FILE="$PWD/.run/rabbitmq/enabled_plugins" \
   RABBITMQ_FEATURE_FLAGS_FILE="$PWD/.run/rabbitmq/feature_flags" rabbitmq-server
+start spamd 7830 spamd -i 127.0.0.1 -p 7830 -A 127.0.0.1 -u debian-spamd --syslog stderr
 start redis 6380 redis-server --port 6380 --bind 127.0.0.1 --save "" --appendonly no

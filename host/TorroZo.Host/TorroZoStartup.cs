@@ -91,6 +91,10 @@ public static class TorroZoStartup
         services.AddSingleton<TorroZo.Services.Obelisk.Monitoring.ISecurityMonitoringService, TorroZo.Services.Obelisk.Monitoring.SecurityMonitoringService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Alerting.ISecurityAlertingService, TorroZo.Services.Obelisk.Alerting.SecurityAlertingService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Compliance.IComplianceReportingService, TorroZo.Services.Obelisk.Compliance.ComplianceReportingService>();
+        services.Configure<TorroZo.Common.Obelisk.Configuration.AntiSpamOptions>(configuration.GetSection("MailServer:AntiSpam"));
+        services.AddSingleton<TorroZo.Services.Obelisk.AntiSpam.IClassicAntiSpamService, TorroZo.Services.Obelisk.AntiSpam.SpamAssassinService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.AntiSpam.IAiAntiSpamService, TorroZo.Services.Obelisk.AntiSpam.AiAntiSpamService>();
+        services.AddSingleton<TorroZo.Common.Obelisk.AntiSpam.IAntiSpamService, TorroZo.Services.Obelisk.AntiSpam.AntiSpamService>();
         services.Configure<TorroZo.Common.Obelisk.Storage.S3StorageOptions>(configuration.GetSection("MailServer:S3Storage"));
         services.AddSingleton<Amazon.S3.IAmazonS3>(_ => new Amazon.S3.AmazonS3Client(
             new Amazon.Runtime.BasicAWSCredentials(configuration["MailServer:S3:AccessKey"], configuration["MailServer:S3:SecretKey"]), new Amazon.S3.AmazonS3Config

@@ -394,6 +394,7 @@ public class AntiSpamService : IAntiSpamService
             existingRule.Priority = rule.Priority;
             existingRule.IsActive = rule.IsActive;
             existingRule.UpdatedAt = DateTime.UtcNow;
+            await new MongoQuery<SpamRule>(_dbCentre.GetCollection<SpamRule>()).Where(r => r.Id == existingRule.Id).UpdateOneAsync(existingRule);
 
             _logger.LogInformation("Updated custom spam rule: {RuleName}", rule.Name);
             return true;
@@ -462,6 +463,7 @@ public class AntiSpamService : IAntiSpamService
                 existing.IsActive = true;
                 existing.Reason = reason;
                 existing.UpdatedAt = DateTime.UtcNow;
+                await new MongoQuery<WhitelistEntry>(_dbCentre.GetCollection<WhitelistEntry>()).Where(w => w.Id == existing.Id).UpdateOneAsync(existing);
             }
             else
             {
@@ -500,6 +502,7 @@ public class AntiSpamService : IAntiSpamService
             {
                 entry.IsActive = false;
                 entry.UpdatedAt = DateTime.UtcNow;
+                await new MongoQuery<WhitelistEntry>(_dbCentre.GetCollection<WhitelistEntry>()).Where(w => w.Id == entry.Id).UpdateOneAsync(entry);
             }
 
             _logger.LogInformation("Removed {EmailAddress} from whitelist", emailAddress);
@@ -542,6 +545,7 @@ public class AntiSpamService : IAntiSpamService
                 existing.IsActive = true;
                 existing.Reason = reason;
                 existing.UpdatedAt = DateTime.UtcNow;
+                await new MongoQuery<BlacklistEntry>(_dbCentre.GetCollection<BlacklistEntry>()).Where(b => b.Id == existing.Id).UpdateOneAsync(existing);
             }
             else
             {
@@ -580,6 +584,7 @@ public class AntiSpamService : IAntiSpamService
             {
                 entry.IsActive = false;
                 entry.UpdatedAt = DateTime.UtcNow;
+                await new MongoQuery<BlacklistEntry>(_dbCentre.GetCollection<BlacklistEntry>()).Where(b => b.Id == entry.Id).UpdateOneAsync(entry);
             }
 
             _logger.LogInformation("Removed {EmailAddress} from blacklist", emailAddress);
@@ -594,26 +599,27 @@ public class AntiSpamService : IAntiSpamService
 
     private CombinedSpamScanResult CombineResults(CombinedSpamScanResult result)
     {
-        var classicScore = result.ClassicResult?.SpamScore ?? 0;
+        var classicScore = Math.Clamp((result.ClassicResult?.SpamScore ?? 0) / _options.Classic.SpamThreshold, 0, 1);
         var aiScore = result.AiResult?.Probabilities.GetValueOrDefault("spam", 0) ?? 0;
         var aiPhishing = result.AiResult?.Probabilities.GetValueOrDefault("phishing", 0) ?? 0;
         var aiMarketing = result.AiResult?.Probabilities.GetValueOrDefault("marketing", 0) ?? 0;
 
         // Weight the scores based on protection level
         var weights = GetProtectionWeights();
+        weights = (result.ClassicResult != null ? weights.classicWeight : 0, result.AiResult?.Probabilities.ContainsKey("spam") == true ? weights.aiWeight : 0);
         
-        result.FinalScore = (
+        result.FinalScore = weights.classicWeight + weights.aiWeight == 0 ? 0 : (
             (classicScore * weights.classicWeight) +
             (aiScore * weights.aiWeight)
         ) / (weights.classicWeight + weights.aiWeight);
 
         // Determine classification
-        if (aiPhishing >= _options.Ai.PhishingThreshold)
+        if (result.AiResult?.Probabilities.ContainsKey("phishing") == true && aiPhishing >= _options.Ai.PhishingThreshold)
         {
             result.Classification = SpamType.Phishing;
             result.IsSpam = true;
         }
-        else if (aiMarketing >= _options.Ai.MarketingThreshold)
+        else if (result.AiResult?.Probabilities.ContainsKey("marketing") == true && aiMarketing >= _options.Ai.MarketingThreshold)
         {
             result.Classification = SpamType.Marketing;
             result.IsSpam = true;

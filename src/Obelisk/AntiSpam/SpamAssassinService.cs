@@ -360,7 +360,7 @@ public class SpamAssassinService : IClassicAntiSpamService
             }
 
             using var client = new TcpClient();
-            await client.ConnectAsync(_options.SpamAssassin.Host, _options.SpamAssassin.Port);
+            await client.ConnectAsync(_options.SpamAssassinHost, _options.SpamAssassinPort);
             return client.Connected;
         }
         catch (Exception ex)
@@ -395,9 +395,9 @@ public class SpamAssassinService : IClassicAntiSpamService
         var status = new Dictionary<string, object>
         {
             ["enabled"] = _options.Enabled,
-            ["host"] = _options.SpamAssassin.Host,
-            ["port"] = _options.SpamAssassin.Port,
-            ["timeout"] = _options.SpamAssassin.TimeoutSeconds,
+            ["host"] = _options.SpamAssassinHost,
+            ["port"] = _options.SpamAssassinPort,
+            ["timeout"] = _options.TimeoutSeconds,
             ["threshold"] = _options.Threshold,
             ["reject_threshold"] = _options.RejectThreshold
         };
@@ -413,9 +413,9 @@ public class SpamAssassinService : IClassicAntiSpamService
         try
         {
             using var client = new TcpClient();
-            await client.ConnectAsync(_options.SpamAssassin.Host, _options.SpamAssassin.Port);
+            await client.ConnectAsync(_options.SpamAssassinHost, _options.SpamAssassinPort);
             using var stream = client.GetStream();
-            using var writer = new StreamWriter(stream);
+            using var writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n" };
             using var reader = new StreamReader(stream);
 
             // Send learning command to SpamAssassin
@@ -473,7 +473,7 @@ public class SpamAssassinService : IClassicAntiSpamService
             await client.ConnectAsync(_options.SpamAssassinHost, _options.SpamAssassinPort, cancellationToken);
             
             using var stream = client.GetStream();
-            using var writer = new StreamWriter(stream, Encoding.UTF8, leaveOpen: true);
+            using var writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true) { NewLine = "\r\n" };
             using var reader = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
 
             // Send REPORT command
@@ -509,7 +509,7 @@ public class SpamAssassinService : IClassicAntiSpamService
             await client.ConnectAsync(_options.SpamAssassinHost, _options.SpamAssassinPort, cancellationToken);
             
             using var stream = client.GetStream();
-            using var writer = new StreamWriter(stream, Encoding.UTF8, leaveOpen: true);
+            using var writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true) { NewLine = "\r\n" };
             using var reader = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
 
             // Send learn command
@@ -554,10 +554,9 @@ public class SpamAssassinService : IClassicAntiSpamService
                 {
                     // Parse spam score
                     var scoreLine = line.Substring(6);
-                    if (scoreLine.StartsWith("True"))
                     {
-                        // Extract score from "True; 6.1 / 5.0"
-                        var scoreMatch = System.Text.RegularExpressions.Regex.Match(scoreLine, @"(\d+\.?\d*)\s*/\s*(\d+\.?\d*)");
+                        // Extract score from "True ; 6.1 / 5.0" or "False ; -0.3 / 5.0"
+                        var scoreMatch = System.Text.RegularExpressions.Regex.Match(scoreLine, @"(-?\d+\.?\d*)\s*/\s*(-?\d+\.?\d*)");
                         if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[1].Value, out var score))
                         {
                             result.Score = score;

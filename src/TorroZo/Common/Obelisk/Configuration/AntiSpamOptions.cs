@@ -24,14 +24,6 @@ public class ClassicAntiSpamOptions
     public string SpamAssassinHost { get; set; } = "127.0.0.1";
     public int SpamAssassinPort { get; set; } = 783;
     public int TimeoutSeconds { get; set; } = 30;
-    public SpamAssassinServerOptions SpamAssassin { get; set; } = new();
-}
-
-public class SpamAssassinServerOptions
-{
-    public string Host { get; set; } = "127.0.0.1";
-    public int Port { get; set; } = 783;
-    public int TimeoutSeconds { get; set; } = 30;
 }
 
 public class AiAntiSpamOptions
