@@ -144,4 +144,21 @@ public class MailThreatTests : IAsyncLifetime
         Assert.Equal(2, await _db.GetQuery<EmailMetricEvent>().CountAsync());
         Assert.Equal(1, await _db.GetQuery<SecurityThreatEvent>().CountAsync());
     }
+
+    [Theory]
+    [InlineData(TrendGranularity.Hour, 49)]
+    [InlineData(TrendGranularity.Day, 3)]
+    [InlineData(TrendGranularity.Week, 1)]
+    [InlineData(TrendGranularity.Month, 1)]
+    public async Task Analytics_TrendsHaveOneBucketPerStepOfTheGranularity(TrendGranularity granularity, int buckets)
+    {
+        var start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        var trends = await Analytics.GetEmailVolumeTrendsAsync(start, start.AddDays(2), granularity);
+        var report = await Analytics.GenerateAnalyticsReportAsync(start, start.AddDays(2), "shop.test");
+
+        Assert.Equal(buckets, trends.Count);
+        Assert.Equal(start, trends[0].Timestamp);
+        Assert.Equal((start, start.AddDays(2), "shop.test"), (report.StartDate, report.EndDate, report.Domain));
+    }
 }
