@@ -105,6 +105,16 @@ public static class TorroZoStartup
             }));
         services.AddSingleton<TorroZo.Services.Obelisk.Storage.IEmailStorageService, TorroZo.Services.Obelisk.Storage.EmailStorageService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Storage.IAttachmentStorageService, TorroZo.Services.Obelisk.Storage.S3AttachmentStorageService>();
+        services.AddScoped<TorroZo.Services.Obelisk.Email.IImapService, TorroZo.Services.Obelisk.Email.ImapService>(); // one per IMAP connection scope
+        services.AddHostedService<TorroZo.Services.Obelisk.Email.ImapServerService>();
+        services.AddScoped<TorroZo.Services.Obelisk.ProtocolGateways.IImapProtocolGateway, TorroZo.Services.Obelisk.ProtocolGateways.ImapProtocolGateway>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Email.SmtpService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Email.StatelessSmtpService>();
+        // both SMTP interfaces resolve to the full service; the stateless one is the second of each
+        services.AddSingleton<TorroZo.Services.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.StatelessSmtpService>());
+        services.AddSingleton<TorroZo.Services.Obelisk.Email.ISmtpService, TorroZo.Services.Obelisk.Email.SmtpServiceAdapter>();
+        services.AddSingleton<TorroZo.Common.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.StatelessSmtpService>());
+        services.AddSingleton<TorroZo.Common.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.SmtpService>());
 
         // Services that opt out of discovery
         services.AddSingleton(configuration.GetSection("Keycloak").Get<TorroZo.Services.Platform.KeycloakSettings>()!);

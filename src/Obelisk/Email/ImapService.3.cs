@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using TorroZo.Common.Database;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Restme.MongoDb;
 

@@ -3,7 +3,6 @@ using MongoDB.Bson;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Data.Repositories.Obelisk.Email;
 using TorroZo.Restme.MongoDb;
-using TorroZo.Services.Interfaces;
 
 namespace TorroZo.Services.Obelisk.Email;
 
@@ -68,90 +67,6 @@ public partial class ImapService : IImapService
         {
             _logger.LogError(ex, "Failed to move message {MessageId} to folder {TargetFolderId}",
                 messageId, targetFolderId);
-            return false;
-        }
-    }
-
-    public async Task<bool> RemoveFlagAsync(
-        long messageId,
-        string flag,
-        CancellationToken cancellationToken = default)
-    {
-        try
-        {
-            var emailFlag = await new MongoQuery<EmailFlag>(
-                _dbCentre.GetCollection<EmailFlag>()
-            )
-            .Where(f =>
-                f.EmailMessageId == new DbObjectId(messageId.ToString()) &&
-                f.Flag == flag
-            )
-            .FirstOrDefaultAsync();
-            if (emailFlag is not null)
-            {
-                // Remove flag entity
-                await new MongoQuery<EmailFlag>(
-                    _dbCentre.GetCollection<EmailFlag>()
-                )
-                .Where(f =>
-                    f.Id == emailFlag.Id
-                )
-                .DeleteOneAsync();
-            }
-
-            _logger.LogInformation("Removed flag {Flag} from message {MessageId}",
-                flag, messageId);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Failed to remove flag {Flag} from message {MessageId}",
-                flag, messageId);
-            return false;
-        }
-    }
-
-    public async Task<bool> RenameFolderAsync(
-        long folderId,
-        string newName,
-        CancellationToken cancellationToken = default)
-    {
-        try
-        {
-            var folder = await new MongoQuery<MailboxFolder>(
-                _dbCentre.GetCollection<MailboxFolder>()
-            )
-            .Where(f =>
-                f.Id == new DbObjectId(folderId.ToString())
-            )
-            .FirstOrDefaultAsync();
-
-            if (folder is null)
-                return false;
-
-            // Check for conflicting folder name at same level
-            var conflictingFolders = await new MongoQuery<MailboxFolder>(
-                _dbCentre.GetCollection<MailboxFolder>()
-            )
-            .Where(f =>
-                f.ParentFolderId == folder.ParentFolderId &&
-                f.Name == newName &&
-                f.Id != folder.Id
-            )
-            .ToListAsync();
-
-            if (conflictingFolders != null && conflictingFolders.Count > 0)
-                return false; // Name conflict
-
-            // Update folder name
-            folder.Name = newName;
-
-            return true;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Failed to rename folder {FolderId} to {NewName}",
-                folderId, newName);
             return false;
         }
     }

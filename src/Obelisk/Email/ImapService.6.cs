@@ -9,11 +9,7 @@ using MimeKit;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Restme.MongoDb;
 using TorroZo.Restme.Utils;
-using TorroZo.Services.Mailcow;
-using TorroZo.Services.Mva;
-using TorroZo.Services.Configurations.EnvironmentVariables;
 using MimeKit.Cryptography;
-using TorroZo.Extensions;
 
 namespace TorroZo.Services.Obelisk.Email;
 
@@ -22,20 +18,12 @@ public partial class ImapService : IImapService
 
     #region Folder Management
 
-    private enum FolderType
-    {
-        Unknown,
-        Inbox,
-        Spam,
-        Quarantine
-    }
-
 
     public async Task<bool> RenameFolderAsync(long folderId, string newName)
     {
         try
         {
-            var folder = await _dbCentre.GetCollection<MailboxFolder>()
+            var folder = await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
                 .Where(f => f.Id == new DbObjectId(folderId.ToString()))
                 .FirstOrDefaultAsync();
 
@@ -46,7 +34,7 @@ public partial class ImapService : IImapService
             var newPath = string.IsNullOrEmpty(folder.ParentPath) ? newName : $"{folder.ParentPath}/{newName}";
 
             // Check if a folder with this path already exists in the mailbox
-            var existingFolder = await _dbCentre.GetCollection<MailboxFolder>()
+            var existingFolder = await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
                 .Where(f => f.MailboxId == folder.MailboxId && f.Path == newPath && f.Id != new DbObjectId(folderId.ToString()))
                 .FirstOrDefaultAsync();
 
@@ -62,7 +50,7 @@ public partial class ImapService : IImapService
             folder.UpdatedAt = DateTime.UtcNow;
 
             // Update direct subfolders
-            var subfolders = await _dbCentre.GetCollection<MailboxFolder>()
+            var subfolders = await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
                 .Where(f => f.ParentPath == oldPath)
                 .ToListAsync();
 
@@ -93,10 +81,10 @@ public partial class ImapService : IImapService
         {
             var query = searchQuery.ToLowerInvariant();
 
-            var messages = await _dbCentre.GetCollection<EmailMessage>()
+            var messages = await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>())
                 .Where(m => m.FolderId == new DbObjectId(folderId.ToString()) && !m.IsDeleted &&
                            (m.Subject.ToLower().Contains(query) ||
-                            m.Body.ToLower().Contains(query) ||
+                            m.BodyText.ToLower().Contains(query) ||
                             m.FromAddress.ToLower().Contains(query)))
                 .OrderByDescending(m => m.CreatedDate)
                 .ToListAsync();

@@ -11,6 +11,7 @@ using TorroZo.Common.Obelisk.AntiSpam;
 using TorroZo.Common.Obelisk.Configuration;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Common.Obelisk.Storage;
+using TorroZo.Services.Obelisk.Storage;
 using TorroZo.Data.Repositories;
 using TorroZo.Restme.MongoDb;
 
@@ -389,6 +390,7 @@ public partial class ImapService : IImapService
                     }
                 }
             }
+            allFlags.Add(new EmailFlag { Name = flag, Value = false });
             
             return await _emailStorage.UpdateMessageFlagsAsync(messageId, allFlags, cancellationToken);
         }
@@ -407,7 +409,7 @@ public partial class ImapService : IImapService
             return false;
         }
 
-        var sourceFolder = await _emailStorage.GetFolderAsync(message.FolderId, cancellationToken);
+        var sourceFolder = await _emailStorage.GetFolderAsync(message.FolderId.HasValue ? long.Parse(message.FolderId.Value.ToString()) : 0, cancellationToken);
         
         try
         {

@@ -7,6 +7,7 @@ using TorroZo.Common.Obelisk.AntiSpam;
 using TorroZo.Common.Obelisk.Configuration;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Common.Obelisk.Storage;
+using TorroZo.Services.Obelisk.Storage;
 using TorroZo.Data.Repositories;
 using TorroZo.Restme.MongoDb;
 using TorroZo.Services.Obelisk.Security;
@@ -14,7 +15,7 @@ using TorroZo.Common;
 
 namespace TorroZo.Services.Obelisk.Email;
 
-public class SmtpService : IOEliteService, IDisableAssemblyLoad
+public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.Obelisk.Email.ISmtpService
 {
     private readonly DbCentre _dbCentre;
     private readonly IEmailStorageService _emailStorage;

@@ -6,13 +6,14 @@ using TorroZo.Common.Obelisk.Configuration;
 using TorroZo.Data.Repositories;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Common.Obelisk.Storage;
+using TorroZo.Services.Obelisk.Storage;
 
 namespace TorroZo.Services.Obelisk.Email;
 
 /// <summary>
 /// Stateless SMTP service implementation without MailKit dependencies
 /// </summary>
-public class StatelessSmtpService : ISmtpService
+public class StatelessSmtpService : ISmtpService, TorroZo.Common.Obelisk.Email.ISmtpService
 {
     private readonly DbCentre _dbCentre;
     private readonly IEmailStorageService _emailStorage;

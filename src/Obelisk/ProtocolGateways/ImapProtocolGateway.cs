@@ -5,6 +5,7 @@ using TorroZo.Data.Repositories;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TorroZo.Restme.MongoDb;
+using TorroZo.Services.Obelisk.Email;
 
 namespace TorroZo.Services.Obelisk.ProtocolGateways;
 

@@ -20,6 +20,7 @@ public class OeCore
     {
         _cache = cache;
         _logger = logger;
+        Configuration = configuration;
         DatabasesCoreDbConnectionString = configuration.GetConnectionString("DatabasesCoreDb");
         var section = configuration.GetSection("OeCore");
         AppClientGlobalSecretKey = section["AppClientGlobalSecretKey"] ?? string.Empty;
@@ -31,6 +32,9 @@ public class OeCore
         if (!string.IsNullOrEmpty(redis))
             DataCacheRedis = new RedisDataCache(redis);
     }
+
+    /// <summary>The program's configuration (repositories that are built from the core read their connection here)</summary>
+    public IConfiguration Configuration { get; }
 
     public string? DatabasesCoreDbConnectionString { get; }
 
