@@ -154,4 +154,24 @@ public interface IImapService
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>True if message was copied successfully</returns>
     Task<bool> CopyMessageAsync(long messageId, long targetFolderId, CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Gets a page of the messages of a folder
+    /// </summary>
+    /// <param name="folderId">Folder ID</param>
+    /// <param name="offset">Messages to skip</param>
+    /// <param name="limit">Most messages to return</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>List of messages</returns>
+    Task<List<EmailMessage>> GetMessagesAsync(long folderId, int offset = 0, int limit = 50, CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Stores a raw RFC 822 message (IMAP APPEND) in a folder of a mailbox
+    /// </summary>
+    /// <param name="mailboxId">Mailbox ID</param>
+    /// <param name="folderId">Target folder ID</param>
+    /// <param name="message">The message as sent</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>True if the message was stored</returns>
+    Task<bool> AppendMessageAsync(long mailboxId, long folderId, byte[] message, CancellationToken cancellationToken = default);
 }

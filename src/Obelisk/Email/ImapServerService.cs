@@ -35,26 +35,32 @@ public class ImapServerService : BackgroundService {
         _logger.LogInformation("Starting IMAP server on ports {Port}, {SecurePort}",
             _options.Imap.Port, _options.Imap.SecurePort);
 
+        // Each port is bound on its own, so a port that cannot be bound leaves the other one serving
+        var accepting = new List<Task>();
         try {
             // Start IMAP server on main port
             _tcpListener = new TcpListener(IPAddress.Any, _options.Imap.Port);
             _tcpListener.Start();
             _logger.LogInformation("IMAP server listening on port {Port}", _options.Imap.Port);
+            accepting.Add(AcceptConnectionsAsync(_tcpListener, false, stoppingToken));
+        }
+        catch (Exception ex) {
+            _logger.LogError(ex, "Error starting IMAP server on port {Port}", _options.Imap.Port);
+        }
 
-            // Start IMAPS server on secure port
+        try {
+            // Start the "secure" port: it speaks the same plain protocol (no TLS)
             _secureTcpListener = new TcpListener(IPAddress.Any, _options.Imap.SecurePort);
             _secureTcpListener.Start();
             _logger.LogInformation("IMAPS server listening on port {SecurePort}", _options.Imap.SecurePort);
-
-            // Accept connections on both ports
-            await Task.WhenAll(
-                AcceptConnectionsAsync(_tcpListener, false, stoppingToken),
-                AcceptConnectionsAsync(_secureTcpListener, true, stoppingToken)
-            );
+            accepting.Add(AcceptConnectionsAsync(_secureTcpListener, true, stoppingToken));
         }
         catch (Exception ex) {
-            _logger.LogError(ex, "Error starting IMAP server");
+            _logger.LogError(ex, "Error starting IMAP server on port {SecurePort}", _options.Imap.SecurePort);
         }
+
+        // Accept connections on the bound ports
+        await Task.WhenAll(accepting);
     }
 
     private async Task AcceptConnectionsAsync(TcpListener listener, bool isSecure,

@@ -73,8 +73,8 @@ public partial class ImapService : IImapService
                 return null;
             }
             
-            // Verify password
-            if (user.Password != password)
+            // Verify password against the hash the security part stores
+            if (!TorroZo.Data.Repositories.Obelisk.Email.MailUserRepository.VerifyPassword(password, user.PasswordHash))
             {
                 return null;
             }
@@ -145,6 +145,7 @@ public partial class ImapService : IImapService
             {
                 MailboxId = new DbObjectId(mailboxId.ToString()),
                 Name = folderName,
+                FolderName = folderName,
                 Path = folderPath,
                 ParentPath = parentPath,
                 IsActive = true,
@@ -232,7 +233,7 @@ public partial class ImapService : IImapService
             _logger.LogInformation("Renaming folder from {OldPath} to {NewPath}", oldPath, newPath);
             
             // Step 1: Update the folder itself using repository
-            await _folderRepository.UpdateAsync(folderId, f => { f.Name = newName; f.Path = newPath; f.UpdatedAt = DateTime.UtcNow; });
+            await _folderRepository.UpdateAsync(folderId, f => { f.Name = newName; f.FolderName = newName; f.Path = newPath; f.UpdatedAt = DateTime.UtcNow; });
             
             // Step 2: Update all folders beneath the renamed folder
             var subfolders = (await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
@@ -525,6 +526,42 @@ public partial class ImapService : IImapService
         }
     }
     
+    public async Task<bool> AppendMessageAsync(long mailboxId, long folderId, byte[] message, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            var mimeMessage = MimeKit.MimeMessage.Load(new MemoryStream(message));
+            using var headers = new MemoryStream();
+            mimeMessage.Headers.WriteTo(headers);
+            
+            await _emailStorage.StoreEmailAsync(new EmailMessage
+            {
+                MailboxId = new DbObjectId(mailboxId.ToString()),
+                FolderId = new DbObjectId(folderId.ToString()),
+                Subject = mimeMessage.Subject ?? string.Empty,
+                FromAddress = mimeMessage.From.Mailboxes.FirstOrDefault()?.Address ?? string.Empty,
+                FromName = mimeMessage.From.Mailboxes.FirstOrDefault()?.Name,
+                ToAddresses = string.Join(";", mimeMessage.To.Mailboxes.Select(m => m.Address)),
+                CcAddresses = string.Join(";", mimeMessage.Cc.Mailboxes.Select(m => m.Address)),
+                MessageId = mimeMessage.MessageId ?? string.Empty,
+                InReplyTo = mimeMessage.InReplyTo,
+                Headers = System.Text.Encoding.UTF8.GetString(headers.ToArray()),
+                BodyText = mimeMessage.TextBody,
+                BodyHtml = mimeMessage.HtmlBody,
+                IsHtml = !string.IsNullOrEmpty(mimeMessage.HtmlBody),
+                Size = message.Length,
+                CreatedAt = DateTime.UtcNow,
+                UpdatedAt = DateTime.UtcNow
+            }, cancellationToken);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to append message to folder {FolderId} of mailbox {MailboxId}", folderId, mailboxId);
+            return false;
+        }
+    }
+    
     public async Task<bool> DeleteMessageAsync(long messageId, CancellationToken cancellationToken = default)
     {
         try
@@ -707,7 +744,8 @@ public partial class ImapService : IImapService
         {
             if (long.TryParse(messageUid, out var messageId))
             {
-                return await GetMessageAsync(messageId, cancellationToken);
+                var message = await GetMessageAsync(messageId, cancellationToken);
+                return message?.MailboxId == new DbObjectId(mailboxId.ToString()) ? message : null;
             }
             
             return null;

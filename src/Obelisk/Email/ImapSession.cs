@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using MimeKit;
+using MimeKit.Utils;
 using TorroZo.Common.Obelisk.Configuration;
 using TorroZo.Common.Obelisk.Email;
 
@@ -29,6 +33,8 @@ public class ImapSession
     private bool _authenticated;
     private string? _currentUser;
     private long? _currentMailboxId;
+    private long? _selectedFolderId;
+    private bool _useUid;
 
     public ImapSession(TcpClient tcpClient, IImapService imapService, MailServerOptions options, ILogger logger, bool isSecure)
     {
@@ -38,8 +44,8 @@ public class ImapSession
         _logger = logger;
         _isSecure = isSecure;
         _stream = tcpClient.GetStream();
-        _reader = new StreamReader(_stream);
-        _writer = new StreamWriter(_stream) { AutoFlush = true };
+        _reader = new StreamReader(_stream, Encoding.Latin1); // one char per octet, so {n} literals read exactly n octets
+        _writer = new StreamWriter(_stream) { AutoFlush = true, NewLine = "\r\n" };
         _clientEndPoint = tcpClient.Client.RemoteEndPoint?.ToString() ?? "unknown";
         _tagPrefix = Guid.NewGuid().ToString("N")[..8];
         _commands = new Dictionary<string, Func<ImapCommand, CancellationToken, Task>>();
@@ -102,8 +108,8 @@ public class ImapSession
         if (parts.Length < 2) return null;
 
         var tag = parts[0];
-        var commandParts = parts[1].Split(' ');
-        var commandName = commandParts[0].ToUpperInvariant();
+        var commandParts = Tokenize(parts[1]);
+        var commandName = commandParts.FirstOrDefault()?.ToUpperInvariant() ?? string.Empty;
         var arguments = commandParts.Skip(1).ToArray();
 
         return new ImapCommand(tag, commandName, arguments);
@@ -131,43 +137,15 @@ public class ImapSession
 
     private async Task ProcessCapabilityAsync(ImapCommand command, CancellationToken cancellationToken)
     {
+        // Only what this session handles: clients use every extension advertised
         var capabilities = new List<string>
         {
-            "IMAP4rev1",
-            "UNSELECT",
-            "IDLE",
-            "NAMESPACE",
-            "QUOTA",
-            "ID",
-            "XLIST",
-            "CHILDREN",
-            "X-GM-EXT-1",
-            "UIDPLUS",
-            "CONDSTORE",
-            "ESEARCH",
-            "SEARCHRES",
-            "SORT",
-            "THREAD=ORDEREDSUBJECT",
-            "THREAD=REFERENCES",
-            "MULTIAPPEND",
-            "URL-PARTIAL",
-            "CATENATE",
-            "URLAUTH",
-            "BINARY",
-            "MOVE",
-            "SPECIAL-USE",
-            "CREATE-SPECIAL-USE"
+            "IMAP4rev1"
         };
-
-        if (_options.Imap.EnableTls && !_isSecure)
-        {
-            capabilities.Add("STARTTLS");
-        }
 
         if (_options.Imap.RequireAuthentication)
         {
             capabilities.Add("AUTH=PLAIN");
-            capabilities.Add("AUTH=LOGIN");
         }
 
         var capabilityString = string.Join(" ", capabilities);
@@ -216,6 +194,7 @@ public class ImapSession
                     {
                         _authenticated = true;
                         _currentUser = username;
+                        _currentMailboxId = await GetMailboxIdAsync(cancellationToken);
                         await SendResponseAsync(command.Tag, "OK", "Authentication successful");
                         return;
                     }
@@ -241,6 +220,7 @@ public class ImapSession
         {
             _authenticated = true;
             _currentUser = username;
+            _currentMailboxId = await GetMailboxIdAsync(cancellationToken);
             await SendResponseAsync(command.Tag, "OK", "LOGIN completed");
         }
         else
@@ -272,17 +252,30 @@ public class ImapSession
             return;
         }
 
-        _currentMailboxId = null;
-        var messageCount = await _imapService.GetMessageCountAsync(0, cancellationToken);
-        var unreadCount = await _imapService.GetUnreadCountAsync(0, cancellationToken);
+        _currentMailboxId = long.Parse(mailbox.Id.ToString());
+        var folder = await _imapService.GetFolderAsync(_currentMailboxId.Value, mailboxName, cancellationToken);
+        _selectedFolderId = folder == null ? null : long.Parse(folder.Id.ToString());
+        if (_selectedFolderId == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "Mailbox not found");
+            return;
+        }
+
+        var messageCount = await _imapService.GetMessageCountAsync(_selectedFolderId.Value, cancellationToken);
+        var messages = await GetSelectedMessagesAsync(cancellationToken);
+        var firstUnseen = messages.FindIndex(m => !GetFlags(m).Contains(EmailFlags.Seen)) + 1;
 
         await SendResponseAsync("*", "FLAGS", "(\\Answered \\Flagged \\Deleted \\Seen \\Draft)");
         await SendResponseAsync("*", "OK", "[PERMANENTFLAGS (\\Answered \\Flagged \\Deleted \\Seen \\Draft \\*)]");
         await SendResponseAsync("*", $"{messageCount}", "EXISTS");
-        await SendResponseAsync("*", $"{unreadCount}", "RECENT");
+        await SendResponseAsync("*", "0", "RECENT");
+        if (firstUnseen > 0)
+        {
+            await SendResponseAsync("*", "OK", $"[UNSEEN {firstUnseen}] First unseen message");
+        }
         await SendResponseAsync("*", "OK", "[UIDVALIDITY 1] UID validity status");
-        await SendResponseAsync("*", "OK", "[UIDNEXT 1] Predicted next UID");
-        await SendResponseAsync(command.Tag, "OK", "[READ-WRITE] SELECT completed");
+        await SendResponseAsync("*", "OK", $"[UIDNEXT {(messages.Count == 0 ? 1 : Uid(messages[^1]) + 1)}] Predicted next UID");
+        await SendResponseAsync(command.Tag, "OK", command.Name == "EXAMINE" ? "[READ-ONLY] EXAMINE completed" : "[READ-WRITE] SELECT completed");
     }
 
     private async Task ProcessExamineAsync(ImapCommand command, CancellationToken cancellationToken)
@@ -335,8 +328,8 @@ public class ImapSession
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, mailboxName, cancellationToken);
         if (folder != null)
         {
-            await _imapService.DeleteFolderAsync(long.Parse(folder.Id.ToString()), cancellationToken);
-            await SendResponseAsync(command.Tag, "OK", "DELETE completed");
+            var deleted = await _imapService.DeleteFolderAsync(long.Parse(folder.Id.ToString()), cancellationToken);
+            await SendResponseAsync(command.Tag, deleted ? "OK" : "NO", deleted ? "DELETE completed" : "DELETE refused");
         }
         else
         {
@@ -365,8 +358,8 @@ public class ImapSession
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, oldName, cancellationToken);
         if (folder != null)
         {
-            await _imapService.RenameFolderAsync(long.Parse(folder.Id.ToString()), newName, cancellationToken);
-            await SendResponseAsync(command.Tag, "OK", "RENAME completed");
+            var renamed = await _imapService.RenameFolderAsync(long.Parse(folder.Id.ToString()), newName, cancellationToken);
+            await SendResponseAsync(command.Tag, renamed ? "OK" : "NO", renamed ? "RENAME completed" : "RENAME failed");
         }
         else
         {
@@ -392,14 +385,24 @@ public class ImapSession
             return;
         }
 
-        var mailboxes = await _imapService.GetFoldersAsync(_currentMailboxId!.Value, cancellationToken);
-        
-        foreach (var mailbox in mailboxes)
+        // Reference and pattern: "*" matches anything, "%" anything but the "/" delimiter; an empty pattern asks for the delimiter
+        var pattern = string.Concat(command.Arguments.Take(2));
+        if (command.Arguments.ElementAtOrDefault(1) == string.Empty)
         {
-            await SendResponseAsync("*", "LIST", $"() \"/\" \"{mailbox.Name}\"");
+            await SendResponseAsync("*", command.Name, "(\\Noselect) \"/\" \"\"");
+            await SendResponseAsync(command.Tag, "OK", $"{command.Name} completed");
+            return;
         }
 
-        await SendResponseAsync(command.Tag, "OK", "LIST completed");
+        var matcher = new Regex("^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("%", "[^/]*") + "$", RegexOptions.IgnoreCase);
+        var mailboxes = await _imapService.GetFoldersAsync(_currentMailboxId!.Value, cancellationToken);
+        
+        foreach (var mailbox in mailboxes.Where(m => matcher.IsMatch(m.Path)))
+        {
+            await SendResponseAsync("*", command.Name, $"() \"/\" {Quote(mailbox.Path)}");
+        }
+
+        await SendResponseAsync(command.Tag, "OK", $"{command.Name} completed");
     }
 
     private async Task ProcessLsubAsync(ImapCommand command, CancellationToken cancellationToken)
@@ -422,8 +425,15 @@ public class ImapSession
         }
 
         var mailboxName = command.Arguments[0].Trim('"');
-        var messageCount = await _imapService.GetMessageCountAsync(_currentMailboxId!.Value, cancellationToken);
-        var unreadCount = await _imapService.GetUnreadCountAsync(_currentMailboxId!.Value, cancellationToken);
+        var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, mailboxName, cancellationToken);
+        if (folder == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "Mailbox not found");
+            return;
+        }
+
+        var messageCount = await _imapService.GetMessageCountAsync(long.Parse(folder.Id.ToString()), cancellationToken);
+        var unreadCount = await _imapService.GetUnreadCountAsync(long.Parse(folder.Id.ToString()), cancellationToken);
 
         await SendResponseAsync("*", "STATUS", $"\"{mailboxName}\" (MESSAGES {messageCount} UNSEEN {unreadCount})");
         await SendResponseAsync(command.Tag, "OK", "STATUS completed");
@@ -431,7 +441,28 @@ public class ImapSession
 
     private async Task ProcessAppendAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        await SendResponseAsync(command.Tag, "OK", "APPEND completed");
+        // APPEND mailbox [(flags)] [date] {size}: the message follows as a literal after the "+" continuation
+        var literal = command.Arguments.LastOrDefault() ?? string.Empty;
+        if (command.Arguments.Length < 2 || !literal.StartsWith('{') || !int.TryParse(literal.Trim('{', '}'), out var size))
+        {
+            await SendResponseAsync(command.Tag, "BAD", "APPEND requires mailbox name and message literal");
+            return;
+        }
+
+        var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, command.Arguments[0], cancellationToken);
+        if (folder == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "[TRYCREATE] Mailbox not found");
+            return;
+        }
+
+        await SendResponseAsync("+", "Ready", "for literal data");
+        var message = new char[size];
+        await _reader.ReadBlockAsync(message, 0, size);
+        await _reader.ReadLineAsync();
+
+        var appended = await _imapService.AppendMessageAsync(_currentMailboxId.Value, long.Parse(folder.Id.ToString()), Encoding.Latin1.GetBytes(message), cancellationToken);
+        await SendResponseAsync(command.Tag, appended ? "OK" : "NO", appended ? "APPEND completed" : "APPEND failed");
     }
 
     private async Task ProcessCheckAsync(ImapCommand command, CancellationToken cancellationToken)
@@ -441,30 +472,79 @@ public class ImapSession
 
     private async Task ProcessCloseAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        _currentMailboxId = null;
+        _selectedFolderId = null;
         await SendResponseAsync(command.Tag, "OK", "CLOSE completed");
     }
 
     private async Task ProcessExpungeAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        if (_currentMailboxId.HasValue)
+        if (_selectedFolderId.HasValue)
         {
-            await _imapService.ExpungeMessagesAsync(_currentMailboxId.Value, cancellationToken);
+            var messages = await GetSelectedMessagesAsync(cancellationToken);
+            await _imapService.ExpungeMessagesAsync(_selectedFolderId.Value, cancellationToken);
+            var remaining = (await GetSelectedMessagesAsync(cancellationToken)).Select(Uid).ToHashSet();
+            for (var i = messages.Count - 1; i >= 0; i--)
+            {
+                if (!remaining.Contains(Uid(messages[i])))
+                {
+                    await SendResponseAsync("*", $"{i + 1}", "EXPUNGE");
+                }
+            }
         }
         await SendResponseAsync(command.Tag, "OK", "EXPUNGE completed");
     }
 
     private async Task ProcessSearchAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        if (!_authenticated || _currentMailboxId == null)
+        if (!_authenticated || _selectedFolderId == null)
         {
             await SendResponseAsync(command.Tag, "NO", "Not authenticated or no mailbox selected");
             return;
         }
 
-        var searchCriteria = string.Join(" ", command.Arguments);
-        var messages = await _imapService.SearchMessagesAsync(_currentMailboxId.Value, searchCriteria, cancellationToken);
-        var messageIds = string.Join(" ", messages.Select(m => m.Id));
+        // Criteria are ANDed (UID takes a UID set); the answer gives sequence numbers, or UIDs for UID SEARCH
+        var messages = await GetSelectedMessagesAsync(cancellationToken);
+        IEnumerable<EmailMessage> found = messages;
+        for (var i = 0; i < command.Arguments.Length; i++)
+        {
+            switch (command.Arguments[i].ToUpperInvariant())
+            {
+                case "ALL":
+                    break;
+                case "CHARSET":
+                    i++;
+                    break;
+                case "SEEN":
+                    found = found.Where(m => GetFlags(m).Contains(EmailFlags.Seen));
+                    break;
+                case "UNSEEN":
+                    found = found.Where(m => !GetFlags(m).Contains(EmailFlags.Seen));
+                    break;
+                case "DELETED":
+                    found = found.Where(m => GetFlags(m).Contains(EmailFlags.Deleted));
+                    break;
+                case "SUBJECT":
+                    var subject = command.Arguments[++i];
+                    found = found.Where(m => m.Subject.Contains(subject, StringComparison.OrdinalIgnoreCase));
+                    break;
+                case "FROM":
+                    var from = command.Arguments[++i];
+                    found = found.Where(m => $"{m.FromName} {m.FromAddress}".Contains(from, StringComparison.OrdinalIgnoreCase));
+                    break;
+                case "UID":
+                    var named = ParseMessageSet(command.Arguments[++i], messages, true).Select(x => x.Message).ToList();
+                    found = found.Where(named.Contains);
+                    break;
+                case "TEXT":
+                    var textIds = (await _imapService.SearchMessagesAsync(_selectedFolderId.Value, command.Arguments[++i], cancellationToken)).Select(Uid).ToHashSet();
+                    found = found.Where(m => textIds.Contains(Uid(m)));
+                    break;
+                default:
+                    await SendResponseAsync(command.Tag, "BAD", $"Unsupported search key {command.Arguments[i]}");
+                    return;
+            }
+        }
+        var messageIds = string.Join(" ", found.ToList().Select(m => _useUid ? Uid(m) : messages.IndexOf(m) + 1));
         
         await SendResponseAsync("*", "SEARCH", messageIds);
         await SendResponseAsync(command.Tag, "OK", "SEARCH completed");
@@ -472,7 +552,7 @@ public class ImapSession
 
     private async Task ProcessFetchAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        if (!_authenticated || _currentMailboxId == null)
+        if (!_authenticated || _selectedFolderId == null)
         {
             await SendResponseAsync(command.Tag, "NO", "Not authenticated or no mailbox selected");
             return;
@@ -487,13 +567,22 @@ public class ImapSession
         var messageSet = command.Arguments[0];
         var dataItems = command.Arguments[1];
 
-        if (int.TryParse(messageSet, out var messageId))
-        {
-            var message = await _imapService.GetMessageAsync(_currentMailboxId!.Value, messageId.ToString(), cancellationToken);
-            if (message != null)
+        // One item or a parenthesised list; the macros ALL/FAST/FULL stand for their items; UID FETCH always answers the UID
+        var items = (dataItems.StartsWith('(') ? Tokenize(dataItems[1..^1]) : new List<string> { dataItems })
+            .SelectMany(item => item.ToUpperInvariant() switch
             {
-                await SendResponseAsync("*", $"{messageId}", "FETCH", $"(UID {messageId} FLAGS (\\Seen) INTERNALDATE \"{message.Date:dd-MMM-yyyy HH:mm:ss +0000}\" RFC822.SIZE {message.Size} ENVELOPE (\"{message.Date:dd-MMM-yyyy HH:mm:ss +0000}\" \"{message.Subject}\" ((\"\" NIL \"{message.FromAddress}\" \"{message.FromAddress}\")) ((\"\" NIL \"{message.FromAddress}\" \"{message.FromAddress}\")) ((\"\" NIL \"{message.FromAddress}\" \"{message.FromAddress}\")) ((\"\" NIL \"{message.FromAddress}\" \"{message.FromAddress}\")) NIL NIL NIL \"{message.MessageId}\") BODYSTRUCTURE (\"text\" \"plain\" (\"charset\" \"utf-8\") NIL NIL \"7bit\" {message.Body.Length} NIL NIL NIL))");
-            }
+                "ALL" or "FULL" => new[] { "FLAGS", "INTERNALDATE", "RFC822.SIZE", "ENVELOPE" },
+                "FAST" => new[] { "FLAGS", "INTERNALDATE", "RFC822.SIZE" },
+                _ => new[] { item }
+            }).ToList();
+        if (_useUid && !items.Contains("UID", StringComparer.OrdinalIgnoreCase))
+        {
+            items.Insert(0, "UID");
+        }
+
+        foreach (var (sequence, message) in ParseMessageSet(messageSet, await GetSelectedMessagesAsync(cancellationToken), _useUid))
+        {
+            await SendFetchAsync(sequence, message, items);
         }
 
         await SendResponseAsync(command.Tag, "OK", "FETCH completed");
@@ -501,7 +590,7 @@ public class ImapSession
 
     private async Task ProcessStoreAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        if (!_authenticated || _currentMailboxId == null)
+        if (!_authenticated || _selectedFolderId == null)
         {
             await SendResponseAsync(command.Tag, "NO", "Not authenticated or no mailbox selected");
             return;
@@ -514,19 +603,31 @@ public class ImapSession
         }
 
         var messageSet = command.Arguments[0];
-        var dataItemName = command.Arguments[1];
-        var dataItemValue = command.Arguments[2];
+        var dataItemName = command.Arguments[1].ToUpperInvariant();
+        var dataItemValue = string.Join(" ", command.Arguments.Skip(2));
 
-        if (int.TryParse(messageSet, out var messageId) && dataItemName.ToUpperInvariant() == "FLAGS"
-            && await _imapService.GetMessageAsync(_currentMailboxId.Value, messageId.ToString(), cancellationToken) != null)
+        // FLAGS replaces, +FLAGS adds, -FLAGS removes \Seen and \Deleted; without .SILENT the new flags are sent back
+        if (dataItemName.TrimStart('+', '-').StartsWith("FLAGS"))
         {
-            if (dataItemValue.Contains("\\Seen"))
+            var mode = dataItemName[0];
+            var seen = dataItemValue.Contains(EmailFlags.Seen, StringComparison.OrdinalIgnoreCase);
+            var deleted = dataItemValue.Contains(EmailFlags.Deleted, StringComparison.OrdinalIgnoreCase);
+            foreach (var (sequence, message) in ParseMessageSet(messageSet, await GetSelectedMessagesAsync(cancellationToken), _useUid))
             {
-                await _imapService.MarkAsReadAsync(messageId, true, cancellationToken);
-            }
-            else if (dataItemValue.Contains("\\Deleted"))
-            {
-                await _imapService.MarkAsDeletedAsync(messageId, true, cancellationToken);
+                var messageId = Uid(message);
+                if (seen || mode == 'F')
+                {
+                    await _imapService.MarkAsReadAsync(messageId, mode != '-' && seen, cancellationToken);
+                }
+                if (deleted || mode == 'F')
+                {
+                    await _imapService.MarkAsDeletedAsync(messageId, mode != '-' && deleted, cancellationToken);
+                }
+                var updated = await _imapService.GetMessageAsync(_currentMailboxId!.Value, messageId.ToString(), cancellationToken);
+                if (!dataItemName.EndsWith(".SILENT") && updated != null)
+                {
+                    await SendFetchAsync(sequence, updated, _useUid ? new List<string> { "UID", "FLAGS" } : new List<string> { "FLAGS" });
+                }
             }
         }
 
@@ -535,7 +636,7 @@ public class ImapSession
 
     private async Task ProcessCopyAsync(ImapCommand command, CancellationToken cancellationToken)
     {
-        if (!_authenticated || _currentMailboxId == null)
+        if (!_authenticated || _selectedFolderId == null)
         {
             await SendResponseAsync(command.Tag, "NO", "Not authenticated or no mailbox selected");
             return;
@@ -550,14 +651,16 @@ public class ImapSession
         var messageSet = command.Arguments[0];
         var destinationMailbox = command.Arguments[1].Trim('"');
 
-        if (int.TryParse(messageSet, out var messageId))
+        var destMailbox = await _imapService.GetFolderAsync(_currentMailboxId!.Value, destinationMailbox, cancellationToken);
+        if (destMailbox == null)
         {
-            var sourceMessage = await _imapService.GetMessageAsync(_currentMailboxId!.Value, messageId.ToString(), cancellationToken);
-            var destMailbox = await _imapService.GetFolderAsync(_currentMailboxId!.Value, destinationMailbox, cancellationToken);
-            if (sourceMessage != null && destMailbox != null)
-            {
-                await _imapService.CopyMessageAsync(messageId, long.Parse(destMailbox.Id.ToString()), cancellationToken);
-            }
+            await SendResponseAsync(command.Tag, "NO", "[TRYCREATE] Mailbox not found");
+            return;
+        }
+
+        foreach (var (_, sourceMessage) in ParseMessageSet(messageSet, await GetSelectedMessagesAsync(cancellationToken), _useUid))
+        {
+            await _imapService.CopyMessageAsync(Uid(sourceMessage), long.Parse(destMailbox.Id.ToString()), cancellationToken);
         }
 
         await SendResponseAsync(command.Tag, "OK", "COPY completed");
@@ -576,12 +679,214 @@ public class ImapSession
         
         if (_commands.TryGetValue(uidCommand, out var handler))
         {
-            await handler(uidCommandObj, cancellationToken);
+            _useUid = true;
+            try
+            {
+                await handler(uidCommandObj, cancellationToken);
+            }
+            finally
+            {
+                _useUid = false;
+            }
         }
         else
         {
             await SendResponseAsync(command.Tag, "BAD", "Unknown UID command");
         }
+    }
+
+    private async Task<long?> GetMailboxIdAsync(CancellationToken cancellationToken)
+    {
+        var mailbox = await _imapService.GetMailboxByEmailAsync(_currentUser!, cancellationToken);
+        return mailbox == null ? null : long.Parse(mailbox.Id.ToString());
+    }
+
+    /// <summary>The selected folder's messages in UID order: message i has sequence number i + 1</summary>
+    private async Task<List<EmailMessage>> GetSelectedMessagesAsync(CancellationToken cancellationToken) =>
+        (await _imapService.GetMessagesAsync(_selectedFolderId!.Value, 0, int.MaxValue, cancellationToken)).OrderBy(Uid).ToList();
+
+    private static long Uid(EmailMessage message) => long.Parse(message.Id.ToString());
+
+    private static List<string> GetFlags(EmailMessage message)
+    {
+        var flags = (message.Flags ?? new List<EmailFlag>()).Where(f => f.Value).Select(f => f.Name).ToList();
+        if (message.IsRead && !flags.Contains(EmailFlags.Seen)) flags.Add(EmailFlags.Seen);
+        if (message.IsDeleted && !flags.Contains(EmailFlags.Deleted)) flags.Add(EmailFlags.Deleted);
+        return flags;
+    }
+
+    /// <summary>
+    /// The messages a set such as "1", "1,3", "2:4" or "1:*" names, by sequence number or, in UID commands, by UID
+    /// ("*" is the last one)
+    /// </summary>
+    private static IEnumerable<(int Sequence, EmailMessage Message)> ParseMessageSet(string messageSet, List<EmailMessage> messages, bool byUid)
+    {
+        var keys = messages.Select((m, i) => byUid ? Uid(m) : i + 1).ToList();
+        var selected = new SortedSet<int>();
+        foreach (var range in messageSet.Split(','))
+        {
+            var bounds = range.Split(':').Select(b => b == "*" ? keys.LastOrDefault() : long.Parse(b)).ToArray();
+            var (low, high) = (Math.Min(bounds[0], bounds[^1]), Math.Max(bounds[0], bounds[^1]));
+            selected.UnionWith(Enumerable.Range(0, keys.Count).Where(i => keys[i] >= low && keys[i] <= high));
+        }
+        return selected.Select(i => (i + 1, messages[i]));
+    }
+
+    private async Task SendFetchAsync(int sequence, EmailMessage message, List<string> items)
+    {
+        var raw = BuildRawMessage(message);
+        var headerLength = raw.AsSpan().IndexOf("\r\n\r\n"u8) + 4;
+        var parts = new List<(string Text, byte[]? Literal)>();
+        foreach (var item in items)
+        {
+            var name = item.ToUpperInvariant();
+            var section = Regex.Match(name, @"^(?:BODY|BODY\.PEEK)\[(.*)\]$");
+            switch (name)
+            {
+                case "UID":
+                    parts.Add(($"UID {Uid(message)}", null));
+                    break;
+                case "FLAGS":
+                    parts.Add(($"FLAGS ({string.Join(" ", GetFlags(message))})", null));
+                    break;
+                case "INTERNALDATE":
+                    parts.Add(($"INTERNALDATE \"{message.Date.ToString("dd-MMM-yyyy HH:mm:ss +0000", CultureInfo.InvariantCulture)}\"", null));
+                    break;
+                case "RFC822.SIZE":
+                    parts.Add(($"RFC822.SIZE {raw.Length}", null));
+                    break;
+                case "ENVELOPE":
+                    var date = DateUtils.FormatDate(new DateTimeOffset(DateTime.SpecifyKind(message.Date, DateTimeKind.Utc)));
+                    var from = AddressList(message.FromAddress, message.FromName);
+                    parts.Add(($"ENVELOPE ({Quote(date)} {Quote(message.Subject)} {from} {from} {from} {AddressList(message.ToAddresses)} {AddressList(message.CcAddresses)} NIL {Quote(message.InReplyTo)} {Quote(AngleBrackets(message.MessageId))})", null));
+                    break;
+                case "RFC822":
+                    parts.Add(("RFC822", raw));
+                    break;
+                case "RFC822.HEADER":
+                    parts.Add(("RFC822.HEADER", raw[..headerLength]));
+                    break;
+                case "RFC822.TEXT":
+                    parts.Add(("RFC822.TEXT", raw[headerLength..]));
+                    break;
+                default:
+                    if (section.Success)
+                    {
+                        var spec = section.Groups[1].Value;
+                        parts.Add(($"BODY[{item[(item.IndexOf('[') + 1)..^1]}]", spec switch
+                        {
+                            "" => raw,
+                            "HEADER" => raw[..headerLength],
+                            "TEXT" => raw[headerLength..],
+                            _ when spec.StartsWith("HEADER.FIELDS") => Encoding.UTF8.GetBytes(FilterHeaders(Encoding.UTF8.GetString(raw[..headerLength]), spec)),
+                            _ => Array.Empty<byte>()
+                        }));
+                    }
+                    break;
+            }
+        }
+
+        await _writer.WriteAsync($"* {sequence} FETCH (");
+        for (var i = 0; i < parts.Count; i++)
+        {
+            await _writer.WriteAsync((i > 0 ? " " : string.Empty) + parts[i].Text);
+            if (parts[i].Literal is { } literal)
+            {
+                await _writer.WriteAsync($" {{{literal.Length}}}\r\n");
+                await _stream.WriteAsync(literal);
+            }
+        }
+        await _writer.WriteLineAsync(")");
+    }
+
+    /// <summary>
+    /// The message as RFC 822 text: its stored header block (or one made of its fields) and a body of its text and
+    /// HTML parts
+    /// </summary>
+    private static byte[] BuildRawMessage(EmailMessage message)
+    {
+        var headers = string.IsNullOrEmpty(message.Headers)
+            ? $"From: {message.FromAddress}\r\nTo: {message.ToAddresses.Replace(';', ',')}\r\nSubject: {message.Subject}\r\n" +
+              $"Date: {DateUtils.FormatDate(new DateTimeOffset(DateTime.SpecifyKind(message.Date, DateTimeKind.Utc)))}\r\nMessage-ID: {AngleBrackets(message.MessageId)}\r\n"
+            : message.Headers;
+        var mime = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(headers.TrimEnd() + "\r\n\r\n")));
+        mime.Body = new BodyBuilder { TextBody = message.BodyText, HtmlBody = message.BodyHtml }.ToMessageBody();
+        using var stream = new MemoryStream();
+        mime.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, stream);
+        return stream.ToArray();
+    }
+
+    /// <summary>The header lines named (HEADER.FIELDS) or not named (HEADER.FIELDS.NOT) in the section's list</summary>
+    private static string FilterHeaders(string headers, string spec)
+    {
+        var names = spec[(spec.IndexOf('(') + 1)..spec.LastIndexOf(')')].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var keep = false;
+        var result = new StringBuilder();
+        foreach (var line in headers.Split("\r\n", StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (line[0] != ' ' && line[0] != '\t')
+            {
+                keep = names.Contains(line.Split(':')[0].Trim(), StringComparer.OrdinalIgnoreCase) != spec.StartsWith("HEADER.FIELDS.NOT");
+            }
+            if (keep) result.Append(line).Append("\r\n");
+        }
+        return result.Append("\r\n").ToString();
+    }
+
+    private static string AddressList(string? addresses, string? name = null) =>
+        InternetAddressList.TryParse((addresses ?? string.Empty).Replace(';', ','), out var list) && list.Mailboxes.Any()
+            ? "(" + string.Concat(list.Mailboxes.Select(a => $"({Quote(string.IsNullOrEmpty(a.Name) ? name : a.Name)} NIL {Quote(a.LocalPart)} {Quote(a.Domain)})")) + ")"
+            : "NIL";
+
+    private static string AngleBrackets(string messageId) => messageId.StartsWith('<') ? messageId : $"<{messageId}>";
+
+    private static string Quote(string? text) =>
+        text == null ? "NIL" : "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", string.Empty).Replace("\n", string.Empty) + "\"";
+
+    /// <summary>
+    /// Splits a command line at spaces outside quotes, parentheses and brackets; a quoted string at the top level
+    /// becomes its unquoted text ("" an empty argument), a list or section stays one argument as written
+    /// </summary>
+    private static List<string> Tokenize(string line)
+    {
+        var tokens = new List<string>();
+        var token = new StringBuilder();
+        var depth = 0;
+        var inQuotes = false;
+        var quoted = false;
+        for (var i = 0; i < line.Length; i++)
+        {
+            var c = line[i];
+            if (c == '"')
+            {
+                inQuotes = !inQuotes;
+                quoted = true;
+                if (depth > 0) token.Append(c);
+                continue;
+            }
+            if (inQuotes)
+            {
+                if (c == '\\' && i + 1 < line.Length)
+                {
+                    if (depth > 0) token.Append(c);
+                    c = line[++i];
+                }
+                token.Append(c);
+                continue;
+            }
+            if (c == ' ' && depth == 0)
+            {
+                if (token.Length > 0 || quoted) tokens.Add(token.ToString());
+                token.Clear();
+                quoted = false;
+                continue;
+            }
+            if (c == '(' || c == '[') depth++;
+            else if ((c == ')' || c == ']') && depth > 0) depth--;
+            token.Append(c);
+        }
+        if (token.Length > 0 || quoted) tokens.Add(token.ToString());
+        return tokens;
     }
 
     private async Task SendResponseAsync(string tag, string status, string message, params string[] additional)

@@ -159,8 +159,8 @@ public class MailboxService : IOEliteService
     {
         try
         {
-            _logger.LogWarning("GetUsedSpaceAsync method needs repository implementation");
-            return 0;
+            var mailbox = await _mailboxRepository.GetByIdAsync(mailboxId.ToString(), cancellationToken);
+            return mailbox?.UsedSize ?? 0;
         }
         catch (Exception ex)
         {

@@ -55,11 +55,17 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             // Store email
             await _emailStorage.StoreEmailAsync(emailMessage, cancellationToken);
 
+            // Recipients and attachments take the id the insert gave
+            emailMessage.Recipients?.ForEach(r => r.EmailMessageId = emailMessage.Id);
+            emailMessage.Attachments?.ForEach(a => a.EmailMessageId = emailMessage.Id);
+
             // Process attachments if any
             if (emailMessage.Attachments?.Any() == true)
             {
                 await ProcessAttachmentsAsync(emailMessage, cancellationToken);
             }
+
+            await _emailStorage.UpdateEmailAsync(emailMessage, cancellationToken);
 
             _logger.LogInformation("Email message {MessageId} sent successfully", emailMessage.Id);
             return true;
@@ -165,20 +171,16 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             foreach (var key in expiredKeys)
             {
                 _rateLimitTracker.Remove(key.Key);
+                _connectionCounts.Remove(key.Key);
             }
 
-            // Check rate limit for IP
-            var ipKey = $"{clientIp}:{now:yyyy-MM-dd-HH-mm}";
-            if (_rateLimitTracker.ContainsKey(ipKey))
-                return true;
-
-            // Check connection count for IP
+            // Check connection count for IP within its window
             if (_connectionCounts.ContainsKey(clientIp) &&
                 _connectionCounts[clientIp] >= _options.Security.MaxConnectionsPerIp)
                 return true;
 
             // Track this connection
-            _rateLimitTracker[ipKey] = now;
+            _rateLimitTracker.TryAdd(clientIp, now); // the IP's window starts at its first connection
             _connectionCounts[clientIp] = _connectionCounts.GetValueOrDefault(clientIp, 0) + 1;
 
             return false;
@@ -234,10 +236,10 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             var emailMessage = new EmailMessage
             {
                 Subject = mimeMessage.Subject ?? string.Empty,
-                FromAddress = mimeMessage.From?.ToString() ?? string.Empty,
-                ToAddresses = string.Join(";", mimeMessage.To.Select(t => t.ToString())),
-                CcAddresses = string.Join(";", mimeMessage.Cc.Select(c => c.ToString())),
-                BccAddresses = string.Join(";", mimeMessage.Bcc.Select(b => b.ToString())),
+                FromAddress = mimeMessage.From?.Mailboxes.FirstOrDefault()?.Address ?? string.Empty,
+                ToAddresses = string.Join(";", mimeMessage.To.Mailboxes.Select(t => t.Address)),
+                CcAddresses = string.Join(";", mimeMessage.Cc.Mailboxes.Select(c => c.Address)),
+                BccAddresses = string.Join(";", mimeMessage.Bcc.Mailboxes.Select(b => b.Address)),
                 BodyText = mimeMessage.TextBody,
                 BodyHtml = mimeMessage.HtmlBody,
                 IsHtml = !string.IsNullOrEmpty(mimeMessage.HtmlBody),
@@ -255,35 +257,32 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             var recipients = new List<EmailRecipient>();
 
             // To recipients
-            foreach (var to in mimeMessage.To)
+            foreach (var to in mimeMessage.To.Mailboxes)
             {
                 recipients.Add(new EmailRecipient
                 {
-                    EmailAddress = to.ToString(),
-                    RecipientType = RecipientType.To,
-                    EmailMessageId = emailMessage.Id
+                    EmailAddress = to.Address,
+                    RecipientType = RecipientType.To
                 });
             }
 
             // CC recipients
-            foreach (var cc in mimeMessage.Cc)
+            foreach (var cc in mimeMessage.Cc.Mailboxes)
             {
                 recipients.Add(new EmailRecipient
                 {
-                    EmailAddress = cc.ToString(),
-                    RecipientType = RecipientType.Cc,
-                    EmailMessageId = emailMessage.Id
+                    EmailAddress = cc.Address,
+                    RecipientType = RecipientType.Cc
                 });
             }
 
             // BCC recipients
-            foreach (var bcc in mimeMessage.Bcc)
+            foreach (var bcc in mimeMessage.Bcc.Mailboxes)
             {
                 recipients.Add(new EmailRecipient
                 {
-                    EmailAddress = bcc.ToString(),
-                    RecipientType = RecipientType.Bcc,
-                    EmailMessageId = emailMessage.Id
+                    EmailAddress = bcc.Address,
+                    RecipientType = RecipientType.Bcc
                 });
             }
 
@@ -300,7 +299,6 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
                         FileName = mimePart.FileName ?? "attachment",
                         ContentType = mimePart.ContentType.MimeType,
                         Size = (int) (mimePart.Content?.Stream?.Length ?? 0),
-                        EmailMessageId = emailMessage.Id,
                         CreatedAt = DateTime.UtcNow
                     });
                 }
@@ -346,35 +344,44 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             }
 
             // Check if sender is blacklisted
-            var fromAddress = mimeMessage.From?.ToString();
+            var fromAddress = mimeMessage.From?.Mailboxes.FirstOrDefault()?.Address;
             if (!string.IsNullOrEmpty(fromAddress) && await IsBlacklistedAsync(fromAddress, cancellationToken))
             {
                 _logger.LogWarning("Email from blacklisted address {FromAddress}", fromAddress);
                 return false;
             }
 
-            // Check if sender is valid
-            if (!string.IsNullOrEmpty(fromAddress) && !await ValidateSenderAsync(fromAddress, cancellationToken))
+            // Check recipients: each must be valid and have a local mailbox
+            var mailboxes = new List<Mailbox>();
+            foreach (var recipient in mimeMessage.To.Mailboxes.Concat(mimeMessage.Cc.Mailboxes).Concat(mimeMessage.Bcc.Mailboxes))
             {
-                _logger.LogWarning("Invalid sender address {FromAddress}", fromAddress);
-                return false;
-            }
-
-            // Check recipients
-            foreach (var recipient in mimeMessage.To.Concat(mimeMessage.Cc).Concat(mimeMessage.Bcc))
-            {
-                if (!await ValidateRecipientAsync(recipient.ToString(), cancellationToken))
+                var mailbox = await ValidateRecipientAsync(recipient.Address, cancellationToken)
+                    ? await GetMailboxByEmailAsync(recipient.Address, cancellationToken)
+                    : null;
+                if (mailbox == null)
                 {
-                    _logger.LogWarning("Invalid recipient address {RecipientAddress}", recipient.ToString());
+                    _logger.LogWarning("Invalid recipient address {RecipientAddress}", recipient.Address);
                     return false;
                 }
+
+                mailboxes.Add(mailbox);
             }
 
-            // Create email message
-            var emailMessage = await CreateEmailMessageAsync(mimeMessage, 0, cancellationToken);
+            // Store one copy in the INBOX of each recipient's mailbox
+            foreach (var mailbox in mailboxes)
+            {
+                var mailboxId = long.Parse(mailbox.Id.ToString());
+                var emailMessage = await CreateEmailMessageAsync(mimeMessage, mailboxId, cancellationToken);
+                emailMessage.FolderId = (await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
+                    .Where(f => f.MailboxId == mailbox.Id && f.Path == "INBOX")
+                    .FirstOrDefaultAsync())?.Id;
 
-            // Store email
-            return await StoreEmailAsync(emailMessage, cancellationToken);
+                if (!await SendEmailAsync(emailMessage, cancellationToken))
+                    return false;
+                await UpdateMailboxUsageAsync(mailboxId, emailMessage.Size, cancellationToken);
+            }
+
+            return true;
         }
         catch (Exception ex)
         {
@@ -462,7 +469,7 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to get mailbox by email {EmailAddress}", emailAddress);
-            return null!;
+            return Task.FromResult<Mailbox?>(null);
         }
     }
 
@@ -511,6 +518,7 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             var update = Builders<Mailbox>.Update
                 .Set(si => si.UsedSize, mailbox.UsedSize)
                 .Set(si => si.UpdatedAt, DateTime.UtcNow);
+            await _dbCentre.GetCollection<Mailbox>().UpdateOneAsync(filter, update, cancellationToken: cancellationToken);
 
             return true;
         }
