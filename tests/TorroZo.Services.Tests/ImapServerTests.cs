@@ -222,6 +222,16 @@ public class ImapServerTests : IAsyncLifetime
         Assert.Equal((true, false), (second.IsRead, second.IsDeleted));
         var flags = await client.Inbox.FetchAsync(uids, new FetchRequest(MessageSummaryItems.Flags));
         Assert.Equal([MessageFlags.None, MessageFlags.Seen], flags.Select(f => f.Flags!.Value));
+
+        // flags kept as their own records (both record forms) are the message's flags too
+        var storage = (TorroZo.Services.Obelisk.Storage.EmailStorageService)_app.Services.GetRequiredService<TorroZo.Services.Obelisk.Storage.IEmailStorageService>();
+        await storage.AddFlagAsync((long)uids[0].Id, EmailFlags.Seen);
+        await storage.AddEmailFlagAsync((long)uids[0].Id, "\\Flagged");
+        Assert.Equal([EmailFlags.Seen, "\\Flagged"], (await storage.GetFlagsAsync((long)uids[0].Id)).Select(f => f.FlagName));
+        Assert.True((await MessageAsync(uids[0].Id)).IsRead);
+        await storage.RemoveFlagAsync((long)uids[0].Id, EmailFlags.Seen);
+        flags = await client.Inbox.FetchAsync(uids, new FetchRequest(MessageSummaryItems.Flags));
+        Assert.Equal([MessageFlags.None, MessageFlags.Seen], flags.Select(f => f.Flags!.Value));
     }
 
     [Fact]

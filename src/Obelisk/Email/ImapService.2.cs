@@ -134,6 +134,7 @@ public partial class ImapService : IImapService
 			// Soft delete by marking as inactive
 			folder.IsActive = false;
 			folder.UpdatedAt = DateTime.UtcNow;
+			await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>()).Where(f => f.Id == folder.Id).UpdateOneAsync(folder);
 
 			_logger.LogInformation("Deleted folder {FolderId}", folderId);
 			return true;
@@ -159,6 +160,7 @@ public partial class ImapService : IImapService
 			// Soft delete
 			message.IsDeleted = true;
 			message.UpdatedAt = DateTime.UtcNow;
+			await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(m => m.Id == message.Id).UpdateOneAsync(message);
 
 			_logger.LogInformation("Deleted message {MessageId}", messageId);
 			return true;

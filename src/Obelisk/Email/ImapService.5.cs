@@ -55,6 +55,7 @@ public partial class ImapService : IImapService
             // Update message folder
             email.FolderId = new DbObjectId(targetFolderId.ToString());
             email.UpdatedAt = DateTime.UtcNow;
+            await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(m => m.Id == email.Id).UpdateOneAsync(email);
 
             // Trigger spam learning from folder move
             await TriggerSpamLearningAsync(email, sourceFolder, targetFolder, cancellationToken);

@@ -47,7 +47,9 @@ public partial class ImapService : IImapService
             // Update folder name and path
             folder.Name = newName;
             folder.Path = newPath;
+            folder.FolderName = newName;
             folder.UpdatedAt = DateTime.UtcNow;
+            await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>()).Where(f => f.Id == folder.Id).UpdateOneAsync(folder);
 
             // Update direct subfolders
             var subfolders = await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
@@ -57,8 +59,9 @@ public partial class ImapService : IImapService
             foreach (var subfolder in subfolders)
             {
                 subfolder.ParentPath = newPath;
-                subfolder.Path = subfolder.Path.Replace(oldPath, newPath);
+                subfolder.Path = newPath + subfolder.Path.Substring(oldPath.Length);
                 subfolder.UpdatedAt = DateTime.UtcNow;
+                await new MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>()).Where(f => f.Id == subfolder.Id).UpdateOneAsync(subfolder);
             }
 
             _logger.LogInformation("Renamed folder {FolderId} to {NewName}", folderId, newName);

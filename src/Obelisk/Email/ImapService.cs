@@ -26,7 +26,8 @@ public partial class ImapService : IImapService
                 {
                     EmailMessageId = new DbObjectId(messageId.ToString()),
                     Flag = flag,
-                    CreatedAt = DateTime.UtcNow
+                    CreatedAt = DateTime.UtcNow,
+                    EmailId = messageId, FlagName = flag, FlaggedDate = DateTime.UtcNow
                 });
             }
             _logger.LogInformation("Added flag {Flag} to message {MessageId}", flag, messageId);

@@ -126,7 +126,8 @@ public partial class EmailStorageService : IEmailStorageService
             {
                 EmailMessageId = new DbObjectId(emailId.ToString()),
                 Flag = flag,
-                CreatedAt = DateTime.UtcNow
+                CreatedAt = DateTime.UtcNow,
+                EmailId = emailId, FlagName = flag, FlaggedDate = DateTime.UtcNow // the same flag under the base file's names
             };
 
             await new MongoQuery<EmailFlag>(

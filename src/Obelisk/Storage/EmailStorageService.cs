@@ -376,13 +376,15 @@ namespace TorroZo.Services.Obelisk.Storage
                 {
                     EmailId = emailId.ToString(),
                     FlagName = flag,
-                    FlaggedDate = DateTime.UtcNow
+                    FlaggedDate = DateTime.UtcNow,
+                    EmailMessageId = emailId, Flag = flag, CreatedAt = DateTime.UtcNow // the same flag under the .2 piece's names
                 };
                 
                 // The new flag stores the message id as its decimal string, and FlaggedDate is set
                 // to the current UTC time.
                 await new TorroZo.Restme.MongoDb.MongoQuery<EmailFlag>(_dbCentre.GetCollection<EmailFlag>())
                     .InsertOneAsync(emailFlag);
+                await UpdateMessageFlagsAsync(emailId, new[] { new EmailFlag { Name = flag, Value = true } }, cancellationToken); // IMAP reads the message's own flags
                 
                 _logger.LogInformation("Added flag {Flag} to email {EmailId}", flag, emailId);
                 return true;
@@ -405,6 +407,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 await new TorroZo.Restme.MongoDb.MongoQuery<EmailFlag>(_dbCentre.GetCollection<EmailFlag>())
                     .Where(f => f.EmailId == emailId && f.FlagName == flag)
                     .DeleteAsync();
+                await UpdateMessageFlagsAsync(emailId, new[] { new EmailFlag { Name = flag, Value = false } }, cancellationToken);
                 
                 _logger.LogInformation("Removed flag {Flag} from email {EmailId}", flag, emailId);
                 return true;
