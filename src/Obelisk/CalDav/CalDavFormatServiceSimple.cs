@@ -8,6 +8,8 @@ using Microsoft.Extensions.Options;
 using TorroZo.Common.Obelisk.Calendar;
 using TorroZo.Common.Obelisk.Configuration;
 using CalendarEvent = TorroZo.Common.Obelisk.Calendar.CalendarEvent;
+using EventStatus = TorroZo.Common.Obelisk.Calendar.EventStatus;
+using RecurrencePattern = Ical.Net.DataTypes.RecurrencePattern;
 
 namespace TorroZo.Services.Obelisk.CalDav;
 
@@ -73,18 +75,18 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                     Summary = eventEntity.Title,
                     Description = eventEntity.Description,
                     Location = eventEntity.Location,
-                    DtStart = new CalDateTime(eventEntity.StartDate, isUtc: true),
-                    DtEnd = new CalDateTime(eventEntity.EndDate, isUtc: true),
-                    Created = new CalDateTime(eventEntity.CreatedOnUtc, isUtc: true),
-                    LastModified = new CalDateTime(eventEntity.ModifiedOnUtc ?? eventEntity.CreatedOnUtc, isUtc: true),
-                    DtStamp = new CalDateTime(DateTime.UtcNow, isUtc: true)
+                    DtStart = new CalDateTime(eventEntity.StartDate, "UTC"),
+                    DtEnd = new CalDateTime(eventEntity.EndDate, "UTC"),
+                    Created = new CalDateTime(eventEntity.CreatedOnUtc, "UTC"),
+                    LastModified = new CalDateTime(eventEntity.ModifiedOnUtc ?? eventEntity.CreatedOnUtc, "UTC"),
+                    DtStamp = new CalDateTime(DateTime.UtcNow, "UTC")
                 };
 
                 // Handle all-day events
                 if (eventEntity.IsAllDay)
                 {
-                    icalEvent.DtStart = new CalDateTime(eventEntity.StartDate.Date, isUtc: true);
-                    icalEvent.DtEnd = new CalDateTime(eventEntity.EndDate.Date, isUtc: true);
+                    icalEvent.DtStart = new CalDateTime(eventEntity.StartDate.Date, "UTC");
+                    icalEvent.DtEnd = new CalDateTime(eventEntity.EndDate.Date, "UTC");
                 }
 
                 // Add organizer
@@ -183,7 +185,7 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                         {
                             try
                             {
-                                recurrence.Until = new CalDateTime(eventEntity.RecurrenceEndDate.Value, isUtc: true);
+                                recurrence.Until = new CalDateTime(eventEntity.RecurrenceEndDate.Value, "UTC");
                             }
                             catch (Exception ex)
                             {
@@ -529,17 +531,17 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
             var freeBusy = new FreeBusy
             {
                 Uid = Guid.NewGuid().ToString(),
-                DtStamp = new CalDateTime(DateTime.UtcNow, isUtc: true),
-                Start = new CalDateTime(startDate, isUtc: true),
-                End = new CalDateTime(endDate, isUtc: true)
+                DtStamp = new CalDateTime(DateTime.UtcNow, "UTC"),
+                Start = new CalDateTime(startDate, "UTC"),
+                End = new CalDateTime(endDate, "UTC")
             };
 
             // Add busy periods
             foreach (var evt in busyEvents)
             {
                 var period = new Period(
-                    new CalDateTime(evt.StartDate, isUtc: true),
-                    new CalDateTime(evt.EndDate, isUtc: true)
+                    new CalDateTime(evt.StartDate, "UTC"),
+                    new CalDateTime(evt.EndDate, "UTC")
                 );
                 
                 freeBusy.Entries.Add(new FreeBusyEntry(period, FreeBusyStatus.Busy));
