@@ -176,6 +176,8 @@ public class CardDavDataService
                 }
             }
 
+            foreach (var contact in await _contactRepository.GetByAddressBookIdAsync(addressBookId, cancellationToken))
+                await _contactRepository.DeleteAsync(contact.Id.ToString(), cancellationToken);
             var success = await _addressBookRepository.DeleteAsync(addressBookId, cancellationToken);
 
             if (success)
@@ -355,6 +357,7 @@ public class CardDavDataService
             existingContact.CustomFields = updatedContact.CustomFields;
             existingContact.Photo = updatedContact.Photo;
             existingContact.PhotoUrl = updatedContact.PhotoUrl;
+            existingContact.LastModified = DateTime.UtcNow;
 
             var success = await _contactRepository.UpdateAsync(existingContact, cancellationToken);
 
@@ -425,7 +428,7 @@ public class CardDavDataService
             foreach (var contact in contacts)
             {
                 var vCard = ConvertToVCard(contact);
-                vCardBuilder.AppendLine(vCard);
+                vCardBuilder.Append(vCard);
             }
 
             return vCardBuilder.ToString();
@@ -472,7 +475,7 @@ public class CardDavDataService
 
             foreach (var line in lines)
             {
-                if (line.StartsWith("FN:"))
+                if (line.StartsWith("FN:") && contact.LastName == null) // the structured name N wins
                 {
                     // Full name
                     var fullName = line.Substring(3).Trim();
@@ -480,13 +483,20 @@ public class CardDavDataService
                     contact.FirstName = nameParts.Length > 0 ? nameParts[0] : string.Empty;
                     contact.LastName = nameParts.Length > 1 ? nameParts[1] : string.Empty;
                 }
-                else if (line.StartsWith("EMAIL:"))
+                else if (line.StartsWith("N:") || line.StartsWith("N;"))
                 {
-                    contact.Email = line.Substring(6).Trim();
+                    // Structured name: family;given;...
+                    var name = line.Substring(line.IndexOf(':') + 1).Trim().Split(';');
+                    contact.LastName = name[0];
+                    contact.FirstName = name.Length > 1 ? name[1] : string.Empty;
                 }
-                else if (line.StartsWith("TEL:"))
+                else if (line.StartsWith("EMAIL:") || line.StartsWith("EMAIL;"))
                 {
-                    contact.Phone = line.Substring(4).Trim();
+                    contact.Email = line.Substring(line.IndexOf(':') + 1).Trim();
+                }
+                else if (line.StartsWith("TEL:") || line.StartsWith("TEL;"))
+                {
+                    contact.Phone = line.Substring(line.IndexOf(':') + 1).Trim();
                 }
                 else if (line.StartsWith("ORG:"))
                 {
@@ -547,7 +557,8 @@ public class CardDavDataService
             vCardBuilder.AppendLine($"UID:{contact.Id}");
         }
 
-        // Full name
+        // Structured name (required) and full name
+        vCardBuilder.AppendLine($"N:{contact.LastName};{contact.FirstName};;;");
         var fullName = $"{contact.FirstName} {contact.LastName}".Trim();
         if (!string.IsNullOrEmpty(fullName))
             vCardBuilder.AppendLine($"FN:{fullName}");

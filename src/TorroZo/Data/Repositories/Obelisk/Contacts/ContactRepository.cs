@@ -39,6 +39,8 @@ public class ContactRepository
     /// <summary>Inserts the contact; its Id is set by the insert</summary>
     public async Task<bool> CreateAsync(Contact contact, CancellationToken cancellationToken = default)
     {
+        if (contact.CreatedOnUtc == default)
+            contact.CreatedOnUtc = DateTime.UtcNow;
         await _dbCentre.GetQuery<Contact>().InsertOneAsync(contact);
         return true;
     }
