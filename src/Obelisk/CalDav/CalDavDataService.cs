@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TorroZo.Common.Obelisk.Calendar;
@@ -142,6 +143,7 @@ public class CalDavDataService
             existingCalendar.TimeZone = updatedCalendar.TimeZone;
             existingCalendar.Language = updatedCalendar.Language;
             existingCalendar.Settings = updatedCalendar.Settings;
+            existingCalendar.ModifiedOnUtc = DateTime.UtcNow;
 
             var success = await _calendarRepository.UpdateAsync(existingCalendar, cancellationToken);
             if (success)
@@ -183,6 +185,9 @@ public class CalDavDataService
                     return false;
                 }
             }
+
+            foreach (var calendarEvent in await _calendarEventRepository.GetByCalendarIdAsync(calendarId, cancellationToken))
+                await _calendarEventRepository.DeleteAsync(calendarEvent.Id.ToString(), cancellationToken);
 
             var success = await _calendarRepository.DeleteAsync(calendarId, cancellationToken);
             if (success)
@@ -352,6 +357,7 @@ public class CalDavDataService
             existingEvent.IcalData = updatedEvent.IcalData;
             existingEvent.TimeZone = updatedEvent.TimeZone;
             existingEvent.Language = updatedEvent.Language;
+            existingEvent.ModifiedOnUtc = existingEvent.LastModified = DateTime.UtcNow;
 
             var success = await _calendarEventRepository.UpdateAsync(existingEvent, cancellationToken);
             if (success)
@@ -419,18 +425,18 @@ public class CalDavDataService
             icalBuilder.AppendLine("VERSION:2.0");
             icalBuilder.AppendLine("PRODID:-//TorroZo Mail Server//CalDAV//EN");
             icalBuilder.AppendLine("CALSCALE:GREGORIAN");
-            icalBuilder.AppendLine($"X-WR-CALNAME:{calendar.Name}");
+            icalBuilder.AppendLine($"X-WR-CALNAME:{EscapeText(calendar.Name)}");
 
             if (!string.IsNullOrEmpty(calendar.Description))
             {
-                icalBuilder.AppendLine($"X-WR-CALDESC:{calendar.Description}");
+                icalBuilder.AppendLine($"X-WR-CALDESC:{EscapeText(calendar.Description)}");
             }
 
             // Add events
             foreach (var calendarEvent in events)
             {
                 var eventIcal = ConvertToICalEvent(calendarEvent);
-                icalBuilder.AppendLine(eventIcal);
+                icalBuilder.Append(eventIcal);
             }
 
             icalBuilder.AppendLine("END:VCALENDAR");
@@ -477,22 +483,32 @@ public class CalDavDataService
             CreatedOnUtc = DateTime.UtcNow
         };
 
-        // Simple line-based parsing of the supported properties
-        var lines = iCalendarData.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        // Simple line-based parsing of the supported properties: folded lines joined, properties of components inside the
+        // VEVENT (VALARM) skipped, each name split from its parameters at ';'
+        var lines = iCalendarData.Replace("\r\n", "\n").Replace("\n ", "").Replace("\n\t", "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var components = new Stack<string>();
 
-        foreach (var line in lines)
+        foreach (var property in lines)
         {
+            var nameEnd = property.IndexOf(':');
+            var parameters = nameEnd < 0 ? [] : property[..nameEnd].Split(';');
+            var line = nameEnd < 0 ? property : parameters[0].ToUpperInvariant() + property[nameEnd..];
+            var timeZoneId = parameters.Skip(1).FirstOrDefault(p => p.StartsWith("TZID=", StringComparison.OrdinalIgnoreCase))?[5..];
+            if (line.StartsWith("BEGIN:")) components.Push(line[6..].Trim());
+            else if (line.StartsWith("END:")) components.TryPop(out _);
+            if (components.TryPeek(out var component) && component != "VEVENT") continue;
+
             if (line.StartsWith("SUMMARY:"))
             {
-                calendarEvent.Title = line[8..].Trim();
+                calendarEvent.Title = UnescapeText(line[8..].Trim());
             }
             else if (line.StartsWith("DESCRIPTION:"))
             {
-                calendarEvent.Description = line[12..].Trim();
+                calendarEvent.Description = UnescapeText(line[12..].Trim());
             }
             else if (line.StartsWith("LOCATION:"))
             {
-                calendarEvent.Location = line[9..].Trim();
+                calendarEvent.Location = UnescapeText(line[9..].Trim());
             }
             else if (line.StartsWith("UID:"))
             {
@@ -500,14 +516,14 @@ public class CalDavDataService
             }
             else if (line.StartsWith("DTSTART:"))
             {
-                if (TryParseICalDate(line[8..].Trim(), out var startDate))
+                if (TryParseICalDate(line[8..].Trim(), out var startDate, timeZoneId))
                 {
                     calendarEvent.StartDate = startDate;
                 }
             }
             else if (line.StartsWith("DTEND:"))
             {
-                if (TryParseICalDate(line[6..].Trim(), out var endDate))
+                if (TryParseICalDate(line[6..].Trim(), out var endDate, timeZoneId))
                 {
                     calendarEvent.EndDate = endDate;
                 }
@@ -518,14 +534,31 @@ public class CalDavDataService
     }
 
     /// <summary>
-    /// Parses an iCalendar UTC date-time value, falling back to general date parsing
+    /// Parses an iCalendar UTC date-time value, or a local one in its TZID (floating or unknown zone: taken as UTC),
+    /// falling back to general date parsing
     /// </summary>
-    private static bool TryParseICalDate(string value, out DateTime result)
+    private static bool TryParseICalDate(string value, out DateTime result, string timeZoneId = null)
     {
+        if (DateTime.TryParseExact(value, "yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+        {
+            result = timeZoneId != null && TimeZoneInfo.TryFindSystemTimeZoneById(timeZoneId, out var zone)
+                ? TimeZoneInfo.ConvertTimeToUtc(result, zone) : DateTime.SpecifyKind(result, DateTimeKind.Utc);
+            return true;
+        }
+
         return DateTime.TryParseExact(value, "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture,
                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out result)
                || DateTime.TryParse(value, out result);
     }
+
+    /// <summary>
+    /// Escapes / unescapes an iCalendar TEXT value (backslash, ';', ',', newline)
+    /// </summary>
+    private static string EscapeText(string value) =>
+        value.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\\n").Replace("\n", "\\n");
+
+    private static string UnescapeText(string value) =>
+        Regex.Replace(value, @"\\([\\;,nN])", m => m.Groups[1].Value is "n" or "N" ? "\n" : m.Groups[1].Value);
 
     /// <summary>
     /// Converts CalendarEvent to iCalendar event format
@@ -535,16 +568,17 @@ public class CalDavDataService
         var icalBuilder = new StringBuilder();
         icalBuilder.AppendLine("BEGIN:VEVENT");
         icalBuilder.AppendLine($"UID:{calEvent.Uid ?? calEvent.Id.ToString()}");
-        icalBuilder.AppendLine($"SUMMARY:{calEvent.Title}");
+        icalBuilder.AppendLine($"DTSTAMP:{DateTime.UtcNow:yyyyMMddTHHmmssZ}");
+        icalBuilder.AppendLine($"SUMMARY:{EscapeText(calEvent.Title)}");
 
         if (!string.IsNullOrEmpty(calEvent.Description))
         {
-            icalBuilder.AppendLine($"DESCRIPTION:{calEvent.Description}");
+            icalBuilder.AppendLine($"DESCRIPTION:{EscapeText(calEvent.Description)}");
         }
 
         if (!string.IsNullOrEmpty(calEvent.Location))
         {
-            icalBuilder.AppendLine($"LOCATION:{calEvent.Location}");
+            icalBuilder.AppendLine($"LOCATION:{EscapeText(calEvent.Location)}");
         }
 
         icalBuilder.AppendLine($"DTSTART:{calEvent.StartDate:yyyyMMddTHHmmssZ}");

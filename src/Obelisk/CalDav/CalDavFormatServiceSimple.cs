@@ -85,8 +85,8 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                 // Handle all-day events
                 if (eventEntity.IsAllDay)
                 {
-                    icalEvent.DtStart = new CalDateTime(eventEntity.StartDate.Date, "UTC");
-                    icalEvent.DtEnd = new CalDateTime(eventEntity.EndDate.Date, "UTC");
+                    icalEvent.DtStart = new CalDateTime(eventEntity.StartDate.Date, false);
+                    icalEvent.DtEnd = new CalDateTime(eventEntity.EndDate.Date, false);
                 }
 
                 // Add organizer
@@ -168,7 +168,7 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                                 _ => "DISPLAY"
                             },
                             Description = alarm.Description ?? eventEntity.Title,
-                            Trigger = new Trigger(new Duration(0, 0, (int)alarm.Trigger.TotalMinutes, null, null))
+                            Trigger = new Trigger(new Duration(0, 0, null, (int)alarm.Trigger.TotalMinutes, null))
                         };
 
                         icalEvent.Alarms.Add(icalAlarm);
@@ -181,7 +181,7 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                     try
                     {
                         var recurrence = new RecurrencePattern(eventEntity.RecurrenceRule);
-                        if (eventEntity.RecurrenceEndDate.HasValue)
+                        if (eventEntity.RecurrenceEndDate.HasValue && recurrence.Count == null)
                         {
                             try
                             {
@@ -268,7 +268,9 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                     CreatedOnUtc = icalEvent.Created?.AsUtc ?? DateTime.UtcNow,
                     ModifiedOnUtc = icalEvent.LastModified?.AsUtc ?? DateTime.UtcNow,
                     LastModified = icalEvent.LastModified?.AsUtc ?? DateTime.UtcNow,
-                    Organizer = icalEvent.Organizer?.Value?.ToString()?.Replace("mailto:", "")
+                    Organizer = icalEvent.Organizer?.Value?.ToString()?.Replace("mailto:", ""),
+                    RecurrenceRule = icalEvent.RecurrenceRule?.ToString(),
+                    Visibility = Enum.TryParse<EventVisibility>(icalEvent.Class, true, out var visibility) ? visibility : EventVisibility.Public
                 };
 
                 // Parse categories - Categories is a HashSet<string>
@@ -402,12 +404,12 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
             // Create hash from calendar ID, modified time, and event hashes
             var combinedData = new StringBuilder();
             combinedData.Append(calendar.Id);
-            combinedData.Append(calendar.ModifiedOnUtc ?? calendar.CreatedOnUtc);
+            combinedData.Append((calendar.ModifiedOnUtc ?? calendar.CreatedOnUtc).ToString("yyyyMMddHHmmssfff"));
 
             foreach (var eventEntity in events.OrderBy(e => e.Id))
             {
                 combinedData.Append(eventEntity.Id);
-                combinedData.Append(eventEntity.ModifiedOnUtc ?? eventEntity.CreatedOnUtc);
+                combinedData.Append((eventEntity.ModifiedOnUtc ?? eventEntity.CreatedOnUtc).ToString("yyyyMMddHHmmssfff"));
             }
 
             using var sha256 = System.Security.Cryptography.SHA256.Create();
@@ -443,8 +445,7 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
     }
 
     /// <summary>
-    /// Expand recurring event instances within a date range
-    /// Note: Basic implementation - full expansion would require complex recurrence rule parsing
+    /// Expand recurring event instances within a date range (occurrences of its RRULE, through Ical.Net, that overlap the range)
     /// </summary>
     public async Task<List<CalendarEvent>> ExpandRecurringEventAsync(
         CalendarEvent recurringEvent,
@@ -466,13 +467,14 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                 return instances;
             }
 
-            // For recurring events, we'll use a simplified approach for now
-            _logger.LogWarning("Recurrence rule expansion not fully implemented yet. Rule: {Rule}", recurringEvent.RecurrenceRule);
-            
-            // Simple check - return event if start date is in range
-            if (recurringEvent.StartDate >= startDate && recurringEvent.StartDate <= endDate)
+            // For recurring events, one copy per occurrence of the event as exported (RRULE, UNTIL from RecurrenceEndDate)
+            var icalEvent = Ical.Net.Calendar.Load(await ConvertEventToICalendarAsync(recurringEvent, cancellationToken)).Events.First();
+            foreach (var occurrence in icalEvent.GetOccurrences(new CalDateTime(startDate, "UTC")).TakeWhileBefore(new CalDateTime(endDate, "UTC")))
             {
-                instances.Add(recurringEvent);
+                var instance = System.Text.Json.JsonSerializer.Deserialize<CalendarEvent>(System.Text.Json.JsonSerializer.Serialize(recurringEvent))!;
+                instance.StartDate = occurrence.Period.StartTime.AsUtc;
+                instance.EndDate = instance.StartDate + (recurringEvent.EndDate - recurringEvent.StartDate);
+                instances.Add(instance);
             }
             
             _logger.LogDebug("Generated {OccurrenceCount} occurrences for recurring event {EventId}",
@@ -578,12 +580,21 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
 
             if (freeBusy != null)
             {
-                result.BusyPeriods.Add(new Common.Obelisk.Calendar.BusyPeriod
+                // One period per FREEBUSY value (Ical.Net 5 loads no FREEBUSY values, so they are read from the unfolded lines)
+                var periodSerializer = new Ical.Net.Serialization.DataTypes.PeriodSerializer();
+                foreach (var line in freeBusyData.Replace("\r\n", "\n").Replace("\n ", "").Split('\n').Where(l => l.StartsWith("FREEBUSY", StringComparison.OrdinalIgnoreCase)))
                 {
-                    StartDate = freeBusy.Start?.AsUtc ?? DateTime.MinValue,
-                    EndDate = freeBusy.End?.AsUtc ?? DateTime.MaxValue,
-                    Status = BusyStatus.Busy
-                });
+                    var fbType = line[..line.IndexOf(':')].Split(';').FirstOrDefault(p => p.StartsWith("FBTYPE=", StringComparison.OrdinalIgnoreCase))?[7..].Replace("-", "");
+                    foreach (var period in line[(line.IndexOf(':') + 1)..].Trim().Split(',').Select(v => (Period)periodSerializer.Deserialize(new StringReader(v))))
+                    {
+                        result.BusyPeriods.Add(new Common.Obelisk.Calendar.BusyPeriod
+                        {
+                            StartDate = period.StartTime.AsUtc,
+                            EndDate = period.EffectiveEndTime.AsUtc,
+                            Status = Enum.TryParse<BusyStatus>(fbType, true, out var status) ? status : BusyStatus.Busy
+                        });
+                    }
+                }
             }
 
             return await Task.FromResult(result);

@@ -334,6 +334,7 @@ public class CalDavService : DataRepository, ICalDavService
             if (evt == null) return false;
 
             evt.CalendarId = new DbObjectId(targetCalendarId.ToString());
+            evt.ModifiedOnUtc = evt.LastModified = DateTime.UtcNow;
             var success = await _eventRepository.UpdateAsync(evt, cancellationToken);
 
             return success;
@@ -407,7 +408,7 @@ public class CalDavService : DataRepository, ICalDavService
         try
         {
             var events = await _eventRepository.GetByCalendarIdAsync(calendarId.ToString(), cancellationToken);
-            return events.Where(e => e.Categories?.Contains(category) == true).ToList();
+            return events.Where(e => e.Categories?.Split(',', StringSplitOptions.TrimEntries).Contains(category) == true).ToList();
         }
         catch (Exception ex)
         {
@@ -439,7 +440,7 @@ public class CalDavService : DataRepository, ICalDavService
                 EndDate = endDate
             };
 
-            foreach (var evt in events)
+            foreach (var evt in events.Where(e => e.Status != EventStatus.Cancelled && !string.Equals(e.Transparency, "TRANSPARENT", StringComparison.OrdinalIgnoreCase)))
             {
                 freeBusyInfo.BusyPeriods.Add(new BusyPeriod
                 {

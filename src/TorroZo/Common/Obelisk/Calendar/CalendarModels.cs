@@ -24,7 +24,7 @@ public class Calendar : BaseEntity
 public class CalendarEvent : BaseEntity
 {
     public DbObjectId CalendarId { get; set; }
-    public string Uid { get; set; } = string.Empty;
+    public string? Uid { get; set; }
     public string Title { get; set; } = string.Empty;
     public string? Description { get; set; }
     public string? Location { get; set; }
