@@ -115,12 +115,15 @@ public static class TorroZoStartup
         services.AddSingleton<TorroZo.Services.Obelisk.Email.ISmtpService, TorroZo.Services.Obelisk.Email.SmtpServiceAdapter>();
         services.AddSingleton<TorroZo.Common.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.StatelessSmtpService>());
         services.AddSingleton<TorroZo.Common.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.SmtpService>());
-        // CalDAV / CardDAV: options, data services and the iCalendar format service (reached from code, no HTTP route)
+        // CalDAV / CardDAV: options, data services, the iCalendar format service and the WebDAV calendar service (reached from code, no HTTP route)
         services.Configure<TorroZo.Common.Obelisk.Configuration.CalDavOptions>(configuration.GetSection("MailServer:CalDav"));
         services.Configure<TorroZo.Common.Obelisk.Configuration.CardDavOptions>(configuration.GetSection("MailServer:CardDav"));
         services.AddSingleton<TorroZo.Services.Obelisk.CalDav.CalDavDataService>();
         services.AddSingleton<TorroZo.Services.Obelisk.CalDav.ICalDavService, TorroZo.Services.Obelisk.CalDav.CalDavService>();
         services.AddSingleton<TorroZo.Services.Obelisk.CalDav.ICalDavFormatService, TorroZo.Services.Obelisk.CalDav.CalDavFormatServiceSimple>();
+        services.AddSingleton<TorroZo.Services.Obelisk.CalDav.CalDavWebDavService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.WebDav.ICalDavWebDavService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.CalDav.CalDavWebDavService>());
+        services.AddSingleton<TorroZo.Services.Obelisk.WebDav.IWebDavService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.CalDav.CalDavWebDavService>());
         services.AddSingleton<TorroZo.Services.Obelisk.CardDav.CardDavDataService>();
 
         // Services that opt out of discovery

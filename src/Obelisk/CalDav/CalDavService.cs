@@ -13,13 +13,18 @@ public class CalDavService : DataRepository, ICalDavService
     private readonly ILogger<CalDavService> _logger;
     private readonly CalendarRepository _calendarRepository;
     private readonly CalendarEventRepository _eventRepository;
+    private readonly CalDavDataService _dataService;
+    private readonly ICalDavFormatService _formatService;
 
-    public CalDavService(OeCore oeCore, IOptions<CalDavOptions> options, ILogger<CalDavService> logger) : base(oeCore)
+    public CalDavService(OeCore oeCore, IOptions<CalDavOptions> options, ILogger<CalDavService> logger,
+        CalDavDataService dataService, ICalDavFormatService formatService) : base(oeCore)
     {
         _options = options.Value;
         _logger = logger;
         _calendarRepository = new CalendarRepository(oeCore);
         _eventRepository = new CalendarEventRepository(oeCore);
+        _dataService = dataService;
+        _formatService = formatService;
     }
 
     public async Task<List<Calendar>> GetCalendarsAsync(long userId, CancellationToken cancellationToken = default)
@@ -596,8 +601,38 @@ public class CalDavService : DataRepository, ICalDavService
     public async Task<bool> UnlockResourceAsync(string path, string lockToken, CancellationToken cancellationToken = default) => true;
     public async Task<LockInfo?> GetLockInfoAsync(string path, CancellationToken cancellationToken = default) => null;
     public async Task<bool> RefreshLockAsync(string path, string lockToken, int timeoutSeconds = 3600, CancellationToken cancellationToken = default) => true;
-    public async Task<string?> GetCalendarDataAsync(string path, CancellationToken cancellationToken = default) => null;
-    public async Task<bool> CreateEventAsync(string path, string eventData, CancellationToken cancellationToken = default) => true;
-    public async Task<bool> UpdateEventAsync(string path, string eventData, string etag, CancellationToken cancellationToken = default) => true;
-    public async Task<bool> DeleteEventAsync(string path, string etag, CancellationToken cancellationToken = default) => true;
+
+    // The ICalDavService members take CalDAV paths, /caldav/users/{userId}/{calendar}/[{eventId}.ics], whose user must own the calendar
+    public async Task<string?> GetCalendarDataAsync(string path, CancellationToken cancellationToken = default)
+    {
+        var target = await CalDavWebDavService.ResolvePathAsync(_dataService, path, cancellationToken);
+        if (target?.Event != null)
+            return await _formatService.ConvertEventToICalendarAsync(target.Event, cancellationToken);
+        return target?.Calendar != null && target.EventId == null
+            ? await _dataService.GetCalendarAsICalendarAsync(target.Calendar.Id.ToString(), target.UserId, cancellationToken)
+            : null;
+    }
+
+    public async Task<bool> CreateEventAsync(string path, string eventData, CancellationToken cancellationToken = default)
+    {
+        var target = await CalDavWebDavService.ResolvePathAsync(_dataService, path, cancellationToken);
+        return target?.Calendar != null
+               && await _dataService.CreateEventFromICalendarAsync(target.Calendar.Id.ToString(), target.UserId, eventData, cancellationToken) != null;
+    }
+
+    public async Task<bool> UpdateEventAsync(string path, string eventData, string etag, CancellationToken cancellationToken = default)
+    {
+        var target = await CalDavWebDavService.ResolvePathAsync(_dataService, path, cancellationToken);
+        var updatedEvent = target?.Event != null ? await _formatService.ParseICalendarEventAsync(eventData, cancellationToken) : null;
+        if (updatedEvent == null)
+            return false;
+        updatedEvent.IcalData = eventData;
+        return await _dataService.UpdateCalendarEventAsync(target.Event.Id.ToString(), target.UserId, updatedEvent, cancellationToken);
+    }
+
+    public async Task<bool> DeleteEventAsync(string path, string etag, CancellationToken cancellationToken = default)
+    {
+        var target = await CalDavWebDavService.ResolvePathAsync(_dataService, path, cancellationToken);
+        return target?.Event != null && await _dataService.DeleteCalendarEventAsync(target.Event.Id.ToString(), target.UserId, cancellationToken);
+    }
 }

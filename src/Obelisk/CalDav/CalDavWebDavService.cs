@@ -1,24 +1,33 @@
 using Microsoft.Extensions.Logging;
+using TorroZo.Common.Obelisk.Calendar;
 using TorroZo.Services.Obelisk.WebDav;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using CalendarModel = TorroZo.Common.Obelisk.Calendar.Calendar;
 
 namespace TorroZo.Services.Obelisk.CalDav;
 
 public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavService
 {
     private readonly ICalDavService _calDavService;
+    private readonly CalDavDataService _dataService;
+    private readonly ICalDavFormatService _formatService;
 
     public CalDavWebDavService(
         ILogger<CalDavWebDavService> logger,
-        ICalDavService calDavService)
+        ICalDavService calDavService,
+        CalDavDataService dataService,
+        ICalDavFormatService formatService)
         : base(logger)
     {
         _calDavService = calDavService;
+        _dataService = dataService;
+        _formatService = formatService;
     }
 
     public override string[] GetDavCapabilities()
@@ -152,9 +161,8 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
 
         if (resourceType == WebDavResourceType.Calendar)
         {
-            return new XElement(davNs + "collection",
-                new XElement(caldavNs + "calendar")
-            ).ToString();
+            return new XElement(davNs + "collection").ToString()
+                + new XElement(caldavNs + "calendar").ToString();
         }
 
         return base.GetResourceTypeXml(resourceType);
@@ -318,11 +326,11 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
     private string GenerateCalendarComponentSetXml()
     {
         XNamespace caldavNs = "urn:ietf:params:xml:ns:caldav";
-        return new XElement(caldavNs + "supported-calendar-component-set",
+        return string.Concat(
             GetSupportedCalendarComponents().Select(component =>
-                new XElement(caldavNs + "comp", new XAttribute("name", component))
+                new XElement(caldavNs + "comp", new XAttribute("name", component)).ToString()
             )
-        ).ToString();
+        );
     }
 
     private string GetDefaultTimezone()
@@ -350,13 +358,15 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
         DateTime? end = null;
 
         var startAttr = timeRangeElement.Attribute("start");
-        if (startAttr != null && DateTime.TryParse(startAttr.Value, out var parsedStart))
+        if (startAttr != null && DateTime.TryParseExact(startAttr.Value, "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedStart))
         {
             start = parsedStart;
         }
 
         var endAttr = timeRangeElement.Attribute("end");
-        if (endAttr != null && DateTime.TryParse(endAttr.Value, out var parsedEnd))
+        if (endAttr != null && DateTime.TryParseExact(endAttr.Value, "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedEnd))
         {
             end = parsedEnd;
         }
@@ -390,7 +400,18 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
             "Getting calendar events for path: {Path}, user: {UserId}, time range: {Start} - {End}",
             path, userId, start, end);
 
-        return new List<string>();
+        var target = await ResolvePathAsync(_dataService, path, cancellationToken);
+        if (target?.UserId != userId || target.Calendar == null || target.EventId != null
+            || componentTypes.Any(component => component != "VCALENDAR" && component != "VEVENT"))
+        {
+            return new List<string>();
+        }
+
+        var calendarId = target.Calendar.Id.ToString();
+        var events = start == null && end == null
+            ? await _dataService.GetCalendarEventsAsync(calendarId, userId, cancellationToken)
+            : await _dataService.GetCalendarEventsInRangeAsync(calendarId, userId, start ?? DateTime.MinValue, end ?? DateTime.MaxValue, cancellationToken);
+        return events.Select(calendarEvent => $"{path.TrimEnd('/')}/{calendarEvent.Id}.ics").ToList();
     }
 
     private async Task<WebDavProperty> GetCalendarPropertyAsync(
@@ -409,7 +430,7 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
             {
                 Name = propertyName,
                 Value = data,
-                Status = WebDavPropertyStatus.OK
+                Status = data != null ? WebDavPropertyStatus.OK : WebDavPropertyStatus.NotFound
             };
         }
 
@@ -420,7 +441,7 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
 
     private async Task<string> GetCalendarData(string path, string userId, CancellationToken cancellationToken)
     {
-        return "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//TorroZo//Mail Server//EN\r\nEND:VCALENDAR";
+        return (await GetResourceAsync(path, userId, cancellationToken))?.Content;
     }
 
     private async Task<string> GenerateFreeBusy(string userId, DateTime? start, DateTime? end, CancellationToken cancellationToken)
@@ -440,5 +461,149 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
                $"UID:{Guid.NewGuid()}\n" +
                "END:VFREEBUSY\n" +
                "END:VCALENDAR";
+    }
+
+    /// <summary>The home (a collection), a calendar (with its name) or an event (text/calendar); Content is its iCalendar text</summary>
+    public override async Task<WebDavResource?> GetResourceAsync(string path, string userId, CancellationToken cancellationToken = default)
+    {
+        var target = await ResolvePathAsync(_dataService, path, cancellationToken);
+        if (target?.UserId != userId || (target.CalendarSegment != null && target.Calendar == null) || (target.EventId != null && target.Event == null))
+        {
+            return null;
+        }
+        if (target.Calendar == null)
+        {
+            return new WebDavResource { Href = path, ResourceType = WebDavResourceType.Collection };
+        }
+
+        var resource = target.Event != null
+            ? await GetEventResourceAsync(target.Calendar, target.Event, path, cancellationToken)
+            : await GetCalendarResourceAsync(target.Calendar, path, userId, cancellationToken);
+        resource.Content = await _calDavService.GetCalendarDataAsync(path, cancellationToken);
+        return resource;
+    }
+
+    /// <summary>PUT of an event: replaces the event at the path, or adds the body to the calendar as a new event</summary>
+    public override async Task<bool> PutResourceAsync(string path, Stream content, string contentType, string userId,
+        CancellationToken cancellationToken = default)
+    {
+        var target = await ResolvePathAsync(_dataService, path, cancellationToken);
+        if (target?.UserId != userId || target.Calendar == null || target.EventId == null)
+        {
+            return false;
+        }
+
+        var eventData = await new StreamReader(content).ReadToEndAsync(cancellationToken);
+        return target.Event != null
+            ? await _calDavService.UpdateEventAsync(path, eventData, null, cancellationToken)
+            : await _calDavService.CreateEventAsync(path, eventData, cancellationToken);
+    }
+
+    public override async Task<bool> DeleteResourceAsync(string path, string userId, CancellationToken cancellationToken = default)
+    {
+        var target = await ResolvePathAsync(_dataService, path, cancellationToken);
+        if (target?.UserId != userId || target.Calendar == null)
+        {
+            return false;
+        }
+
+        return target.EventId != null
+            ? await _calDavService.DeleteEventAsync(path, null, cancellationToken)
+            : await _dataService.DeleteCalendarAsync(target.Calendar.Id.ToString(), userId, cancellationToken);
+    }
+
+    /// <summary>MKCALENDAR: a calendar named by the last path segment, in the user's home</summary>
+    public override async Task<bool> CreateCollectionAsync(string path, string userId, WebDavResourceType resourceType = WebDavResourceType.Collection,
+        CancellationToken cancellationToken = default)
+    {
+        var target = await ResolvePathAsync(_dataService, path, cancellationToken);
+        if (resourceType != WebDavResourceType.Calendar || target?.UserId != userId || target.CalendarSegment == null
+            || target.Calendar != null || target.EventId != null)
+        {
+            return await base.CreateCollectionAsync(path, userId, resourceType, cancellationToken);
+        }
+
+        return await _dataService.CreateCalendarAsync(userId, target.CalendarSegment, null, cancellationToken) != null;
+    }
+
+    /// <summary>The home lists the user's calendars, a calendar its events</summary>
+    protected override async Task<List<WebDavResource>> GetChildrenAsync(string path, string userId, CancellationToken cancellationToken = default)
+    {
+        var children = new List<WebDavResource>();
+        var target = await ResolvePathAsync(_dataService, path, cancellationToken);
+        if (target?.UserId != userId || target.EventId != null)
+        {
+            return children;
+        }
+
+        var collectionPath = path.TrimEnd('/');
+        if (target.CalendarSegment == null)
+        {
+            foreach (var calendar in await _dataService.GetUserCalendarsAsync(userId, cancellationToken))
+            {
+                children.Add(await GetCalendarResourceAsync(calendar, $"{collectionPath}/{calendar.Id}/", userId, cancellationToken));
+            }
+        }
+        else if (target.Calendar != null)
+        {
+            foreach (var calendarEvent in await _dataService.GetCalendarEventsAsync(target.Calendar.Id.ToString(), userId, cancellationToken))
+            {
+                children.Add(await GetEventResourceAsync(target.Calendar, calendarEvent, $"{collectionPath}/{calendarEvent.Id}.ics", cancellationToken));
+            }
+        }
+        return children;
+    }
+
+    private async Task<WebDavResource> GetCalendarResourceAsync(CalendarModel calendar, string href, string userId, CancellationToken cancellationToken)
+    {
+        var events = await _dataService.GetCalendarEventsAsync(calendar.Id.ToString(), userId, cancellationToken);
+        return new WebDavResource
+        {
+            Href = href,
+            ResourceType = WebDavResourceType.Calendar,
+            ETag = await _formatService.GenerateETagAsync(calendar, events, cancellationToken),
+            Properties = { new WebDavProperty { Name = XName.Get("displayname", "DAV:"), Value = calendar.Name } }
+        };
+    }
+
+    private async Task<WebDavResource> GetEventResourceAsync(CalendarModel calendar, CalendarEvent calendarEvent, string href, CancellationToken cancellationToken)
+    {
+        return new WebDavResource
+        {
+            Href = href,
+            ResourceType = WebDavResourceType.Resource,
+            ContentType = "text/calendar",
+            ETag = await _formatService.GenerateETagAsync(calendar, new List<CalendarEvent> { calendarEvent }, cancellationToken)
+        };
+    }
+
+    /// <summary>A path of the layout /caldav/users/{userId}/[{calendar}/[{eventId}.ics]]: the calendar segment is its id, or its name
+    /// when no calendar of the user has that id; Calendar and Event are what the path's user owns (null when not found)</summary>
+    internal record CalDavPath(string UserId, string? CalendarSegment, CalendarModel? Calendar, string? EventId, CalendarEvent? Event);
+
+    /// <summary>Reads a CalDAV path; null when it is not of the layout</summary>
+    internal static async Task<CalDavPath?> ResolvePathAsync(CalDavDataService dataService, string path, CancellationToken cancellationToken)
+    {
+        var segments = (path ?? string.Empty).Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+        if (segments.Length < 3 || segments.Length > 5 || segments[0] != "caldav" || segments[1] != "users")
+        {
+            return null;
+        }
+        var userId = segments[2];
+        if (segments.Length == 3)
+        {
+            return new CalDavPath(userId, null, null, null, null);
+        }
+
+        var calendar = await dataService.GetCalendarAsync(segments[3], userId, cancellationToken)
+                       ?? (await dataService.GetUserCalendarsAsync(userId, cancellationToken)).FirstOrDefault(c => c.Name == segments[3]);
+        if (segments.Length == 4 || calendar == null)
+        {
+            return new CalDavPath(userId, segments[3], calendar, segments.Length == 5 ? segments[4] : null, null);
+        }
+
+        var eventId = segments[4].EndsWith(".ics", StringComparison.OrdinalIgnoreCase) ? segments[4][..^4] : segments[4];
+        var calendarEvent = await dataService.GetCalendarEventAsync(eventId, userId, cancellationToken);
+        return new CalDavPath(userId, segments[3], calendar, eventId, calendarEvent?.CalendarId == calendar.Id ? calendarEvent : null);
     }
 }
