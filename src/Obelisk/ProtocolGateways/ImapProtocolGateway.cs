@@ -292,8 +292,8 @@ public class ImapProtocolGateway : IImapProtocolGateway
         if (parts.Length < 3)
             return false;
 
-        var username = parts[1];
-        var password = parts[2];
+        var username = parts[1].Trim('"');
+        var password = parts[2].Trim('"'); // LOGIN takes atoms or quoted strings
 
         _logger.LogDebug("IMAP LOGIN {Username} from {ClientIp}", username, clientIp);
 
