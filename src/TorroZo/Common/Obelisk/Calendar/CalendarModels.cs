@@ -62,7 +62,6 @@ public class Attendee
 /// <summary>A reminder; Trigger is relative to the event's start (negative = before)</summary>
 public class EventAlarm
 {
-    public long Id { get; set; }
     public string Action { get; set; } = "DISPLAY";
     public string? Description { get; set; }
     public TimeSpan Trigger { get; set; }
@@ -90,28 +89,17 @@ public class BusyPeriod
     public BusyStatus Status { get; set; }
 }
 
-public enum CalendarPermission { Read, ReadWrite, Admin }
+// Named only in the signatures of CalDavService's stubs
+public enum CalendarPermission { }
 
-public class RecurrencePattern
-{
-    public string Rule { get; set; } = string.Empty;
-}
+public class RecurrencePattern { }
 
-public enum RecurrenceDeleteMode { ThisOccurrence, ThisAndFollowing, All }
+public enum RecurrenceDeleteMode { }
 
-public enum CalendarFormat { ICalendar, Json }
+public enum CalendarFormat { }
 
-public class SyncToken
-{
-    public string Token { get; set; } = string.Empty;
-}
+public class SyncToken { }
 
-public class ResourceInfo
-{
-    public string Path { get; set; } = string.Empty;
-}
+public class ResourceInfo { }
 
-public class LockInfo
-{
-    public string Token { get; set; } = string.Empty;
-}
+public class LockInfo { }

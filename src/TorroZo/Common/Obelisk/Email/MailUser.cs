@@ -8,7 +8,6 @@ namespace TorroZo.Common.Obelisk.Email;
 public class MailUser : BaseEntity
 {
     public string Username { get; set; } = string.Empty;
-    public string Password { get; set; } = string.Empty;
     public string PasswordHash { get; set; } = string.Empty;
     public bool IsActive { get; set; }
     public bool IsAdmin { get; set; }

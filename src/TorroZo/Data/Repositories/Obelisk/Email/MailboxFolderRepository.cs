@@ -6,19 +6,16 @@ namespace TorroZo.Data.Repositories.Obelisk.Email;
 /// <summary>
 /// Folders of mailboxes. Built by the IMAP service from the framework core, and by DI the same way
 /// </summary>
-public class MailboxFolderRepository
+public class MailboxFolderRepository : DataRepository
 {
-    private readonly DbCentre _dbCentre;
-
-    public MailboxFolderRepository(OeCore oeCore)
+    public MailboxFolderRepository(OeCore oeCore) : base(oeCore)
     {
-        _dbCentre = new DbCentre(oeCore.Configuration);
     }
 
     public Task<MailboxFolder?> GetByIdAsync(string id, CancellationToken cancellationToken = default)
     {
         var folderId = new DbObjectId(id);
-        return _dbCentre.GetQuery<MailboxFolder>().Where(f => f.Id == folderId).FirstOrDefaultAsync()!;
+        return DbCentre.GetQuery<MailboxFolder>().Where(f => f.Id == folderId).FirstOrDefaultAsync()!;
     }
 
     /// <summary>Loads the folder, applies the change and saves it</summary>
@@ -30,7 +27,7 @@ public class MailboxFolderRepository
         update(folder);
         folder.FolderName = folder.Name;
         folder.UpdatedOnUtc = DateTime.UtcNow;
-        await _dbCentre.GetQuery<MailboxFolder>().Where(f => f.Id == id).UpdateOneAsync(folder);
+        await DbCentre.GetQuery<MailboxFolder>().Where(f => f.Id == id).UpdateOneAsync(folder);
     }
 
     /// <summary>Whether the mailbox has an active folder of that name under the parent path (root: null or "")</summary>
@@ -38,7 +35,7 @@ public class MailboxFolderRepository
     {
         DbObjectId? mailbox = new DbObjectId(mailboxId);
         var path = string.IsNullOrEmpty(parentPath) ? folderName : $"{parentPath}/{folderName}";
-        return _dbCentre.GetQuery<MailboxFolder>().Where(f => f.MailboxId == mailbox && f.Path == path && f.IsActive).AnyAsync();
+        return DbCentre.GetQuery<MailboxFolder>().Where(f => f.MailboxId == mailbox && f.Path == path && f.IsActive).AnyAsync();
     }
 
     public async Task<MailboxFolder> CreateAsync(MailboxFolder folder, CancellationToken cancellationToken = default)
@@ -46,6 +43,6 @@ public class MailboxFolderRepository
         folder.FolderName = folder.Name;
         if (folder.CreatedOnUtc == default)
             folder.CreatedOnUtc = DateTime.UtcNow;
-        return await _dbCentre.GetQuery<MailboxFolder>().InsertOneAsync(folder);
+        return await DbCentre.GetQuery<MailboxFolder>().InsertOneAsync(folder);
     }
 }
