@@ -1,3 +1,5 @@
 using TorroZo.Host;
 
-TorroZoStartup.Build(args).Run();
+var app = TorroZoStartup.Build(args);
+await TorroZoStartup.SeedAsync(app.Services);
+app.Run();

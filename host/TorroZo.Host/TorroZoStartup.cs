@@ -28,6 +28,13 @@ public static class TorroZoStartup
         return app;
     }
 
+    /// <summary>Seeds what the services need from the first start: the permission catalogue with its role templates, and the subscription tier products</summary>
+    public static async Task SeedAsync(IServiceProvider services)
+    {
+        await services.GetRequiredService<TorroZo.Services.Security.PermissionBootstrapService>().BootstrapPermissionsAsync();
+        await services.GetRequiredService<TorroZo.Services.Core.Accounts.TorroZoSubscriptionBootstrapService>().InitializeSubscriptionSystemAsync();
+    }
+
     public static IServiceCollection AddTorroZo(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddMemoryCache();
@@ -64,6 +71,7 @@ public static class TorroZoStartup
 
         services.AddModelTransformationWithAutoDiscovery();
         services.AddKortexConfigurationRefresh(configuration);
+        services.AddHostedService<ScheduledJobsService>();
 
         // RabbitMQ queue client (Restme's Rest, also the IQueueProvider); without ConnectionStrings:RabbitMq sends are skipped
         if (!string.IsNullOrEmpty(configuration.GetConnectionString("RabbitMq")))
@@ -77,7 +85,8 @@ public static class TorroZoStartup
         services.Configure<TorroZo.Services.Obelisk.Configuration.JwtConfiguration>(configuration.GetSection("MailServer:Jwt"));
         services.AddStackExchangeRedisCache(o => o.Configuration = configuration.GetConnectionString("Redis"));
         services.AddSingleton<TorroZo.Services.Obelisk.Security.IJwtService, TorroZo.Services.Obelisk.Security.JwtService>();
-        services.AddSingleton<TorroZo.Services.Obelisk.Security.IAuthenticationService, TorroZo.Services.Obelisk.Security.AuthenticationService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.AuthenticationService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.Security.IAuthenticationService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Security.AuthenticationService>());
         services.AddSingleton<TorroZo.Services.Obelisk.Security.ICertificateService, TorroZo.Services.Obelisk.Security.CertificateService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Security.ITlsConnectionService, TorroZo.Services.Obelisk.Security.TlsConnectionService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Security.IIpFilteringService>(sp => ActivatorUtilities.CreateInstance<TorroZo.Services.Obelisk.Security.IpFilteringService>(sp,
@@ -110,7 +119,7 @@ public static class TorroZoStartup
         services.AddScoped<TorroZo.Services.Obelisk.ProtocolGateways.IImapProtocolGateway, TorroZo.Services.Obelisk.ProtocolGateways.ImapProtocolGateway>();
         services.AddSingleton<TorroZo.Services.Obelisk.Email.SmtpService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Email.StatelessSmtpService>();
-        // both SMTP interfaces resolve to the full service; the stateless one is the second of each
+        // both SMTP interfaces resolve to the full service (registered last); the stateless one is registered first, the other of each
         services.AddSingleton<TorroZo.Services.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.StatelessSmtpService>());
         services.AddSingleton<TorroZo.Services.Obelisk.Email.ISmtpService, TorroZo.Services.Obelisk.Email.SmtpServiceAdapter>();
         services.AddSingleton<TorroZo.Common.Obelisk.Email.ISmtpService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.Email.StatelessSmtpService>());

@@ -60,6 +60,14 @@ public class ExtendedNotification
 /// </summary>
 public class NotificationHub : Hub
 {
+    /// <summary>Each connection joins the group of the merchant its access token names, so group pushes reach it</summary>
+    public override async Task OnConnectedAsync()
+    {
+        var merchantId = Context.User?.FindFirst("torrozo:merchant_id")?.Value;
+        if (!string.IsNullOrEmpty(merchantId))
+            await Groups.AddToGroupAsync(Context.ConnectionId, $"merchant_{merchantId}");
+        await base.OnConnectedAsync();
+    }
 }
 
 /// <summary>

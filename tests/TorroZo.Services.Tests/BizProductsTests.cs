@@ -174,14 +174,16 @@ public class BizProductsTests : IAsyncLifetime
     [Fact]
     public async Task PricesOfAProductOrVariant()
     {
+        var prices = Get<PriceService>();
+        Assert.Empty(await prices.GetPricesAsync(new PriceQuery { ProductId = _kettle.Id })); // an empty first lookup is not kept
         await Seed(new Price { ProductId = _running.Id, PricePurpose = PricePurpose.Cost, UnitPrice = 40m },
             new Price { ProductId = _running.Id, PricePurpose = PricePurpose.Selling, UnitPrice = 100m },
             new Price { ProductId = _running.Id, ProductVariantId = Variant, PricePurpose = PricePurpose.Selling, UnitPrice = 110m },
             new Price { ProductId = _kettle.Id, PricePurpose = PricePurpose.Selling, UnitPrice = 20m });
-        var prices = Get<PriceService>();
 
         Assert.Equal([100m, 110m, 40m], (await prices.GetPricesAsync(new PriceQuery { ProductId = _running.Id })).Select(p => p.UnitPrice));
         Assert.Equal([110m], (await prices.GetPricesAsync(new PriceQuery { ProductVariantId = Variant })).Select(p => p.UnitPrice));
+        Assert.Equal([20m], (await prices.GetPricesAsync(new PriceQuery { ProductId = _kettle.Id })).Select(p => p.UnitPrice));
         await Assert.ThrowsAsync<ArgumentException>(() => prices.GetPricesAsync(new PriceQuery()));
     }
 

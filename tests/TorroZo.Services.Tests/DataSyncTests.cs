@@ -115,7 +115,9 @@ public class DataSyncTests : IAsyncLifetime
         var result = await _app.Services.GetRequiredService<TorroZo.Services.DataSync.Core.CascadeUpdateService>()
             .TriggerCascadeUpdatesAsync(nameof(SyncCustomer), id, "sync_customers");
         Assert.True(result.Success);
-        Assert.Equal(legacy.Id.ToString(), Assert.Single(result.AffectedEntities).EntityId);
+        // the older cascade reaches both the [DbCollection] entities and the Restme-marked one
+        Assert.Equal(new[] { _order.Id.ToString(), legacy.Id.ToString() }.Order(), result.AffectedEntities.Select(e => e.EntityId).Order());
+        Assert.Equal("older", (await StoredOrder(_order.Id)).CustomerName);
         Assert.Equal("older", (await _db.GetQuery<SyncLegacyOrder>().Where(o => o.Id == legacy.Id).FirstOrDefaultAsync())!.CustomerName);
     }
 

@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using StackExchange.Redis;
+using TorroZo.Common.Global;
 using Xunit;
 
 namespace TorroZo.Services.Tests;
@@ -18,6 +20,18 @@ public class HealthCheckTests
 
         Assert.Equal(HealthStatus.Healthy, report.Entries["redis"].Status);
         Assert.Equal(HealthStatus.Healthy, report.Entries["sqlserver"].Status);
+    }
+
+    /// <summary>The Redis cache connects when it is created, so the first probe does not pay for the connection (Degraded)</summary>
+    [Fact]
+    public async Task TheRedisCacheIsConnectedBeforeItsFirstUse()
+    {
+        var name = $"probe-{Guid.NewGuid():N}";
+        await using var app = TestHost.Build($"--ConnectionStrings:Redis=127.0.0.1:6380,abortConnect=false,name={name}");
+        app.Services.GetRequiredService<OeCore>();
+
+        using var redis = await ConnectionMultiplexer.ConnectAsync("127.0.0.1:6380,allowAdmin=true");
+        Assert.Contains(name, (await redis.GetServer("127.0.0.1", 6380).ClientListAsync()).Select(c => c.Name));
     }
 
     [Fact]

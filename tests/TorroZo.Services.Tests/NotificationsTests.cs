@@ -207,19 +207,25 @@ public class NotificationsTests : IAsyncLifetime
         Assert.False(await Notifications.DeleteNotificationAsync(seeded.Id, _alice));
     }
 
-    /// <summary>
-    /// The hub is mapped at /hubs/notifications. It offers no way to join a group, so the client's connection is put in
-    /// merchant_{id} through the hub context, as host code would
-    /// </summary>
+    /// <summary>A hub connection signed in with a platform access token carrying the claim</summary>
+    private HubConnection Connect(Claim claim)
+    {
+        var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_app.Configuration["OeCore:AppClientGlobalSecretKey"]!));
+        var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("TorroZo.Servers.Nexus", "torrozo-platform",
+            [claim], expires: DateTime.UtcNow.AddMinutes(5), signingCredentials: new SigningCredentials(key, SecurityAlgorithms.HmacSha256)));
+        return new HubConnectionBuilder()
+            .WithUrl($"{_app.Urls.First()}/hubs/notifications", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token)).Build();
+    }
+
+    /// <summary>The hub is mapped at /hubs/notifications; a connection joins the group of the merchant its access token names</summary>
     [Fact]
     public async Task GroupPushes_ReachAConnectedSignalRClientInTheMerchantsGroup()
     {
         await _app.StartAsync();
-        await using var connection = new HubConnectionBuilder().WithUrl($"{_app.Urls.First()}/hubs/notifications").Build();
+        await using var connection = Connect(new Claim("torrozo:merchant_id", _merchant.ToString()));
         var received = new TaskCompletionSource<ExtendedNotification>(TaskCreationOptions.RunContinuationsAsynchronously);
         connection.On<ExtendedNotification>("NewNotification", n => received.TrySetResult(n));
         await connection.StartAsync();
-        await Get<IHubContext<NotificationHub>>().Groups.AddToGroupAsync(connection.ConnectionId!, $"merchant_{_merchant}");
 
         var created = await Notifications.CreateGroupNotificationAsync(_merchant, Request(DbObjectId.Empty, "Stock is low", NotificationChannel.System));
 
@@ -234,12 +240,7 @@ public class NotificationsTests : IAsyncLifetime
     public async Task UserPushes_ReachTheUsersSignedInSignalRClient()
     {
         await _app.StartAsync();
-        var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_app.Configuration["OeCore:AppClientGlobalSecretKey"]!));
-        var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("TorroZo.Servers.Nexus", "torrozo-platform",
-            [new Claim(ClaimTypes.NameIdentifier, _alice.ToString())], expires: DateTime.UtcNow.AddMinutes(5),
-            signingCredentials: new SigningCredentials(key, SecurityAlgorithms.HmacSha256)));
-        await using var connection = new HubConnectionBuilder()
-            .WithUrl($"{_app.Urls.First()}/hubs/notifications", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token)).Build();
+        await using var connection = Connect(new Claim(ClaimTypes.NameIdentifier, _alice.ToString()));
         var received = new TaskCompletionSource<ExtendedNotification>(TaskCreationOptions.RunContinuationsAsynchronously);
         var unread = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
         connection.On<ExtendedNotification>("NewNotification", n => received.TrySetResult(n));

@@ -1,11 +1,13 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Common.Biz.Products;
 using TorroZo.Common.Core.Accounts;
 using TorroZo.Common.Platform;
 using TorroZo.Common.Security;
 using TorroZo.Data.Repositories;
 using TorroZo.Restme.MongoDb;
 using TorroZo.Restme.MongoDb.DataTypes;
+using TorroZo.Services.Core.Accounts;
 using TorroZo.Services.Security;
 using Xunit;
 
@@ -294,6 +296,18 @@ public class PermissionsTests : IAsyncLifetime
         Assert.Equal(29, (await Templates.GetRoleTemplateAsync(PlatformRole.MerchantOwner)).PermissionIds.Count);
         Assert.Equal((33L, 11L, 3L), (await _db.GetQuery<Permission>().CountAsync(), await _db.GetQuery<PermissionGroup>().CountAsync(), await _db.GetQuery<RolePermissionTemplate>().CountAsync()));
         Assert.Equal(permissionIds, (await _db.GetQuery<Permission>().ToListAsync()).Select(p => p.Id).Order());
+    }
+
+    [Fact]
+    public async Task TheStartSeedsTheCatalogueAndTheTierProducts()
+    {
+        foreach (var type in new[] { typeof(Permission), typeof(PermissionGroup), typeof(RolePermissionTemplate), typeof(Product) })
+            await _db.Database.DropCollectionAsync(MongoDbCentre.GetCollectionName(type));
+
+        await TorroZo.Host.TorroZoStartup.SeedAsync(_app.Services);
+
+        Assert.Equal(["dashboard:view", "orders:view", "profile:edit", "profile:view"], await Codes(_alice, PlatformRole.Customer));
+        Assert.NotNull(await Get<TorroZoSubscriptionBootstrapService>().GetSubscriptionProductForTierAsync(MerchantTier.Starter));
     }
 
     // ---------- rules ----------

@@ -428,6 +428,25 @@ public class SubscriptionsTests : IAsyncLifetime
         Assert.Equal(79m, (await Reload(running)).RecurringAmount);
     }
 
+    /// <summary>The start's scheduled jobs apply due plan changes and end trials without being called</summary>
+    [Fact]
+    public async Task TheStartsScheduledJobsApplyDueChangesAndEndTrials()
+    {
+        await using var app = TestHost.Build("--ScheduledJobs:IntervalSeconds=1");
+        var now = DateTime.UtcNow;
+        var ended = await Seed(79m, now.AddDays(-30), now.AddHours(-1), _professional);
+        await Changes.RequestDowngradeAsync(ended.Id, _merchant, MerchantTier.Starter);
+        var trial = await Manual(now.AddDays(-20), trialEnd: now.AddDays(-6));
+
+        await app.StartAsync();
+        for (var wait = 0; wait < 50 && (await Reload(trial)).Status == SubscriptionStatus.Trial; wait++)
+            await Task.Delay(200);
+        await app.StopAsync();
+
+        Assert.Equal(SubscriptionStatus.Active, (await Reload(trial)).Status);
+        Assert.Equal(_starter, (await Reload(ended)).ProductId);
+    }
+
     // ---------- rules ----------
 
     [Fact]

@@ -454,7 +454,7 @@ public class CascadeUpdateService
                         .Where(type => type.IsClass && 
                                       !type.IsAbstract && 
                                       type.IsSubclassOf(typeof(BaseEntity)) &&
-                                      type.GetCustomAttribute<RestmeDbCollectionAttribute>() != null)
+                                      type.GetCustomAttribute<TorroZo.Data.DbCollectionAttribute>() != null)
                         .ToList();
                     
                     entityTypes.AddRange(types);
@@ -501,7 +501,7 @@ public class CascadeUpdateService
     /// </summary>
     private void AnalyzeEntityDependencies(Type entityType)
     {
-        var entityCollectionAttribute = entityType.GetCustomAttribute<RestmeDbCollectionAttribute>();
+        var entityCollectionAttribute = entityType.GetCustomAttribute<TorroZo.Data.DbCollectionAttribute>();
         if (entityCollectionAttribute == null) return;
 
         var entityCollectionName = entityCollectionAttribute.CollectionName;

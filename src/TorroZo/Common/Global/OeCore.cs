@@ -57,8 +57,8 @@ public class OeCore
     public Activity? CreateActivity<T>() => ActivitySource.StartActivity(typeof(T).Name);
 
     /// <summary>
-    /// Returns the cached value for the key; on a miss runs the fetch, caches what it returns for the expiry
-    /// (five minutes by default) and returns it
+    /// Returns the cached value for the key; on a miss runs the fetch, caches what it returns (unless null or empty) for the
+    /// expiry (five minutes by default) and returns it
     /// </summary>
     public async Task<T> FindmeAsync<T>(object key, bool jitSchedule = false, bool fetchInBackground = true,
         TimeSpan? expiry = null, Func<Task<T>>? fetchAction = null)
@@ -68,7 +68,7 @@ public class OeCore
         if (fetchAction == null)
             return default!;
         var data = await fetchAction();
-        if (data != null)
+        if (data is not (null or System.Collections.ICollection { Count: 0 })) // empty results are not kept: the callers decide
             _cache.Set(CacheKey<T>(key), data, expiry ?? TimeSpan.FromMinutes(5));
         return data;
     }

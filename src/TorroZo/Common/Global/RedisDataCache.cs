@@ -8,11 +8,11 @@ namespace TorroZo.Common.Global;
 /// </summary>
 public class RedisDataCache
 {
-    private readonly Lazy<ConnectionMultiplexer> _connection;
+    private readonly ConnectionMultiplexer _connection;
 
     public RedisDataCache(string connectionString)
     {
-        _connection = new Lazy<ConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(connectionString));
+        _connection = ConnectionMultiplexer.Connect(connectionString);
     }
 
     /// <summary>Stores the value for the expiry; returns it when stored, default when not</summary>
@@ -20,7 +20,7 @@ public class RedisDataCache
     {
         try
         {
-            return _connection.Value.GetDatabase().StringSet(key, JsonSerializer.Serialize(value), expiry) ? value : default;
+            return _connection.GetDatabase().StringSet(key, JsonSerializer.Serialize(value), expiry) ? value : default;
         }
         catch (Exception ex) when (ex is RedisException or TimeoutException)
         {
@@ -33,7 +33,7 @@ public class RedisDataCache
     {
         try
         {
-            var value = _connection.Value.GetDatabase().StringGet(key);
+            var value = _connection.GetDatabase().StringGet(key);
             return value.HasValue ? JsonSerializer.Deserialize<T>(value.ToString()) : default;
         }
         catch (Exception ex) when (ex is RedisException or TimeoutException)
