@@ -299,7 +299,11 @@ namespace TorroZo.Services.Products
                 AccountId = query.AccountId
             };
             
-            return await GetSiteProductsAsync(siteProductQuery);
+            // Keep the engine's ranking: the store returns them in its own order
+            var ranked = new SiteProductCollection();
+            ranked.AddRange((await GetSiteProductsAsync(siteProductQuery))
+                .OrderBy(p => Array.IndexOf(siteProductQuery.ProductIds, p.Product?.LegacyId ?? 0)));
+            return ranked;
         }
 
         public Task<ProductAttributeValueCollection> GetProductAttributeValuesAsync(ProductAttributeValueQuery query)

@@ -65,6 +65,8 @@ public class ProductsTests : IAsyncLifetime
         var kettle = await products.GetSiteProductAsync(new SiteProductQuery { SiteId = SiteId, ProductIds = [1] });
 
         Assert.Equal(["Kettle", "Toaster"], list.Select(p => p.Product!.Name).OrderBy(n => n));
+        // the account's list, cached under a plain product query, does not stand in for the same query without an account
+        Assert.Equal([1L, 2L, 5L], (await products.GetProductsAsync(new ProductQuery { ProductIds = [1, 2, 5] })).Select(p => p.LegacyId).Order());
         Assert.Equal("1.7 l", Assert.Single(kettle.AttributeValues!).Value);
         Assert.Equal("Kitchen", Assert.Single(kettle.Categories!).Title);
         Assert.Single(kettle.Media!);
@@ -87,6 +89,22 @@ public class ProductsTests : IAsyncLifetime
         await _db.GetQuery<Product>().Where(p => p.LegacyId == 1).Set(p => p.Name, "Renamed").UpdateAsync();
 
         Assert.Equal("Kettle", (await products.GetProductAsync(1)).Name);
+    }
+
+    [Fact]
+    public async Task RecommendedSiteProductsKeepTheEnginesRankingAndNoIdsMatchNothing()
+    {
+        await Seed(new CustomerOrder { CustomerId = 501, CreatedOnUtc = DateTime.UtcNow, OrderItems = [new CustomerOrderItem { ProductId = 2, Quantity = 1 }] });
+        await _db.GetQuery<ProductPerformance>().Where(p => p.ProductId == 2).Set(p => p.SalesCount, 900).Set(p => p.WebViewCount, 9000).UpdateAsync();
+        var products = Get<ProductService>();
+
+        var ranked = await products.GetRecommendedProductsAsync(new SiteProductQuery { SiteId = SiteId, AccountId = AccountId, CustomerId = 501 });
+        var site = await products.GetRecommendedSiteProductsAsync(new SiteProductQuery { SiteId = SiteId, AccountId = AccountId, CustomerId = 501 });
+
+        Assert.Equal(["Toaster", "Kettle"], ranked.Select(p => p.Name));
+        Assert.Equal(ranked.Select(p => p.Name), site.Select(p => p.Product!.Name));
+        Assert.Empty(await products.GetProductsAsync(new ProductQuery { ProductIds = [] }));
+        Assert.Empty(await Get<ProductPerformanceService>().GetProductPerformancesAsync(new ProductQuery { ProductIds = [] }));
     }
 
     [Fact]

@@ -48,6 +48,7 @@ public class ProductQuery
     public long[]? CategoryIds { get; set; }
     public EntityStatus[]? Statuses { get; set; }
     public long? CustomerId { get; set; }
+    public long AccountId { get; set; }
     public string? Sort { get; set; }
     public int PageIndex { get; set; }
     public int PageSize { get; set; }
@@ -56,7 +57,6 @@ public class ProductQuery
 /// <summary>Products as a site shows them</summary>
 public class SiteProductQuery : ProductQuery
 {
-    public long AccountId { get; set; }
     public long SiteId { get; set; }
     public long? LanguageId { get; set; }
     public long? ViewedByUserId { get; set; }

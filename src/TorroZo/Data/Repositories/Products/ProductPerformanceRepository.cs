@@ -11,7 +11,7 @@ public class ProductPerformanceRepository
         _dbCentre = dbCentre;
     }
 
-    /// <summary>The performance of the queried products (by ids, or the products of the categories), sorted and limited</summary>
+    /// <summary>The performance of the queried products (by ids, none for an empty list, or the products of the categories), sorted and limited</summary>
     public async Task<ProductPerformanceCollection> GetProductPerformancesAsync(ProductQuery query)
     {
         var performances = _dbCentre.GetQuery<ProductPerformance>();
@@ -54,7 +54,7 @@ public class ProductPerformanceRepository
 
     private async Task<long[]?> GetProductIdsAsync(ProductQuery query)
     {
-        if (query.ProductIds?.Length > 0)
+        if (query.ProductIds != null)
             return query.ProductIds;
         if (!(query.CategoryIds?.Length > 0))
             return null;

@@ -11,18 +11,18 @@ public class ProductRepository
         _dbCentre = dbCentre;
     }
 
-    /// <summary>Products by legacy ids, categories, statuses and (for a site) account, sorted and paged</summary>
+    /// <summary>Products by legacy ids (none match an empty list), categories, statuses and account, sorted and paged</summary>
     public async Task<ProductCollection> GetProductsAsync(ProductQuery query)
     {
         var products = _dbCentre.GetQuery<Product>();
-        if (query.ProductIds?.Length > 0)
+        if (query.ProductIds != null)
             products.Where(p => query.ProductIds.Contains(p.LegacyId));
         if (query.CategoryIds?.Length > 0)
             products.Where(p => query.CategoryIds.Contains(p.ProductCategoryId));
         if (query.Statuses?.Length > 0)
             products.Where(p => query.Statuses.Contains(p.Status));
-        if (query is SiteProductQuery { AccountId: > 0 } siteQuery)
-            products.Where(p => p.AccountId == siteQuery.AccountId);
+        if (query.AccountId > 0)
+            products.Where(p => p.AccountId == query.AccountId);
         products.OrderBy(query.Sort);
         if (query.PageSize > 0)
             products.Skip(query.PageIndex * query.PageSize).Take(query.PageSize);
