@@ -23,6 +23,7 @@ public static class TorroZoStartup
         builder.Configuration.UseKortexBootstrap();
         builder.Services.AddTorroZo(builder.Configuration);
         var app = builder.Build();
+        app.Services.GetRequiredService<OeCore>(); // fills OeCore.Presets, which services read statically
         app.UseAuthentication();
         app.MapHub<TorroZo.Services.Communications.NotificationHub>("/hubs/notifications");
         return app;

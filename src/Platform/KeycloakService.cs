@@ -277,7 +277,7 @@ public class KeycloakService(
         }
         else
         {
-            var roles = Enum.GetValues(typeof(PlatformRole));
+            var roles = Enum.GetValues(typeof(PlatformRole)).Cast<PlatformRole>().Distinct(); // each value once (aliases share values)
             foreach (PlatformRole role in roles)
             {
                 var groupName = $"{merchant.Id}_{role.ToRealmRoleName()}";

@@ -8,7 +8,8 @@
 //   GET/POST /users (?username= is a case-insensitive "contains" match unless &exact=true), PUT/DELETE /users/{id},
 //   PUT /users/{id}/reset-password, GET /users/{id}/groups, PUT /users/{id}/groups/{gid},
 //   GET/POST/DELETE /users/{id}/role-mappings/realm, GET/POST /groups, GET/POST /groups/{id}/children,
-//   PUT/DELETE /groups/{id}, GET /roles/{name} (a realm role exists for every name asked).
+//   PUT/DELETE /groups/{id}, GET /roles/{name} (404 for a role the realm does not have).
+// Each realm starts with the realm roles an operator sets up for the platform (CLIENTS.json "realmRoles" replaces them).
 // Usernames are unique per realm (e-mails may repeat: the consumer scheme oe+{merchant}+{email} needs it); sign-in is by username.
 const http = require('http');
 const fs = require('fs');
@@ -21,10 +22,14 @@ const accessLifespan = config.accessTokenLifespan || 300;
 const refreshLifespan = config.refreshTokenLifespan || 1800;
 const signingKey = crypto.randomBytes(32); // HS256 key of this process; nobody verifies the tokens but this server
 const realms = new Map();
+const realmRoles = config.realmRoles || ['customer', 'sales_operator', 'customer_operator', 'marketing_operator', 'inventory_operator',
+  'website_operator', 'finance_operator', 'sales_admin', 'customer_admin', 'marketing_admin', 'inventory_admin', 'website_admin',
+  'finance_admin', 'merchant_admin', 'owner', 'support', 'administrator', 'super_admin'];
 
 function realmOf(name) {
   if (!realms.has(name))
-    realms.set(name, { id: crypto.randomUUID(), users: new Map(), groups: new Map(), roles: new Map(), sessions: new Map() });
+    realms.set(name, { id: crypto.randomUUID(), users: new Map(), groups: new Map(), sessions: new Map(),
+      roles: new Map(realmRoles.map(name => { const id = crypto.randomUUID(); return [id, { id, name, description: '' }]; })) });
   return realms.get(name);
 }
 
@@ -258,9 +263,8 @@ function admin(req, res, realmName, path, url, body) {
   }
 
   if (seg[0] === 'roles' && seg.length === 2 && m === 'GET') {
-    let role = [...realm.roles.values()].find(r => r.name === seg[1]);
-    if (!role) realm.roles.set((role = { id: crypto.randomUUID(), name: seg[1], description: '' }).id, role);
-    return send(res, 200, roleView(realm, role));
+    const role = [...realm.roles.values()].find(r => r.name === seg[1]);
+    return role ? send(res, 200, roleView(realm, role)) : send(res, 404, { error: 'Could not find role' });
   }
 
   send(res, 404, { error: 'HTTP 404 Not Found' });

@@ -169,7 +169,7 @@ public class CoreAccountsTests : IAsyncLifetime, IClassFixture<CoreAccountsTests
         async Task<Contact> Legacy(bool emailConfirmed, bool twoFactor = false)
         {
             var contact = await NewContact(associated: _merchant, password: null);
-            var user = new User { LegacyId = Random.Shared.NextInt64(1, long.MaxValue), Email = contact.PrimaryEmail, EmailConfirmed = emailConfirmed, LockoutEnabled = true, AccessFailedCount = 2, TwoFactorEnabled = twoFactor };
+            var user = new User { LegacyId = Random.Shared.NextInt64(1, long.MaxValue), Email = contact.PrimaryEmail, Username = contact.Username!, EmailConfirmed = emailConfirmed, LockoutEnabled = true, AccessFailedCount = 2, TwoFactorEnabled = twoFactor };
             user.PasswordHash = v2Hasher.HashPassword(user, "legacy-pass");
             await _db.GetQuery<User>().InsertOneAsync(user);
             return contact;
@@ -178,18 +178,19 @@ public class CoreAccountsTests : IAsyncLifetime, IClassFixture<CoreAccountsTests
         var migrated = await Legacy(emailConfirmed: true);
         Assert.Null(await Auth.AuthenticateAsync(migrated.PrimaryEmail, "wrong"));
         Assert.Null(await Credentials(migrated.Id));
-        var tokens = await Auth.AuthenticateAsync(migrated.PrimaryEmail, "legacy-pass", MerchantOf(_merchant), Roles(PlatformRole.MerchantOwner));
+        var tokens = await Auth.AuthenticateAsync(migrated.Username!, "legacy-pass", MerchantOf(_merchant), Roles(PlatformRole.MerchantOwner)); // by user name
         var credentials = await Auth.ValidateRefreshTokenAsync(tokens.RefreshToken!); // S3
         Assert.Equal((migrated.Id, true, 1, 0), (credentials!.ContactId, credentials.EmailConfirmed, credentials.LoginCount, credentials.AccessFailedCount));
         Assert.NotNull(await Auth.AuthenticateAsync(migrated.PrimaryEmail, "legacy-pass")); // now through the new hash
         Assert.Equal(2, (await Credentials(migrated.Id))!.LoginCount);
 
-        // S9: credentials made without a password (as e-mail verification makes them) are completed, not duplicated
+        // S9: credentials made without a password (as e-mail verification makes them) are completed, not duplicated nor replaced
         var verifiedFirst = await Legacy(emailConfirmed: false);
-        await _db.GetQuery<AuthCredentials>().InsertOneAsync(new AuthCredentials { ContactId = verifiedFirst.Id, EmailConfirmed = true, LockoutEnabled = true });
+        await _db.GetQuery<AuthCredentials>().InsertOneAsync(new AuthCredentials { ContactId = verifiedFirst.Id, EmailConfirmed = true, LockoutEnabled = true,
+            EmailVerificationToken = "pending", GrantedPermissionIds = [_merchant], TotpSecretKey = "SECRET" });
         Assert.NotNull(await Auth.AuthenticateAsync(verifiedFirst.PrimaryEmail, "legacy-pass"));
         var all = await _db.GetQuery<AuthCredentials>().Where(a => a.ContactId == verifiedFirst.Id).ToListAsync();
-        Assert.True(all is [{ EmailConfirmed: true, PasswordHash: not null }]);
+        Assert.True(all is [{ EmailConfirmed: true, PasswordHash: not null, EmailVerificationToken: "pending", TotpSecretKey: "SECRET", GrantedPermissionIds: [_] }]);
 
         var withTwoFactor = await Legacy(emailConfirmed: true, twoFactor: true);
         await Assert.ThrowsAsync<TwoFactorRequiredException>(() => Auth.AuthenticateAsync(withTwoFactor.PrimaryEmail, "legacy-pass"));
@@ -381,7 +382,7 @@ public class CoreAccountsTests : IAsyncLifetime, IClassFixture<CoreAccountsTests
             (context.Merchant.Id, context.Merchant.CompanyName, context.Merchant.Status, context.Merchant.BusinessType, context.Merchant.DefaultCurrency,
                 context.Merchant.DefaultLanguage, context.Merchant.DefaultTimeZone, context.Merchant.Address.City, context.Merchant.Address.Country));
         Assert.Equal(("GBP", "cy", "Europe/London", "MM/DD/YYYY", 30), (context.Settings.DefaultCurrency, context.Settings.DefaultLanguage, context.Settings.DefaultTimeZone, context.Settings.DateFormat, context.Settings.SessionTimeout));
-        var currencies = context.Currencies.Where(c => c.Name.EndsWith(tag)).ToList();
+        var currencies = context.Currencies.Where(c => c.Name?.EndsWith(tag) == true).ToList();
         Assert.Equal([("EUR", false, false, "€"), ("GBP", true, true, "£")], currencies.Select(c => (c.Code, c.IsDefault, c.IsActive, c.Symbol)));
         Assert.True(context.Languages.Single(l => l.Name == welsh.Name) is { Code: "cy", IsDefault: true, IsActive: true });
         Assert.Equal("en", (await merchants.GetMerchantSettingsAsync(DbObjectId.NewId())).DefaultLanguage);

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using TorroZo.Common;
 using TorroZo.Common.Accounts;
@@ -59,6 +60,21 @@ public class LegacyAccountsKeycloakTests : IAsyncLifetime
         Id = DbObjectId.NewId(), LegacyId = Random.Shared.NextInt64(1, long.MaxValue), Username = $"{name}-{_run}@shop.test",
         Email = $"{name}-{_run}@shop.test", AssociatedContactFirstName = name
     };
+
+    /// <summary>Keeps the errors logged while it is a provider of the app's logger factory</summary>
+    private sealed class ErrorLog : ILoggerProvider, ILogger
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Messages = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Error;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (IsEnabled(logLevel))
+                Messages.Enqueue(formatter(state, exception));
+        }
+        public void Dispose() { }
+    }
 
     private static JsonElement Payload(string jwt) =>
         JsonDocument.Parse(Base64UrlEncoder.Decode(jwt.Split('.')[1])).RootElement;
@@ -191,6 +207,8 @@ public class LegacyAccountsKeycloakTests : IAsyncLifetime
         var first = NewUser("first");
         var second = NewUser("second");
 
+        var errors = new ErrorLog();
+        Get<ILoggerFactory>().AddProvider(errors);
         var firstId = await _keycloak.CreateUserAsync(first, owner, Password, 0, shop, [PlatformRole.SalesAdmin]);
         var secondId = await _keycloak.CreateUserAsync(second, platform, Password, 0, shop);
 
@@ -202,6 +220,7 @@ public class LegacyAccountsKeycloakTests : IAsyncLifetime
         Assert.Equal(new[] { $"{owner.Id}_owner", $"{shop.Id}_administrator", $"{shop.Id}_customer", $"{shop.Id}_sales_admin" }.Order(),
             (await _keycloak.GetUserGroupsAsync(firstId)).Order());
         Assert.Equal(new[] { $"{platform.Id}_owner", $"{shop.Id}_customer" }.Order(), (await _keycloak.GetUserGroupsAsync(secondId)).Order());
+        Assert.DoesNotContain(errors.Messages, m => m.Contains($"{shop.Id}_")); // each role group made once, none refused as a copy
         await Assert.ThrowsAsync<InvalidOperationException>(() => _keycloak.CreateUserAsync(first, owner, Password, 0));
         await Assert.ThrowsAsync<ArgumentException>(() => _keycloak.CreateUserAsync(new User { Username = "x" }, owner, Password, 0));
     }
@@ -270,6 +289,8 @@ public class LegacyAccountsKeycloakTests : IAsyncLifetime
         Assert.True(await _keycloak.RemoveUserFromRealmRoleAsync(userId, "owner"));
         Assert.Equal(["customer"], await _keycloak.GetUserRealmRolesAsync(userId));
         Assert.False(await _keycloak.AssignUserToRealmRolesAsync(userId, []));
+        Assert.False(await _keycloak.AssignUserToRealmRolesAsync(userId, ["customer", "no_such_role"])); // the realm has no such role
+        Assert.False(await _keycloak.RemoveUserFromRealmRoleAsync(userId, "no_such_role"));
     }
 
     [Fact]

@@ -447,6 +447,15 @@ public class SubscriptionsTests : IAsyncLifetime
         Assert.Equal(_starter, (await Reload(ended)).ProductId);
     }
 
+    [Fact]
+    public async Task TheBootstrapKeepsTheTierProductsUnderTheConfiguredPlatformMerchant()
+    {
+        var again = await Get<TorroZoSubscriptionBootstrapService>().InitializeSubscriptionSystemAsync();
+
+        Assert.Equal(TorroZo.Common.Global.OeCore.Presets.Platform.PlatformMerchantId, again.TorroZoMerchantId);
+        Assert.Empty(again.CreatedProducts); // found again under that id
+    }
+
     // ---------- rules ----------
 
     [Fact]

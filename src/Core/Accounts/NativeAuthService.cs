@@ -214,21 +214,17 @@ public class NativeAuthService : IOEliteService {
 		if (legacyUser == null)
 			return null;
 
-		// Create new auth credentials (in place of a password-less record, if there is one)
-		var authCredentials = new AuthCredentials {
-			Id = existingCredentials?.Id ?? DbObjectId.Empty,
-			ContactId = contact.Id,
-			PasswordHash = _passwordHasher.HashPassword(contact, password),
-			SecurityStamp = Guid.NewGuid().ToString(),
-			EmailConfirmed = legacyUser.EmailConfirmed || existingCredentials?.EmailConfirmed == true,
-			PhoneNumberConfirmed = legacyUser.PhoneNumberConfirmed,
-			TwoFactorEnabled = legacyUser.TwoFactorEnabled,
-			LockoutEnabled = legacyUser.LockoutEnabled,
-			LockoutEndUtc = legacyUser.LockoutEndDateUtc == DateTime.MinValue ? null : legacyUser.LockoutEndDateUtc,
-			AccessFailedCount = legacyUser.AccessFailedCount,
-			LastLoginUtc = DateTime.UtcNow,
-			LoginCount = 0 // counted by RecordSuccessfulLogin below
-		};
+		// Create new auth credentials, or complete the password-less record there is (e.g. from e-mail verification)
+		var authCredentials = existingCredentials ?? new AuthCredentials { ContactId = contact.Id };
+		authCredentials.PasswordHash = _passwordHasher.HashPassword(contact, password);
+		authCredentials.SecurityStamp = Guid.NewGuid().ToString();
+		authCredentials.EmailConfirmed = legacyUser.EmailConfirmed || authCredentials.EmailConfirmed;
+		authCredentials.PhoneNumberConfirmed = legacyUser.PhoneNumberConfirmed;
+		authCredentials.TwoFactorEnabled = legacyUser.TwoFactorEnabled || authCredentials.TwoFactorEnabled;
+		authCredentials.LockoutEnabled = legacyUser.LockoutEnabled;
+		authCredentials.LockoutEndUtc = legacyUser.LockoutEndDateUtc == DateTime.MinValue ? null : legacyUser.LockoutEndDateUtc;
+		authCredentials.AccessFailedCount = legacyUser.AccessFailedCount;
+		authCredentials.LastLoginUtc = DateTime.UtcNow; // logins counted by RecordSuccessfulLogin below
 
 		await (existingCredentials == null ? _authCredentialsRepository.CreateAsync(authCredentials) : _authCredentialsRepository.UpdateAsync(authCredentials));
 

@@ -1,3 +1,4 @@
+using TorroZo.Common.Global;
 using TorroZo.Common.Biz.Products;
 using TorroZo.Common.Core.Accounts;
 using TorroZo.Data.Repositories;
@@ -86,7 +87,7 @@ public class TorroZoSubscriptionBootstrapService(DbCentre dbCentre) : IOEliteSer
     {
         return await GetTorroZoMerchantAsync() ?? await dbCentre.GetQuery<Merchant>().InsertOneAsync(new Merchant
         {
-            Id = DbObjectId.NewId(),
+            Id = OeCore.Presets.Platform.PlatformMerchantId, // the platform merchant sign-in knows platform staff by
             Name = TORROZO_MERCHANT_NAME,
             Tier = MerchantTier.TorroZo,
             CreatedOnUtc = DateTime.UtcNow
@@ -95,9 +96,8 @@ public class TorroZoSubscriptionBootstrapService(DbCentre dbCentre) : IOEliteSer
 
     private async Task<Merchant> GetTorroZoMerchantAsync()
     {
-        return await dbCentre.GetQuery<Merchant>()
-            .Where(m => m.Tier == MerchantTier.TorroZo && m.Name == TORROZO_MERCHANT_NAME)
-            .OrderBy(m => m.CreatedOnUtc).FirstOrDefaultAsync();
+        var platformMerchantId = OeCore.Presets.Platform.PlatformMerchantId;
+        return await dbCentre.GetQuery<Merchant>().Where(m => m.Id == platformMerchantId).FirstOrDefaultAsync();
     }
 
     private async Task<Product> FindSubscriptionProductByTierAsync(MerchantTier tier, DbObjectId merchantId)

@@ -18,12 +18,13 @@ public class LegacyUserService : IOEliteService
     }
 
     /// <summary>
-    /// The legacy user with the e-mail address when the password matches its stored hash (either format of the
+    /// The legacy user with the e-mail address or user name when the password matches its stored hash (either format of the
     /// former identity store); otherwise null
     /// </summary>
     public async Task<User?> AuthenticateLegacyUserAsync(string emailOrUsername, string password)
     {
-        var user = await _userRepository.GetUserAsync(userId: 0, email: emailOrUsername);
+        var user = await _userRepository.GetUserAsync(userId: 0, email: emailOrUsername)
+                   ?? await _userRepository.GetUserAsync(username: emailOrUsername);
         if (user == null || string.IsNullOrEmpty(user.PasswordHash) || string.IsNullOrEmpty(password))
             return null;
         var result = _passwordHasher.VerifyHashedPassword(user, user.PasswordHash, password);

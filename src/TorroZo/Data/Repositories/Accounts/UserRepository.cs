@@ -15,10 +15,10 @@ public class UserRepository
     }
 
     /// <summary>
-    /// The first user matching every filter given: legacy id, e-mail (case-insensitive), owner account, sales channel
-    /// (0 or null leaves a filter out)
+    /// The first user matching every filter given: legacy id, e-mail and user name (case-insensitive), owner account, sales
+    /// channel (0 or null leaves a filter out)
     /// </summary>
-    public async Task<User> GetUserAsync(long userId = 0, string? email = null, long ownerAccountId = 0, long salesChannelId = 0)
+    public async Task<User> GetUserAsync(long userId = 0, string? email = null, long ownerAccountId = 0, long salesChannelId = 0, string? username = null)
     {
         var dbQuery = _dbCentre.GetQuery<User>();
         if (userId > 0)
@@ -27,6 +27,11 @@ public class UserRepository
         {
             var lower = email!.Trim().ToLower();
             dbQuery.Where(u => u.Email.ToLower() == lower);
+        }
+        if (username.IsNotNullOrEmpty())
+        {
+            var lowerName = username!.Trim().ToLower();
+            dbQuery.Where(u => u.Username.ToLower() == lowerName);
         }
         if (ownerAccountId > 0)
             dbQuery.Where(u => u.OwnerAccountId == ownerAccountId);
