@@ -119,7 +119,8 @@ public static class TorroZoStartup
         services.Configure<TorroZo.Common.Obelisk.Configuration.CalDavOptions>(configuration.GetSection("MailServer:CalDav"));
         services.Configure<TorroZo.Common.Obelisk.Configuration.CardDavOptions>(configuration.GetSection("MailServer:CardDav"));
         services.AddSingleton<TorroZo.Services.Obelisk.CalDav.CalDavDataService>();
-        services.AddSingleton<TorroZo.Services.Obelisk.CalDav.ICalDavService, TorroZo.Services.Obelisk.CalDav.CalDavService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.CalDav.CalDavService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.CalDav.ICalDavService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.CalDav.CalDavService>());
         services.AddSingleton<TorroZo.Services.Obelisk.CalDav.ICalDavFormatService, TorroZo.Services.Obelisk.CalDav.CalDavFormatServiceSimple>();
         services.AddSingleton<TorroZo.Services.Obelisk.CalDav.CalDavWebDavService>();
         services.AddSingleton<TorroZo.Services.Obelisk.WebDav.ICalDavWebDavService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.CalDav.CalDavWebDavService>());

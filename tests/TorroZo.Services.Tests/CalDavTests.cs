@@ -23,7 +23,7 @@ public class CalDavTests
         var db = app.Services.GetRequiredService<DbCentre>();
         foreach (var type in new[] { typeof(CalendarModel), typeof(CalendarEvent) })
             await db.Database.DropCollectionAsync(MongoDbCentre.GetCollectionName(type));
-        return (app, app.Services.GetRequiredService<CalDavDataService>(), (CalDavService)app.Services.GetRequiredService<ICalDavService>(),
+        return (app, app.Services.GetRequiredService<CalDavDataService>(), app.Services.GetRequiredService<CalDavService>(),
             app.Services.GetRequiredService<ICalDavFormatService>(), db);
     }
 
@@ -93,6 +93,7 @@ public class CalDavTests
     {
         var (app, _, service, _, _) = await StartAsync();
         await using var _ = app;
+        Assert.Same(service, app.Services.GetRequiredService<ICalDavService>()); // registered as itself, one instance
         var home = Id((await service.CreateCalendarAsync(7, "Home")).Id);
         var work = Id((await service.CreateCalendarAsync(7, "Work")).Id);
         Assert.Equal(["Home", "Work"], (await service.GetCalendarsAsync(7)).Select(c => c.Name));
@@ -130,9 +131,13 @@ public class CalDavTests
         var transparent = Event("transparent", At(10, 13));
         transparent.Transparency = "TRANSPARENT";
         await service.CreateEventAsync(calendar, transparent);
+        var weekly = Event("weekly", At(3, 15));
+        weekly.RecurrenceRule = "FREQ=WEEKLY";
+        await service.CreateEventAsync(calendar, weekly);
 
         var freeBusy = await service.GetFreeBusyAsync(7, At(10, 0), At(11, 0));
-        Assert.Equal([(At(10, 9), At(10, 10))], freeBusy.BusyPeriods.Select(p => (p.StartDate, p.EndDate)));
+        Assert.Equal([(At(10, 9), At(10, 10)), (At(10, 15), At(10, 16))], freeBusy.BusyPeriods.Select(p => (p.StartDate, p.EndDate)).Order());
+        Assert.False(await service.IsTimeSlotAvailableAsync(7, At(17, 15, 30), At(17, 16))); // the weekly event's third week
         Assert.Empty((await service.GetMultipleFreeBusyAsync([8], At(10, 0), At(11, 0)))[0].BusyPeriods);
 
         Assert.False(await service.IsTimeSlotAvailableAsync(7, At(10, 9, 30), At(10, 10, 30)));

@@ -64,10 +64,12 @@ public class CardDavTests
         await using var _ = app;
         var book = await cardDav.CreateAddressBookAsync(Ann, "Friends");
         const string vCard = "BEGIN:VCARD\r\nVERSION:3.0\r\nUID:grace-1\r\nN:Hopper;Grace;;;\r\nFN:Grace Brewster Hopper\r\n" +
-                             "EMAIL;TYPE=INTERNET,WORK:grace@example.org\r\nTEL;TYPE=CELL:+1 555 0100\r\nORG:Navy\r\nEND:VCARD\r\n";
+                             "EMAIL;TYPE=INTERNET,WORK:grace@example.org\r\nTEL;TYPE=CELL:+1 555 0100\r\nORG:Navy\r\n" +
+                             "ADR;TYPE=WORK:;;1 Navy Way;Arlington;VA;22201;USA\r\nEND:VCARD\r\n";
 
         var grace = await cardDav.CreateContactFromVCardAsync(book.Id.ToString(), Ann, vCard);
         Assert.Equal(("Grace", "Hopper", "grace@example.org", "+1 555 0100", "Navy"), (grace.FirstName, grace.LastName, grace.Email, grace.Phone, grace.Company));
+        Assert.Equal(("1 Navy Way", "Arlington", "VA", "22201", "USA"), (grace.Address, grace.City, grace.State, grace.PostalCode, grace.Country));
 
         await cardDav.CreateContactAsync(book.Id.ToString(), Ann, new Contact { Email = "anon@example.org" });
         var exported = await cardDav.GetAddressBookAsVCardAsync(book.Id.ToString(), Ann);

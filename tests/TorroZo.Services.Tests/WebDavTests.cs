@@ -58,7 +58,7 @@ public class WebDavTests
         var ann = DbObjectId.NewId().ToString();
         var (calendar, eventHref) = await SeedAsync(dav, ann);
         Assert.Matches($"^/caldav/users/{ann}/\\d+/$", calendar);
-        Assert.Matches($"^{calendar}\\d+\\.ics$", eventHref);
+        Assert.Equal($"{calendar}new.ics", eventHref); // the name it was PUT under
 
         var propFind = await dav.ParseXmlRequestAsync<PropFindRequest>(Body("<D:propfind xmlns:D='DAV:'><D:prop><D:displayname/><D:resourcetype/><D:getetag/><D:getlastmodified/></D:prop></D:propfind>"));
         propFind!.Depth = 1;
@@ -75,6 +75,9 @@ public class WebDavTests
         Assert.Equal(WebDavPropertyStatus.OK, (await dav.PropPatchAsync(calendar, patch!, ann)).Resources.Single().Properties.Single().Status);
         var names = await dav.PropFindAsync(calendar, new PropFindRequest { Type = PropFindType.Prop, Properties = { D + "displayname" } }, ann);
         Assert.Equal("Work", names.Resources.Single().Properties.Single().Value);
+        await dav.PropPatchAsync(calendar, new PropPatchRequest { Updates = { new PropertyUpdate { Name = C + "calendar-description", Value = "Team things" } } }, ann);
+        var descriptions = (await dav.PropFindAsync(calendar, new PropFindRequest(), ann)).Resources.Single().Properties.Where(p => p.Name == C + "calendar-description");
+        Assert.Equal(["Team things"], descriptions.Select(p => p.Value));
 
         var resource = await dav.GetResourceAsync(eventHref, ann);
         Assert.Contains("SUMMARY:Standup", resource!.Content);
@@ -94,6 +97,47 @@ public class WebDavTests
         Assert.True(await dav.DeleteResourceAsync(eventHref, ann));
         Assert.Null(await dav.GetResourceAsync(eventHref, ann));
         Assert.Single((await dav.PropFindAsync(calendar, new PropFindRequest { Depth = 1 }, ann)).Resources);
+    }
+
+    [Fact]
+    public async Task Put_events_are_read_whole_kept_at_their_url_and_recurring_ones_found_in_ranges()
+    {
+        var (app, dav) = await StartAsync();
+        await using var _ = app;
+        var ann = DbObjectId.NewId().ToString();
+        var calendar = await dav.GetCalendarHomeAsync(ann) + "work/";
+        Assert.True(await dav.CreateCollectionAsync(calendar, ann, WebDavResourceType.Calendar));
+        string Vcalendar(string vevent) => $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nDTSTAMP:20250101T000000Z\r\n{vevent}END:VEVENT\r\nEND:VCALENDAR\r\n";
+        var weekly = Vcalendar("UID:weekly-1\r\nSUMMARY:Weekly\r\nCATEGORIES:Work,Team\r\nDTSTART:20250106T100000Z\r\nDTEND:20250106T110000Z\r\n" +
+                               "RRULE:FREQ=WEEKLY;COUNT=4\r\nBEGIN:VALARM\r\nACTION:DISPLAY\r\nDESCRIPTION:soon\r\nTRIGGER:-PT15M\r\nEND:VALARM\r\n");
+        Assert.True(await dav.PutResourceAsync(calendar + "weekly-1.ics", Body(weekly), "text/calendar", ann));
+        Assert.True(await dav.PutResourceAsync(calendar + "day%20off.ics", Body(Vcalendar("UID:off-1\r\nSUMMARY:Off\r\nDTSTART;VALUE=DATE:20250122\r\nDTEND;VALUE=DATE:20250123\r\n")), "text/calendar", ann));
+        Assert.False(await dav.PutResourceAsync(calendar + "junk.ics", Body("hello"), "text/calendar", ann));
+
+        // found at the URL it was PUT to; a second PUT there updates it
+        var stored = (await dav.GetResourceAsync(calendar + "weekly-1.ics", ann))!.Content;
+        Assert.Contains("RRULE:FREQ=WEEKLY;COUNT=4", stored);
+        Assert.Contains("CATEGORIES:Work,Team", stored);
+        Assert.Contains("TRIGGER:-PT15M", stored);
+        Assert.True(await dav.PutResourceAsync(calendar + "weekly-1.ics", Body(weekly.Replace("Weekly", "Sync")), "text/calendar", ann));
+        Assert.Null(await dav.GetResourceAsync(calendar + "junk.ics", ann));
+        var listing = await dav.PropFindAsync(calendar, new PropFindRequest { Depth = 1 }, ann);
+        Assert.Equal([calendar, calendar + "weekly-1.ics", calendar + "day%20off.ics"], listing.Resources.Select(r => r.Href));
+
+        // the calendar as the format service writes it: CRLF, the rule, the all-day date
+        var whole = (await dav.GetResourceAsync(calendar, ann))!.Content!;
+        Assert.Contains("SUMMARY:Sync\r\n", whole);
+        Assert.Contains("RRULE:FREQ=WEEKLY;COUNT=4", whole);
+        Assert.Contains("DTSTART;VALUE=DATE:20250122", whole);
+        Assert.DoesNotContain("\n", whole.Replace("\r\n", ""));
+
+        // the third week of the weekly event; past an open start, its fourth; none after its last
+        Assert.Equal([calendar + "weekly-1.ics"], (await dav.ProcessCalendarReportAsync(calendar, Query("20250120T093000Z", "20250120T103000Z"), ann)).Resources.Select(r => r.Href));
+        Assert.Equal([calendar + "weekly-1.ics"], (await dav.ProcessCalendarReportAsync(calendar, Query("20250125T000000Z"), ann)).Resources.Select(r => r.Href));
+        Assert.Empty((await dav.ProcessCalendarReportAsync(calendar, Query("20250201T000000Z"), ann)).Resources);
+
+        Assert.True(await dav.DeleteResourceAsync(calendar + "weekly-1.ics", ann));
+        Assert.Null(await dav.GetResourceAsync(calendar + "weekly-1.ics", ann));
     }
 
     [Fact]

@@ -437,7 +437,7 @@ public class CalDavService : DataRepository, ICalDavService
         try
         {
             // Get all events for the user in the date range across all calendars
-            var events = await _eventRepository.GetByUserIdAndDateRangeAsync(userId.ToString(), startDate, endDate, cancellationToken);
+            var events = await GetUserEventsInRangeAsync(userId, startDate, endDate, cancellationToken);
             
             var freeBusyInfo = new FreeBusyInfo
             {
@@ -481,7 +481,7 @@ public class CalDavService : DataRepository, ICalDavService
     {
         try
         {
-            var events = await _eventRepository.GetByUserIdAndDateRangeAsync(userId.ToString(), startTime, endTime, cancellationToken);
+            var events = await GetUserEventsInRangeAsync(userId, startTime, endTime, cancellationToken);
             
             // Check for any overlap
             return !events.Any(evt =>
@@ -495,6 +495,20 @@ public class CalDavService : DataRepository, ICalDavService
             _logger.LogError(ex, "Failed to check time slot availability for user {UserId}", userId);
             return false;
         }
+    }
+
+    /// <summary>The user's events that overlap the range, a recurring event as its occurrences in the range</summary>
+    private async Task<List<CalendarEvent>> GetUserEventsInRangeAsync(long userId, DateTime startDate, DateTime endDate, CancellationToken cancellationToken)
+    {
+        var events = new List<CalendarEvent>();
+        foreach (var evt in await _eventRepository.GetByUserIdAndDateRangeAsync(userId.ToString(), DateTime.MinValue, endDate, cancellationToken))
+        {
+            if (!string.IsNullOrEmpty(evt.RecurrenceRule))
+                events.AddRange(await _formatService.ExpandRecurringEventAsync(evt, startDate, endDate, cancellationToken));
+            else if (evt.EndDate > startDate)
+                events.Add(evt);
+        }
+        return events;
     }
 
     public async Task<bool> AddAttendeeAsync(long eventId, string attendeeEmail, string attendeeName = "", CancellationToken cancellationToken = default)
@@ -609,15 +623,21 @@ public class CalDavService : DataRepository, ICalDavService
         if (target?.Event != null)
             return await _formatService.ConvertEventToICalendarAsync(target.Event, cancellationToken);
         return target?.Calendar != null && target.EventId == null
-            ? await _dataService.GetCalendarAsICalendarAsync(target.Calendar.Id.ToString(), target.UserId, cancellationToken)
+            ? await _formatService.ConvertToICalendarAsync(target.Calendar,
+                await _dataService.GetCalendarEventsAsync(target.Calendar.Id.ToString(), target.UserId, cancellationToken), cancellationToken)
             : null;
     }
 
+    /// <summary>A new event from the body's VEVENT (none: refused), kept under the path's resource name</summary>
     public async Task<bool> CreateEventAsync(string path, string eventData, CancellationToken cancellationToken = default)
     {
         var target = await CalDavWebDavService.ResolvePathAsync(_dataService, path, cancellationToken);
-        return target?.Calendar != null
-               && await _dataService.CreateEventFromICalendarAsync(target.Calendar.Id.ToString(), target.UserId, eventData, cancellationToken) != null;
+        var newEvent = target?.Calendar != null ? await _formatService.ParseICalendarEventAsync(eventData, cancellationToken) : null;
+        if (newEvent == null)
+            return false;
+        newEvent.IcalData = eventData;
+        newEvent.ResourceName = target.EventId;
+        return await _dataService.CreateCalendarEventAsync(target.Calendar.Id.ToString(), target.UserId, newEvent, cancellationToken) != null;
     }
 
     public async Task<bool> UpdateEventAsync(string path, string eventData, string etag, CancellationToken cancellationToken = default)

@@ -116,6 +116,7 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
 
         if (resource.ResourceType == WebDavResourceType.Calendar)
         {
+            // fixed values only for what the resource and its set properties do not hold already
             properties.AddRange(new[]
             {
                 new WebDavProperty
@@ -148,7 +149,7 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
                     Value = "1000",
                     Status = WebDavPropertyStatus.OK
                 }
-            });
+            }.Where(fixedProperty => properties.All(p => p.Name != fixedProperty.Name)));
         }
 
         return properties;
@@ -408,11 +409,30 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
         }
 
         var calendarId = target.Calendar.Id.ToString();
-        var events = start == null && end == null
-            ? await _dataService.GetCalendarEventsAsync(calendarId, userId, cancellationToken)
-            : await _dataService.GetCalendarEventsInRangeAsync(calendarId, userId, start ?? DateTime.MinValue, end ?? DateTime.MaxValue, cancellationToken);
-        return events.Select(calendarEvent => $"{path.TrimEnd('/')}/{calendarEvent.Id}.ics").ToList();
+        if (start == null && end == null)
+        {
+            return (await _dataService.GetCalendarEventsAsync(calendarId, userId, cancellationToken)).Select(e => EventHref(path, e)).ToList();
+        }
+
+        // the events that start before the end; a recurring one matches when one of its occurrences overlaps the range
+        // (past an open end, a rule with no COUNT or UNTIL always has one)
+        var hrefs = new List<string>();
+        foreach (var calendarEvent in await _dataService.GetCalendarEventsInRangeAsync(calendarId, userId, DateTime.MinValue, end ?? DateTime.MaxValue, cancellationToken))
+        {
+            var rule = calendarEvent.RecurrenceRule?.ToUpperInvariant();
+            if (string.IsNullOrEmpty(rule) ? calendarEvent.EndDate > (start ?? DateTime.MinValue)
+                : end == null && calendarEvent.RecurrenceEndDate == null && !rule.Contains("COUNT=") && !rule.Contains("UNTIL=")
+                  || (await _formatService.ExpandRecurringEventAsync(calendarEvent, start ?? calendarEvent.StartDate, end ?? DateTime.MaxValue, cancellationToken)).Any())
+            {
+                hrefs.Add(EventHref(path, calendarEvent));
+            }
+        }
+        return hrefs;
     }
+
+    /// <summary>An event's href in its calendar: the name it was PUT under, else its id</summary>
+    private static string EventHref(string calendarPath, CalendarEvent calendarEvent) =>
+        $"{calendarPath.TrimEnd('/')}/{Uri.EscapeDataString(calendarEvent.ResourceName ?? calendarEvent.Id.ToString())}.ics";
 
     private async Task<WebDavProperty> GetCalendarPropertyAsync(
         string path,
@@ -548,7 +568,7 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
         {
             foreach (var calendarEvent in await _dataService.GetCalendarEventsAsync(target.Calendar.Id.ToString(), userId, cancellationToken))
             {
-                children.Add(await GetEventResourceAsync(target.Calendar, calendarEvent, $"{collectionPath}/{calendarEvent.Id}.ics", cancellationToken));
+                children.Add(await GetEventResourceAsync(target.Calendar, calendarEvent, EventHref(collectionPath, calendarEvent), cancellationToken));
             }
         }
         return children;
@@ -577,8 +597,9 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
         };
     }
 
-    /// <summary>A path of the layout /caldav/users/{userId}/[{calendar}/[{eventId}.ics]]: the calendar segment is its id, or its name
-    /// when no calendar of the user has that id; Calendar and Event are what the path's user owns (null when not found)</summary>
+    /// <summary>A path of the layout /caldav/users/{userId}/[{calendar}/[{event}.ics]]: the calendar segment is its id, or its name
+    /// when no calendar of the user has that id; the event segment is the name the event was PUT under, or the id of an event
+    /// made otherwise; Calendar and Event are what the path's user owns (null when not found)</summary>
     internal record CalDavPath(string UserId, string? CalendarSegment, CalendarModel? Calendar, string? EventId, CalendarEvent? Event);
 
     /// <summary>Reads a CalDAV path; null when it is not of the layout</summary>
@@ -603,7 +624,9 @@ public class CalDavWebDavService : WebDavService, ICalDavWebDavService, IWebDavS
         }
 
         var eventId = segments[4].EndsWith(".ics", StringComparison.OrdinalIgnoreCase) ? segments[4][..^4] : segments[4];
-        var calendarEvent = await dataService.GetCalendarEventAsync(eventId, userId, cancellationToken);
+        var byId = await dataService.GetCalendarEventAsync(eventId, userId, cancellationToken);
+        var calendarEvent = (await dataService.GetCalendarEventsAsync(calendar.Id.ToString(), userId, cancellationToken)).FirstOrDefault(e => e.ResourceName == eventId)
+                            ?? (byId?.ResourceName == null ? byId : null);
         return new CalDavPath(userId, segments[3], calendar, eventId, calendarEvent?.CalendarId == calendar.Id ? calendarEvent : null);
     }
 }

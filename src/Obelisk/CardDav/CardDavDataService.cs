@@ -506,10 +506,10 @@ public class CardDavDataService
                 {
                     contact.Title = line.Substring(6).Trim();
                 }
-                else if (line.StartsWith("ADR:"))
+                else if (line.StartsWith("ADR:") || line.StartsWith("ADR;"))
                 {
                     // Address parsing - simplified
-                    var addr = line.Substring(4).TrimEnd('\r').Split(';');
+                    var addr = line.Substring(line.IndexOf(':') + 1).TrimEnd('\r').Split(';');
                     if (addr.Length > 2) contact.Address = addr[2];
                     if (addr.Length > 3) contact.City = addr[3];
                     if (addr.Length > 4) contact.State = addr[4];

@@ -25,6 +25,8 @@ public class CalendarEvent : BaseEntity
 {
     public DbObjectId CalendarId { get; set; }
     public string? Uid { get; set; }
+    /// <summary>The name (without .ics) the event was PUT under in its calendar; null for events made otherwise (reached by their id)</summary>
+    public string? ResourceName { get; set; }
     public string Title { get; set; } = string.Empty;
     public string? Description { get; set; }
     public string? Location { get; set; }
