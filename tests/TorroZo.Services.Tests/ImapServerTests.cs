@@ -187,6 +187,49 @@ public class ImapServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Fetch_answers_the_stored_body_structure_and_append_keeps_the_flags_given()
+    {
+        using var client = await SignInAsync();
+        var mime = new MimeMessage(new[] { new MailboxAddress("Dora", "dora@localhost") }, new[] { new MailboxAddress("", User) }, "Flagged note",
+            new BodyBuilder { TextBody = "Plain words", HtmlBody = "<p>Plain words</p>" }.ToMessageBody());
+        await client.Inbox.AppendAsync(new AppendRequest(mime, MessageFlags.Seen | MessageFlags.Flagged)); // APPEND INBOX (\Seen \Flagged) {n}
+        await client.Inbox.OpenAsync(FolderAccess.ReadOnly);
+        var summaries = await client.Inbox.FetchAsync(0, -1, new FetchRequest(MessageSummaryItems.Flags | MessageSummaryItems.BodyStructure));
+        Assert.Equal(MessageFlags.Seen | MessageFlags.Flagged, summaries[2].Flags);
+        Assert.Equal(("text/plain", 13u), (summaries[0].Body.ContentType.MimeType, ((BodyPartText)summaries[0].Body).Octets)); // "Body of First"
+        var parts = Assert.IsType<BodyPartMultipart>(summaries[2].Body);
+        Assert.Equal(["multipart/alternative", "text/plain", "text/html"], parts.BodyParts.Select(p => p.ContentType.MimeType).Prepend(parts.ContentType.MimeType));
+    }
+
+    [Fact]
+    public async Task A_body_fetch_sets_seen_and_logout_closes_the_connection()
+    {
+        (await ConnectAsync()).Dispose(); // the port is bound
+        using var tcp = new TcpClient("127.0.0.1", Port);
+        var reader = new StreamReader(tcp.GetStream());
+        var writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+        async Task<string> SendAsync(string line)
+        {
+            await writer.WriteLineAsync("t " + line);
+            var lines = new List<string>();
+            do lines.Add((await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)))!); while (!lines[^1].StartsWith("t "));
+            return string.Join("\n", lines);
+        }
+        await reader.ReadLineAsync(); // greeting
+        await SendAsync($"LOGIN \"{User}\" \"{Password}\"");
+        await SendAsync("SELECT INBOX");
+        var second = (await _db.GetQuery<EmailMessage>().Where(m => m.Subject == "Second").FirstOrDefaultAsync())!.Id;
+
+        Assert.DoesNotContain("FLAGS", await SendAsync("FETCH 2 (BODY.PEEK[TEXT])"));
+        Assert.False((await MessageAsync(Id(second))).IsRead);
+        Assert.Contains("FLAGS (\\Seen)", await SendAsync("FETCH 2 (BODY[TEXT])"));
+        Assert.True((await MessageAsync(Id(second))).IsRead);
+
+        Assert.Equal("* BYE TorroZo IMAP server logging out\nt OK LOGOUT completed", await SendAsync("LOGOUT"));
+        Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5))); // closed by the server
+    }
+
+    [Fact]
     public async Task The_secure_port_answers_even_when_the_plain_port_cannot_be_bound()
     {
         await DisposeAsync();

@@ -171,7 +171,8 @@ public interface IImapService
     /// <param name="mailboxId">Mailbox ID</param>
     /// <param name="folderId">Target folder ID</param>
     /// <param name="message">The message as sent</param>
+    /// <param name="flags">The flags given with the message (\Seen, \Flagged, ...)</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>True if the message was stored</returns>
-    Task<bool> AppendMessageAsync(long mailboxId, long folderId, byte[] message, CancellationToken cancellationToken = default);
+    Task<bool> AppendMessageAsync(long mailboxId, long folderId, byte[] message, IEnumerable<string> flags, CancellationToken cancellationToken = default);
 }

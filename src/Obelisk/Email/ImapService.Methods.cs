@@ -526,7 +526,7 @@ public partial class ImapService : IImapService
         }
     }
     
-    public async Task<bool> AppendMessageAsync(long mailboxId, long folderId, byte[] message, CancellationToken cancellationToken = default)
+    public async Task<bool> AppendMessageAsync(long mailboxId, long folderId, byte[] message, IEnumerable<string> flags, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -550,6 +550,9 @@ public partial class ImapService : IImapService
                 BodyHtml = mimeMessage.HtmlBody,
                 IsHtml = !string.IsNullOrEmpty(mimeMessage.HtmlBody),
                 Size = message.Length,
+                Flags = flags.Select(f => new EmailFlag { Name = f, Value = true, IsSystemFlag = f.StartsWith('\\') }).ToList(),
+                IsRead = flags.Contains(EmailFlags.Seen, StringComparer.OrdinalIgnoreCase),
+                IsDeleted = flags.Contains(EmailFlags.Deleted, StringComparer.OrdinalIgnoreCase),
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow
             }, cancellationToken);

@@ -93,6 +93,7 @@ public class ImapSession
                 if (command != null)
                 {
                     await ProcessCommandAsync(command, cancellationToken);
+                    if (command.Name == "LOGOUT") break; // the server closes the connection after the tagged OK
                 }
             }
         }
@@ -455,13 +456,14 @@ public class ImapSession
             await SendResponseAsync(command.Tag, "NO", "[TRYCREATE] Mailbox not found");
             return;
         }
+        var flags = command.Arguments.Skip(1).FirstOrDefault(a => a.StartsWith('('))?.Trim('(', ')').Split(' ', StringSplitOptions.RemoveEmptyEntries) ?? [];
 
         await SendResponseAsync("+", "Ready", "for literal data");
         var message = new char[size];
         await _reader.ReadBlockAsync(message, 0, size);
         await _reader.ReadLineAsync();
 
-        var appended = await _imapService.AppendMessageAsync(_currentMailboxId.Value, long.Parse(folder.Id.ToString()), Encoding.Latin1.GetBytes(message), cancellationToken);
+        var appended = await _imapService.AppendMessageAsync(_currentMailboxId.Value, long.Parse(folder.Id.ToString()), Encoding.Latin1.GetBytes(message), flags, cancellationToken);
         await SendResponseAsync(command.Tag, appended ? "OK" : "NO", appended ? "APPEND completed" : "APPEND failed");
     }
 
@@ -580,8 +582,17 @@ public class ImapSession
             items.Insert(0, "UID");
         }
 
+        // BODY[...] (not BODY.PEEK[...]) sets \Seen; a message whose flags change that way gets its FLAGS in the answer
+        var setsSeen = items.Any(item => item.StartsWith("BODY[", StringComparison.OrdinalIgnoreCase));
         foreach (var (sequence, message) in ParseMessageSet(messageSet, await GetSelectedMessagesAsync(cancellationToken), _useUid))
         {
+            if (setsSeen && !GetFlags(message).Contains(EmailFlags.Seen))
+            {
+                await _imapService.MarkAsReadAsync(Uid(message), true, cancellationToken);
+                message.IsRead = true;
+                await SendFetchAsync(sequence, message, items.Contains("FLAGS", StringComparer.OrdinalIgnoreCase) ? items : items.Append("FLAGS").ToList());
+                continue;
+            }
             await SendFetchAsync(sequence, message, items);
         }
 
@@ -755,6 +766,9 @@ public class ImapSession
                 case "RFC822.SIZE":
                     parts.Add(($"RFC822.SIZE {raw.Length}", null));
                     break;
+                case "BODYSTRUCTURE":
+                    parts.Add(($"BODYSTRUCTURE {BodyStructure(MimeMessage.Load(new MemoryStream(raw)).Body)}", null));
+                    break;
                 case "ENVELOPE":
                     var date = DateUtils.FormatDate(new DateTimeOffset(DateTime.SpecifyKind(message.Date, DateTimeKind.Utc)));
                     var from = AddressList(message.FromAddress, message.FromName);
@@ -816,6 +830,24 @@ public class ImapSession
         return stream.ToArray();
     }
 
+    /// <summary>
+    /// The body structure of a MIME entity as sent: a part's type, subtype, parameters, id, description, encoding and
+    /// size in octets (and lines, for text); a multipart's parts followed by its subtype
+    /// </summary>
+    private static string BodyStructure(MimeEntity entity)
+    {
+        if (entity is Multipart multipart)
+            return $"({string.Concat(multipart.Select(BodyStructure))} {Quote(multipart.ContentType.MediaSubtype)})";
+        var part = (MimePart)entity;
+        using var content = new MemoryStream();
+        part.Content?.WriteTo(content);
+        var type = part.ContentType;
+        var parameters = type.Parameters.Count == 0 ? "NIL" : $"({string.Join(" ", type.Parameters.Select(p => $"{Quote(p.Name)} {Quote(p.Value)}"))})";
+        var lines = type.MediaType.Equals("text", StringComparison.OrdinalIgnoreCase) ? $" {content.ToArray().Count(b => b == '\n')}" : string.Empty;
+        return $"({Quote(type.MediaType)} {Quote(type.MediaSubtype)} {parameters} {Quote(part.ContentId)} {Quote(part.ContentDescription)} " +
+               $"{Quote(part.Headers[HeaderId.ContentTransferEncoding]?.Trim() ?? "7bit")} {content.Length}{lines})";
+    }
+
     /// <summary>The header lines named (HEADER.FIELDS) or not named (HEADER.FIELDS.NOT) in the section's list</summary>
     private static string FilterHeaders(string headers, string spec)
     {
@@ -847,7 +879,7 @@ public class ImapSession
     /// Splits a command line at spaces outside quotes, parentheses and brackets; a quoted string at the top level
     /// becomes its unquoted text ("" an empty argument), a list or section stays one argument as written
     /// </summary>
-    private static List<string> Tokenize(string line)
+    internal static List<string> Tokenize(string line)
     {
         var tokens = new List<string>();
         var token = new StringBuilder();

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Obelisk.Email;
 using TorroZo.Data.Repositories.Obelisk.Email;
+using TorroZo.Services.Obelisk.Storage;
 
 namespace TorroZo.Services.Obelisk.Email;
 
@@ -8,15 +9,18 @@ public class MailboxService : IOEliteService
 {
     private readonly MailboxRepository            _mailboxRepository;
     private readonly MailboxFolderRepository      _mailboxFolderRepository;
+    private readonly IEmailStorageService         _emailStorage;
     private readonly ILogger<MailboxService>      _logger;
 
     public MailboxService(
         MailboxRepository mailboxRepository,
         MailboxFolderRepository mailboxFolderRepository,
+        IEmailStorageService emailStorage,
         ILogger<MailboxService> logger)
     {
         _mailboxRepository       = mailboxRepository;
         _mailboxFolderRepository = mailboxFolderRepository;
+        _emailStorage            = emailStorage;
         _logger                  = logger;
     }
 
@@ -39,8 +43,7 @@ public class MailboxService : IOEliteService
     {
         try
         {
-            _logger.LogWarning("GetMailboxByEmailAsync method needs repository implementation");
-            return null;
+            return await _mailboxRepository.GetByEmailAsync(emailAddress, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -83,6 +86,7 @@ public class MailboxService : IOEliteService
             var id = await _mailboxRepository.CreateAsync(mailbox, cancellationToken);
             _logger.LogInformation("Created mailbox {MailboxId} for user {UserId}", id, userId);
             mailbox.Id = new DbObjectId(id);
+            await CreateFolderAsync(long.Parse(id), "INBOX", cancellationToken: cancellationToken); // where intake and IMAP read
             return mailbox;
         }
         catch (Exception ex)
@@ -226,17 +230,11 @@ public class MailboxService : IOEliteService
 
     #region Folder Management
 
-    public async Task<List<MailboxFolder>> GetFoldersAsync(long mailboxId, CancellationToken cancellationToken = default)
-    {
-        _logger.LogWarning("GetFoldersAsync method needs MailboxFolder repository implementation");
-        return new List<MailboxFolder>();
-    }
+    public Task<List<MailboxFolder>> GetFoldersAsync(long mailboxId, CancellationToken cancellationToken = default) =>
+        _emailStorage.GetFoldersAsync(mailboxId, cancellationToken);
 
-    public async Task<MailboxFolder?> GetFolderAsync(long folderId, CancellationToken cancellationToken = default)
-    {
-        _logger.LogWarning("GetFolderAsync method needs MailboxFolder repository implementation");
-        return null;
-    }
+    public Task<MailboxFolder?> GetFolderAsync(long folderId, CancellationToken cancellationToken = default) =>
+        _mailboxFolderRepository.GetByIdAsync(folderId.ToString(), cancellationToken);
 
     public async Task<MailboxFolder?> CreateFolderAsync(long mailboxId, string folderName, string parentPath = "", CancellationToken cancellationToken = default)
     {
@@ -279,41 +277,49 @@ public class MailboxService : IOEliteService
         }
     }
 
+    /// <summary>Soft delete (the folder goes inactive); false when there is no such folder</summary>
     public async Task<bool> DeleteFolderAsync(long folderId, CancellationToken cancellationToken = default)
     {
-        _logger.LogWarning("DeleteFolderAsync method needs MailboxFolder repository implementation");
-        return false;
+        if (await GetFolderAsync(folderId, cancellationToken) == null)
+            return false;
+        await _mailboxFolderRepository.UpdateAsync(folderId, f => { f.IsActive = false; f.UpdatedAt = DateTime.UtcNow; });
+        return true;
     }
 
     public async Task<bool> RenameFolderAsync(long folderId, string newName, CancellationToken cancellationToken = default)
     {
-        _logger.LogWarning("RenameFolderAsync method needs MailboxFolder repository implementation");
-        return false;
+        var folder = await GetFolderAsync(folderId, cancellationToken);
+        return folder != null && await SetFolderPathAsync(folder, newName, folder.ParentPath, cancellationToken);
     }
 
     public async Task<bool> MoveFolderAsync(long folderId, string newParentPath, CancellationToken cancellationToken = default)
     {
-        _logger.LogWarning("MoveFolderAsync method needs MailboxFolder repository implementation");
-        return false;
+        var folder = await GetFolderAsync(folderId, cancellationToken);
+        return folder != null && await SetFolderPathAsync(folder, folder.Name, newParentPath, cancellationToken);
     }
 
-    public async Task<int> GetMessageCountAsync(long folderId, CancellationToken cancellationToken = default)
+    /// <summary>Gives the folder its new name and parent path; the folders beneath it follow under the new path</summary>
+    private async Task<bool> SetFolderPathAsync(MailboxFolder folder, string name, string? parentPath, CancellationToken cancellationToken)
     {
-        _logger.LogWarning("GetMessageCountAsync method needs EmailMessage repository implementation");
-        return 0;
+        var oldPath = folder.Path;
+        var newPath = string.IsNullOrEmpty(parentPath) ? name : $"{parentPath}/{name}";
+        await _mailboxFolderRepository.UpdateAsync(folder.Id, f => { f.Name = name; f.Path = newPath; f.ParentPath = string.IsNullOrEmpty(parentPath) ? null : parentPath; f.UpdatedAt = DateTime.UtcNow; });
+        foreach (var sub in (await GetFoldersAsync(long.Parse(folder.MailboxId.ToString()!), cancellationToken)).Where(f => f.Path.StartsWith(oldPath + "/", StringComparison.Ordinal)))
+        {
+            await _mailboxFolderRepository.UpdateAsync(sub.Id, f => { f.Path = newPath + f.Path[oldPath.Length..]; f.ParentPath = newPath + f.ParentPath?[oldPath.Length..]; f.UpdatedAt = DateTime.UtcNow; });
+        }
+        _logger.LogInformation("Folder {FolderId} moved from '{OldPath}' to '{NewPath}'", folder.Id, oldPath, newPath);
+        return true;
     }
 
-    public async Task<int> GetUnreadCountAsync(long folderId, CancellationToken cancellationToken = default)
-    {
-        _logger.LogWarning("GetUnreadCountAsync method needs EmailMessage repository implementation");
-        return 0;
-    }
+    public Task<int> GetMessageCountAsync(long folderId, CancellationToken cancellationToken = default) =>
+        _emailStorage.GetMessageCountAsync(folderId, cancellationToken);
 
-    public async Task<long> GetFolderSizeAsync(long folderId, CancellationToken cancellationToken = default)
-    {
-        _logger.LogWarning("GetFolderSizeAsync method needs EmailMessage repository implementation");
-        return 0;
-    }
+    public Task<int> GetUnreadCountAsync(long folderId, CancellationToken cancellationToken = default) =>
+        _emailStorage.GetUnreadCountAsync(folderId, cancellationToken);
+
+    public async Task<long> GetFolderSizeAsync(long folderId, CancellationToken cancellationToken = default) =>
+        (await _emailStorage.GetMessagesAsync(folderId, 0, int.MaxValue, cancellationToken)).Sum(m => (long)m.Size);
 
     #endregion
 }

@@ -294,11 +294,14 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             {
                 if (attachment is MimePart mimePart)
                 {
+                    var content = new MemoryStream();
+                    mimePart.Content?.DecodeTo(content, cancellationToken);
                     attachments.Add(new EmailAttachment
                     {
                         FileName = mimePart.FileName ?? "attachment",
                         ContentType = mimePart.ContentType.MimeType,
-                        Size = (int) (mimePart.Content?.Stream?.Length ?? 0),
+                        Size = (int) content.Length,
+                        Content = content.ToArray(),
                         CreatedAt = DateTime.UtcNow
                     });
                 }
@@ -560,8 +563,7 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
         {
             try
             {
-                // Stores the attachment metadata with an empty content stream
-                await _attachmentStorage.StoreAttachmentAsync(attachment, new MemoryStream(), cancellationToken);
+                await _attachmentStorage.StoreAttachmentAsync(attachment, new MemoryStream(attachment.Content ?? []), cancellationToken);
             }
             catch (Exception ex)
             {

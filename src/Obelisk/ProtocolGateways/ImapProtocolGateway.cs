@@ -47,8 +47,8 @@ public class ImapProtocolGateway : IImapProtocolGateway
                 return false;
             }
 
-            // Parse IMAP command
-            var parts = command.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            // Parse IMAP command: arguments as the IMAP session reads them (quoted strings unquoted, lists kept whole)
+            var parts = ImapSession.Tokenize(command.Trim()).ToArray();
             if (parts.Length == 0)
                 return false;
 
@@ -292,8 +292,8 @@ public class ImapProtocolGateway : IImapProtocolGateway
         if (parts.Length < 3)
             return false;
 
-        var username = parts[1].Trim('"');
-        var password = parts[2].Trim('"'); // LOGIN takes atoms or quoted strings
+        var username = parts[1];
+        var password = parts[2];
 
         _logger.LogDebug("IMAP LOGIN {Username} from {ClientIp}", username, clientIp);
 

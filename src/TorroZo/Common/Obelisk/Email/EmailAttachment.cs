@@ -18,6 +18,10 @@ public class EmailAttachment : BaseEntity
     public string? Checksum { get; set; }
     public string? EncryptionKey { get; set; }
 
+    /// <summary>The decoded content taken from the MIME part, until it is stored in S3</summary>
+    [MongoDB.Bson.Serialization.Attributes.BsonIgnore]
+    public byte[]? Content { get; set; }
+
     [MongoDB.Bson.Serialization.Attributes.BsonIgnore]
     public DateTime CreatedDate
     {

@@ -3,8 +3,9 @@ using TorroZo.Data;
 namespace TorroZo.Common.Obelisk.Email;
 
 /// <summary>
-/// A user of the mail server
+/// A user of the mail server; numeric ids like the mail records (Mailbox.UserId holds one)
 /// </summary>
+[DbSequentialId]
 public class MailUser : BaseEntity
 {
     public string Username { get; set; } = string.Empty;

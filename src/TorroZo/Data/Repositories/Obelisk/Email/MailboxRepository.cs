@@ -26,6 +26,9 @@ public class MailboxRepository
         return _dbCentre.GetQuery<Mailbox>().Where(m => m.UserId == owner).FirstOrDefaultAsync()!;
     }
 
+    public Task<Mailbox?> GetByEmailAsync(string emailAddress, CancellationToken cancellationToken = default) =>
+        _dbCentre.GetQuery<Mailbox>().Where(m => m.EmailAddress == emailAddress).FirstOrDefaultAsync()!;
+
     /// <summary>Inserts the mailbox and returns its new id</summary>
     public async Task<string> CreateAsync(Mailbox mailbox, CancellationToken cancellationToken = default)
     {
