@@ -31,5 +31,5 @@ start rabbitmq 5673 env ERL_EPMD_ADDRESS=127.0.0.1 RABBITMQ_NODE_IP_ADDRESS=127.
   RABBITMQ_DIST_PORT=25673 RABBITMQ_NODENAME=torrozo@localhost RABBITMQ_MNESIA_BASE="$PWD/.run/rabbitmq/mnesia" \
   RABBITMQ_LOG_BASE="$PWD/.run/rabbitmq/log" RABBITMQ_ENABLED_PLUGINS_FILE="$PWD/.run/rabbitmq/enabled_plugins" \
   RABBITMQ_FEATURE_FLAGS_FILE="$PWD/.run/rabbitmq/feature_flags" rabbitmq-server
-start spamd 7830 spamd -i 127.0.0.1 -p 7830 -A 127.0.0.1 -u debian-spamd --syslog stderr
+start spamd 7830 spamd -i 127.0.0.1 -p 7830 -A 127.0.0.1 -u debian-spamd --allow-tell --syslog stderr
 start redis 6380 redis-server --port 6380 --bind 127.0.0.1 --save "" --appendonly no

@@ -87,7 +87,8 @@ public static class TorroZoStartup
         services.AddSingleton<TorroZo.Common.Obelisk.Infrastructure.IDistributedAiModelService, TorroZo.Services.Obelisk.Infrastructure.DistributedAiModelService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Analytics.IEmailAnalyticsService, TorroZo.Services.Obelisk.Analytics.EmailAnalyticsService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Security.IAdvancedEmailSecurityService, TorroZo.Services.Obelisk.Security.AdvancedEmailSecurityService>();
-        services.AddSingleton<TorroZo.Services.Obelisk.AiCategorization.IEmailCategorizationService, TorroZo.Services.Obelisk.AiCategorization.EmailCategorizationService>();
+        services.AddSingleton<TorroZo.Services.Obelisk.AiCategorization.EmailCategorizationService>(); // as itself too: UpdateModelAsync is on no interface
+        services.AddSingleton<TorroZo.Services.Obelisk.AiCategorization.IEmailCategorizationService>(sp => sp.GetRequiredService<TorroZo.Services.Obelisk.AiCategorization.EmailCategorizationService>());
         services.AddSingleton<TorroZo.Services.Obelisk.Monitoring.ISecurityMonitoringService, TorroZo.Services.Obelisk.Monitoring.SecurityMonitoringService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Alerting.ISecurityAlertingService, TorroZo.Services.Obelisk.Alerting.SecurityAlertingService>();
         services.AddSingleton<TorroZo.Services.Obelisk.Compliance.IComplianceReportingService, TorroZo.Services.Obelisk.Compliance.ComplianceReportingService>();

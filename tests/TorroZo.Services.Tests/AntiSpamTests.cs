@@ -52,7 +52,8 @@ public class AntiSpamTests
         Assert.False(plain.IsSpam);
         Assert.Equal(SpamType.Legitimate, plain.Classification);
         Assert.Equal(SpamAction.Allow, plain.RecommendedAction);
-        Assert.True(plain.CombinedSpamScore < 0.4);
+        Assert.True(plain.ClassicResult!.SpamScore >= 2, plain.ClassicResult.ReportDetails); // ham to spamd (below its 5 points)
+        Assert.Equal(plain.ClassicResult.SpamScore / 5 * 0.4, plain.CombinedSpamScore, 6); // spamd's 5 points land on Medium's 0.4
 
         Assert.True(await antiSpam.AddToWhitelistAsync("bulk@spam.example", "partner"));
         var listed = await antiSpam.ScanEmailAsync(Mail("bulk@spam.example", "Offer", $"Hello\n{Gtube}\n"));
@@ -62,9 +63,9 @@ public class AntiSpamTests
     [Fact]
     public async Task ScoreThresholds_MidScoreIsQuarantinedNotBlocked()
     {
-        // GTUBE (~1000 points) against a 2000-point spamd threshold: combined score ~0.5, between the Medium spam/quarantine
+        // GTUBE (~1000 points) against an 800-point spamd threshold: combined score ~0.5, between the Medium spam/quarantine
         // threshold (0.4) and the block thresholds (0.8 action, 0.9 block)
-        await using var app = TestHost.Build("--MailServer:AntiSpam:Classic:SpamThreshold=2000");
+        await using var app = TestHost.Build("--MailServer:AntiSpam:Classic:SpamThreshold=800");
         await CleanAsync(app.Services);
         var result = await app.Services.GetRequiredService<IAntiSpamService>().ScanEmailAsync(Mail("bulk@spam.example", "Offer", $"{Gtube}\n"));
 
@@ -108,7 +109,7 @@ public class AntiSpamTests
     [Fact]
     public async Task Feedback_TrainsModel_UsedByNextScan_AndSenderReputation()
     {
-        await using var app = TestHost.Build("--MailServer:AntiSpam:Ai:Enabled=true", "--MailServer:AntiSpam:Classic:Enabled=false");
+        await using var app = TestHost.Build("--MailServer:AntiSpam:Classic:Enabled=false"); // the AI part is on in the start's configuration
         await CleanAsync(app.Services);
         var antiSpam = app.Services.GetRequiredService<IAntiSpamService>();
         var ai = app.Services.GetRequiredService<IAiAntiSpamService>();
@@ -135,5 +136,18 @@ public class AntiSpamTests
         Assert.True((await ai.AnalyzeSenderReputationAsync("promo@spam.example")).Score < 0.2);
         Assert.True((await ai.AnalyzeSenderReputationAsync("colleague@example.org")).Score > 0.8);
         Assert.Equal(0.5, (await ai.AnalyzeSenderReputationAsync("new@example.net")).Score);
+    }
+
+    [Fact]
+    public async Task Learning_IsToldToSpamd_AndARefusalIsReported()
+    {
+        await using var app = TestHost.Build();
+        var spamd = app.Services.GetRequiredService<IClassicAntiSpamService>();
+        Assert.True(await spamd.LearnSpamAsync(Mail("promo@spam.example", "Free", $"cheap pills free offer {Guid.NewGuid():N}"), true));
+        Assert.True(await spamd.LearnHamAsync(Mail("anna@example.org", "Lunch", $"lunch on tuesday {Guid.NewGuid():N}"), true));
+
+        // something other than spamd (the SMTP sink) answers: no EX_OK, no success
+        await using var other = TestHost.Build("--MailServer:AntiSpam:Classic:SpamAssassinPort=2525");
+        Assert.False(await other.Services.GetRequiredService<IClassicAntiSpamService>().LearnSpamAsync(Mail("a@spam.example", "x", "y"), true));
     }
 }

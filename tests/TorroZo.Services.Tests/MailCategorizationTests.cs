@@ -11,7 +11,8 @@ namespace TorroZo.Services.Tests;
 
 /// <summary>
 /// Obelisk AI categorisation: labelled messages saved as training rows in MongoDB, the ML.NET model trained on them and
-/// used to categorise new mail, the keyword rules used while no model exists, recategorisation.
+/// used to categorise new mail, the keyword rules used while no model exists, recategorisation; categories, tags and the
+/// category of each message stored in MongoDB and read back.
 /// </summary>
 [Collection("db")]
 public class MailCategorizationTests : IAsyncLifetime
@@ -25,7 +26,8 @@ public class MailCategorizationTests : IAsyncLifetime
     {
         _app = TestHost.Build();
         _db = _app.Services.GetRequiredService<DbCentre>();
-        await _db.Database.DropCollectionAsync(MongoDbCentre.GetCollectionName(typeof(AiTrainingData)));
+        foreach (var type in new[] { typeof(AiTrainingData), typeof(EmailCategory), typeof(EmailTag), typeof(EmailMessage) })
+            await _db.Database.DropCollectionAsync(MongoDbCentre.GetCollectionName(type));
     }
 
     public async Task DisposeAsync() => await _app.DisposeAsync();
@@ -62,7 +64,8 @@ public class MailCategorizationTests : IAsyncLifetime
         Assert.Equal(100, rows.Count);
         Assert.Equal(25, rows.Count(r => r.CategoryType == EmailCategoryType.Finance));
 
-        var service = (EmailCategorizationService)Categorization;
+        var service = _app.Services.GetRequiredService<EmailCategorizationService>(); // registered as itself too, the same instance
+        Assert.Same(Categorization, service);
         Assert.True(await service.UpdateModelAsync());
         Assert.True(await service.IsModelAvailableAsync());
 
@@ -108,5 +111,40 @@ public class MailCategorizationTests : IAsyncLifetime
 
         var moved = await Categorization.RecategorizeEmailAsync(sale, EmailCategoryType.Promotion);
         Assert.Equal((EmailCategoryType.Promotion, 1.0, sale.Id), (moved.CategoryType, moved.Confidence, moved.EmailMessageId!.Value));
+    }
+
+    [Fact]
+    public async Task Categories_tags_and_the_category_of_each_message_are_stored_and_read_back()
+    {
+        var service = _app.Services.GetRequiredService<EmailCategorizationService>();
+        var work = await _db.GetQuery<EmailMessage>().InsertOneAsync(new EmailMessage { Subject = "Client meeting", BodyText = "Project review at the office" });
+        var sale = await _db.GetQuery<EmailMessage>().InsertOneAsync(new EmailMessage { Subject = "Special offer", BodyText = "Big sale: discount" });
+        var plain = await _db.GetQuery<EmailMessage>().InsertOneAsync(new EmailMessage { Subject = "Hello", BodyText = "See you" });
+        foreach (var mail in new[] { work, sale, plain })
+            await Categorization.CategorizeEmailAsync(mail);
+        await Categorization.RecategorizeEmailAsync(sale, EmailCategoryType.Promotion); // replaces its Marketing category
+
+        Assert.Equal(work.Id, Assert.Single(await service.GetEmailsByTypeAsync(EmailCategoryType.Work)).Id);
+        Assert.Empty(await service.GetEmailsByTypeAsync(EmailCategoryType.Marketing));
+        Assert.Equal(sale.Id, Assert.Single(await service.GetEmailsByTypeAsync(EmailCategoryType.Promotion)).Id);
+        var stats = await service.GetCategorizationStatsAsync();
+        Assert.Equal((3, 1, 2, 1, 1), (stats.TotalEmails, stats.FocusEmails, stats.OtherEmails, stats.CategoryCounts[EmailCategoryType.Promotion], stats.TagCounts["meeting"]));
+
+        var category = await service.CreateCategoryAsync("Office", "work mail", EmailCategoryType.Work);
+        Assert.Equal("Office", Assert.Single(await service.GetCategoriesAsync()).Name); // the catalogue only, not the messages' categories
+        Assert.Equal(work.Id, Assert.Single(await service.GetEmailsByCategoryAsync(category.Id)).Id);
+        Assert.True(await service.UpdateCategoryAsync(category.Id, new EmailCategory { Name = "Desk", CategoryType = EmailCategoryType.Work }));
+        Assert.Equal("Desk", (await service.GetCategoryAsync(category.Id))!.Name);
+        Assert.True(await service.DeleteCategoryAsync(category.Id));
+        Assert.False(await service.DeleteCategoryAsync(category.Id));
+        Assert.Empty(await service.GetCategoriesAsync());
+
+        var tag = await service.CreateTagAsync("meeting", "meetings");
+        Assert.Equal(tag.Id, Assert.Single(await service.GetTagsAsync()).Id);
+        Assert.Equal(work.Id, Assert.Single(await service.GetEmailsByTagAsync(tag.Id)).Id);
+        Assert.True(await service.UpdateTagAsync(tag.Id, new EmailTag { Name = "calls" }));
+        Assert.Equal("calls", (await service.GetTagAsync(tag.Id))!.Name);
+        Assert.True(await service.DeleteTagAsync(tag.Id));
+        Assert.Null(await service.GetTagAsync(tag.Id));
     }
 }

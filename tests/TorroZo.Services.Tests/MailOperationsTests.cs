@@ -150,8 +150,11 @@ public class MailOperationsTests : IAsyncLifetime
         Assert.Equal(1, await Collection<NotificationChannel>("notification_channels").CountDocumentsAsync(_ => true));
 
         var alert = await Alerting.CreateAlertAsync(new SecurityAlert { Title = "Virus burst", Category = "Malware", Severity = AlertSeverity.High });
+        Assert.Equal("block", Assert.Single(alert.AutomatedActions).Name); // the stored enabled rules' automated responses ran
         var alerts = Collection<SecurityAlert>("security_alerts");
         Assert.Equal(AlertStatus.Open, (await alerts.Find(a => a.Id == alert.Id).SingleAsync()).Status);
+        Assert.Equal(alert.Id, Assert.Single(await Alerting.GetActiveAlertsAsync()).Id);
+        await Get<IDistributedCache>().RemoveAsync("security_alert:" + alert.Id); // read back from the store once out of the cache
         Assert.False(await Alerting.ProcessAlertEscalationAsync(alert.Id)); // the 15-minute escalation rule needs an older alert
         Assert.Equal("High Severity Escalation", Assert.Single(await Alerting.GetEscalationRulesAsync()).Name);
 
@@ -164,9 +167,13 @@ public class MailOperationsTests : IAsyncLifetime
 
         var incident = await Alerting.CreateIncidentFromAlertAsync(alert.Id, "ops1", new SecurityIncident { Title = "Virus outbreak", Priority = IncidentPriority.High });
         Assert.Equal(incident.Id, (await alerts.Find(a => a.Id == alert.Id).SingleAsync()).RelatedIncidentId);
+        await Get<IDistributedCache>().RemoveAsync("security_incident:" + incident.Id);
         Assert.True(await Alerting.UpdateIncidentStatusAsync(incident.Id, IncidentStatus.Resolved, "ops2", "cleaned"));
         var stored = await Collection<SecurityIncident>("security_incidents").Find(i => i.Id == incident.Id).SingleAsync();
         Assert.Equal((IncidentStatus.Resolved, "ops2", 2, alert.Id), (stored.Status, stored.ResolvedBy, stored.Timeline.Count, Assert.Single(stored.SourceAlertIds)));
+        Assert.Equal(incident.Id, Assert.Single(await Alerting.GetIncidentsAsync(IncidentPriority.High, IncidentStatus.Resolved)).Id);
+        Assert.Empty(await Alerting.GetIncidentsAsync(IncidentPriority.Critical));
+        Assert.Empty(await Alerting.GetIncidentsAsync(status: IncidentStatus.Open));
     }
 
     [Fact]
@@ -196,12 +203,25 @@ public class MailOperationsTests : IAsyncLifetime
             Assert.Single(report.Violations); // the sample violation while the store has none
         }
 
-        Assert.Equal((100, ComplianceStatus.Compliant), scores[ComplianceReportType.Security]);        // no section filled
+        Assert.Equal((100, ComplianceStatus.Compliant), scores[ComplianceReportType.Security]);        // security metrics: nothing failed
         Assert.Equal((91.67, ComplianceStatus.Compliant), scores[ComplianceReportType.DataProtection]); // (95+88+92)/3
         Assert.Equal((82.5, ComplianceStatus.PartiallyCompliant), scores[ComplianceReportType.AccessControl]);
         Assert.Equal((97, ComplianceStatus.Compliant), scores[ComplianceReportType.EmailSecurity]);     // pass rate 1 → 100 %
         Assert.Equal((90.39, ComplianceStatus.Compliant), scores[ComplianceReportType.Comprehensive]);
         Assert.Equal((100, ComplianceStatus.Compliant), scores[ComplianceReportType.Custom]);
+    }
+
+    [Fact]
+    public async Task Security_report_scores_the_security_metrics_it_gathers()
+    {
+        await Record("AuthenticationSuccess");
+        await Record("AuthenticationFailure");
+
+        var report = await Compliance.GenerateComplianceReportAsync(ComplianceReportType.Security, _start, _end);
+
+        // authentication 50 %, no threats, nothing blocked: 0.4*50 + 0.4*100 + 0.2*100 = 80
+        Assert.Equal((80, ComplianceStatus.PartiallyCompliant), (Math.Round(report.ComplianceScore, 2), report.Status));
+        Assert.Equal(report.SecurityMetrics.OverallScore, report.ComplianceScore);
     }
 
     [Fact]

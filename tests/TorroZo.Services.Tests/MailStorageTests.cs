@@ -215,7 +215,8 @@ public class MailStorageTests
 
         Assert.Equal(["Archive", "INBOX"], (await storage.GetFoldersAsync(mailbox)).Select(f => f.Name).Order());
         Assert.Equal("Archive/2024", (await storage.GetFolderAsync(archive))!.Path);
-        Assert.Equal(inbox, Id((await storage.GetFolderByPathAsync(mailbox, "INBOX", CancellationToken.None))!.Id)); // FolderName substring
+        Assert.Equal(inbox, Id((await storage.GetFolderByPathAsync(mailbox, "INBOX", CancellationToken.None))!.Id)); // Path substring
+        Assert.Equal(archive, Id((await storage.GetFolderByPathAsync(mailbox, "Archive/2024", CancellationToken.None))!.Id)); // nested path
         Assert.Equal(archive, Id((await storage.GetFolderByPathAsync(mailbox, "Archive/2024"))!.Id)); // exact Path piece
         Assert.Null(await storage.GetFolderByPathAsync(mailbox, "Sent", CancellationToken.None));
         Assert.Equal("ann@localhost", (await storage.GetMailboxAsync(mailbox))!.EmailAddress);

@@ -8,6 +8,8 @@ namespace TorroZo.Services.Obelisk.AiCategorization;
 
 public class EmailCategorizationService : IEmailCategorizationService {
     private readonly EmailMessageRepository _emailRepository;
+    private readonly EmailCategoryRepository _categoryRepository;
+    private readonly EmailTagRepository _tagRepository;
     private readonly ILogger<EmailCategorizationService> _logger;
     private MLContext _mlContext;
     private ITransformer? _model;
@@ -18,8 +20,12 @@ public class EmailCategorizationService : IEmailCategorizationService {
 
     public EmailCategorizationService(
         EmailMessageRepository emailRepository,
+        EmailCategoryRepository categoryRepository,
+        EmailTagRepository tagRepository,
         ILogger<EmailCategorizationService> logger) {
         _emailRepository = emailRepository;
+        _categoryRepository = categoryRepository;
+        _tagRepository = tagRepository;
         _logger = logger;
         InitializeCategoryKeywords();
     }
@@ -43,8 +49,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 UpdatedAt = DateTime.UtcNow
             };
 
-            _logger.LogInformation(
-                "Email category created but not persisted - need category repository");
+            await _categoryRepository.SaveForEmailAsync(category, cancellationToken);
 
             _logger.LogInformation(
                 "Categorized email {EmailId} as {CategoryType} with confidence {Confidence}",
@@ -226,7 +231,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<List<EmailCategory>> GetCategoriesAsync(
         CancellationToken cancellationToken = default) {
         try {
-            return new List<EmailCategory>();
+            return await _categoryRepository.GetCategoriesAsync(cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting categories");
             return new List<EmailCategory>();
@@ -236,7 +241,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<EmailCategory?> GetCategoryAsync(DbObjectId categoryId,
         CancellationToken cancellationToken = default) {
         try {
-            return null;
+            return await _categoryRepository.GetByIdAsync(categoryId, cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting category {CategoryId}", categoryId);
             return null;
@@ -254,8 +259,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 UpdatedAt = DateTime.UtcNow
             };
 
-            _logger.LogInformation(
-                "Category created but not persisted - need repository");
+            await _categoryRepository.CreateAsync(category, cancellationToken);
 
             _logger.LogInformation("Created category {CategoryId}: {Name}", category.Id, name);
             return category;
@@ -268,8 +272,8 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<bool> UpdateCategoryAsync(DbObjectId categoryId,
         EmailCategory category, CancellationToken cancellationToken = default) {
         try {
-            _logger.LogInformation(
-                "Category update requested but not implemented - need repository");
+            if (!await _categoryRepository.UpdateAsync(categoryId, category, cancellationToken))
+                return false;
 
             _logger.LogInformation("Updated category {CategoryId}", categoryId);
             return true;
@@ -282,8 +286,8 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<bool> DeleteCategoryAsync(DbObjectId categoryId,
         CancellationToken cancellationToken = default) {
         try {
-            _logger.LogInformation(
-                "Category delete requested but not implemented - need repository");
+            if (!await _categoryRepository.DeleteAsync(categoryId, cancellationToken))
+                return false;
 
             _logger.LogInformation("Deleted category {CategoryId}", categoryId);
             return true;
@@ -295,7 +299,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
 
     public async Task<List<EmailTag>> GetTagsAsync(CancellationToken cancellationToken = default) {
         try {
-            return new List<EmailTag>();
+            return await _tagRepository.GetAllAsync(cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting tags");
             return new List<EmailTag>();
@@ -305,7 +309,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<EmailTag?> GetTagAsync(DbObjectId tagId,
         CancellationToken cancellationToken = default) {
         try {
-            return null;
+            return await _tagRepository.GetByIdAsync(tagId, cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting tag {TagId}", tagId);
             return null;
@@ -322,8 +326,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 UpdatedAt = DateTime.UtcNow
             };
 
-            _logger.LogInformation(
-                "Tag created but not persisted - need repository");
+            await _tagRepository.CreateAsync(tag, cancellationToken);
 
             _logger.LogInformation("Created tag {TagId}: {Name}", tag.Id, name);
             return tag;
@@ -336,7 +339,8 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<bool> UpdateTagAsync(DbObjectId tagId, EmailTag tag,
         CancellationToken cancellationToken = default) {
         try {
-            _logger.LogInformation("Tag update requested but not implemented - need repository");
+            if (!await _tagRepository.UpdateAsync(tagId, tag, cancellationToken))
+                return false;
 
             _logger.LogInformation("Updated tag {TagId}", tagId);
             return true;
@@ -349,7 +353,8 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<bool> DeleteTagAsync(DbObjectId tagId,
         CancellationToken cancellationToken = default) {
         try {
-            _logger.LogInformation("Tag delete requested but not implemented - need repository");
+            if (!await _tagRepository.DeleteAsync(tagId, cancellationToken))
+                return false;
 
             _logger.LogInformation("Deleted tag {TagId}", tagId);
             return true;
@@ -362,7 +367,10 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<List<EmailMessage>> GetEmailsByCategoryAsync(DbObjectId categoryId,
         int offset = 0, int limit = 50, CancellationToken cancellationToken = default) {
         try {
-            return new List<EmailMessage>();
+            var category = await _categoryRepository.GetByIdAsync(categoryId, cancellationToken);
+            if (category == null)
+                return new List<EmailMessage>();
+            return await GetEmailsByTypeAsync(category.CategoryType, offset, limit, cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting emails by category {CategoryId}", categoryId);
             return new List<EmailMessage>();
@@ -372,7 +380,13 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<List<EmailMessage>> GetEmailsByTagAsync(DbObjectId tagId, int offset = 0,
         int limit = 50, CancellationToken cancellationToken = default) {
         try {
-            return new List<EmailMessage>();
+            var tag = await _tagRepository.GetByIdAsync(tagId, cancellationToken);
+            if (tag == null)
+                return new List<EmailMessage>();
+            var categories = (await _categoryRepository.GetEmailCategoriesAsync(null, cancellationToken))
+                .Where(c => c.Tags.Split(',').Contains(tag.Name, StringComparer.OrdinalIgnoreCase));
+            return await _emailRepository.GetByIdsAsync(
+                categories.Skip(offset).Take(limit).Select(c => c.EmailMessageId!.Value).ToList(), cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting emails by tag {TagId}", tagId);
             return new List<EmailMessage>();
@@ -382,7 +396,9 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<List<EmailMessage>> GetEmailsByTypeAsync(EmailCategoryType type,
         int offset = 0, int limit = 50, CancellationToken cancellationToken = default) {
         try {
-            return new List<EmailMessage>();
+            var categories = await _categoryRepository.GetEmailCategoriesAsync(type, cancellationToken);
+            return await _emailRepository.GetByIdsAsync(
+                categories.Skip(offset).Take(limit).Select(c => c.EmailMessageId!.Value).ToList(), cancellationToken);
         } catch (Exception ex) {
             _logger.LogError(ex, "Error getting emails by type {Type}", type);
             return new List<EmailMessage>();
@@ -392,14 +408,16 @@ public class EmailCategorizationService : IEmailCategorizationService {
     public async Task<CategorizationStats> GetCategorizationStatsAsync(
         CancellationToken cancellationToken = default) {
         try {
-            var totalEmails = 0;
+            var categories = await _categoryRepository.GetEmailCategoriesAsync(null, cancellationToken);
+            var totalEmails = categories.Count;
             var focusEmails =
-                0;
+                categories.Count(c => c.CategoryType == EmailCategoryType.Focus);
             var otherEmails =
-                0;
+                totalEmails - focusEmails;
 
-            var categoryCounts = new Dictionary<EmailCategoryType, int>();
-            var tagCounts = new Dictionary<string, int>();
+            var categoryCounts = categories.GroupBy(c => c.CategoryType).ToDictionary(g => g.Key, g => g.Count());
+            var tagCounts = categories.SelectMany(c => c.Tags.Split(',', StringSplitOptions.RemoveEmptyEntries))
+                .GroupBy(t => t).ToDictionary(g => g.Key, g => g.Count());
 
             return new CategorizationStats {
                 TotalEmails = totalEmails,
@@ -583,8 +601,7 @@ public class EmailCategorizationService : IEmailCategorizationService {
                 UpdatedAt = DateTime.UtcNow
             };
 
-            _logger.LogInformation(
-                "Email recategorized but not persisted - need category repository");
+            await _categoryRepository.SaveForEmailAsync(category, cancellationToken);
 
             return category;
         } catch (Exception ex) {

@@ -587,35 +587,48 @@ public class SecurityAlertingService : ISecurityAlertingService
         }, cancellationToken);
     }
 
-    // Database method stubs
+    // Database reads
     private async Task<List<SecurityAlert>> GetActiveAlertsFromDatabaseAsync(AlertSeverity severity, int limit, CancellationToken cancellationToken)
     {
-        return new List<SecurityAlert>();
+        var collection = _dbCentre.GetCollectionForMigration<SecurityAlert>("security_alerts");
+        var active = new[] { AlertStatus.Open, AlertStatus.Acknowledged, AlertStatus.InProgress };
+        return await collection.Find(a => a.Severity >= severity && active.Contains(a.Status))
+            .SortByDescending(a => a.CreatedAt).Limit(limit).ToListAsync(cancellationToken);
     }
 
     private async Task<SecurityAlert?> GetAlertFromDatabaseAsync(string alertId, CancellationToken cancellationToken)
     {
-        return null;
+        var collection = _dbCentre.GetCollectionForMigration<SecurityAlert>("security_alerts");
+        return await collection.Find(a => a.Id == alertId).FirstOrDefaultAsync(cancellationToken);
     }
 
     private async Task<List<SecurityIncident>> GetIncidentsFromDatabaseAsync(IncidentPriority priority, IncidentStatus? status, CancellationToken cancellationToken)
     {
-        return new List<SecurityIncident>();
+        var collection = _dbCentre.GetCollectionForMigration<SecurityIncident>("security_incidents");
+        var filter = Builders<SecurityIncident>.Filter.Gte(i => i.Priority, priority);
+        if (status != null)
+            filter &= Builders<SecurityIncident>.Filter.Eq(i => i.Status, status.Value);
+        return await collection.Find(filter).ToListAsync(cancellationToken);
     }
 
     private async Task<SecurityIncident?> GetIncidentFromDatabaseAsync(string incidentId, CancellationToken cancellationToken)
     {
-        return null;
+        var collection = _dbCentre.GetCollectionForMigration<SecurityIncident>("security_incidents");
+        return await collection.Find(i => i.Id == incidentId).FirstOrDefaultAsync(cancellationToken);
     }
 
     private async Task<List<AlertRule>> GetMatchingAlertRulesAsync(SecurityAlert alert, CancellationToken cancellationToken)
     {
-        return new List<AlertRule>();
+        // a rule names no condition: every enabled rule applies
+        var collection = _dbCentre.GetCollectionForMigration<AlertRule>("alert_rules");
+        return await collection.Find(r => r.IsEnabled).ToListAsync(cancellationToken);
     }
 
     private async Task<List<NotificationChannel>> GetNotificationChannelsAsync(AlertSeverity severity, CancellationToken cancellationToken)
     {
-        return new List<NotificationChannel>();
+        // a channel names no severity: every enabled channel is told
+        var collection = _dbCentre.GetCollectionForMigration<NotificationChannel>("notification_channels");
+        return await collection.Find(c => c.IsEnabled).ToListAsync(cancellationToken);
     }
 
     // Notification implementation methods

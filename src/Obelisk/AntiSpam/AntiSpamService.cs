@@ -599,7 +599,8 @@ public class AntiSpamService : IAntiSpamService
 
     private CombinedSpamScanResult CombineResults(CombinedSpamScanResult result)
     {
-        var classicScore = Math.Clamp((result.ClassicResult?.SpamScore ?? 0) / _options.Classic.SpamThreshold, 0, 1);
+        // spamd's points scaled so that spamd's own threshold lands on the level's spam threshold
+        var classicScore = Math.Clamp((result.ClassicResult?.SpamScore ?? 0) / _options.Classic.SpamThreshold * GetSpamThreshold(), 0, 1);
         var aiScore = result.AiResult?.Probabilities.GetValueOrDefault("spam", 0) ?? 0;
         var aiPhishing = result.AiResult?.Probabilities.GetValueOrDefault("phishing", 0) ?? 0;
         var aiMarketing = result.AiResult?.Probabilities.GetValueOrDefault("marketing", 0) ?? 0;

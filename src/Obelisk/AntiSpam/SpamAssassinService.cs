@@ -418,16 +418,21 @@ public class SpamAssassinService : IClassicAntiSpamService
             using var writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n" };
             using var reader = new StreamReader(stream);
 
-            // Send learning command to SpamAssassin
-            var command = isSpam ? "TELL SPAM" : "TELL HAM";
-            await writer.WriteLineAsync(command);
-            await writer.WriteLineAsync(emailContent);
-            await writer.WriteLineAsync(".");
+            // Send learning command to SpamAssassin (TELL, learnt into the local bayes database)
+            await writer.WriteLineAsync("TELL SPAMC/1.5");
+            await writer.WriteLineAsync($"Message-class: {(isSpam ? "spam" : "ham")}");
+            await writer.WriteLineAsync("Set: local");
+            await writer.WriteLineAsync($"Content-length: {Encoding.UTF8.GetByteCount(emailContent)}");
+            await writer.WriteLineAsync("User: spamd");
+            await writer.WriteLineAsync();
+            await writer.WriteAsync(emailContent);
             await writer.FlushAsync();
 
             // Read response
             var response = await reader.ReadLineAsync();
             _logger.LogDebug("SpamAssassin learning response: {Response}", response);
+            if (response == null || !response.Contains(" 0 EX_OK"))
+                throw new InvalidOperationException($"SpamAssassin refused the learning request: {response}");
         }
         catch (Exception ex)
         {

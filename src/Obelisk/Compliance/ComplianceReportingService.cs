@@ -422,6 +422,9 @@ public class ComplianceReportingService : IComplianceReportingService
     {
         var scores = new List<double>();
 
+        if (report.ReportType == ComplianceReportType.Security)
+            scores.Add(report.SecurityMetrics.OverallScore);
+
         if (report.DataProtection != null)
             scores.Add((report.DataProtection.EncryptionScore + report.DataProtection.AnonymizationScore + report.DataProtection.RetentionScore) / 3);
 

@@ -896,7 +896,7 @@ namespace TorroZo.Services.Obelisk.Storage
         }
         
         /// <summary>
-        /// Finds a folder in the mailbox whose FolderName contains folderPath as a substring, not
+        /// Finds a folder in the mailbox whose Path contains folderPath as a substring, not
         /// an exact path match. For example, "box" would match both "Inbox" and "Outbox".
         /// </summary>
         public async Task<MailboxFolder?> GetFolderByPathAsync(long mailboxId, string folderPath, CancellationToken cancellationToken = default)
@@ -905,7 +905,7 @@ namespace TorroZo.Services.Obelisk.Storage
             {
                 var mailboxObjectId = new DbObjectId(mailboxId.ToString());
                 var folders = await new TorroZo.Restme.MongoDb.MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
-                    .Where(f => f.MailboxId == mailboxObjectId && f.FolderName.Contains(folderPath))
+                    .Where(f => f.MailboxId == mailboxObjectId && f.Path.Contains(folderPath))
                     .ToListAsync();
                 
                 // Takes the first match in the store's order when several folders match, and

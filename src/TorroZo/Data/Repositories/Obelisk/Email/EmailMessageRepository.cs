@@ -3,7 +3,7 @@ using TorroZo.Common.Obelisk.Email;
 namespace TorroZo.Data.Repositories.Obelisk.Email;
 
 /// <summary>
-/// E-mail records for the categorisation: the labelled texts its model is trained on
+/// E-mail records for the categorisation: the labelled texts its model is trained on, and the stored messages
 /// </summary>
 public class EmailMessageRepository
 {
@@ -24,4 +24,11 @@ public class EmailMessageRepository
     /// <summary>All labelled texts, oldest first</summary>
     public Task<List<AiTrainingData>> GetTrainingDataAsync(CancellationToken cancellationToken = default) =>
         _dbCentre.GetQuery<AiTrainingData>().OrderBy(t => t.CreatedOnUtc).ToListAsync();
+
+    /// <summary>The stored messages with the ids, in the order of the ids</summary>
+    public async Task<List<EmailMessage>> GetByIdsAsync(List<DbObjectId> ids, CancellationToken cancellationToken = default)
+    {
+        var messages = await _dbCentre.GetQuery<EmailMessage>().Where(e => ids.Contains(e.Id)).ToListAsync();
+        return ids.SelectMany(id => messages.Where(e => e.Id == id)).ToList();
+    }
 }
