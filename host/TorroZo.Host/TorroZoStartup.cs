@@ -140,12 +140,8 @@ public static class TorroZoStartup
 
         // Services that opt out of discovery
         services.AddSingleton(configuration.GetSection("Keycloak").Get<TorroZo.Services.Platform.KeycloakSettings>()!);
-        services.AddSingleton(sp =>
-        {
-            sp.GetRequiredService<OeCore>(); // fills OeCore.Presets, which the service reads
-            return ActivatorUtilities.CreateInstance<TorroZo.Services.Platform.KeycloakService>(sp,
-                sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(TorroZo.Services.Platform.KeycloakService)));
-        });
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<TorroZo.Services.Platform.KeycloakService>(sp,
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(TorroZo.Services.Platform.KeycloakService))));
 
         foreach (var type in TorroZoService.LoadTorroZoServiceTypes())
             AddService(services, type);
