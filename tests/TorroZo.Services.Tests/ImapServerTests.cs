@@ -13,6 +13,7 @@ using TorroZo.Data.Repositories;
 using TorroZo.Restme.MongoDb.DataTypes;
 using TorroZo.Services.Obelisk.Email;
 using Xunit;
+using ISmtpService = TorroZo.Services.Obelisk.Email.ISmtpService;
 
 namespace TorroZo.Services.Tests;
 
@@ -77,6 +78,13 @@ public class ImapServerTests : IAsyncLifetime
             MailboxId = mailbox, FolderId = folder, Subject = subject, FromAddress = "carl@localhost", FromName = "Carl", ToAddresses = User,
             MessageId = $"<{Guid.NewGuid():N}@localhost>", BodyText = $"Body of {subject}", IsRead = isRead, ReceivedDate = DateTime.UtcNow
         })).Id);
+
+    private static byte[] Decoded(MimeEntity part)
+    {
+        using var content = new MemoryStream();
+        ((MimePart)part).Content.DecodeTo(content);
+        return content.ToArray();
+    }
 
     private Task<EmailMessage> MessageAsync(long id) => _db.GetQuery<EmailMessage>().Where(m => m.Id == new DbObjectId(id.ToString())).FirstOrDefaultAsync()!;
 
@@ -202,7 +210,32 @@ public class ImapServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_body_fetch_sets_seen_and_logout_closes_the_connection()
+    public async Task A_mail_taken_in_is_served_with_its_attachment_part_by_part()
+    {
+        var pdf = "%PDF-1.4\n1 0 obj<<>>endobj\ntrailer<<>>\n%%EOF invoice 4711\n"u8.ToArray();
+        var body = new BodyBuilder { TextBody = "see attached" };
+        body.Attachments.Add("invoice.pdf", pdf, new ContentType("application", "pdf"));
+        var mime = new MimeMessage(new[] { new MailboxAddress("Carl", "carl@example.org") }, new[] { new MailboxAddress("Ann", User) }, "Invoice 4711", body.ToMessageBody());
+        Assert.True(await _app.Services.GetRequiredService<ISmtpService>().ProcessIncomingEmailAsync(mime, $"test-{Guid.NewGuid():N}", CancellationToken.None));
+
+        using var client = await SignInAsync();
+        await client.Inbox.OpenAsync(FolderAccess.ReadOnly);
+        var summary = (await client.Inbox.FetchAsync([2], new FetchRequest(MessageSummaryItems.UniqueId | MessageSummaryItems.BodyStructure | MessageSummaryItems.Size))).Single();
+        var parts = Assert.IsType<BodyPartMultipart>(summary.Body);
+        Assert.Equal(["multipart/mixed", "text/plain", "application/pdf"], parts.BodyParts.Select(p => p.ContentType.MimeType).Prepend(parts.ContentType.MimeType));
+        using var served = await client.Inbox.GetStreamAsync(summary.UniqueId); // BODY.PEEK[]
+        Assert.Equal(summary.Size, (uint)served.Length);
+        Assert.Equal(pdf, Decoded(MimeMessage.Load(served).Attachments.Single()));
+
+        // each part on its own: BODY.PEEK[n.MIME] and BODY.PEEK[n]
+        var attachment = await client.Inbox.GetBodyPartAsync(summary.UniqueId, parts.BodyParts[1]);
+        Assert.Equal("invoice.pdf", ((MimePart)attachment).FileName);
+        Assert.Equal(pdf, Decoded(attachment));
+        Assert.Equal("see attached", ((TextPart)await client.Inbox.GetBodyPartAsync(summary.UniqueId, parts.BodyParts[0])).Text.Trim());
+    }
+
+    [Fact]
+    public async Task A_body_fetch_sets_seen_unless_examined_and_logout_closes_the_connection()
     {
         (await ConnectAsync()).Dispose(); // the port is bound
         using var tcp = new TcpClient("127.0.0.1", Port);
@@ -217,8 +250,11 @@ public class ImapServerTests : IAsyncLifetime
         }
         await reader.ReadLineAsync(); // greeting
         await SendAsync($"LOGIN \"{User}\" \"{Password}\"");
-        await SendAsync("SELECT INBOX");
         var second = (await _db.GetQuery<EmailMessage>().Where(m => m.Subject == "Second").FirstOrDefaultAsync())!.Id;
+        Assert.EndsWith("[READ-ONLY] EXAMINE completed", await SendAsync("EXAMINE INBOX"));
+        Assert.DoesNotContain("FLAGS", await SendAsync("FETCH 2 (BODY[TEXT])")); // a folder opened read-only keeps its flags
+        Assert.False((await MessageAsync(Id(second))).IsRead);
+        await SendAsync("SELECT INBOX");
 
         Assert.DoesNotContain("FLAGS", await SendAsync("FETCH 2 (BODY.PEEK[TEXT])"));
         Assert.False((await MessageAsync(Id(second))).IsRead);

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using TorroZo.Common.Obelisk.Configuration;
+using TorroZo.Services.Obelisk.Storage;
 using Microsoft.Extensions.Logging;
 
 namespace TorroZo.Services.Obelisk.Email;
@@ -91,7 +92,9 @@ public class ImapServerService : BackgroundService {
             using var scope = _serviceProvider.CreateScope();
             var imapService = scope.ServiceProvider.GetRequiredService<IImapService>();
 
-            var imapSession = new ImapSession(tcpClient, imapService, _options, _logger, isSecure);
+            var attachmentStorage = scope.ServiceProvider.GetRequiredService<IAttachmentStorageService>();
+
+            var imapSession = new ImapSession(tcpClient, imapService, attachmentStorage, _options, _logger, isSecure);
             await imapSession.HandleAsync(stoppingToken);
         }
         catch (Exception ex) {

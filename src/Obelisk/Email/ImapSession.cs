@@ -14,6 +14,7 @@ using MimeKit;
 using MimeKit.Utils;
 using TorroZo.Common.Obelisk.Configuration;
 using TorroZo.Common.Obelisk.Email;
+using TorroZo.Services.Obelisk.Storage;
 
 namespace TorroZo.Services.Obelisk.Email;
 
@@ -21,6 +22,7 @@ public class ImapSession
 {
     private readonly TcpClient _tcpClient;
     private readonly IImapService _imapService;
+    private readonly IAttachmentStorageService _attachmentStorage;
     private readonly MailServerOptions _options;
     private readonly ILogger _logger;
     private readonly bool _isSecure;
@@ -34,12 +36,14 @@ public class ImapSession
     private string? _currentUser;
     private long? _currentMailboxId;
     private long? _selectedFolderId;
+    private bool _readOnly;
     private bool _useUid;
 
-    public ImapSession(TcpClient tcpClient, IImapService imapService, MailServerOptions options, ILogger logger, bool isSecure)
+    public ImapSession(TcpClient tcpClient, IImapService imapService, IAttachmentStorageService attachmentStorage, MailServerOptions options, ILogger logger, bool isSecure)
     {
         _tcpClient = tcpClient;
         _imapService = imapService;
+        _attachmentStorage = attachmentStorage;
         _options = options;
         _logger = logger;
         _isSecure = isSecure;
@@ -256,6 +260,7 @@ public class ImapSession
         _currentMailboxId = long.Parse(mailbox.Id.ToString());
         var folder = await _imapService.GetFolderAsync(_currentMailboxId.Value, mailboxName, cancellationToken);
         _selectedFolderId = folder == null ? null : long.Parse(folder.Id.ToString());
+        _readOnly = command.Name == "EXAMINE";
         if (_selectedFolderId == null)
         {
             await SendResponseAsync(command.Tag, "NO", "Mailbox not found");
@@ -582,8 +587,9 @@ public class ImapSession
             items.Insert(0, "UID");
         }
 
-        // BODY[...] (not BODY.PEEK[...]) sets \Seen; a message whose flags change that way gets its FLAGS in the answer
-        var setsSeen = items.Any(item => item.StartsWith("BODY[", StringComparison.OrdinalIgnoreCase));
+        // BODY[...] (not BODY.PEEK[...]) sets \Seen, but not in a folder opened with EXAMINE; a message whose flags change
+        // that way gets its FLAGS in the answer
+        var setsSeen = !_readOnly && items.Any(item => item.StartsWith("BODY[", StringComparison.OrdinalIgnoreCase));
         foreach (var (sequence, message) in ParseMessageSet(messageSet, await GetSelectedMessagesAsync(cancellationToken), _useUid))
         {
             if (setsSeen && !GetFlags(message).Contains(EmailFlags.Seen))
@@ -745,7 +751,9 @@ public class ImapSession
 
     private async Task SendFetchAsync(int sequence, EmailMessage message, List<string> items)
     {
-        var raw = BuildRawMessage(message);
+        var raw = items.Any(i => i.StartsWith("BODY", StringComparison.OrdinalIgnoreCase) || i.StartsWith("RFC822", StringComparison.OrdinalIgnoreCase))
+            ? await BuildRawMessageAsync(message)
+            : [];
         var headerLength = raw.AsSpan().IndexOf("\r\n\r\n"u8) + 4;
         var parts = new List<(string Text, byte[]? Literal)>();
         foreach (var item in items)
@@ -793,6 +801,7 @@ public class ImapSession
                             "HEADER" => raw[..headerLength],
                             "TEXT" => raw[headerLength..],
                             _ when spec.StartsWith("HEADER.FIELDS") => Encoding.UTF8.GetBytes(FilterHeaders(Encoding.UTF8.GetString(raw[..headerLength]), spec)),
+                            _ when Regex.IsMatch(spec, @"^\d+(\.\d+)*(\.MIME)?$") => PartContent(MimeMessage.Load(new MemoryStream(raw)).Body, spec),
                             _ => Array.Empty<byte>()
                         }));
                     }
@@ -815,16 +824,24 @@ public class ImapSession
 
     /// <summary>
     /// The message as RFC 822 text: its stored header block (or one made of its fields) and a body of its text and
-    /// HTML parts
+    /// HTML parts and its attachments, their content read from the attachment storage
     /// </summary>
-    private static byte[] BuildRawMessage(EmailMessage message)
+    private async Task<byte[]> BuildRawMessageAsync(EmailMessage message)
     {
         var headers = string.IsNullOrEmpty(message.Headers)
             ? $"From: {message.FromAddress}\r\nTo: {message.ToAddresses.Replace(';', ',')}\r\nSubject: {message.Subject}\r\n" +
               $"Date: {DateUtils.FormatDate(new DateTimeOffset(DateTime.SpecifyKind(message.Date, DateTimeKind.Utc)))}\r\nMessage-ID: {AngleBrackets(message.MessageId)}\r\n"
             : message.Headers;
         var mime = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(headers.TrimEnd() + "\r\n\r\n")));
-        mime.Body = new BodyBuilder { TextBody = message.BodyText, HtmlBody = message.BodyHtml }.ToMessageBody();
+        var body = new BodyBuilder { TextBody = message.BodyText, HtmlBody = message.BodyHtml };
+        foreach (var attachment in message.Attachments.Where(a => a.S3Key != null))
+        {
+            await using var stored = await _attachmentStorage.GetAttachmentAsync(attachment.S3Key!) ?? Stream.Null;
+            using var content = new MemoryStream();
+            await stored.CopyToAsync(content);
+            body.Attachments.Add(attachment.FileName, content.ToArray(), ContentType.Parse(attachment.ContentType));
+        }
+        mime.Body = body.ToMessageBody();
         using var stream = new MemoryStream();
         mime.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, stream);
         return stream.ToArray();
@@ -846,6 +863,26 @@ public class ImapSession
         var lines = type.MediaType.Equals("text", StringComparison.OrdinalIgnoreCase) ? $" {content.ToArray().Count(b => b == '\n')}" : string.Empty;
         return $"({Quote(type.MediaType)} {Quote(type.MediaSubtype)} {parameters} {Quote(part.ContentId)} {Quote(part.ContentDescription)} " +
                $"{Quote(part.Headers[HeaderId.ContentTransferEncoding]?.Trim() ?? "7bit")} {content.Length}{lines})";
+    }
+
+    /// <summary>
+    /// A numbered part as it is encoded in the message (RFC 3501): 1 is the body of a single-part message, n the nth part
+    /// of a multipart, and dots go deeper (into an attached message's body too); "n.MIME" is the part's header instead
+    /// </summary>
+    private static byte[] PartContent(MimeEntity? entity, string spec)
+    {
+        var numbers = spec.Split('.').Where(s => s != "MIME").Select(int.Parse).ToList();
+        for (var i = 0; i < numbers.Count; i++)
+        {
+            if (i > 0 && entity is not Multipart) entity = (entity as MessagePart)?.Message?.Body;
+            entity = entity is Multipart multipart ? multipart.ElementAtOrDefault(numbers[i] - 1) : numbers[i] == 1 ? entity : null;
+        }
+        if (entity == null) return [];
+        using var stream = new MemoryStream();
+        var options = new FormatOptions { NewLineFormat = NewLineFormat.Dos };
+        if (spec.EndsWith(".MIME")) entity.Headers.WriteTo(options, stream);
+        else entity.WriteTo(options, stream, true);
+        return stream.ToArray();
     }
 
     /// <summary>The header lines named (HEADER.FIELDS) or not named (HEADER.FIELDS.NOT) in the section's list</summary>
