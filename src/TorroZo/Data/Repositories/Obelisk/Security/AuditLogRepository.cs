@@ -4,7 +4,7 @@ using TorroZo.Restme.MongoDb;
 namespace TorroZo.Data.Repositories.Obelisk.Security;
 
 /// <summary>
-/// The mail server's security audit trail; every read is newest first, limit &lt;= 0 meaning no limit
+/// The mail server's security audit trail; every read is newest first (the later id first within one millisecond), limit &lt;= 0 meaning no limit
 /// </summary>
 public class AuditLogRepository
 {
@@ -40,7 +40,7 @@ public class AuditLogRepository
 
     private static Task<List<SecurityAuditLog>> Page(MongoQuery<SecurityAuditLog> query, int limit, int skip)
     {
-        query.OrderByDescending(l => l.Timestamp).Skip(skip);
+        query.OrderByDescending(l => l.Timestamp).OrderByDescending(l => l.Id).Skip(skip);
         if (limit > 0)
             query.Take(limit);
         return query.ToListAsync();
