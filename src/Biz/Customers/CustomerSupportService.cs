@@ -10,7 +10,7 @@ public class CustomerSupportService(ILogger<CustomerSupportService> logger)
         var ticket = new TicketResponse
         {
             Id = DbObjectId.NewId(),
-            TicketNumber = $"TK-{DateTime.UtcNow.Ticks % 100000}",
+            TicketNumber = $"TK-{Guid.NewGuid():N}",
             Subject = request.Subject,
             Description = request.Description,
             Category = request.Category,
