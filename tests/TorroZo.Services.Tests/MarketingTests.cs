@@ -447,6 +447,13 @@ public class MarketingTests : IAsyncLifetime
 
         Assert.Equal(PostStatus.Published, (await social.PublishPostAsync(new DbObjectId(free.Id), _merchant, new PublishPostRequest())).Status);
         await Assert.ThrowsAsync<InvalidOperationException>(() => social.PublishPostAsync(new DbObjectId(free.Id), _merchant, new PublishPostRequest()));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => social.UpdatePostAsync(new DbObjectId(free.Id), _merchant, new UpdateSocialMediaPostRequest { Status = PostStatus.Draft }));
+
+        // content edited after approval needs a new approval before it is published
+        await social.SubmitForApprovalAsync(id, _merchant, _user, new SubmitForApprovalRequest());
+        await social.ApprovePostAsync(id, _merchant, DbObjectId.NewId(), new ApprovePostRequest());
+        Assert.Equal(ApprovalStatus.None, (await social.UpdatePostAsync(id, _merchant, new UpdateSocialMediaPostRequest { Content = "changed" })).ApprovalStatus);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => social.PublishPostAsync(id, _merchant, new PublishPostRequest()));
     }
 
     [Fact]

@@ -79,8 +79,13 @@ public class SocialMediaService : IOEliteService
         if (request.Status is PostStatus.Published or PostStatus.PendingApproval or PostStatus.Rejected)
             throw new InvalidOperationException($"Cannot set post status to {request.Status.Value} through an update");
 
+        if (request.Status != null && post.Status == PostStatus.Published)
+            throw new InvalidOperationException("Cannot change status of a published post through an update");
+
         if (request.Content != null) post.Content = request.Content;
         if (request.MediaUrls != null) post.MediaUrls = request.MediaUrls;
+        if (post.RequiresApproval && post.ApprovalStatus == ApprovalStatus.Approved && (request.Content != null || request.MediaUrls != null))
+            post.ApprovalStatus = ApprovalStatus.None;
         if (request.Platforms != null) post.Platforms = request.Platforms;
         if (request.ScheduledPublishUtc != null) post.ScheduledPublishUtc = request.ScheduledPublishUtc;
         if (request.Status != null) post.Status = request.Status.Value;
