@@ -98,7 +98,7 @@ public class ProductRecommendationEngine : IOEliteService
             var popularProductsQuery = ObjectUtils.JsonSerialize(productQuery, true).JsonDeserialize<ProductQuery>(true);
             popularProductsQuery.PageSize = productQuery.PageSize -
                                             bestSellingProductsQuery.PageSize -
-                                            trendingProductsQuery.PageSize +
+                                            (int)Math.Round(productQuery.PageSize * 0.3, 0) +
                                             remainingCount;
             var popularCategoryProducts = await GetPopularCategoryProductsAsync(popularProductsQuery);
             foreach (var product in popularCategoryProducts.Where(product =>
@@ -109,7 +109,7 @@ public class ProductRecommendationEngine : IOEliteService
             var highRatedProducts = ObjectUtils.JsonSerialize(productQuery, true).JsonDeserialize<ProductQuery>(true);
             var highRatedProductsList = await GetHighRatedProductsAsync(highRatedProducts);
             foreach (var product in highRatedProductsList.Where(product =>
-                         recommendations.All(c => c.Id != product.Id)))
+                         recommendations.All(c => c.Id != product.Id)).Take(productQuery.PageSize - recommendations.Count))
                 recommendations.Add(product);
 
             // If no performance data available, fall back to category or newly added products
