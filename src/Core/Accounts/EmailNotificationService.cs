@@ -9,6 +9,7 @@ namespace TorroZo.Services.Core.Accounts;
 public class EmailNotificationService : IOEliteService
 {
     private readonly IMemoryCache _cache;
+    private static readonly object _rateLimitLock = new();
 
     public EmailNotificationService(IMemoryCache cache, OeCore oeCore)
     {
@@ -295,31 +296,34 @@ public class EmailNotificationService : IOEliteService
     {
         var email = emailAddress.ToLowerInvariant();
         
-        // Check hourly limit (max 10 emails per hour)
-        var hourlyKey = $"email_rate_limit_hourly_{email}";
-        if (_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
+        lock (_rateLimitLock)
         {
-            var hourAgo = DateTime.UtcNow.AddHours(-1);
-            hourlyAttempts!.RemoveAll(time => time < hourAgo);
-            
-            if (hourlyAttempts.Count >= 10)
+            // Check hourly limit (max 10 emails per hour)
+            var hourlyKey = $"email_rate_limit_hourly_{email}";
+            if (_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
             {
-                OeCore.LogWarning($"Hourly email rate limit exceeded for {emailAddress}");
-                return false;
+                var hourAgo = DateTime.UtcNow.AddHours(-1);
+                hourlyAttempts!.RemoveAll(time => time < hourAgo);
+            
+                if (hourlyAttempts.Count >= 10)
+                {
+                    OeCore.LogWarning($"Hourly email rate limit exceeded for {emailAddress}");
+                    return false;
+                }
             }
-        }
 
-        // Check daily limit (max 50 emails per day)
-        var dailyKey = $"email_rate_limit_daily_{email}";
-        if (_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
-        {
-            var dayAgo = DateTime.UtcNow.AddDays(-1);
-            dailyAttempts!.RemoveAll(time => time < dayAgo);
-            
-            if (dailyAttempts.Count >= 50)
+            // Check daily limit (max 50 emails per day)
+            var dailyKey = $"email_rate_limit_daily_{email}";
+            if (_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
             {
-                OeCore.LogWarning($"Daily email rate limit exceeded for {emailAddress}");
-                return false;
+                var dayAgo = DateTime.UtcNow.AddDays(-1);
+                dailyAttempts!.RemoveAll(time => time < dayAgo);
+            
+                if (dailyAttempts.Count >= 50)
+                {
+                    OeCore.LogWarning($"Daily email rate limit exceeded for {emailAddress}");
+                    return false;
+                }
             }
         }
 
@@ -331,24 +335,27 @@ public class EmailNotificationService : IOEliteService
         var email = emailAddress.ToLowerInvariant();
         var now = DateTime.UtcNow;
         
-        // Record hourly attempt
-        var hourlyKey = $"email_rate_limit_hourly_{email}";
-        if (!_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
+        lock (_rateLimitLock)
         {
-            hourlyAttempts = new List<DateTime>();
-        }
-        hourlyAttempts!.Add(now);
-        _cache.Set(hourlyKey, hourlyAttempts, TimeSpan.FromHours(1));
+            // Record hourly attempt
+            var hourlyKey = $"email_rate_limit_hourly_{email}";
+            if (!_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
+            {
+                hourlyAttempts = new List<DateTime>();
+            }
+            hourlyAttempts!.Add(now);
+            _cache.Set(hourlyKey, hourlyAttempts, TimeSpan.FromHours(1));
         
-        // Record daily attempt
-        var dailyKey = $"email_rate_limit_daily_{email}";
-        if (!_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
-        {
-            dailyAttempts = new List<DateTime>();
+            // Record daily attempt
+            var dailyKey = $"email_rate_limit_daily_{email}";
+            if (!_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
+            {
+                dailyAttempts = new List<DateTime>();
+            }
+            dailyAttempts!.Add(now);
+            _cache.Set(dailyKey, dailyAttempts, TimeSpan.FromDays(1));
         }
-        dailyAttempts!.Add(now);
-        _cache.Set(dailyKey, dailyAttempts, TimeSpan.FromDays(1));
-        
+
         await Task.CompletedTask;
     }
 }
