@@ -263,9 +263,14 @@ public class EmailVerificationService : IOEliteService
         if (_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
         {
             var hourAgo = DateTime.UtcNow.AddHours(-1);
-            hourlyAttempts!.RemoveAll(time => time < hourAgo);
+            int recentCount;
+            lock (hourlyAttempts!)
+            {
+                hourlyAttempts.RemoveAll(time => time < hourAgo);
+                recentCount = hourlyAttempts.Count;
+            }
             
-            if (hourlyAttempts.Count >= 3)
+            if (recentCount >= 3)
             {
                 return false;
             }
@@ -301,7 +306,10 @@ public class EmailVerificationService : IOEliteService
         {
             hourlyAttempts = new List<DateTime>();
         }
-        hourlyAttempts!.Add(now);
+        lock (hourlyAttempts!)
+        {
+            hourlyAttempts.Add(now);
+        }
         _cache.Set(hourlyKey, hourlyAttempts, TimeSpan.FromHours(1));
 
         // Record for resend cooldown
