@@ -26,6 +26,7 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
     private static readonly Dictionary<string, List<DependentEntityInfo>> _dependencyCache = new();
     private static readonly HashSet<string> _updatesInProgress = new();
     private static readonly object _updateLock = new object();
+    private static readonly object _cacheLock = new object();
 
     public CascadeUpdateService(
         ILogger<CascadeUpdateService<T>> logger,
@@ -39,9 +40,12 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
         _maxCascadeDepth = maxCascadeDepth;
 
         // Initialize dependency cache once at startup
-        if (!_dependencyCache.Any())
+        lock (_cacheLock)
         {
-            InitializeDependencyCache();
+            if (!_dependencyCache.Any())
+            {
+                InitializeDependencyCache();
+            }
         }
     }
 
@@ -113,6 +117,7 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
             if (!dependentEntities.Any())
             {
                 _logger.LogDebug("No dependent entities found for collection '{Collection}'", sourceCollectionName);
+                result.Success = true;
                 return result;
             }
 
@@ -219,6 +224,18 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
                             CascadeDepth = cascadeDepth + 1
                         });
                     }
+                    else
+                    {
+                        affectedEntities.Add(new AffectedEntity
+                        {
+                            EntityType = dependentEntity.EntityType.Name,
+                            EntityId = entityId,
+                            CollectionName = dependentEntity.CollectionName,
+                            Success = false,
+                            ErrorMessage = "Cascade DataSync refresh failed",
+                            CascadeDepth = cascadeDepth + 1
+                        });
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -239,6 +256,7 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing dependent entity {EntityType}", dependentEntity.EntityType.Name);
+            throw;
         }
 
         return affectedEntities;
@@ -436,7 +454,7 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error finding entities referencing collection for {EntityType}", dependentEntity.EntityType.Name);
-            return referencingEntityIds;
+            throw;
         }
     }
     /// <summary>
@@ -470,7 +488,7 @@ public class CascadeUpdateService<T> where T : TorroZo.Data.DbCentre
         {
             _logger.LogError(ex, "Error querying collection {Collection} for denormalized field {Field}", 
                 collectionName, referenceFieldName);
-            return new List<string>();
+            throw;
         }
     }
 
