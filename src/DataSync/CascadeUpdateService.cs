@@ -36,9 +36,12 @@ public class CascadeUpdateService
         _maxCascadeDepth = maxCascadeDepth;
 
         // Initialize dependency cache on first use
-        if (!_dependencyCache.Any())
+        lock (_updateLock)
         {
-            InitializeDependencyCache();
+            if (!_dependencyCache.Any())
+            {
+                InitializeDependencyCache();
+            }
         }
     }
 
@@ -120,6 +123,7 @@ public class CascadeUpdateService
                 if (!referencingEntities.Any())
                 {
                     _logger.LogDebug("No dependent entities found for collection '{Collection}'", sourceCollectionName);
+                    result.Success = true;
                     return result;
                 }
 
@@ -232,6 +236,18 @@ public class CascadeUpdateService
                             EntityId = entityId,
                             CollectionName = dependentEntity.CollectionName,
                             Success = true,
+                            CascadeDepth = cascadeDepth + 1
+                        });
+                    }
+                    else
+                    {
+                        affectedEntities.Add(new AffectedEntity
+                        {
+                            EntityType = dependentEntity.EntityType.Name,
+                            EntityId = entityId,
+                            CollectionName = dependentEntity.CollectionName,
+                            Success = false,
+                            ErrorMessage = "Cascade DataSync failed",
                             CascadeDepth = cascadeDepth + 1
                         });
                     }

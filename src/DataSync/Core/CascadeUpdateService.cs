@@ -115,6 +115,7 @@ public class CascadeUpdateService
                 if (!dependentEntities.Any())
                 {
                     _logger.LogDebug("No dependent entities found for collection '{Collection}'", sourceCollectionName);
+                    result.Success = true;
                     return result;
                 }
 
