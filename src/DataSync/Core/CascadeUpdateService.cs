@@ -17,6 +17,8 @@ public class CascadeUpdateService
     private static readonly Dictionary<string, List<DependentEntityInfo>> _dependencyCache = new();
     private static readonly HashSet<string> _updatesInProgress = new(); // Prevent circular dependencies
     private static readonly object _updateLock = new object();
+    private static readonly object _cacheLock = new object();
+    private static bool _cacheInitialized;
     private readonly ILogger<CascadeUpdateService> _logger;
     private readonly DataPopulationService _dataPopulationService;
     private readonly DataPopulationRepository _repository;
@@ -34,9 +36,13 @@ public class CascadeUpdateService
         _maxCascadeDepth = maxCascadeDepth;
         
         // Initialize dependency cache on first use
-        if (!_dependencyCache.Any())
+        lock (_cacheLock)
         {
-            InitializeDependencyCache();
+            if (!_cacheInitialized)
+            {
+                InitializeDependencyCache();
+                _cacheInitialized = true;
+            }
         }
     }
 
@@ -236,6 +242,7 @@ public class CascadeUpdateService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing dependent entity {EntityType}", dependentEntity.EntityType.Name);
+            throw;
         }
 
         return affectedEntities;
@@ -384,7 +391,7 @@ public class CascadeUpdateService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error finding referencing entities for {EntityType}", dependentEntity.EntityType.Name);
-            return referencingEntityIds;
+            throw;
         }
     }
 
@@ -417,7 +424,7 @@ public class CascadeUpdateService
             _logger.LogError(ex, "Error querying collection {Collection} for reference field {Field} = {Value}",
                 collectionName, referenceFieldName, referenceValue);
             
-            return new List<string>();
+            throw;
         }
     }
 
