@@ -258,7 +258,7 @@ public abstract class BaseDataSyncStrategy<TEntity> : IDataSyncStrategy<TEntity>
         {
             _logger.LogError(ex, "Error retrieving entity {EntityType} with ID {EntityId} from collection {CollectionName}", 
                 typeof(TEntity).Name, entityId, CollectionName);
-            return null;
+            throw;
         }
     }
 
