@@ -73,7 +73,7 @@ public class DataSyncResult
     /// <summary>
     /// Additional metadata about the synchronization
     /// </summary>
-    public Dictionary<string, object?> Metadata { get; set; }
+    public Dictionary<string, object?> Metadata { get; set; } = new();
 
     /// <summary>
     /// Create a successful sync result

@@ -16,7 +16,7 @@ public class DataSyncResult
     public List<string> UpdatedFields { get; set; } = new();
     public bool EntityFound { get; set; } = true;
     public bool HasChanges { get; set; }
-    public Dictionary<string, object> Metadata { get; set; }
+    public Dictionary<string, object> Metadata { get; set; } = new();
 
     public static DataSyncResult CreateSuccess(
         string strategyName,
