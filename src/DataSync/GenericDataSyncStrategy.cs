@@ -146,7 +146,7 @@ public class GenericDataSyncStrategy : IDataSyncStrategy
         {
             _logger.LogError(ex, "Error retrieving entity {EntityType} with ID {EntityId}",
                 typeof(TEntity).Name, entityId);
-            return null;
+            throw;
         }
     }
 
