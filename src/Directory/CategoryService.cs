@@ -102,6 +102,15 @@ public class CategoryService<T> : IOEliteService where T : CategoryData
         if (category == null)
             return null;
         
+        if (updates.ParentId != null && !updates.ParentId.Value.IsNullOrEmpty())
+        {
+            var descendants = await _categoryRepository.GetDescendantsAsync(categoryId, merchantId);
+            if (updates.ParentId.Value == categoryId || descendants.Any(d => d.Id == updates.ParentId.Value))
+            {
+                throw new InvalidOperationException("Cannot move category under itself or its own descendant");
+            }
+        }
+        
         category.Name = updates.Name ?? category.Name;
         category.SortOrder = updates.SortOrder;
         category.ParentId = updates.ParentId;
@@ -142,9 +151,9 @@ public class CategoryService<T> : IOEliteService where T : CategoryData
         if (newParentId != null && !newParentId.Value.IsNullOrEmpty())
         {
             var descendants = await _categoryRepository.GetDescendantsAsync(categoryId, merchantId);
-            if (descendants.Any(d => d.Id == newParentId.Value))
+            if (newParentId.Value == categoryId || descendants.Any(d => d.Id == newParentId.Value))
             {
-                throw new InvalidOperationException("Cannot move category under its own descendant");
+                throw new InvalidOperationException("Cannot move category under itself or its own descendant");
             }
         }
         

@@ -185,6 +185,8 @@ public class DirectoryStorageTests : IAsyncLifetime
         var (root, child, grandchild, _) = await SeedTreeAsync(categories);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => categories.MoveCategoryAsync(root.Id, grandchild.Id, _merchant));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => categories.MoveCategoryAsync(root.Id, root.Id, _merchant));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => categories.UpdateCategoryAsync(root.Id, new Category<ShelfData> { Name = "Clothes", ParentId = grandchild.Id }, _merchant));
         await Assert.ThrowsAsync<InvalidOperationException>(() => categories.DeleteCategoryAsync(child.Id, _merchant));
         Assert.Null(await categories.GetCategoryByIdAsync(root.Id, _otherMerchant));
         Assert.Null(await categories.MoveCategoryAsync(child.Id, null, _otherMerchant));
