@@ -44,6 +44,8 @@ public class TransformerAutoRegistrationService : IHostedService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to auto-register transformers during startup");
+            if (_discoveryOptions.ThrowOnInstantiationErrors)
+                throw;
         }
     }
 
