@@ -465,6 +465,9 @@ public class SecurityAlertingService : ISecurityAlertingService
             if (alert == null)
                 return false;
 
+            if (alert.Status == AlertStatus.Resolved || !string.IsNullOrEmpty(alert.RelatedIncidentId))
+                return false;
+
             // Check escalation rules
             var escalationRules = await GetEscalationRulesAsync(cancellationToken);
             var applicableRules = escalationRules.Where(r => r.IsEnabled && ShouldEscalate(alert, r)).ToList();
@@ -498,6 +501,11 @@ public class SecurityAlertingService : ISecurityAlertingService
                     await ExecuteAutomatedResponseAsync(alert.Id, response, cancellationToken);
                     alert.AutomatedActions.Add(response);
                 }
+            }
+
+            if (alert.AutomatedActions.Any())
+            {
+                await UpdateAlertAsync(alert, cancellationToken);
             }
         }
         catch (Exception ex)
