@@ -160,7 +160,7 @@ public class StatelessSmtpService : ISmtpService, TorroZo.Common.Obelisk.Email.I
     {
         _logger.LogInformation("Stub: Checking relay for {Sender} to {Recipient}", senderAddress, recipientAddress);
         await Task.Delay(1, cancellationToken);
-        return true;
+        return await GetMailboxByEmailAsync(recipientAddress, cancellationToken) != null;
     }
 
     public async Task<bool> IsRateLimitedAsync(string clientIp, CancellationToken cancellationToken = default)
@@ -193,6 +193,7 @@ public class StatelessSmtpService : ISmtpService, TorroZo.Common.Obelisk.Email.I
             MessageId = mimeMessage.MessageId ?? Guid.NewGuid().ToString(),
             Subject = mimeMessage.Subject,
             FromAddress = mimeMessage.From.ToString(),
+            ToAddresses = mimeMessage.To.ToString(),
             BodyText = mimeMessage.TextBody,
             BodyHtml = mimeMessage.HtmlBody,
             ReceivedDate = DateTime.UtcNow,
@@ -232,7 +233,8 @@ public class StatelessSmtpService : ISmtpService, TorroZo.Common.Obelisk.Email.I
     {
         _logger.LogInformation("Stub: Authenticating user {Username}", username);
         await Task.Delay(1, cancellationToken);
-        return !string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password);
+        return !string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password)
+            && await GetUserByCredentialsAsync(username, password, cancellationToken) != null;
     }
 
     public async Task<MailUser?> GetUserByCredentialsAsync(string username, string password, CancellationToken cancellationToken = default)
