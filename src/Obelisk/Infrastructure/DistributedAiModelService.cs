@@ -163,7 +163,11 @@ public class DistributedAiModelService : IDistributedAiModelService {
             const string reputationsKey = "ai_data:sender_reputations";
 
             // Get existing reputations
-            var reputations = await GetSenderReputationsAsync(cancellationToken);
+            var reputationsJson = await _cache.GetStringAsync(reputationsKey, cancellationToken);
+            var reputations = string.IsNullOrEmpty(reputationsJson)
+                ? new Dictionary<string, SenderReputation>()
+                : JsonSerializer.Deserialize<Dictionary<string, SenderReputation>>(reputationsJson)
+                  ?? new Dictionary<string, SenderReputation>();
 
             // Update the specific sender's reputation
             reputations[senderAddress] = reputation;
