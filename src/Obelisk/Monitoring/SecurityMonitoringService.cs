@@ -26,6 +26,9 @@ public class SecurityMonitoringService : ISecurityMonitoringService
     private static readonly TimeSpan MetricsCacheExpiry = TimeSpan.FromMinutes(15);
     private static readonly TimeSpan HealthScoreExpiry = TimeSpan.FromMinutes(10);
 
+    // Serializes read-modify-write of the stored security event list
+    private static readonly SemaphoreSlim _securityEventsLock = new(1, 1);
+
     public SecurityMonitoringService(
         ILogger<SecurityMonitoringService> logger,
         IOptions<MailServerOptions> options,
@@ -196,14 +199,22 @@ public class SecurityMonitoringService : ISecurityMonitoringService
     {
         try
         {
-            var events = await GetAllSecurityEventsAsync(cancellationToken);
-            events.Add(securityEvent);
+            await _securityEventsLock.WaitAsync(cancellationToken);
+            try
+            {
+                var events = await GetAllSecurityEventsAsync(cancellationToken);
+                events.Add(securityEvent);
 
-            // Keep only recent events (last 7 days)
-            var cutoffTime = DateTime.UtcNow.AddDays(-7);
-            events.RemoveAll(e => e.Timestamp < cutoffTime);
+                // Keep only recent events (last 7 days)
+                var cutoffTime = DateTime.UtcNow.AddDays(-7);
+                events.RemoveAll(e => e.Timestamp < cutoffTime);
 
-            await SaveSecurityEventsAsync(events, cancellationToken);
+                await SaveSecurityEventsAsync(events, cancellationToken);
+            }
+            finally
+            {
+                _securityEventsLock.Release();
+            }
 
             _logger.LogInformation("Recorded security event: {EventType} - {Description} (Severity: {Severity})", 
                 securityEvent.EventType, securityEvent.Description, securityEvent.Severity);
@@ -488,7 +499,7 @@ public class SecurityMonitoringService : ISecurityMonitoringService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error getting security events from cache");
-            return new List<SecurityEvent>();
+            throw;
         }
     }
 
@@ -504,6 +515,7 @@ public class SecurityMonitoringService : ISecurityMonitoringService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error saving security events to cache");
+            throw;
         }
     }
 
