@@ -38,7 +38,7 @@ public class ImapProtocolGateway : IImapProtocolGateway
     {
         try
         {
-            _logger.LogDebug("Processing IMAP command: {Command} from {ClientIp}", command, clientIp);
+            _logger.LogDebug("Processing IMAP command: {Command} from {ClientIp}", command?.Trim().Split(' ')[0], clientIp);
 
             // Check rate limiting
             if (await IsRateLimitedAsync(clientIp, cancellationToken))
@@ -85,7 +85,7 @@ public class ImapProtocolGateway : IImapProtocolGateway
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Error processing IMAP command: {Command} from {ClientIp}", command, clientIp);
+            _logger.LogError(ex, "Error processing IMAP command: {Command} from {ClientIp}", command?.Trim().Split(' ')[0], clientIp);
             return false;
         }
     }
