@@ -41,7 +41,7 @@ public class QuarantineService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error getting quarantined messages for user {UserId}", userId);
-            return new List<QuarantineMessage>();
+            throw;
         }
     }
 
