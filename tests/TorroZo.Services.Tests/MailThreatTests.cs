@@ -52,7 +52,7 @@ public class MailThreatTests : IAsyncLifetime
     };
 
     [Fact]
-    public async Task PhishingMessage_IsFlagged_ThreatsStored_AndQuarantined()
+    public async Task PhishingMessage_IsFlagged_ThreatsStored_AndBlocked()
     {
         var email = Phishing();
         var result = await Security.AnalyzeEmailSecurityAsync(email);
@@ -77,9 +77,9 @@ public class MailThreatTests : IAsyncLifetime
         Assert.All(stored, t => Assert.True(t.WasBlocked));
 
         var policy = await Security.ApplySecurityPoliciesAsync(email, result);
-        Assert.Equal(EmailDisposition.Quarantine, policy.Disposition);
-        Assert.True(policy.RequiresQuarantine);
-        Assert.Equal(new[] { "MediumRiskContentPolicy" }, policy.AppliedPolicies);
+        Assert.Equal(EmailDisposition.Block, policy.Disposition); // it carries malware
+        Assert.True(policy.RequiresBlocking);
+        Assert.Equal(new[] { "AntiMalwarePolicy" }, policy.AppliedPolicies);
     }
 
     [Fact]

@@ -354,6 +354,13 @@ public class AdvancedEmailSecurityService : IAdvancedEmailSecurityService
             result.Reason = "High security risk detected";
             appliedPolicies.Add("HighRiskContentPolicy");
         }
+        else if (analysisResult.MalwareResult.HasMalware)
+        {
+            result.Disposition = EmailDisposition.Block;
+            result.RequiresBlocking = true;
+            result.Reason = "Malware detected";
+            appliedPolicies.Add("AntiMalwarePolicy");
+        }
         else if (analysisResult.OverallRiskScore > 0.5)
         {
             result.Disposition = EmailDisposition.Quarantine;
@@ -367,13 +374,6 @@ public class AdvancedEmailSecurityService : IAdvancedEmailSecurityService
             result.RequiresQuarantine = true;
             result.Reason = "Phishing attempt detected";
             appliedPolicies.Add("AntiPhishingPolicy");
-        }
-        else if (analysisResult.MalwareResult.HasMalware)
-        {
-            result.Disposition = EmailDisposition.Block;
-            result.RequiresBlocking = true;
-            result.Reason = "Malware detected";
-            appliedPolicies.Add("AntiMalwarePolicy");
         }
         else if (!analysisResult.AuthenticationResult.IsAuthentic)
         {
@@ -690,7 +690,7 @@ public class AdvancedEmailSecurityService : IAdvancedEmailSecurityService
                         Severity = threat.Severity,
                         Description = threat.Description,
                         EmailId = result.EmailId,
-                        WasBlocked = true,
+                        WasBlocked = result.OverallRiskScore > 0.8 || result.MalwareResult.HasMalware,
                         DetectionMethod = "AdvancedEmailSecurityService"
                     };
 
