@@ -223,6 +223,14 @@ public class MailSecurityTests : IAsyncLifetime
         Assert.False(await Certificates.ValidateCertificateAsync(publicOnly));
         Assert.True(await Certificates.ValidateCertificateAsync(publicOnly, requirePrivateKey: false));
         Assert.False(await Get<ITlsConnectionService>().ValidateClientCertificateAsync(expired, null!, SslPolicyErrors.None));
+
+        await _db.GetBsonCollection("sslCertificates").InsertOneAsync(new BsonDocument
+        {
+            { "domainName", "localhost" }, { "certificateType", "smtp" }, { "isActive", true },
+            { "certificateBase64", Convert.ToBase64String(expired.RawData) },
+            { "privateKeyBase64", Convert.ToBase64String(expired.GetRSAPrivateKey()!.ExportRSAPrivateKey()) }
+        });
+        Assert.Equal("CN=localhost", (await Certificates.GetSmtpCertificateAsync())!.Subject); // the stored one has expired: self-signed
     }
 
     [Fact]

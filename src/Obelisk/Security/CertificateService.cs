@@ -52,7 +52,6 @@ public class CertificateService : ICertificateService
 
                 // Remove expired or expiring certificate from cache
                 _certificateCache.Remove(cacheKey);
-                cachedCertificate.Dispose();
                 _logger.LogWarning("Certificate expired or expiring soon, removing from cache: {CertPath}",
                     certificatePath);
             }
@@ -118,7 +117,15 @@ public class CertificateService : ICertificateService
             await _cacheLock.WaitAsync();
             try
             {
-                _certificateCache[cacheKey] = certificate;
+                if (_certificateCache.TryGetValue(cacheKey, out var existingCertificate))
+                {
+                    certificate.Dispose();
+                    certificate = existingCertificate;
+                }
+                else
+                {
+                    _certificateCache[cacheKey] = certificate;
+                }
             }
             finally
             {
@@ -385,14 +392,20 @@ public class CertificateService : ICertificateService
             var privateKeyBytes = Convert.FromBase64String(privateKeyBase64);
 
             // Reconstruct certificate with private key
-            var certificate = new X509Certificate2(certificateBytes);
+            using var certificate = new X509Certificate2(certificateBytes);
 
             // Create RSA from private key
-            var rsa = RSA.Create();
+            using var rsa = RSA.Create();
             rsa.ImportRSAPrivateKey(privateKeyBytes, out _);
 
             // Create certificate with private key
             var certificateWithKey = certificate.CopyWithPrivateKey(rsa);
+
+            if (!await ValidateCertificateAsync(certificateWithKey))
+            {
+                certificateWithKey.Dispose();
+                return null;
+            }
 
             _logger.LogInformation("Successfully loaded certificate from database for domain: {DomainName}", domainName);
 
