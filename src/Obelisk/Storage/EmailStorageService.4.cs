@@ -21,7 +21,7 @@ public partial class EmailStorageService : IEmailStorageService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to get folder by path {FolderPath} for mailbox {MailboxId}", folderPath, mailboxId);
-            return null;
+            throw;
         }
     }
 
