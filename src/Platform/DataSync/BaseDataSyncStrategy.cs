@@ -267,7 +267,7 @@ public abstract class BaseDataSyncStrategy<TEntity, T> : IDataSyncStrategy<TEnti
         {
             _logger.LogError(ex, "Error retrieving entity {EntityType} with ID {EntityId} from collection {CollectionName}", 
                 typeof(TEntity).Name, entityId, CollectionName);
-            return null;
+            throw;
         }
     }
 
