@@ -142,7 +142,7 @@ public class GenericDataSyncStrategy<T> : IDataSyncStrategy where T:TorroZo.Data
         {
             _logger.LogError(ex, "Error retrieving entity {EntityType} with ID {EntityId}", 
                 typeof(TEntity).Name, entityId);
-            return null;
+            throw;
         }
     }
 
