@@ -115,7 +115,7 @@ public class ProductRecommendationEngine
 
             popularCategoryProductsQuery.PageSize = productQuery.PageSize
                                                     - bestSellingProductsQuery.PageSize
-                                                    - trendingProductsQuery.PageSize
+                                                    - (int)Math.Round(productQuery.PageSize * 0.3, 0)
                                                     + remainingSlots;
 
             var popularCategoryProducts = await GetPopularCategoryProductsAsync(popularCategoryProductsQuery);
@@ -133,7 +133,7 @@ public class ProductRecommendationEngine
 
             // Add high - rated products
 
-            foreach (var product in highRatedProducts.Where(product => recommendations.All(c => c.Id != product.Id)))
+            foreach (var product in highRatedProducts.Where(product => recommendations.All(c => c.Id != product.Id)).Take(productQuery.PageSize - recommendations.Count))
             {
                 recommendations.Add(product);
             }
@@ -281,7 +281,7 @@ public class ProductRecommendationEngine
 
         return await _oeCore.FindmeAsync(cacheKey, false, true, null, async () =>
         {
-            var productsQuery = query;
+            var productsQuery = ObjectUtils.JsonSerialize(query, true).JsonDeserialize<ProductQuery>(true);
             productsQuery.Sort = null;
             var products = await _productRepository.GetProductsAsync(productsQuery);
             return products.Where(p => p.Status == EntityStatus.Active).ToList();
@@ -450,7 +450,7 @@ public class ProductRecommendationEngine
             };
 
             // Get all products with their relationships
-            var productsQuery = query;
+            var productsQuery = ObjectUtils.JsonSerialize(query, true).JsonDeserialize<ProductQuery>(true);
             productsQuery.Sort = null;
 
             var products = await _productRepository.GetProductsAsync(productsQuery);
