@@ -109,7 +109,7 @@ public class SiteService : IOEliteService
                     CurrentCountry = enabledCountries.FirstOrDefault(item => item.LegacyId == site.DefaultCountryId),
                     CurrentCurrency = enabledCurrencies.FirstOrDefault(item => item.LegacyId == site.DefaultCurrencyId),
                     CurrentLanguage = enabledLanguages.FirstOrDefault(item => item.LegacyId == site.DefaultLanguageId),
-                    CurrentTheme = await _siteThemeService.GetSiteThemeAsync(site.ActiveThemeId),
+                    CurrentTheme = site.ActiveThemeId > 0 ? await _siteThemeService.GetSiteThemeAsync(site.ActiveThemeId) : null,
                     Merchant = await _merchantService.GetMerchantAccountAsync(site.AccountId),
                     SiteNavigations = navItems,
                     SalesChannel = await _salesChannelService.GetSalesChannelAsync(site.SalesChannelId),
