@@ -243,7 +243,14 @@ public class BannerService : IOEliteService
     /// <returns>List of banners expiring soon</returns>
     public async Task<List<Banner>> GetExpiringSoonAsync(DbObjectId merchantId, int daysAhead = 7)
     {
-        var (banners, _) = await GetBannersByMerchantAsync(merchantId, null, true, 1, 100);
+        var banners = new List<Banner>();
+        for (var page = 1; ; page++)
+        {
+            var (pageBanners, totalCount) = await GetBannersByMerchantAsync(merchantId, null, true, page, 100);
+            banners.AddRange(pageBanners);
+            if (pageBanners.Count < 100 || banners.Count >= totalCount)
+                break;
+        }
         var expiryThreshold = DateTime.UtcNow.AddDays(daysAhead);
 
         return banners
