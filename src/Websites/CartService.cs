@@ -64,7 +64,7 @@ public class CartService : IOEliteService
         }
 
         var taxAmount = subtotal * 0.08m; // 8% tax rate
-        var shippingAmount = subtotal > 50 ? 0 : 5.99m; // Free shipping over $50
+        var shippingAmount = subtotal > 50 || cartItemDtos.Count == 0 ? 0 : 5.99m; // Free shipping over $50
         
         return new CartAggregate
         {
