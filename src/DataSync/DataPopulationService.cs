@@ -314,7 +314,7 @@ public class DataPopulationService<T> where T : DbCentre
 
             // Execute query and fetch a single document
             var documents = await _repository.ExecuteQueryAsync(attribute.FromCollection, filterBson,
-                (string?)null, 1);
+                null, 1);
 
             if (documents == null || !documents.Any())
             {

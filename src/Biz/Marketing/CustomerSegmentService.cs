@@ -47,7 +47,7 @@ public class CustomerSegmentService : IOEliteService
         return new CustomerSegmentListResponse
         {
             Segments = summaries,
-            TotalCount = (int)segments.TotalRecordsCount,
+            TotalCount = segments.TotalRecordsCount,
             PageNumber = pageNumber,
             PageSize = pageSize
         };

@@ -177,7 +177,7 @@ public class SubscriptionService : IOEliteService
             RecurringAmount = price.UnitPrice,
             CurrencyCode = price.Currency?.ThreeLetterCode ?? "GBP",
             HasTrialPeriod = price.PricePurpose == PricePurpose.Trial,
-            TrialPeriodDays = price.PricePurpose == PricePurpose.Trial ? 14 : (int?)null,
+            TrialPeriodDays = price.PricePurpose == PricePurpose.Trial ? 14 : null,
             BillingType = SubscriptionBillingType.InAdvance,
             AutoRenew = true,
             CreatedOnUtc = orderDateUtc,

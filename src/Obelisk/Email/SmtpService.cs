@@ -491,7 +491,7 @@ public class SmtpService : IOEliteService, IDisableAssemblyLoad, TorroZo.Common.
             // Get current mailbox usage
             var currentUsage = await _dbCentre.ObeliskEmailMessages
                 .Where(e => e.MailboxId.ToString() == mailboxId.ToString())
-                .SumAsync(e => (decimal) e.Size);
+                .SumAsync(e => e.Size);
 
             return (currentUsage + messageSize) <= mailbox.QuotaSize;
         }
