@@ -147,7 +147,7 @@ public class CategoryService<T> : IOEliteService where T : CategoryData
         if (category == null)
             return null;
         
-        // Validate: Cannot move under its own descendant (prevent loops)
+        // Validate: Cannot move under itself or its own descendant (prevent loops)
         if (newParentId != null && !newParentId.Value.IsNullOrEmpty())
         {
             var descendants = await _categoryRepository.GetDescendantsAsync(categoryId, merchantId);
