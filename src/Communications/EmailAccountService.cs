@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using TorroZo.Common.Communications;
 using TorroZo.Common.Global;
 using TorroZo.Data.Repositories.Communications;
+using TorroZo.Data.Repositories.Obelisk.Email;
 
 namespace TorroZo.Services.Communications;
 
@@ -16,7 +17,8 @@ public class EmailAccountService : IOEliteService
     private readonly ILogger<EmailAccountService> _logger;
     private readonly EmailAccountRepository _emailAccountRepository;
     private readonly OeCore _oeCore;
-    private const string EncryptionKey = "REPLACE_WITH_EMAIL_ENCRYPTION_KEY";
+    private string EncryptionKey => _oeCore.Configuration["OeCore:EmailEncryptionKey"]
+        ?? throw new InvalidOperationException("OeCore:EmailEncryptionKey is not configured");
 
     public EmailAccountService(ILogger<EmailAccountService> logger
         , EmailAccountRepository emailAccountRepository
@@ -214,22 +216,24 @@ public class EmailAccountService : IOEliteService
     }
 
     /// <summary>
-    /// Hashes a password using SHA256
+    /// Hashes a password with PBKDF2-HMAC-SHA256 and a random salt, as "PBKDF2$iterations$salt$hash"
     /// </summary>
     private string HashPassword(string password)
     {
-        using var sha256 = SHA256.Create();
-        var hashedBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(password));
-        return Convert.ToBase64String(hashedBytes);
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var hashedBytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100000, HashAlgorithmName.SHA256, 32);
+        return $"PBKDF2$100000${Convert.ToBase64String(salt)}${Convert.ToBase64String(hashedBytes)}";
     }
 
     /// <summary>
-    /// Verifies a password against its hash
+    /// Verifies a password against its hash; a hash stored before salting is a single SHA256
     /// </summary>
     public bool VerifyPassword(string password, string passwordHash)
     {
-        var hashedPassword = HashPassword(password);
-        return hashedPassword == passwordHash;
+        if (passwordHash.StartsWith("PBKDF2$"))
+            return MailUserRepository.VerifyPassword(password, passwordHash);
+        var hashedPassword = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(hashedPassword), Encoding.UTF8.GetBytes(passwordHash));
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.AspNetCore.Builder;
@@ -308,6 +309,9 @@ public class NotificationsTests : IAsyncLifetime
         Assert.NotEqual("s3cret!", stored.PasswordHash);
         Assert.True(Accounts.VerifyPassword("s3cret!", stored.PasswordHash!));
         Assert.False(Accounts.VerifyPassword("S3cret!", stored.PasswordHash!));
+        // salted PBKDF2; a hash stored before that, a single SHA256, still verifies
+        Assert.StartsWith("PBKDF2$", stored.PasswordHash);
+        Assert.True(Accounts.VerifyPassword("s3cret!", Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("s3cret!")))));
     }
 
     [Fact]
@@ -323,6 +327,11 @@ public class NotificationsTests : IAsyncLifetime
         Assert.NotEqual("imap-pass", stored.ImapConfig.PasswordEncrypted);
         Assert.Equal("imap-pass", Accounts.DecryptPassword(stored.ImapConfig.PasswordEncrypted));
         Assert.Equal("smtp-pass", Accounts.DecryptPassword(stored.SmtpConfig.PasswordEncrypted));
+
+        // the key is the setting OeCore:EmailEncryptionKey: under another key the stored password does not come back
+        await using var other = TestHost.Build("--OeCore:EmailEncryptionKey=another-key");
+        try { Assert.NotEqual("imap-pass", other.Services.GetRequiredService<EmailAccountService>().DecryptPassword(stored.ImapConfig.PasswordEncrypted)); }
+        catch (CryptographicException) { }
     }
 
     [Fact]
