@@ -778,7 +778,7 @@ public class NativeAuthService : IOEliteService {
 	/// </summary>
 	public static string GenerateCustomJwtToken(Dictionary<string, object> claims, IConfiguration configuration) {
 		var tokenHandler = new JwtSecurityTokenHandler();
-		var secretKey    = configuration["TorroZo:Auth:JwtSecret"] ?? "your-super-secret-jwt-key-that-should-be-in-config-not-hardcoded";
+		var secretKey    = configuration["TorroZo:Auth:JwtSecret"] ?? throw new InvalidOperationException("TorroZo:Auth:JwtSecret is not configured");
 		var key          = Encoding.UTF8.GetBytes(secretKey);
 
 		var claimsList = claims.Select(kvp => new Claim(kvp.Key, kvp.Value?.ToString() ?? "")).ToList();
@@ -799,7 +799,7 @@ public class NativeAuthService : IOEliteService {
 	public static Dictionary<string, object>? ValidateCustomJwtToken(string token, IConfiguration configuration) {
 		try {
 			var tokenHandler = new JwtSecurityTokenHandler();
-			var secretKey    = configuration["TorroZo:Auth:JwtSecret"] ?? "your-super-secret-jwt-key-that-should-be-in-config-not-hardcoded";
+			var secretKey    = configuration["TorroZo:Auth:JwtSecret"] ?? throw new InvalidOperationException("TorroZo:Auth:JwtSecret is not configured");
 			var key          = Encoding.UTF8.GetBytes(secretKey);
 
 			var validationParameters = new TokenValidationParameters {
