@@ -1628,7 +1628,7 @@ public class DataPopulationService<T> where T : DbCentre
         {
             if (!string.IsNullOrEmpty(part))
             {
-                result.Append(char.ToUpperInvariant(part[0]) + part.Substring(1).ToLowerInvariant());
+                result.Append(char.ToUpperInvariant(part[0]) + part.Substring(1));
             }
         }
 

@@ -30,7 +30,7 @@ public class DataSyncTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _app.DisposeAsync();
 
-    private Func<SyncOrder, Task> Populate(string service) => service == "datasync"
+    private Func<T, Task> Populate<T>(string service) where T : TorroZo.Data.BaseEntity => service == "datasync"
         ? _app.Services.GetRequiredService<DataSyncPopulation>().PopulateDenormalizedFieldsAsyncGeneric
         : _app.Services.GetRequiredService<PlatformPopulation>().PopulateDenormalizedFieldsAsyncGeneric;
 
@@ -42,7 +42,7 @@ public class DataSyncTests : IAsyncLifetime
         var order = await _db.GetQuery<SyncOrder>().Where(o => o.Id == _order.Id).FirstOrDefaultAsync();
         order!.Referrer = new SyncCustomer { Id = _ada.Id };
 
-        await Populate(service)(order!);
+        await Populate<SyncOrder>(service)(order!);
 
         Assert.Equal("Ada", order!.CustomerName);
         Assert.Equal(1250.75m, order.CustomerCreditLimit);
@@ -61,11 +61,25 @@ public class DataSyncTests : IAsyncLifetime
     {
         var order = new SyncOrder { Id = DbObjectId.NewId(), CustomerId = DbObjectId.NewId(), CustomerName = "stale", CustomerCreditLimit = 9 };
 
-        await Populate(service)(order);
+        await Populate<SyncOrder>(service)(order);
 
         Assert.Null(order.CustomerName);
         Assert.Equal(0m, order.CustomerCreditLimit);
         Assert.Null(order.Customer);
+    }
+
+    [Theory]
+    [InlineData("datasync")]
+    [InlineData("platform")]
+    public async Task PascalCaseEntitiesMatchOnTheirPropertyNames(string service)
+    {
+        await _db.Database.DropCollectionAsync("sync_pascal_lines");
+        await _db.GetQuery<SyncPascalLine>().InsertOneAsync(new SyncPascalLine { OrderId = _order.Id, Sku = "P-1" });
+        var shipment = new SyncPascalShipment { Id = DbObjectId.NewId(), OrderId = _order.Id };
+
+        await Populate<SyncPascalShipment>(service)(shipment);
+
+        Assert.Equal("P-1", Assert.Single(shipment.Lines!).Sku);
     }
 
     private async Task<SyncOrder> StoredOrder(DbObjectId id) => (await _db.GetQuery<SyncOrder>().Where(o => o.Id == id).FirstOrDefaultAsync())!;

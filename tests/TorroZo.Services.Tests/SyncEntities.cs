@@ -71,3 +71,20 @@ public class SyncShipment : BaseEntity
     [DenormalizedField("sync_orders", fromField: "customer_name", referenceKey: "@OrderId as _id")]
     public string? CustomerName { get; set; }
 }
+
+/// <summary>Stored under the property names (PascalCase): a shipment lists the lines of its order</summary>
+[DbCollection("sync_pascal_lines", NamingConvention = DbNamingConvention.PascalCase)]
+public class SyncPascalLine : BaseEntity
+{
+    public DbObjectId OrderId { get; set; }
+    public string Sku { get; set; } = "";
+}
+
+[DbCollection("sync_pascal_shipments", NamingConvention = DbNamingConvention.PascalCase)]
+public class SyncPascalShipment : BaseEntity
+{
+    public DbObjectId OrderId { get; set; }
+
+    [DenormalizedCollection("sync_pascal_lines", referenceKey: "@OrderId")]
+    public List<SyncPascalLine>? Lines { get; set; }
+}

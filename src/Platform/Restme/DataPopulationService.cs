@@ -9,6 +9,7 @@
  * all instances.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -1344,7 +1345,7 @@ public class DataPopulationService<T> where T : DbCentre
     /// Gets list of properties with the denormalized attribute using efficient caching
     /// </summary>
     /// <param name="type">Entity type</param>
-    private static readonly Dictionary<Type, List<(PropertyInfo property, DenormalizedAttribute attribute)>> 
+    private static readonly ConcurrentDictionary<Type, List<(PropertyInfo property, DenormalizedAttribute attribute)>> 
         _denormPropsCache = new();
 
     /// <summary>
@@ -1727,7 +1728,7 @@ public class DataPopulationService<T> where T : DbCentre
     /// </summary>
     /// <param name="type">Type to check for DbCollectionAttribute</param>
     /// <returns>The naming convention, defaults to SnakeCase if no type is given</returns>
-    private static readonly Dictionary<Type, DbNamingConvention> _namingConventionCache = new();
+    private static readonly ConcurrentDictionary<Type, DbNamingConvention> _namingConventionCache = new();
     
     /// <summary>
     /// Walks from the type up its base classes, and the first DbCollectionAttribute found decides
@@ -1792,8 +1793,8 @@ public class DataPopulationService<T> where T : DbCentre
             return snakeCase;
             
         // Splits on underscores and capitalises each part: order_line_id gives OrderLineId. The
-        // rest of each part is lowercased, so PascalCase input without underscores such as OrderId
-        // comes out as Orderid.
+        // rest of each part is kept, so PascalCase input without underscores such as OrderId
+        // stays OrderId.
         var parts = snakeCase.Split('_', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0)
             return snakeCase;
@@ -1804,7 +1805,7 @@ public class DataPopulationService<T> where T : DbCentre
             if (!string.IsNullOrEmpty(part))
             {
                 result.Append(char.ToUpperInvariant(part[0]));
-                result.Append(part.Substring(1).ToLowerInvariant());
+                result.Append(part.Substring(1));
             }
         }
         
@@ -1858,7 +1859,7 @@ public class DataPopulationService<T> where T : DbCentre
     /// Misses are cached as null too, so asking again for an absent name does not scan the type
     /// again.
     /// </summary>
-    private static readonly Dictionary<(Type type, string name), PropertyInfo?> _propByNameCache = new();
+    private static readonly ConcurrentDictionary<(Type type, string name), PropertyInfo?> _propByNameCache = new();
     private PropertyInfo? GetPropertyByName(Type type, string propertyName)
     {
         var key = (type, propertyName);
