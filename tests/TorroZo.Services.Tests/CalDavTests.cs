@@ -154,18 +154,18 @@ public class CalDavTests
         weekly.RecurrenceRule = "FREQ=WEEKLY;COUNT=3";
         weekly.RecurrenceEndDate = At(31, 0);
         weekly.Visibility = EventVisibility.Confidential;
-        weekly.Alarms = [new EventAlarm { Trigger = TimeSpan.FromMinutes(-15), Description = "soon" }];
+        weekly.Alarms = [new EventAlarm { Trigger = TimeSpan.FromMinutes(-90), Description = "soon" }];
         var holiday = new CalendarEvent { Uid = "holiday@test", Title = "holiday", StartDate = At(5, 0), EndDate = At(6, 0), IsAllDay = true };
 
         var text = await format.ConvertToICalendarAsync(new CalendarModel { Name = "Home" }, [weekly, holiday]);
-        Assert.Contains("TRIGGER:-PT15M", text);
+        Assert.Contains("TRIGGER:-PT90M", text);
         Assert.Contains("RRULE:FREQ=WEEKLY;COUNT=3\r\n", text); // no UNTIL beside COUNT
         Assert.Contains("DTSTART;VALUE=DATE:20250305", text);
 
         var back = await format.ParseICalendarEventsAsync(text);
         Assert.Equal(["weekly@test", "holiday@test"], back.Select(e => e.Uid));
         Assert.Equal(("FREQ=WEEKLY;COUNT=3", EventVisibility.Confidential, At(3, 9)), (back[0].RecurrenceRule, back[0].Visibility, back[0].StartDate));
-        Assert.Equal("soon", Assert.Single(back[0].Alarms).Description);
+        Assert.Equal(("soon", TimeSpan.FromMinutes(-90)), (Assert.Single(back[0].Alarms).Description, back[0].Alarms[0].Trigger));
         Assert.True(back[1].IsAllDay);
         Assert.Equal(At(5, 0), back[1].StartDate);
         Assert.True((await format.ValidateICalendarAsync(text)).IsValid);

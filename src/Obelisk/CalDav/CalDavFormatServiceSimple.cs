@@ -326,7 +326,7 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                     {
                         Action = a.Action ?? "DISPLAY",
                         Description = a.Description ?? eventEntity.Title,
-                        Trigger = TimeSpan.FromMinutes(-15) // Default fallback
+                        Trigger = a.Trigger?.Duration?.ToTimeSpanUnspecified() ?? TimeSpan.FromMinutes(-15) // Default fallback
                     }).ToList();
                 }
 
