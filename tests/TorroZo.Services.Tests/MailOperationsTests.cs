@@ -200,7 +200,7 @@ public class MailOperationsTests : IAsyncLifetime
         {
             var report = await Compliance.GenerateComplianceReportAsync(type, _start, _end);
             scores[type] = (Math.Round(report.ComplianceScore, 2), report.Status);
-            Assert.Single(report.Violations); // the sample violation while the store has none
+            Assert.Empty(report.Violations); // the store has none, and none is made up
         }
 
         Assert.Equal((100, ComplianceStatus.Compliant), scores[ComplianceReportType.Security]);        // security metrics: nothing failed
@@ -248,7 +248,7 @@ public class MailOperationsTests : IAsyncLifetime
         Assert.Equal(retention.ActivePolicies.Select(p => p.Id).OrderBy(x => x), retention.ComplianceByPolicy.Keys.OrderBy(x => x));
 
         var metrics = await Compliance.GetComplianceMetricsAsync(_start, _end);
-        Assert.Equal((1, 0), (metrics.ActiveViolations, metrics.ResolvedViolations));
+        Assert.Equal((0, 0), (metrics.ActiveViolations, metrics.ResolvedViolations)); // no made-up violation
 
         var report = await Compliance.GenerateComplianceReportAsync(ComplianceReportType.DataProtection, _start, _end);
         Assert.Contains(report.Id, Encoding.UTF8.GetString(await Compliance.ExportReportAsync(report, ExportFormat.Json)));

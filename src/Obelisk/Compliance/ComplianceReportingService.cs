@@ -354,12 +354,6 @@ public class ComplianceReportingService : IComplianceReportingService
         {
             var violations = await GetViolationsFromDatabaseAsync(severity, startDate, endDate, cancellationToken);
 
-            // If no real violations, generate some sample data
-            if (!violations.Any())
-            {
-                violations = GenerateSimulatedViolations(startDate, endDate);
-            }
-
             return violations.OrderByDescending(v => v.Timestamp).ToList();
         }
         catch (Exception ex)
