@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.ML;
 using TorroZo.Common.Obelisk.AntiSpam;
@@ -61,6 +62,11 @@ public class MailFilteringTests
         Assert.True(await filter.BlacklistIpAsync("192.0.2.44", "old", DateTime.UtcNow.AddSeconds(-1)));
         Assert.True((await filter.IsIpAllowedAsync("192.0.2.44", "SMTP")).IsAllowed);
         Assert.DoesNotContain(await filter.GetBlacklistedIpsAsync(), e => e.IpAddress == "192.0.2.44");
+
+        // the lists are kept only in Redis, so their keys do not expire
+        await using var redisConnection = await StackExchange.Redis.ConnectionMultiplexer.ConnectAsync(app.Configuration.GetConnectionString("Redis")!);
+        var redis = redisConnection.GetDatabase();
+        Assert.Equal(new TimeSpan?[] { null, null }, new[] { await redis.KeyTimeToLiveAsync("ip_blacklist"), await redis.KeyTimeToLiveAsync("ip_whitelist") });
     }
 
     [Theory]
@@ -97,6 +103,7 @@ public class MailFilteringTests
         var retry = await filter.IsIpAllowedAsync(ip, "SMTP");
         Assert.True(retry.IsAllowed);
         Assert.False(retry.IsGreylisted);
+        Assert.True((await filter.IsIpAllowedAsync(ip, "SMTP")).IsAllowed); // and so is the next message
     }
 
     [Fact]
@@ -139,6 +146,8 @@ public class MailFilteringTests
         Assert.Equal("Rate limit exceeded", over.DenialReason);
         await Task.Delay(1100);
         Assert.True((await limiter.IsAllowedAsync(key, 3, TimeSpan.FromSeconds(1))).IsAllowed);
+        var burst = await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => limiter.IsAllowedAsync(key + ":burst", 3, TimeSpan.FromMinutes(1))));
+        Assert.Equal(3, burst.Count(r => r.IsAllowed)); // requests arriving together are counted one by one
 
         // SMTP LOGIN: 10 a minute, then a 30-minute block that also stops other keys of this IPv6 address
         var ip = $"2001:db8:{Random.Shared.Next(1, 0xffff):x}::{Random.Shared.Next(1, 0xffff):x}";
@@ -170,6 +179,10 @@ public class MailFilteringTests
         await Task.Delay(3100);
         Assert.False(await limiter.IsRateLimitedAsync(key, 2, window));
         Assert.Equal(1, await limiter.GetCurrentCountAsync(key, window));
+
+        // requests arriving together are counted one by one
+        var burst = await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => limiter.IsRateLimitedAsync(key + ":burst", 3, window)));
+        Assert.Equal(3, burst.Count(limited => !limited));
     }
 
     [Fact]

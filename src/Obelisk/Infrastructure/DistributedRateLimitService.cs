@@ -9,6 +9,7 @@ public class DistributedRateLimitService : IDistributedRateLimitService
 {
     private readonly IDistributedCache _cache;
     private readonly ILogger<DistributedRateLimitService> _logger;
+    private static readonly SemaphoreSlim _gate = new(1, 1); // one read-count-write at a time
 
     public DistributedRateLimitService(IDistributedCache cache,
         ILogger<DistributedRateLimitService> logger)
@@ -20,6 +21,7 @@ public class DistributedRateLimitService : IDistributedRateLimitService
     public async Task<bool> IsRateLimitedAsync(string key, int maxRequests, TimeSpan window,
         CancellationToken cancellationToken = default)
     {
+        await _gate.WaitAsync(cancellationToken);
         try
         {
             var rateLimitKey = $"rate_limit:{key}";
@@ -86,6 +88,10 @@ public class DistributedRateLimitService : IDistributedRateLimitService
         {
             _logger.LogError(ex, "Error checking rate limit for key {Key}", key);
             return false; // Allow request if there's an error
+        }
+        finally
+        {
+            _gate.Release();
         }
     }
 

@@ -21,6 +21,7 @@ namespace TorroZo.Services.Obelisk.Security
         private readonly ILogger<DistributedRateLimitService> _logger;
         private readonly MailServerOptions _options;
         private readonly List<RateLimitRule> _rateLimitRules;
+        private static readonly SemaphoreSlim _gate = new(1, 1); // one read-count-write at a time
 
         public DistributedRateLimitService(
             IDistributedCache cache,
@@ -35,6 +36,7 @@ namespace TorroZo.Services.Obelisk.Security
 
         public async Task<RateLimitResult> IsAllowedAsync(string key, int maxRequests, TimeSpan window, CancellationToken cancellationToken = default)
         {
+            await _gate.WaitAsync(cancellationToken);
             try
             {
                 // Check for IP blocking
@@ -120,6 +122,10 @@ namespace TorroZo.Services.Obelisk.Security
                     TotalRequests = maxRequests,
                     DenialReason = "Rate limit service error"
                 };
+            }
+            finally
+            {
+                _gate.Release();
             }
         }
 

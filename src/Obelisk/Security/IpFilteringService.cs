@@ -22,7 +22,6 @@ public class IpFilteringService : IIpFilteringService
     private const string SecurityAnalysisCacheKeyPrefix = "security_analysis:";
     
     // Cache expiry times
-    private static readonly TimeSpan ListCacheExpiry = TimeSpan.FromMinutes(30);
     private static readonly TimeSpan GreylistRetryWindow = TimeSpan.FromHours(4); // an entry outlives the delay by this, so a retry is let through
     private static readonly TimeSpan SecurityAnalysisExpiry = TimeSpan.FromHours(6);
 
@@ -364,8 +363,7 @@ public class IpFilteringService : IIpFilteringService
             
             if (timeSinceFirst >= greylistDelay)
             {
-                // Greylist period completed - remove from greylist
-                await _cache.RemoveAsync(greylistKey, cancellationToken);
+                // Greylist period completed - the entry stays, so the IP passes until it expires
                 return new GreylistResult { ShouldGreylist = false };
             }
 
@@ -595,19 +593,13 @@ public class IpFilteringService : IIpFilteringService
     private async Task SaveWhitelistAsync(List<IpListEntry> whitelist, CancellationToken cancellationToken)
     {
         var json = JsonSerializer.Serialize(whitelist);
-        await _cache.SetStringAsync(WhitelistCacheKey, json, new DistributedCacheEntryOptions
-        {
-            AbsoluteExpirationRelativeToNow = ListCacheExpiry
-        }, cancellationToken);
+        await _cache.SetStringAsync(WhitelistCacheKey, json, new DistributedCacheEntryOptions(), cancellationToken); // the list's only store: kept without expiry
     }
 
     private async Task SaveBlacklistAsync(List<IpListEntry> blacklist, CancellationToken cancellationToken)
     {
         var json = JsonSerializer.Serialize(blacklist);
-        await _cache.SetStringAsync(BlacklistCacheKey, json, new DistributedCacheEntryOptions
-        {
-            AbsoluteExpirationRelativeToNow = ListCacheExpiry
-        }, cancellationToken);
+        await _cache.SetStringAsync(BlacklistCacheKey, json, new DistributedCacheEntryOptions(), cancellationToken); // the list's only store: kept without expiry
     }
 
     private async Task<IpConnectionStats> GetIpConnectionStatsAsync(string clientIp, CancellationToken cancellationToken)
