@@ -118,6 +118,12 @@ public class MailStorageTests
         Assert.True(await storage.MoveEmailToFolderAsync(Id(mail.Id), archive));
         read = (await storage.GetEmailAsync(Id(mail.Id)))!;
         Assert.Equal(("again", archive), (read.Subject, Id(read.FolderId!.Value)));
+
+        Assert.True(await storage.BulkUpdateEmailsAsync([Id(mail.Id)], m => m.Subject = "bulk"));
+        Assert.True(await storage.BulkMoveEmailsAsync([Id(mail.Id)], inbox));
+        Assert.True(await storage.BulkDeleteEmailsAsync([Id(mail.Id)]));
+        read = (await db.GetQuery<EmailMessage>().Where(e => e.Id == mail.Id).FirstOrDefaultAsync())!;
+        Assert.Equal(("bulk", inbox, true), (read.Subject, Id(read.FolderId!.Value), read.IsDeleted));
     }
 
     [Fact]

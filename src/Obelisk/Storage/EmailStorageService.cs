@@ -717,8 +717,8 @@ namespace TorroZo.Services.Obelisk.Storage
         
         /// <summary>
         /// Loads the messages whose ids are in emailIds and runs updateAction on each loaded
-        /// object, then stamps ModifiedDate. Ids with no matching message are skipped, and the
-        /// method returns true once the loop finishes.
+        /// object, then stamps ModifiedDate and saves it. Ids with no matching message are skipped,
+        /// and the method returns true once the loop finishes.
         /// </summary>
         public async Task<bool> BulkUpdateEmailsAsync(List<long> emailIds, Action<EmailMessage> updateAction, 
             CancellationToken cancellationToken = default)
@@ -738,6 +738,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 {
                     updateAction(email);
                     email.ModifiedDate = DateTime.UtcNow;
+                    await new TorroZo.Restme.MongoDb.MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(e => e.Id == email.Id).UpdateOneAsync(email);
                 }
                 
                 return true;
@@ -750,7 +751,7 @@ namespace TorroZo.Services.Obelisk.Storage
         }
         
         /// <summary>
-        /// Loads the listed messages and sets IsDeleted and ModifiedDate on each loaded object. An
+        /// Loads the listed messages, sets IsDeleted and ModifiedDate on each and saves it. An
         /// empty id list loads nothing and still returns true.
         /// </summary>
         public async Task<bool> BulkDeleteEmailsAsync(List<long> emailIds, 
@@ -768,6 +769,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 {
                     email.IsDeleted = true;
                     email.ModifiedDate = DateTime.UtcNow;
+                    await new TorroZo.Restme.MongoDb.MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(e => e.Id == email.Id).UpdateOneAsync(email);
                 }
                 
                 return true;
@@ -780,8 +782,8 @@ namespace TorroZo.Services.Obelisk.Storage
         }
         
         /// <summary>
-        /// Loads the listed messages and assigns each loaded object the target folder, as a
-        /// DbObjectId built from targetFolderId, plus a fresh ModifiedDate.
+        /// Loads the listed messages and assigns each the target folder, as a DbObjectId built
+        /// from targetFolderId, plus a fresh ModifiedDate, and saves it.
         /// </summary>
         public async Task<bool> BulkMoveEmailsAsync(List<long> emailIds, long targetFolderId, 
             CancellationToken cancellationToken = default)
@@ -797,6 +799,7 @@ namespace TorroZo.Services.Obelisk.Storage
                 {
                     email.FolderId = new DbObjectId(targetFolderId.ToString());
                     email.ModifiedDate = DateTime.UtcNow;
+                    await new TorroZo.Restme.MongoDb.MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>()).Where(e => e.Id == email.Id).UpdateOneAsync(email);
                 }
                 
                 return true;
