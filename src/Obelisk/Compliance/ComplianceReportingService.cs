@@ -570,22 +570,6 @@ public class ComplianceReportingService : IComplianceReportingService
         return new List<ComplianceViolation>();
     }
 
-    private List<ComplianceViolation> GenerateSimulatedViolations(DateTime startDate, DateTime endDate)
-    {
-        return new List<ComplianceViolation>
-        {
-            new()
-            {
-                Timestamp = DateTime.UtcNow.AddHours(-2),
-                Severity = ComplianceViolationSeverity.Low,
-                Category = "Access Control",
-                Description = "Failed login attempt detected",
-                AffectedResource = "Mail Server",
-                IsResolved = false
-            }
-        };
-    }
-
     private DateTime CalculateNextExecution(ScheduleFrequency frequency)
     {
         return frequency switch

@@ -593,13 +593,13 @@ public class IpFilteringService : IIpFilteringService
     private async Task SaveWhitelistAsync(List<IpListEntry> whitelist, CancellationToken cancellationToken)
     {
         var json = JsonSerializer.Serialize(whitelist);
-        await _cache.SetStringAsync(WhitelistCacheKey, json, new DistributedCacheEntryOptions(), cancellationToken); // the list's only store: kept without expiry
+        await _cache.SetStringAsync(WhitelistCacheKey, json, cancellationToken); // the list's only store: kept without expiry
     }
 
     private async Task SaveBlacklistAsync(List<IpListEntry> blacklist, CancellationToken cancellationToken)
     {
         var json = JsonSerializer.Serialize(blacklist);
-        await _cache.SetStringAsync(BlacklistCacheKey, json, new DistributedCacheEntryOptions(), cancellationToken); // the list's only store: kept without expiry
+        await _cache.SetStringAsync(BlacklistCacheKey, json, cancellationToken); // the list's only store: kept without expiry
     }
 
     private async Task<IpConnectionStats> GetIpConnectionStatsAsync(string clientIp, CancellationToken cancellationToken)
