@@ -192,7 +192,7 @@ public class MailStorageTests
         Assert.Equal(900, await storage.GetMailboxSizeAsync(mailbox, CancellationToken.None));
         Assert.Equal(1000, (await storage.GetMailboxAsync(mailbox))!.QuotaLimit);
         Assert.True(await storage.CheckQuotaAsync(mailbox, 100));
-        Assert.True(await storage.CheckQuotaExceededAsync(mailbox, 100)); // true = still fits (section 6)
+        Assert.False(await storage.CheckQuotaExceededAsync(mailbox, 100));
     }
 
     [Fact]
@@ -207,7 +207,7 @@ public class MailStorageTests
 
         Assert.True(await storage.CheckQuotaAsync(limited, 100));
         Assert.False(await storage.CheckQuotaAsync(limited, 101));
-        Assert.False(await storage.CheckQuotaExceededAsync(limited, 101));
+        Assert.True(await storage.CheckQuotaExceededAsync(limited, 101));
         Assert.True(await storage.CheckQuotaAsync(unlimited, 1_000_000));
         Assert.False(await storage.CheckQuotaAsync(999999, 1));
     }

@@ -197,14 +197,14 @@ public partial class EmailStorageService : IEmailStorageService
             if (mailbox == null) return false;
 
             var currentSize = await GetMailboxSizeAsync(mailboxId, cancellationToken);
-            // True means the mailbox still fits. For example, 900 used plus an additionalSize of
-            // 100 against a MaxMailboxSize of 1000 gives true, while 101 gives false.
-            return (currentSize + additionalSize) <= mailbox.MaxMailboxSize;
+            // True means the quota is exceeded. For example, 900 used plus an additionalSize of
+            // 101 against a MaxMailboxSize of 1000 gives true, while 100 still fits and gives false.
+            return (currentSize + additionalSize) > mailbox.MaxMailboxSize;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to check quota for mailbox {MailboxId}", mailboxId);
-            // Failures also return false, the same as an over-quota or missing mailbox.
+            // Failures also return false, the same as a mailbox that still fits or is missing.
             return false;
         }
     }
