@@ -173,6 +173,9 @@ public class CalDavTests
         var zoned = await format.ParseICalendarEventAsync("BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:z@test\r\nDTSTAMP:20250101T000000Z\r\n" +
                                                           "DTSTART;TZID=Europe/Berlin:20250310T090000\r\nDTEND;TZID=Europe/Berlin:20250310T100000\r\nSUMMARY:zoned\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
         Assert.Equal((At(10, 8), At(10, 9)), (zoned.StartDate, zoned.EndDate));
+        var lasting = await format.ParseICalendarEventAsync("BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:d@test\r\nDTSTAMP:20250101T000000Z\r\n" +
+                                                            "DTSTART:20250310T090000Z\r\nDURATION:PT2H\r\nSUMMARY:lasting\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+        Assert.Equal(At(10, 11), lasting.EndDate); // DTSTART plus DURATION
     }
 
     [Fact]

@@ -263,7 +263,7 @@ public class CalDavFormatServiceSimple : ICalDavFormatService
                     Description = icalEvent.Description,
                     Location = icalEvent.Location,
                     StartDate = icalEvent.DtStart?.AsUtc ?? DateTime.UtcNow,
-                    EndDate = icalEvent.DtEnd?.AsUtc ?? DateTime.UtcNow.AddHours(1),
+                    EndDate = icalEvent.DtEnd?.AsUtc ?? icalEvent.DtStart?.Add(icalEvent.EffectiveDuration).AsUtc ?? DateTime.UtcNow.AddHours(1),
                     IsAllDay = icalEvent.DtStart?.HasTime == false,
                     CreatedOnUtc = icalEvent.Created?.AsUtc ?? DateTime.UtcNow,
                     ModifiedOnUtc = icalEvent.LastModified?.AsUtc ?? DateTime.UtcNow,
