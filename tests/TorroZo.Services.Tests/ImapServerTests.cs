@@ -331,6 +331,28 @@ public class ImapServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_user_without_a_mailbox_is_answered_NO_for_folder_commands()
+    {
+        await _db.GetQuery<MailUser>().InsertOneAsync(new MailUser { Username = "dan@localhost", PasswordHash = Hash(Password), IsActive = true });
+        using var ready = await ConnectAsync(); // waits for the port
+        using var tcp = new TcpClient("127.0.0.1", Port);
+        using var reader = new StreamReader(tcp.GetStream());
+        await using var writer = new StreamWriter(tcp.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+        await reader.ReadLineAsync(); // greeting
+        async Task<string> Send(string tag, string command)
+        {
+            await writer.WriteLineAsync($"{tag} {command}");
+            string line;
+            while (!(line = (await reader.ReadLineAsync())!).StartsWith(tag + " ")) { }
+            return line;
+        }
+
+        Assert.StartsWith("a OK", await Send("a", "LOGIN dan@localhost \"pass word\""));
+        foreach (var (tag, command) in new[] { ("b", "DELETE Trash"), ("c", "RENAME Trash Bin"), ("d", "STATUS INBOX (MESSAGES)"), ("e", "LIST \"\" \"*\"") })
+            Assert.StartsWith($"{tag} NO", await Send(tag, command));
+    }
+
+    [Fact]
     public async Task Another_mailboxs_message_is_not_reachable()
     {
         using var client = await SignInAsync();

@@ -330,6 +330,11 @@ public class ImapSession
 
         var mailboxName = command.Arguments[0].Trim('"');
         
+        if (_currentMailboxId == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
+            return;
+        }
         // Get folder by name and delete
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, mailboxName, cancellationToken);
         if (folder != null)
@@ -360,6 +365,11 @@ public class ImapSession
         var oldName = command.Arguments[0].Trim('"');
         var newName = command.Arguments[1].Trim('"');
         
+        if (_currentMailboxId == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
+            return;
+        }
         // Get folder by old name and rename
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, oldName, cancellationToken);
         if (folder != null)
@@ -401,6 +411,11 @@ public class ImapSession
         }
 
         var matcher = new Regex("^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("%", "[^/]*") + "$", RegexOptions.IgnoreCase);
+        if (_currentMailboxId == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
+            return;
+        }
         var mailboxes = await _imapService.GetFoldersAsync(_currentMailboxId!.Value, cancellationToken);
         
         foreach (var mailbox in mailboxes.Where(m => matcher.IsMatch(m.Path)))
@@ -431,6 +446,11 @@ public class ImapSession
         }
 
         var mailboxName = command.Arguments[0].Trim('"');
+        if (_currentMailboxId == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
+            return;
+        }
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, mailboxName, cancellationToken);
         if (folder == null)
         {
@@ -455,6 +475,11 @@ public class ImapSession
             return;
         }
 
+        if (_currentMailboxId == null)
+        {
+            await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
+            return;
+        }
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, command.Arguments[0], cancellationToken);
         if (folder == null)
         {
