@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Immutable;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -24,6 +25,7 @@ public class DataPopulationService<T> where T : DbCentre
 
     private static readonly ConcurrentDictionary<(Type type, string name), PropertyInfo> _propByNameCache = new();
     private static readonly ConcurrentDictionary<Type, DbNamingConvention> _namingConventionCache = new();
+    private static readonly AsyncLocal<ImmutableHashSet<string>> _populatingChain = new();
 
     private DataPopulationRepository<T> _repository;
     private ILogger<DataPopulationService<T>> _logger;
@@ -85,6 +87,13 @@ public class DataPopulationService<T> where T : DbCentre
     public async Task PopulateDenormalizedFieldsAsync(BaseEntity entity)
     {
         if (entity == null) return;
+
+        // An entity already being populated further up this call (types that copy each other as whole documents) is not populated again;
+        // the chain flows into the calls below only, not back to the caller
+        var chain = _populatingChain.Value ?? ImmutableHashSet<string>.Empty;
+        var key = $"{entity.GetType().FullName}:{entity.Id}";
+        if (chain.Contains(key)) return;
+        _populatingChain.Value = chain.Add(key);
 
         // Use reflection to call the generic method with the correct type
         var method = typeof(DataPopulationService<T>).GetMethod(nameof(PopulateDenormalizedFieldsAsyncGeneric));
@@ -1412,6 +1421,10 @@ public class DataPopulationService<T> where T : DbCentre
                         return GetDefaultValue(targetType);
                     }
                 }
+
+                // A scalar or an array is no document: it is read from its JSON form by the target type's serializer
+                if (!bsonValue.IsBsonDocument)
+                    return BsonSerializer.Deserialize(bsonValue.ToJson(), underlyingType);
 
                 // Use BSON serializer for complex types
                 var bsonDocument = bsonValue.ToBsonDocument();

@@ -22,7 +22,7 @@ public class DataSyncTests : IAsyncLifetime
         _db = _app.Services.GetRequiredService<DbCentre>();
         foreach (var collection in new[] { "sync_customers", "sync_orders", "sync_order_lines", "sync_legacy_orders", "sync_shipments" })
             await _db.Database.DropCollectionAsync(collection);
-        _ada = await _db.GetQuery<SyncCustomer>().InsertOneAsync(new SyncCustomer { Name = "Ada", CreditLimit = 1250.75m, Tier = "gold" });
+        _ada = await _db.GetQuery<SyncCustomer>().InsertOneAsync(new SyncCustomer { Name = "Ada", CreditLimit = 1250.75m, Tier = "gold", Rating = 4.5, Tags = ["vip"] });
         _order = await _db.GetQuery<SyncOrder>().InsertOneAsync(new SyncOrder { CustomerId = _ada.Id });
         await _db.GetQuery<SyncOrderLine>().InsertOneAsync(new SyncOrderLine { OrderId = _order.Id, Sku = "A-1" });
         await _db.GetQuery<SyncOrderLine>().InsertOneAsync(new SyncOrderLine { OrderId = _order.Id, Sku = "A-2" });
@@ -46,6 +46,8 @@ public class DataSyncTests : IAsyncLifetime
 
         Assert.Equal("Ada", order!.CustomerName);
         Assert.Equal(1250.75m, order.CustomerCreditLimit);
+        Assert.Equal(4.5, order.CustomerRating);
+        Assert.Equal(["vip"], order.CustomerTags!);
         Assert.Equal(_ada.Id, order.Customer!.Id);
         Assert.Equal("gold", order.Customer.Tier);
         Assert.Equal(new[] { "A-1", "A-2" }, order.Lines!.Select(l => l.Sku).OrderBy(s => s));
@@ -80,6 +82,29 @@ public class DataSyncTests : IAsyncLifetime
         await Populate<SyncPascalShipment>(service)(shipment);
 
         Assert.Equal("P-1", Assert.Single(shipment.Lines!).Sku);
+    }
+
+    [Fact]
+    public async Task AReferenceValueWithAnApostropheNarrowsAWrittenQuery()
+    {
+        await _db.GetQuery<SyncCustomer>().InsertOneAsync(new SyncCustomer { Name = "O'Brien", CreditLimit = 80m, Tier = "gold" });
+        var note = new SyncNote { Id = DbObjectId.NewId(), Name = "O'Brien" };
+
+        await Populate<SyncNote>("platform")(note);
+
+        Assert.Equal(80m, note.CreditLimit);
+    }
+
+    [Fact]
+    public async Task TypesCopyingEachOtherAsWholeDocumentsArePopulatedOnce()
+    {
+        var a = new SyncPairA { Id = DbObjectId.NewId(), PartnerId = DbObjectId.NewId() };
+        await _db.GetQuery<SyncPairB>().InsertOneAsync(new SyncPairB { Id = a.PartnerId, PartnerId = a.Id });
+        await _db.GetQuery<SyncPairA>().InsertOneAsync(new SyncPairA { Id = a.Id, PartnerId = a.PartnerId });
+
+        await Populate<SyncPairA>("datasync")(a).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(a.Id, a.Partner!.Partner!.Id);
     }
 
     private async Task<SyncOrder> StoredOrder(DbObjectId id) => (await _db.GetQuery<SyncOrder>().Where(o => o.Id == id).FirstOrDefaultAsync())!;

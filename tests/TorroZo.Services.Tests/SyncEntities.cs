@@ -12,6 +12,8 @@ public class SyncCustomer : BaseEntity
     public string Name { get; set; } = "";
     public decimal CreditLimit { get; set; }
     public string Tier { get; set; } = "";
+    public double Rating { get; set; }
+    public List<string> Tags { get; set; } = [];
 }
 
 [DbCollection("sync_order_lines")]
@@ -34,6 +36,12 @@ public class SyncOrder : BaseEntity
 
     [DenormalizedField("sync_customers", fromField: "*", referenceKey: "@CustomerId as _id")]
     public SyncCustomer? Customer { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "rating", referenceKey: "@CustomerId as _id")]
+    public double CustomerRating { get; set; }
+
+    [DenormalizedField("sync_customers", fromField: "tags", referenceKey: "@CustomerId as _id")]
+    public List<string>? CustomerTags { get; set; }
 
     [DenormalizedCollection("sync_order_lines", referenceKey: "@Id as order_id")]
     public List<SyncOrderLine>? Lines { get; set; }
@@ -87,4 +95,33 @@ public class SyncPascalShipment : BaseEntity
 
     [DenormalizedCollection("sync_pascal_lines", referenceKey: "@OrderId")]
     public List<SyncPascalLine>? Lines { get; set; }
+}
+
+/// <summary>A written query narrowed by a reference key: the credit limit of the gold customer the note names</summary>
+[DbCollection("sync_notes")]
+public class SyncNote : BaseEntity
+{
+    public string Name { get; set; } = "";
+
+    [DenormalizedField("sync_customers", fromField: "credit_limit", referenceKey: "@Name as name", query: "{'tier': 'gold'}")]
+    public decimal CreditLimit { get; set; }
+}
+
+/// <summary>Two types that copy each other as whole documents</summary>
+[DbCollection("sync_pairs_a")]
+public class SyncPairA : BaseEntity
+{
+    public DbObjectId PartnerId { get; set; }
+
+    [DenormalizedField("sync_pairs_b", fromField: "*", referenceKey: "@PartnerId as _id")]
+    public SyncPairB? Partner { get; set; }
+}
+
+[DbCollection("sync_pairs_b")]
+public class SyncPairB : BaseEntity
+{
+    public DbObjectId PartnerId { get; set; }
+
+    [DenormalizedField("sync_pairs_a", fromField: "*", referenceKey: "@PartnerId as _id")]
+    public SyncPairA? Partner { get; set; }
 }

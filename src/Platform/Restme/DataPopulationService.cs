@@ -379,8 +379,8 @@ public class DataPopulationService<T> where T : DbCentre
                                 // Parse existing query (now guaranteed to be non-empty)
                                 var existingQueryDict = DeserializeFlexibleJson(queryToExecute);
                                 
-                                // Parse reference query
-                                var referenceQueryDict = DeserializeFlexibleJson(referenceQuery);
+                                // Parse reference query (standard JSON, so quotes inside its value stay as they are)
+                                var referenceQueryDict = JsonSerializer.Deserialize<Dictionary<string, object>>(referenceQuery)!;
                                 
                                 // Merge the two dictionaries (reference key takes precedence over existing query)
                                 foreach (var kvp in referenceQueryDict)
