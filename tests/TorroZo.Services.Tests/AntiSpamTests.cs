@@ -53,7 +53,7 @@ public class AntiSpamTests
         Assert.Equal(SpamType.Legitimate, plain.Classification);
         Assert.Equal(SpamAction.Allow, plain.RecommendedAction);
         Assert.True(plain.ClassicResult!.SpamScore >= 2, plain.ClassicResult.ReportDetails); // ham to spamd (below its 5 points)
-        Assert.Equal(plain.ClassicResult.SpamScore / 5 * 0.4, plain.CombinedSpamScore, 6); // spamd's 5 points land on Medium's 0.4
+        Assert.Equal(plain.ClassicResult.SpamScore / 5 * 0.6, plain.CombinedSpamScore, 6); // spamd's 5 points land on Medium's 0.6 (Maximum 0.2 flags the most)
 
         Assert.True(await antiSpam.AddToWhitelistAsync("bulk@spam.example", "partner"));
         var listed = await antiSpam.ScanEmailAsync(Mail("bulk@spam.example", "Offer", $"Hello\n{Gtube}\n"));
@@ -63,13 +63,13 @@ public class AntiSpamTests
     [Fact]
     public async Task ScoreThresholds_MidScoreIsQuarantinedNotBlocked()
     {
-        // GTUBE (~1000 points) against an 800-point spamd threshold: combined score ~0.5, between the Medium spam/quarantine
-        // threshold (0.4) and the block thresholds (0.8 action, 0.9 block)
+        // GTUBE (~1000 points) against an 800-point spamd threshold: combined score ~0.75, between the Medium spam/quarantine
+        // threshold (0.6) and the block thresholds (0.8 action, 0.9 block)
         await using var app = TestHost.Build("--MailServer:AntiSpam:Classic:SpamThreshold=800");
         await CleanAsync(app.Services);
         var result = await app.Services.GetRequiredService<IAntiSpamService>().ScanEmailAsync(Mail("bulk@spam.example", "Offer", $"{Gtube}\n"));
 
-        Assert.InRange(result.CombinedSpamScore, 0.4, 0.8);
+        Assert.InRange(result.CombinedSpamScore, 0.6, 0.8);
         Assert.True(result.IsSpam);
         Assert.Equal(SpamAction.Quarantine, result.RecommendedAction);
         Assert.True(result.ShouldQuarantine);
@@ -145,9 +145,15 @@ public class AntiSpamTests
         var spamd = app.Services.GetRequiredService<IClassicAntiSpamService>();
         Assert.True(await spamd.LearnSpamAsync(Mail("promo@spam.example", "Free", $"cheap pills free offer {Guid.NewGuid():N}"), true));
         Assert.True(await spamd.LearnHamAsync(Mail("anna@example.org", "Lunch", $"lunch on tuesday {Guid.NewGuid():N}"), true));
+        var told = Mail("promo@spam.example", "Deal", $"cheap deal {Guid.NewGuid():N}");
+        var spamAssassin = (SpamAssassinService)spamd; // the class's own learn, learn-ham and forget forms
+        Assert.True(await spamAssassin.LearnSpamAsync(told));
+        Assert.True(await spamAssassin.ForgetEmailAsync(told));
+        Assert.True(await spamAssassin.LearnHamAsync(told));
 
         // something other than spamd (the SMTP sink) answers: no EX_OK, no success
         await using var other = TestHost.Build("--MailServer:AntiSpam:Classic:SpamAssassinPort=2525");
         Assert.False(await other.Services.GetRequiredService<IClassicAntiSpamService>().LearnSpamAsync(Mail("a@spam.example", "x", "y"), true));
+        Assert.False(await ((SpamAssassinService)other.Services.GetRequiredService<IClassicAntiSpamService>()).LearnSpamAsync(Mail("a@spam.example", "x", "y")));
     }
 }

@@ -695,10 +695,10 @@ public class AntiSpamService : IAntiSpamService
         // Determine based on protection level
         var threshold = _options.ProtectionLevel switch
         {
-            ProtectionLevel.Maximum => 0.8,
-            ProtectionLevel.High => 0.6,
-            ProtectionLevel.Medium => 0.4,
-            ProtectionLevel.Low => 0.2,
+            ProtectionLevel.Maximum => 0.2,
+            ProtectionLevel.High => 0.4,
+            ProtectionLevel.Medium => 0.6,
+            ProtectionLevel.Low => 0.8,
             _ => 0.6
         };
 
@@ -753,10 +753,10 @@ public class AntiSpamService : IAntiSpamService
     {
         return _options.ProtectionLevel switch
         {
-            ProtectionLevel.Maximum => 0.8,
-            ProtectionLevel.High => 0.6,
-            ProtectionLevel.Medium => 0.4,
-            ProtectionLevel.Low => 0.2,
+            ProtectionLevel.Maximum => 0.2,
+            ProtectionLevel.High => 0.4,
+            ProtectionLevel.Medium => 0.6,
+            ProtectionLevel.Low => 0.8,
             _ => 0.6
         };
     }

@@ -517,8 +517,17 @@ public class SpamAssassinService : IClassicAntiSpamService
             using var writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true) { NewLine = "\r\n" };
             using var reader = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
 
-            // Send learn command
-            await writer.WriteLineAsync($"{command.ToUpper()} SPAMC/1.2");
+            // Send learn command (TELL: spam or ham is learnt into the local bayes database, forget removes it)
+            await writer.WriteLineAsync("TELL SPAMC/1.5");
+            if (command == "forget")
+            {
+                await writer.WriteLineAsync("Remove: local");
+            }
+            else
+            {
+                await writer.WriteLineAsync($"Message-class: {command}");
+                await writer.WriteLineAsync("Set: local");
+            }
             await writer.WriteLineAsync($"Content-length: {Encoding.UTF8.GetByteCount(emailContent)}");
             await writer.WriteLineAsync("User: spamd");
             await writer.WriteLineAsync();
@@ -528,9 +537,9 @@ public class SpamAssassinService : IClassicAntiSpamService
             // Read response
             var response = await reader.ReadToEndAsync();
             
-            if (!response.Contains("OK"))
+            if (!response.Contains(" 0 EX_OK"))
             {
-                _logger.LogWarning("SpamAssassin learn command failed: {Response}", response);
+                throw new InvalidOperationException($"SpamAssassin refused the learn command: {response}");
             }
         }
         catch (Exception ex)
