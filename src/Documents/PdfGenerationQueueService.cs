@@ -69,7 +69,12 @@ public class PdfGenerationQueueService : IOEliteService
                 _logger.LogInformation("PDF generation job {JobId} queued for document type {DocumentType}",
                     job.JobId, job.DocumentType);
             else
+            {
                 _logger.LogError("Failed to queue PDF generation job {JobId}", job.JobId);
+                result.Status = PdfGenerationStatus.Failed;
+                await _resultRepository.UpdateAsync(result);
+                throw new InvalidOperationException($"Failed to queue PDF generation job {job.JobId}");
+            }
         }
         else
         {

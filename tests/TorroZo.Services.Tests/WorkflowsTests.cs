@@ -295,6 +295,12 @@ public class WorkflowsTests : IAsyncLifetime
         Assert.Equal(("pdf", true, job.JobId), (sent.Key, sent.Persistent, sent.Body.GetProperty("JobId").GetString()));
         Assert.Null(await Pdf.GetJobStatusAsync("missing"));
         await Assert.ThrowsAsync<ArgumentException>(() => Pdf.QueuePdfGenerationAsync(Job("not-an-id")));
+
+        // no broker answers: the caller is told, and the record is Failed, so it can be retried
+        await using var unreachable = TestHost.Build("--ConnectionStrings:RabbitMq=amqp://guest:guest@127.0.0.1:1/");
+        var lost = Job(_merchant.ToString());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => unreachable.Services.GetRequiredService<PdfGenerationQueueService>().QueuePdfGenerationAsync(lost));
+        Assert.Equal(PdfGenerationStatus.Failed, (await Pdf.GetJobStatusAsync(lost.JobId))!.Status);
     }
 
     [Fact]

@@ -21,6 +21,9 @@ public class PdfGenerationResultRepository
         await _dbCentre.GetQuery<PdfGenerationResult>().InsertOneAsync(result);
     }
 
+    public Task UpdateAsync(PdfGenerationResult result) =>
+        _dbCentre.GetQuery<PdfGenerationResult>().Where(r => r.Id == result.Id).UpdateOneAsync(result);
+
     public Task<PdfGenerationResult?> GetByJobIdAsync(string jobId) =>
         _dbCentre.GetQuery<PdfGenerationResult>().Where(r => r.JobId == jobId).FirstOrDefaultAsync();
 }
