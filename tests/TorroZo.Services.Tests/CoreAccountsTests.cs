@@ -138,6 +138,9 @@ public class CoreAccountsTests : IAsyncLifetime, IClassFixture<CoreAccountsTests
             var refused = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Auth.AuthenticateAsync(contact.PrimaryEmail, Password, MerchantOf(merchant), Roles(role)));
             Assert.Equal("Contact not member of the merchant", refused.Message);
         }
+
+        var impersonated = ReadJwt(Auth.GenerateImpersonationTokensForContact(customer, Roles(PlatformRole.CustomerContact), MerchantOf(_merchant), "admin").AccessToken);
+        Assert.Equal(("customer", "customer_contact"), (ClaimValues(impersonated, "torrozo:user_type").Single(), ClaimValues(impersonated, "role").Single()));
     }
 
     [Fact]

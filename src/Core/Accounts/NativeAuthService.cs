@@ -509,12 +509,13 @@ public class NativeAuthService : IOEliteService {
 		
 		// Add user type and associated metadata for easy role checking
 		if (operatingPlatformRoles != null && operatingPlatformRoles.Count > 0) {
-			var userType = "merchant";
+			// Merchant staff; a contact with no associated merchant is an end customer
+			var userType = contact.AssociatedMerchantId.IsNotNullOrEmpty() ? "merchant" : "customer";
 			var roles    = new List<string>();
 			
-			// Merchant staff
 			foreach (var merchantRole in operatingPlatformRoles) {
 				switch (merchantRole) {
+					case PlatformRole.CustomerContact: roles.Add("customer_contact"); break;
 					case PlatformRole.MerchantOwner: roles.AddRange(new[] { "merchant_owner", "admin" }); break;
 					case PlatformRole.MerchantAdmin: roles.Add("merchant_admin"); break;
 					case PlatformRole.FinanceAdmin: roles.Add("finance_admin"); break;
