@@ -335,6 +335,7 @@ public class ImapSession
             await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
             return;
         }
+
         // Get folder by name and delete
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, mailboxName, cancellationToken);
         if (folder != null)
@@ -370,6 +371,7 @@ public class ImapSession
             await SendResponseAsync(command.Tag, "NO", "No mailbox selected");
             return;
         }
+
         // Get folder by old name and rename
         var folder = await _imapService.GetFolderAsync(_currentMailboxId!.Value, oldName, cancellationToken);
         if (folder != null)

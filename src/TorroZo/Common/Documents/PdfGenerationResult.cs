@@ -3,7 +3,7 @@ using TorroZo.Data;
 namespace TorroZo.Common.Documents;
 
 /// <summary>
-/// The state of one PDF job, stored Pending when queued and updated by the PDF worker; keeps the job for retries
+/// The state of one PDF job, stored Pending when queued (Failed when the broker does not take it) and updated by the PDF worker; keeps the job for retries
 /// </summary>
 [DbCollection("pdf_generation_results")]
 public class PdfGenerationResult : BaseEntity
