@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 using TorroZo.Common.Obelisk.AntiSpam;
 using TorroZo.Common.Obelisk.Email;
@@ -45,6 +46,7 @@ public class AntiSpamTests
         Assert.Equal(SpamType.Spam, spam.Classification);
         Assert.Equal(1.0, spam.CombinedSpamScore);
         Assert.Equal(SpamAction.Block, spam.RecommendedAction);
+        Assert.Contains("GTUBE", spam.ClassicResult.RulesMatched); // from the rule table of spamd's REPORT body
         Assert.True(spam.ShouldBlock && spam.ShouldQuarantine);
 
         // no AI model yet: no phishing/marketing verdict at all, the AI carries no weight
@@ -54,6 +56,12 @@ public class AntiSpamTests
         Assert.Equal(SpamAction.Allow, plain.RecommendedAction);
         Assert.True(plain.ClassicResult!.SpamScore >= 2, plain.ClassicResult.ReportDetails); // ham to spamd (below its 5 points)
         Assert.Equal(plain.ClassicResult.SpamScore / 5 * 0.6, plain.CombinedSpamScore, 6); // spamd's 5 points land on Medium's 0.6 (Maximum 0.2 flags the most)
+        var underDecimalComma = await Task.Run(() =>
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            return antiSpam.ScanEmailAsync(Mail("anna@example.org", "Lunch", "Shall we meet for lunch on Tuesday at noon?\n"));
+        });
+        Assert.Equal(plain.ClassicResult.SpamScore, underDecimalComma.ClassicResult!.SpamScore); // spamd's dot-decimal score is read the same, not ten times as large
 
         Assert.True(await antiSpam.AddToWhitelistAsync("bulk@spam.example", "partner"));
         var listed = await antiSpam.ScanEmailAsync(Mail("bulk@spam.example", "Offer", $"Hello\n{Gtube}\n"));
@@ -104,6 +112,8 @@ public class AntiSpamTests
         await antiSpam.AddToBlacklistAsync("bad@spam.example", "again");
         var entry = Assert.Single(await antiSpam.GetBlacklistAsync());
         Assert.Equal("again", entry.Reason);
+        var listed = await antiSpam.ScanEmailAsync(Mail("bad@spam.example", "Lunch", "Shall we meet for lunch on Tuesday at noon?\n"));
+        Assert.True(!listed.IsSpam && listed.ShouldBlock); // a listed sender is blocked though the mail scores as ham
     }
 
     [Fact]

@@ -224,6 +224,12 @@ public class BizOrdersTests : IAsyncLifetime
             (stored.PaymentStatus, stored.FulfillmentStatus, stored.ShippingTrackingNumber, stored.ShippingNotes));
         Assert.Equal(OrderStatus.Pending, stored.OrderStatus);
         Assert.Null(await Orders.UpdateAsync(order.Id, new UpdateSalesOrderDto { ShippingNotes = "x" }, _otherMerchant));
+
+        // a status set through the general update releases the reservation as UpdateStatusAsync does
+        await Orders.UpdateAsync(order.Id, new UpdateSalesOrderDto { OrderStatus = OrderStatus.Cancelled, ShippingNotes = "cancelled" }, _merchant);
+        var cancelled = (await Orders.GetByIdAsync(order.Id, _merchant))!;
+        Assert.Equal((OrderStatus.Cancelled, "cancelled"), (cancelled.OrderStatus, cancelled.ShippingNotes));
+        Assert.Equal((10m, 0m), await LevelOf(_kettle));
     }
 
     [Fact]
@@ -257,6 +263,7 @@ public class BizOrdersTests : IAsyncLifetime
         Assert.False(await Orders.DeleteAsync(pending.Id, _otherMerchant));
         Assert.True(await Orders.DeleteAsync(pending.Id, _merchant));
         Assert.Null(await Orders.GetByIdAsync(pending.Id, _merchant));
+        Assert.Equal((9m, 0m), await LevelOf(_kettle)); // the pending order's reservation is released, the shipped one's was committed
         Assert.False(await Orders.DeleteAsync(pending.Id, _merchant));
         await Assert.ThrowsAsync<InvalidOperationException>(() => Orders.DeleteAsync(shipped.Id, _merchant));
         Assert.NotNull(await Orders.GetByIdAsync(shipped.Id, _merchant));

@@ -126,7 +126,7 @@ public class MailOperationsTests : IAsyncLifetime
         Assert.Equal(new[] { "VirusDetected", "RateLimitViolation" }, dashboard.RecentEvents.Select(e => e.EventType));
         Assert.Equal((1, 1), (dashboard.ThreatDetection.TotalThreatsDetected, dashboard.ThreatDetection.ThreatsBlocked));
         Assert.Equal(1, dashboard.ConnectionMonitoring.ActiveConnectionsByProtocol["SMTP"]);
-        Assert.Equal(1.0 / 3, dashboard.EmailAuthentication.AuthenticationPassRate, 3);
+        Assert.Equal(2.0 / 3, dashboard.EmailAuthentication.AuthenticationPassRate, 3); // SPF_Pass and AuthenticationSuccess pass
         Assert.Equal(1, dashboard.EmailAuthentication.DkimResults["Fail"]);
         Assert.Equal("10.0.0.2", Assert.Single(dashboard.RateLimiting.TopRateLimitedIps).IpAddress);
         Assert.Equal("10.0.0.3", Assert.Single(dashboard.TopThreatSources).Source);

@@ -57,6 +57,8 @@ public class MailStorageTests
         Assert.Equal("one", (await storage.GetEmailAsync(Id(first.Id)))!.Subject);
         Assert.Equal("two", (await storage.GetMessageAsync(Id(second.Id)))!.Subject);
         Assert.Equal(Id(second.Id), Id((await storage.GetEmailByMessageIdAsync("<two@localhost>"))!.Id));
+        await storage.StoreEmailAsync(Mail(mailbox, inbox, "two")); // the same message delivered again
+        Assert.Equal("two", (await storage.GetEmailByMessageIdAsync("<two@localhost>"))?.Subject);
         Assert.Null(await storage.GetEmailAsync(999999));
     }
 
@@ -193,6 +195,8 @@ public class MailStorageTests
         Assert.Equal(1000, (await storage.GetMailboxAsync(mailbox))!.QuotaLimit);
         Assert.True(await storage.CheckQuotaAsync(mailbox, 100));
         Assert.False(await storage.CheckQuotaExceededAsync(mailbox, 100));
+        await storage.StoreEmailAsync(Mail(mailbox, inbox, "c", size: int.MaxValue));
+        Assert.Equal(900L + int.MaxValue, await storage.GetMailboxSizeAsync(mailbox, CancellationToken.None)); // past the int range
     }
 
     [Fact]
@@ -221,10 +225,11 @@ public class MailStorageTests
 
         Assert.Equal(["Archive", "INBOX"], (await storage.GetFoldersAsync(mailbox)).Select(f => f.Name).Order());
         Assert.Equal("Archive/2024", (await storage.GetFolderAsync(archive))!.Path);
-        Assert.Equal(inbox, Id((await storage.GetFolderByPathAsync(mailbox, "INBOX", CancellationToken.None))!.Id)); // Path substring
+        Assert.Equal(inbox, Id((await storage.GetFolderByPathAsync(mailbox, "INBOX", CancellationToken.None))!.Id));
         Assert.Equal(archive, Id((await storage.GetFolderByPathAsync(mailbox, "Archive/2024", CancellationToken.None))!.Id)); // nested path
         Assert.Equal(archive, Id((await storage.GetFolderByPathAsync(mailbox, "Archive/2024"))!.Id)); // exact Path piece
         Assert.Null(await storage.GetFolderByPathAsync(mailbox, "Sent", CancellationToken.None));
+        Assert.Null(await storage.GetFolderByPathAsync(mailbox, "Archive", CancellationToken.None)); // only part of "Archive/2024"
         Assert.Equal("ann@localhost", (await storage.GetMailboxAsync(mailbox))!.EmailAddress);
     }
 
@@ -238,10 +243,13 @@ public class MailStorageTests
 
         var key = await s3.StoreAttachmentAsync(attachment, new MemoryStream(content));
 
-        Assert.Equal($"attachments/{DateTime.UtcNow:yyyy/MM/dd}/42/report.txt", key);
+        Assert.Matches($"^attachments/{DateTime.UtcNow:yyyy/MM/dd}/42/[0-9a-f]{{32}}/report.txt$", key);
         Assert.Equal(Convert.ToBase64String(SHA256.HashData(content)), attachment.Checksum);
         var read = await s3.GetAttachmentBytesAsync(attachment);
         Assert.Equal(content, read);
+        var sameName = new EmailAttachment { EmailMessageId = 42, FileName = "report.txt", ContentType = "text/plain", Size = 5 };
+        Assert.NotEqual(key, await s3.StoreAttachmentAsync(sameName, new MemoryStream(Encoding.UTF8.GetBytes("other"))));
+        Assert.Equal(content, await s3.GetAttachmentBytesAsync(attachment)); // a second file of the same name leaves the first
         Assert.True(await s3.VerifyChecksumAsync(attachment, new MemoryStream(read!)));
         Assert.True(await s3.AttachmentExistsAsync(attachment));
         Assert.True((await s3.GetStorageStatisticsAsync())["TotalCount"] >= 1);

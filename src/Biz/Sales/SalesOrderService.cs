@@ -179,7 +179,7 @@ public class SalesOrderService : IOEliteService
     #region Update Operations
 
     /// <summary>
-    /// Update sales order fields (non-status)
+    /// Update sales order fields; a status change goes through UpdateStatusAsync, which commits or releases stock
     /// </summary>
     public async Task<SalesOrder?> UpdateAsync(
         DbObjectId orderId,
@@ -193,7 +193,7 @@ public class SalesOrderService : IOEliteService
         // Only update provided fields
         if (updateDto.OrderStatus.HasValue)
         {
-            order.OrderStatus = updateDto.OrderStatus.Value;
+            order = await UpdateStatusAsync(orderId, merchantId, updateDto.OrderStatus.Value) ?? order;
         }
 
         if (updateDto.FulfillmentStatus.HasValue)
@@ -278,7 +278,15 @@ public class SalesOrderService : IOEliteService
             throw new InvalidOperationException("Cannot delete shipped or delivered orders");
         }
 
-        return await _repository.DeleteAsync(orderId, merchantId);
+        var deleted = await _repository.DeleteAsync(orderId, merchantId);
+
+        // A pending or processing order still holds its reserved stock
+        if (deleted && order.Items is { Count: > 0 } && order.OrderStatus is OrderStatus.Pending or OrderStatus.Processing)
+        {
+            await _stockService.ReleaseStockAsync(orderId, order.Items, merchantId);
+        }
+
+        return deleted;
     }
 
     #endregion

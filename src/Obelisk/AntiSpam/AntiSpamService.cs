@@ -707,11 +707,6 @@ public class AntiSpamService : IAntiSpamService
 
     private async Task<bool> ShouldBlockAsync(EmailMessage email, CombinedSpamScanResult result, CancellationToken cancellationToken)
     {
-        if (!result.IsSpam)
-        {
-            return false;
-        }
-
         // Check whitelist first
         var isWhitelisted = await new MongoQuery<WhitelistEntry>(_dbCentre.GetCollection<WhitelistEntry>())
             .Where(w => w.EmailAddress == email.FromAddress && w.IsActive)
@@ -730,6 +725,11 @@ public class AntiSpamService : IAntiSpamService
         if (isBlacklisted)
         {
             return true;
+        }
+
+        if (!result.IsSpam)
+        {
+            return false;
         }
 
         // Block high-confidence spam and phishing

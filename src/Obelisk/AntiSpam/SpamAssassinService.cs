@@ -561,6 +561,7 @@ public class SpamAssassinService : IClassicAntiSpamService
         try
         {
             var lines = response.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var inRuleTable = false;
             
             foreach (var line in lines)
             {
@@ -571,7 +572,7 @@ public class SpamAssassinService : IClassicAntiSpamService
                     {
                         // Extract score from "True ; 6.1 / 5.0" or "False ; -0.3 / 5.0"
                         var scoreMatch = System.Text.RegularExpressions.Regex.Match(scoreLine, @"(-?\d+\.?\d*)\s*/\s*(-?\d+\.?\d*)");
-                        if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[1].Value, out var score))
+                        if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var score))
                         {
                             result.Score = score;
                         }
@@ -584,7 +585,7 @@ public class SpamAssassinService : IClassicAntiSpamService
                     
                     // Extract score
                     var scoreMatch = System.Text.RegularExpressions.Regex.Match(statusLine, @"score=(-?\d+\.?\d*)");
-                    if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[1].Value, out var score))
+                    if (scoreMatch.Success && double.TryParse(scoreMatch.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var score))
                     {
                         result.Score = score;
                     }
@@ -595,6 +596,19 @@ public class SpamAssassinService : IClassicAntiSpamService
                     {
                         var rules = rulesMatch.Groups[1].Value.Split(',');
                         result.RulesMatched.AddRange(rules.Select(r => r.Trim()));
+                    }
+                }
+                else if (line.StartsWith("---- "))
+                {
+                    // A REPORT body lists the matched rules in a table below this line: " 1.2 MISSING_HEADERS  Missing To: header"
+                    inRuleTable = true;
+                }
+                else if (inRuleTable)
+                {
+                    var ruleMatch = System.Text.RegularExpressions.Regex.Match(line, @"^ ?-?\d+(\.\d+)? +([A-Z0-9_]+) ");
+                    if (ruleMatch.Success)
+                    {
+                        result.RulesMatched.Add(ruleMatch.Groups[2].Value);
                     }
                 }
             }

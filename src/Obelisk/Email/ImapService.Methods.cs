@@ -636,7 +636,7 @@ public partial class ImapService : IImapService
         try
         {
             var messages = await _emailStorage.GetMessagesAsync(folderId, 0, int.MaxValue, cancellationToken);
-            return messages.Sum(m => m.Size);
+            return messages.Sum(m => (long)m.Size);
         }
         catch (Exception ex)
         {

@@ -52,7 +52,7 @@ public partial class ImapService : IImapService
             var usedQuota = (await new MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>())
                     .Where(m => m.MailboxId == new DbObjectId(mailboxId.ToString()) && !m.IsDeleted)
                     .ToListAsync())
-                .Sum(m => m.Size);
+                .Sum(m => (long)m.Size);
             return usedQuota < mailbox.QuotaSize;
         }
         catch (Exception ex)

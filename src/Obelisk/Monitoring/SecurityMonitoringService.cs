@@ -319,7 +319,7 @@ public class SecurityMonitoringService : ISecurityMonitoringService
             var stats = new EmailAuthenticationStats
             {
                 AuthenticationPassRate = authEvents.Count > 0 
-                    ? (double)authEvents.Count(e => e.EventType.Contains("Pass")) / authEvents.Count 
+                    ? (double)authEvents.Count(e => e.EventType.Contains("Pass") || e.EventType.Contains("Success")) / authEvents.Count 
                     : 0,
                 EmailsRejectedByAuth = authEvents.Count(e => e.EventType.Contains("Rejected")),
                 SpfResults = authEvents.Where(e => e.EventType.Contains("SPF"))

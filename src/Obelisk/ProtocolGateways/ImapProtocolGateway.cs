@@ -102,8 +102,8 @@ public class ImapProtocolGateway : IImapProtocolGateway
 
             return cmd switch
             {
-                "CAPABILITY" => "* CAPABILITY IMAP4rev1 AUTH=PLAIN AUTH=LOGIN STARTTLS",
-                "NOOP" => "* OK NOOP completed",
+                "CAPABILITY" => "* CAPABILITY IMAP4rev1 AUTH=PLAIN AUTH=LOGIN STARTTLS\r\nA001 OK CAPABILITY completed",
+                "NOOP" => "A001 OK NOOP completed",
                 "LOGOUT" => "* BYE IMAP4rev1 Server logging out\r\nA001 OK LOGOUT completed",
                 "AUTHENTICATE" => "+ Ready for authentication data",
                 "LOGIN" => "A001 OK LOGIN completed",
@@ -126,7 +126,10 @@ public class ImapProtocolGateway : IImapProtocolGateway
                 "STORE" => "A001 OK STORE completed",
                 "COPY" => "A001 OK COPY completed",
                 "UID" => "A001 OK UID completed",
-                _ => "* BAD Command unrecognized"
+                // A command sent with the client's tag ("a1 NOOP") is answered under that tag
+                _ => parts.Length > 1
+                    ? (await GetImapResponseAsync(string.Join(' ', parts[1..]), cancellationToken)).Replace("A001 ", parts[0] + " ")
+                    : "* BAD Command unrecognized"
             };
         }
         catch (Exception ex)

@@ -121,8 +121,9 @@ namespace TorroZo.Services.Obelisk.Storage
         }
         
         /// <summary>
-        /// Finds a message by its MessageId string with SingleOrDefaultAsync. As with
-        /// GetEmailAsync, any exception is logged and turned into a null result.
+        /// Finds a message by its MessageId string; a message delivered to several mailboxes
+        /// gives its first copy. As with GetEmailAsync, any exception is logged and turned
+        /// into a null result.
         /// </summary>
         public async Task<EmailMessage?> GetEmailByMessageIdAsync(string messageId, CancellationToken cancellationToken = default)
         {
@@ -130,7 +131,7 @@ namespace TorroZo.Services.Obelisk.Storage
             {
                 var result = await new TorroZo.Restme.MongoDb.MongoQuery<EmailMessage>(_dbCentre.GetCollection<EmailMessage>())
                     .Where(e => e.MessageId == messageId)
-                    .SingleOrDefaultAsync();
+                    .FirstOrDefaultAsync();
                 
                 return result;
             }
@@ -502,7 +503,7 @@ namespace TorroZo.Services.Obelisk.Storage
                     .Where(e => e.MailboxId == mailboxId)
                     .ToListAsync();
                 
-                var totalSize = emails.Sum(e => e.Size);
+                var totalSize = emails.Sum(e => (long)e.Size);
                 return totalSize;
             }
             catch (Exception ex)
@@ -899,8 +900,7 @@ namespace TorroZo.Services.Obelisk.Storage
         }
         
         /// <summary>
-        /// Finds a folder in the mailbox whose Path contains folderPath as a substring, not
-        /// an exact path match. For example, "box" would match both "Inbox" and "Outbox".
+        /// Finds the folder in the mailbox whose Path is folderPath.
         /// </summary>
         public async Task<MailboxFolder?> GetFolderByPathAsync(long mailboxId, string folderPath, CancellationToken cancellationToken = default)
         {
@@ -908,7 +908,7 @@ namespace TorroZo.Services.Obelisk.Storage
             {
                 var mailboxObjectId = new DbObjectId(mailboxId.ToString());
                 var folders = await new TorroZo.Restme.MongoDb.MongoQuery<MailboxFolder>(_dbCentre.GetCollection<MailboxFolder>())
-                    .Where(f => f.MailboxId == mailboxObjectId && f.Path.Contains(folderPath))
+                    .Where(f => f.MailboxId == mailboxObjectId && f.Path == folderPath)
                     .ToListAsync();
                 
                 // Takes the first match in the store's order when several folders match, and

@@ -331,8 +331,8 @@ namespace TorroZo.Services.Obelisk.Storage
                 var datePath = DateTime.UtcNow.ToString("yyyy/MM/dd");
                 var sanitizedFileName = SanitizeFileName(fileName);
                 
-                // Format: prefix/yyyy/MM/dd/emailId/filename
-                return $"{_options.AttachmentPathPrefix}/{datePath}/{emailId}/{sanitizedFileName}";
+                // Format: prefix/yyyy/MM/dd/emailId/unique id/filename (one email may hold two files of one name)
+                return $"{_options.AttachmentPathPrefix}/{datePath}/{emailId}/{Guid.NewGuid():N}/{sanitizedFileName}";
             }
             catch (Exception ex)
             {
